@@ -1,0 +1,654 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
+
+namespace ValheimNpc;
+
+public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
+{
+	private bool FollowNavMap(Vector3 goal, Vector3 surface, float reach, float reachUp, bool run)
+	{
+		Vector3 position = base.transform.position;
+		NavMap navMap = NavMap.For(position, surface);
+		if (navMap == null || m_aboard || ((Character)m_character).IsSwimming())
+		{
+			m_mapPath.Clear();
+			return false;
+		}
+		if (Time.time < m_mapFailUntil && Vector3.Distance(goal, m_mapFailGoal) < 1f)
+		{
+			return false;
+		}
+		if (m_mapJob != null && m_mapJob.Done)
+		{
+			NavMap.PathJob mapJob = m_mapJob;
+			m_mapJob = null;
+			if (mapJob.Ok && mapJob.Result.Count >= 2)
+			{
+				if (Vector3.Distance(mapJob.Goal, goal) < DoorRouteCheckSeconds)
+				{
+					m_mapPath.Clear();
+					m_mapPath.AddRange(mapJob.Result);
+					m_mapIndex = 1;
+					m_mapBest = float.MaxValue;
+					if (Time.time >= m_mapOkLogAt)
+					{
+						m_mapOkLogAt = Time.time + 30f;
+						Plugin.Log.LogDebug((object)$"Карта: {GetDisplayName()} идёт по карте: {mapJob.Result.Count} точек, по высоте {mapJob.Result[mapJob.Result.Count - 1].y - mapJob.Result[0].y:+0.0;-0.0} м, раскрыто {mapJob.Expanded} за {mapJob.Millis:0.0} мс");
+					}
+				}
+			}
+			else
+			{
+				if (mapJob.Failure != null && Time.time >= m_mapLogAt)
+				{
+					m_mapLogAt = Time.time + 20f;
+					Plugin.Log.LogDebug((object)$"Карта: {GetDisplayName()} не нашёл пути ({mapJob.From.x:0.0}, {mapJob.From.y:0.0}, {mapJob.From.z:0.0}) → ({mapJob.Goal.x:0.0}, {mapJob.Goal.y:0.0}, {mapJob.Goal.z:0.0}) — {mapJob.Failure}; у цели: {navMap.Sketch(mapJob.Goal, 5)}; у старта: {navMap.Sketch(mapJob.From, 3)}");
+				}
+				m_mapPath.Clear();
+				m_mapFailUntil = Time.time + mapJob.RetrySeconds;
+				m_mapFailGoal = mapJob.Goal;
+				return false;
+			}
+		}
+		bool goalMoved = Vector3.Distance(goal, m_mapGoal) > 1f;
+		bool strayed = m_mapPath.Count > 0 && m_mapIndex < m_mapPath.Count && Utils.DistanceXZ(position, m_mapPath[m_mapIndex]) > 6f;
+		if (goalMoved && m_mapPath.Count > 0)
+		{
+			m_mapPath.Clear();
+		}
+		if ((m_mapJob == null || goalMoved) && ((m_mapPath.Count == 0 || goalMoved || Time.time >= m_mapPlanAt) || strayed))
+		{
+			m_mapGoal = goal;
+			m_mapPlanAt = Time.time + 2f;
+			m_mapJob = navMap.RequestPath(this, position, surface, Mathf.Clamp(reach, BlockSeconds, 3f), reachUp);
+		}
+		if (m_mapPath.Count == 0)
+		{
+			return false;
+		}
+		while (m_mapIndex < m_mapPath.Count - 1)
+		{
+			Vector3 point = m_mapPath[m_mapIndex];
+			bool reached = Utils.DistanceXZ(point, position) < MapPointReach && Mathf.Abs(point.y - position.y) < ProgressWindow;
+			Vector3 segment = m_mapPath[m_mapIndex + 1] - point;
+			segment.y = 0f;
+			Vector3 offset = position - point;
+			offset.y = 0f;
+			bool passed = Utils.DistanceXZ(point, position) < DoorRouteCheckSeconds && Mathf.Abs(point.y - position.y) < ProgressWindow && Vector3.Dot(segment, offset) > 0f;
+			if (!reached && !passed)
+			{
+				break;
+			}
+			m_mapIndex++;
+			m_mapBest = float.MaxValue;
+		}
+		Vector3 target = m_mapPath[m_mapIndex];
+		if (m_mapIndex >= m_mapPath.Count - 1 && Utils.DistanceXZ(target, position) < MapPointReach)
+		{
+			target = goal;
+		}
+		Vector3 direction = target - position;
+		direction.y = 0f;
+		float magnitude = direction.magnitude;
+		if (magnitude < m_mapBest - 0.2f)
+		{
+			m_mapBest = magnitude;
+			m_approachStuck = 0f;
+			m_approachBestPos = position;
+		}
+		if (magnitude < 0.05f)
+		{
+			return false;
+		}
+		float climb = target.y - position.y;
+		Vector3 velocity = ((Character)m_character).GetVelocity();
+		velocity.y = 0f;
+		bool closeClimb = climb > DodgeInvulnerable && climb < DefenseCooldown && magnitude < 0.9f;
+		if (climb > DodgeInvulnerable && climb < DefenseCooldown && magnitude < DoorRouteCheckSeconds && (velocity.sqrMagnitude < 0.25f || closeClimb) && ((Character)m_character).IsOnGround() && Time.time >= m_mapJumpAt)
+		{
+			m_mapJumpAt = Time.time + BlockSeconds;
+			((Character)m_character).Jump(false);
+		}
+		Vector3 velocity2 = ((Character)m_character).GetVelocity();
+		velocity2.y = 0f;
+		bool overshooting = velocity2.sqrMagnitude > 1f && magnitude < 3f && Vector3.Angle(velocity2, direction) > 60f;
+		((BaseAI)m_ai).MoveTowards(direction / magnitude, run && !overshooting && magnitude > DoorRouteCheckSeconds);
+		return true;
+	}
+
+	internal bool IsBleeding()
+	{
+		if (Plugin.MedicalSystem.Value && IsWorker() && m_nview.IsValid())
+		{
+			return Zdo.GetBool(BleedingKey, false);
+		}
+		return false;
+	}
+
+	internal bool IsSick()
+	{
+		if (Plugin.MedicalSystem.Value && IsWorker() && m_nview.IsValid())
+		{
+			return Now < Zdo.GetLong(SickUntilKey, 0L);
+		}
+		return false;
+	}
+
+	internal bool IsFakingIllness()
+	{
+		if (Plugin.MedicalSystem.Value && IsWorker() && m_nview.IsValid())
+		{
+			return Now < Zdo.GetLong(FakeSickUntilKey, 0L);
+		}
+		return false;
+	}
+
+	internal bool IsRecovering()
+	{
+		if (Plugin.MedicalSystem.Value && IsWorker() && m_nview.IsValid())
+		{
+			return Zdo.GetLong(RecoveryUntilKey, 0L) != 0;
+		}
+		return false;
+	}
+
+	internal bool HasMedicalNeed()
+	{
+		if (!IsBleeding() && !IsSick() && !IsFakingIllness())
+		{
+			return IsRecovering();
+		}
+		return true;
+	}
+
+	internal bool MedicalDeathAllowed()
+	{
+		if (m_nview.IsValid())
+		{
+			return Zdo.GetBool(MedicalFatalKey, false);
+		}
+		return false;
+	}
+
+	private RainWorkPolicy RainPolicy()
+	{
+		ZDO settlement = (HasBase() ? ZDOMan.instance.GetZDO(GetSettlementId()) : null);
+		if (settlement == null)
+		{
+			return RainWorkPolicy.Normal;
+		}
+		return (RainWorkPolicy)Mathf.Clamp(settlement.GetInt(RainPolicyKey, 1), 0, 2);
+	}
+
+	internal static string RainPolicyToken(RainWorkPolicy policy)
+	{
+		return policy switch
+		{
+			RainWorkPolicy.AnyWeather => "$vnpc_rain_any", 
+			RainWorkPolicy.Careful => "$vnpc_rain_careful", 
+			_ => "$vnpc_rain_normal", 
+		};
+	}
+
+	private bool ShouldShelterForMedicine()
+	{
+		if (!Plugin.MedicalSystem.Value || !IsWorker() || !EnvMan.IsWet() || InShelter())
+		{
+			return false;
+		}
+		float exposure = Zdo.GetFloat(WetExposureKey, 0f);
+		RainWorkPolicy rainWorkPolicy = RainPolicy();
+		if (rainWorkPolicy == RainWorkPolicy.AnyWeather)
+		{
+			return false;
+		}
+		if (rainWorkPolicy != RainWorkPolicy.Careful)
+		{
+			return exposure >= AssaultSeconds;
+		}
+		return exposure >= 20f;
+	}
+
+	private float RainPolicyMood()
+	{
+		if (!Plugin.MedicalSystem.Value || !IsWorker() || !EnvMan.IsWet())
+		{
+			return 0f;
+		}
+		return RainPolicy() switch
+		{
+			RainWorkPolicy.Careful => HasTrait(VikingTrait.Lazy) ? 8f : (HasTrait(VikingTrait.HardWorker) ? (-2f) : 5f), 
+			RainWorkPolicy.AnyWeather => HasTrait(VikingTrait.Lazy) ? (-12f) : (HasTrait(VikingTrait.HardWorker) ? (-3f) : (-8f)), 
+			_ => 0f, 
+		};
+	}
+
+	internal void OnMedicalDamage(HitData hit)
+	{
+		if (!Plugin.MedicalSystem.Value || hit == null || !m_nview.IsOwner() || !IsHired() || !IsWorker() || IsDowned() || IsBleeding() || MedicalDeathAllowed() || IsRecovering() || Now < Zdo.GetLong(BleedImmuneUntilKey, 0L))
+		{
+			return;
+		}
+		Character attacker = hit.GetAttacker();
+		if (!(attacker is null) && (Object)attacker != (Object)m_character)
+		{
+			float damageRatio = hit.GetTotalDamage() / Mathf.Max(1f, ((Character)m_character).GetMaxHealth());
+			bool cutting = hit.m_damage.m_slash + hit.m_damage.m_pierce > hit.m_damage.m_blunt;
+			if (!(damageRatio < 0.08f) && !(Random.value > Mathf.Clamp01((cutting ? 0.12f : 0.03f) + damageRatio * MapPointReach)))
+			{
+				long bleedTicks = TimeSpan.FromSeconds(Mathf.Lerp(FishSpotCacheSeconds, 150f, Mathf.Clamp01(damageRatio))).Ticks;
+				Zdo.Set(BleedingKey, true);
+				Zdo.Set(BleedingAtKey, Now);
+				Zdo.Set(BleedingDeathKey, Now + bleedTicks);
+				StopWork();
+				Say("$vnpc_say_bleeding");
+				MessageOwner("$vnpc_alert_bleeding " + GetNameToken(), true, false);
+				MedicalAlerts.RefreshSoon();
+			}
+		}
+	}
+
+	private void UpdateMedicine()
+	{
+		if (!Plugin.MedicalSystem.Value)
+		{
+			m_medicalPatient = null;
+			m_medicalCarryBed = null;
+			m_medicalCarrying = false;
+			return;
+		}
+		if (!IsWorker())
+		{
+			m_medicalPatient = null;
+			m_medicalCarryBed = null;
+			m_medicalCarrying = false;
+			if (Zdo.GetBool(BleedingKey, false) || Zdo.GetLong(SickUntilKey, 0L) != 0L || Zdo.GetLong(FakeSickUntilKey, 0L) != 0L || Zdo.GetLong(RecoveryUntilKey, 0L) != 0L || Zdo.GetLong(PatientBedIdKey, 0L) != 0L)
+			{
+				ReleasePatientBed();
+				Zdo.Set(BleedingKey, false);
+				Zdo.Set(BleedingAtKey, 0L);
+				Zdo.Set(BleedingDeathKey, 0L);
+				Zdo.Set(SickUntilKey, 0L);
+				Zdo.Set(FakeSickUntilKey, 0L);
+				Zdo.Set(RecoveryUntilKey, 0L);
+				Zdo.Set(MedicalFatalKey, false);
+			}
+			return;
+		}
+		if (!(Time.time < m_medicineAt))
+		{
+			m_medicineAt = Time.time + 1f;
+			UpdateWetIllness();
+			if (IsBleeding())
+			{
+				StopWork();
+				long deathAt = Zdo.GetLong(BleedingDeathKey, 0L);
+				double totalSeconds = TimeSpan.FromTicks(Math.Max(0L, deathAt - Now)).TotalSeconds;
+				if (totalSeconds <= 0.0)
+				{
+					Zdo.Set(MedicalFatalKey, true);
+					((Character)m_character).SetHealth(0f);
+					return;
+				}
+				if (Time.time >= m_medicalAlertAt)
+				{
+					m_medicalAlertAt = Time.time + ((totalSeconds < 60.0) ? 15f : 45f);
+					MessageOwner($"$vnpc_alert_bleeding_time {GetNameToken()} {Mathf.CeilToInt((float)totalSeconds)} $vnpc_seconds", true, false);
+				}
+			}
+			if (IsDowned())
+			{
+				RequestMedicalRescue();
+			}
+			if (!IsDowned() && HasMedicalNeed())
+			{
+				UpdatePatientRest();
+			}
+		}
+	}
+
+	private void UpdateWetIllness()
+	{
+		if (!IsWorker() || IsDowned())
+		{
+			return;
+		}
+		float exposure = Zdo.GetFloat(WetExposureKey, 0f);
+		bool exposed = EnvMan.IsWet() && !InShelter() && IsWorking();
+		exposure = (exposed ? Mathf.Min(StewardPeaceEverySeconds, exposure + 1f) : Mathf.Max(0f, exposure - ((!InShelter()) ? 1f : 4f)));
+		Zdo.Set(WetExposureKey, exposure);
+		RainWorkPolicy rainWorkPolicy = RainPolicy();
+		if (exposed && !IsSick() && exposure > 60f)
+		{
+			float chance = ((rainWorkPolicy == RainWorkPolicy.AnyWeather) ? 0.006f : ((rainWorkPolicy == RainWorkPolicy.Normal) ? 0.003f : 0.0015f)) * (HasTrait(VikingTrait.Chilly) ? 2f : (HasTrait(VikingTrait.Northerner) ? 0.5f : 1f));
+			if (Random.value < chance)
+			{
+				long sickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * (double)Random.Range(0.5f, ProgressWindow)).Ticks;
+				Zdo.Set(SickUntilKey, sickUntil);
+				AssignPatientBed(out var _);
+				double recovery = RecoverySeconds(90.0);
+				Zdo.Set(RecoveryUntilKey, sickUntil + TimeSpan.FromSeconds(recovery).Ticks);
+				StopWork();
+				Say("$vnpc_say_sick");
+				MessageOwner("$vnpc_msg_sick " + GetNameToken(), true, false);
+			}
+		}
+		if (!HasTrait(VikingTrait.Lazy) || IsSick() || IsFakingIllness() || Zdo.GetInt(FakeSickDayKey, -1) == GameDay(Now) || (!EnvMan.IsWet() && Mood() >= 35f) || !IsWorking() || !(Random.value < 0.002f))
+		{
+			return;
+		}
+		Zdo.Set(FakeSickDayKey, GameDay(Now));
+		Zdo.Set(FakeSickUntilKey, Now + TimeSpan.FromSeconds(DayLengthSeconds * 0.20000000298023224).Ticks);
+		StopWork();
+		Say("$vnpc_say_fake_sick");
+	}
+
+	private void UpdatePatientRest()
+	{
+		long recoveryUntil = Zdo.GetLong(RecoveryUntilKey, 0L);
+		long maxRecovery = Now + TimeSpan.FromSeconds(Math.Max(300.0, DayLengthSeconds * 0.25)).Ticks;
+		if (recoveryUntil > maxRecovery)
+		{
+			Zdo.Set(RecoveryUntilKey, maxRecovery);
+			recoveryUntil = maxRecovery;
+		}
+		if (!IsBleeding() && !IsSick() && !IsFakingIllness() && recoveryUntil != 0L && Now >= recoveryUntil)
+		{
+			FinishRecovery();
+			return;
+		}
+		Bed bed = AssignedPatientBed();
+		if ((Object)bed != (Object)null && SettlementRooms.FurnitureType(bed) != SettlementRoomType.Infirmary && (Object)FindAvailablePatientBed(medical: true) != (Object)null)
+		{
+			ReleasePatientBed();
+			bed = null;
+		}
+		if ((Object)bed == (Object)null && !AssignPatientBed(out bed))
+		{
+			((BaseAI)m_ai).StopMoving();
+			m_zanim.SetBool(DownedAnimation, false);
+			return;
+		}
+		Vector3 bedPosition = (((Object)(object)bed.m_spawnPoint != (Object)null) ? ((Component)bed.m_spawnPoint).transform.position : ((Component)bed).transform.position);
+		if (Utils.DistanceXZ(((Component)this).transform.position, bedPosition) > DoorRouteCheckSeconds || Mathf.Abs(((Component)this).transform.position.y - bedPosition.y) > DoorRouteCheckSeconds)
+		{
+			m_zanim.SetBool(DownedAnimation, false);
+			SetAnchor(bedPosition);
+			return;
+		}
+		((Component)this).transform.position = bedPosition;
+		if ((Object)bed.m_spawnPoint != (Object)null)
+		{
+			((Component)this).transform.rotation = ((Component)bed.m_spawnPoint).transform.rotation;
+		}
+		((BaseAI)m_ai).StopMoving();
+		m_zanim.SetBool(DownedAnimation, true);
+		if (IsFakingIllness() && Time.time >= m_fakeDetectedAt)
+		{
+			VikingNpc medic = All.FirstOrDefault((VikingNpc n) => (Object)n != (Object)this && n.HasJob(VikingJob.Medic) && !n.IsDowned() && Vector3.Distance(n.transform.position, ((Component)this).transform.position) < 4f);
+			if ((Object)medic != (Object)null)
+			{
+				m_fakeDetectedAt = Time.time + 30f;
+				Zdo.Set(FakeSickUntilKey, 0L);
+				ReleasePatientBed();
+				m_zanim.SetBool(DownedAnimation, false);
+				medic.Say("$vnpc_say_fake_caught");
+			}
+		}
+	}
+
+	private void FinishRecovery()
+	{
+		Zdo.Set(RecoveryUntilKey, 0L);
+		ReleasePatientBed();
+		m_zanim.SetBool(DownedAnimation, false);
+		((Character)m_character).SetHealth(Mathf.Max(((Character)m_character).GetHealth(), ((Character)m_character).GetMaxHealth() * BlockSeconds));
+		ChangeMood(Mathf.Max(0f, 80f - Mood()));
+		Say("$vnpc_say_recovered");
+	}
+
+	private double RecoverySeconds(double baseSeconds)
+	{
+		if (!Zdo.GetBool(PatientBedMedicalKey, false))
+		{
+			return Math.Min(baseSeconds * 3.0, Math.Max(baseSeconds, DayLengthSeconds * 0.25));
+		}
+		return baseSeconds;
+	}
+
+	private bool AssignPatientBed(out Bed bed)
+	{
+		bed = null;
+		if (!HasBase() && !HasHome())
+		{
+			return false;
+		}
+		bed = FindAvailablePatientBed(medical: true) ?? FindAvailablePatientBed(medical: false);
+		if ((Object)bed == (Object)null)
+		{
+			return false;
+		}
+		ZNetView component = ((Component)bed).GetComponent<ZNetView>();
+		component.ClaimOwnership();
+		component.GetZDO().Set(BedPatientUserKey, Zdo.m_uid.UserID);
+		component.GetZDO().Set(BedPatientIdKey, (long)Zdo.m_uid.ID);
+		Zdo.Set(PatientBedUserKey, component.GetZDO().m_uid.UserID);
+		Zdo.Set(PatientBedIdKey, (long)component.GetZDO().m_uid.ID);
+		Zdo.Set(PatientBedMedicalKey, SettlementRooms.FurnitureType(bed) == SettlementRoomType.Infirmary);
+		return true;
+	}
+
+	private Bed FindAvailablePatientBed(bool medical)
+	{
+		if (!HasBase() && !HasHome())
+		{
+			return null;
+		}
+		Vector3 position = (HasBase() ? BasePosition : HomePosition);
+		float radius = (HasBase() ? MyRadius : 30f);
+		return AreaScan.Components<Bed>(position, radius, LayerMask.GetMask(new string[2] { "piece", "piece_nonsolid" }), QueryTriggerInteraction.UseGlobal).Where((Bed b) => (Object)b != (Object)null && (Object)b.m_spawnPoint != (Object)null && PatientBedFree(b) && ((SettlementRooms.FurnitureType(b) == SettlementRoomType.Infirmary) == medical) && (medical || IsMyHomeBed(b) || (((Component)b).GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_owner, 0L) == 0L && !IsSomeonesHome(b.m_spawnPoint.position)))).OrderBy((Bed b) => (!IsMyHomeBed(b)) ? 1 : 0).ThenBy((Bed b) => Vector3.Distance(((Component)this).transform.position, ((Component)b).transform.position))
+			.FirstOrDefault();
+	}
+
+	private bool IsMyHomeBed(Bed bed)
+	{
+		if (HasHome() && (Object)bed.m_spawnPoint != (Object)null)
+		{
+			return Vector3.Distance(bed.m_spawnPoint.position, HomePosition) < SidestepSeconds;
+		}
+		return false;
+	}
+
+	private bool PatientBedFree(Bed bed)
+	{
+		ZNetView component = ((Component)bed).GetComponent<ZNetView>();
+		if ((Object)component == (Object)null || !component.IsValid())
+		{
+			return false;
+		}
+		long patientId = component.GetZDO().GetLong(BedPatientIdKey, 0L);
+		if (patientId == 0L || (patientId == (long)((ZDOID)Zdo.m_uid).ID && component.GetZDO().GetLong(BedPatientUserKey, 0L) == ((ZDOID)Zdo.m_uid).UserID))
+		{
+			return true;
+		}
+		if (ZDOMan.instance == null)
+		{
+			return false;
+		}
+		ZDO patient = ZDOMan.instance.GetZDO(new ZDOID(component.GetZDO().GetLong(BedPatientUserKey, 0L), (uint)patientId));
+		if (patient != null && patient.GetLong(PatientBedUserKey, 0L) == component.GetZDO().m_uid.UserID)
+		{
+			return patient.GetLong(PatientBedIdKey, 0L) != (long)((ZDOID)component.GetZDO().m_uid).ID;
+		}
+		return true;
+	}
+
+	private Bed AssignedPatientBed()
+	{
+		ZDOID bedId = new ZDOID(Zdo.GetLong(PatientBedUserKey, 0L), (uint)Zdo.GetLong(PatientBedIdKey, 0L));
+		GameObject bedObject = ((bedId == ZDOID.None || (Object)ZNetScene.instance == (Object)null) ? null : ZNetScene.instance.FindInstance(bedId));
+		if ((Object)bedObject != (Object)null)
+		{
+			return bedObject.GetComponent<Bed>();
+		}
+		return null;
+	}
+
+	private void ReleasePatientBed()
+	{
+		Bed bed = AssignedPatientBed();
+		ZNetView bedView = (((Object)bed != (Object)null) ? ((Component)bed).GetComponent<ZNetView>() : null);
+		if ((Object)bedView != (Object)null && bedView.IsValid() && PatientBedFree(bed))
+		{
+			bedView.ClaimOwnership();
+			bedView.GetZDO().Set(BedPatientUserKey, 0L);
+			bedView.GetZDO().Set(BedPatientIdKey, 0L);
+		}
+		Zdo.Set(PatientBedUserKey, 0L);
+		Zdo.Set(PatientBedIdKey, 0L);
+		Zdo.Set(PatientBedMedicalKey, false);
+	}
+
+	private bool CanMedicalRescue()
+	{
+		if (!IsDowned() && IsHired())
+		{
+			if (!HasJob(VikingJob.Medic) && GetJob() != VikingJob.Guard && GetCombatRole() != CombatRole.Healer)
+			{
+				return Now < Zdo.GetLong(EmergencyMedicUntilKey, 0L);
+			}
+			return true;
+		}
+		return false;
+	}
+
+	private void RequestMedicalRescue()
+	{
+		if (All.Any((VikingNpc n) => (Object)n != (Object)this && (Object)n.m_medicalPatient == (Object)this))
+		{
+			return;
+		}
+		bool fight = Plugin.ReviveMedicOnlyInCombat.Value && BaseAI.HaveEnemyInRange((Character)(object)m_character, ((Component)this).transform.position, 25f);
+		VikingNpc rescuer = (from n in All
+			where (Object)n != (Object)this && n.m_nview.IsValid() && n.GetOwnerId() == GetOwnerId() && n.CanMedicalRescue() && (!fight || n.HasJob(VikingJob.Medic) || n.GetCombatRole() == CombatRole.Healer) && Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position) < 60f
+			orderby n.HasJob(VikingJob.Medic) ? 0 : ((n.GetJob() == VikingJob.Guard) ? 1 : 2), Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position)
+			select n).FirstOrDefault();
+		if ((Object)rescuer == (Object)null && !BaseAI.HaveEnemyInRange((Character)(object)m_character, ((Component)this).transform.position, 25f))
+		{
+			VikingNpc firstDowned = (from n in All.Where((VikingNpc n) => (Object)n != (Object)null && n.GetOwnerId() == GetOwnerId() && n.IsHired() && Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position) < 60f).ToList()
+				where n.IsDowned()
+				orderby n.Zdo.GetLong(DownedAtKey, 0L)
+				select n).FirstOrDefault();
+			float autoReviveSeconds = Plugin.AutoReviveSeconds.Value;
+			if ((Object)firstDowned == (Object)this && autoReviveSeconds > 0f && TimeSpan.FromTicks(Now - Zdo.GetLong(DownedAtKey, Now)).TotalSeconds > (double)autoReviveSeconds)
+			{
+				Revive();
+				Zdo.Set(EmergencyMedicUntilKey, Now + TimeSpan.FromSeconds(180.0).Ticks);
+				MessageOwner("$vnpc_msg_emergency_wake " + GetNameToken(), true, false);
+			}
+		}
+		else if ((Object)rescuer != (Object)null)
+		{
+			rescuer.m_medicalPatient = this;
+		}
+	}
+
+	internal bool IsMedicalRescuer()
+	{
+		if (Plugin.MedicalSystem.Value && (Object)m_medicalPatient != (Object)null)
+		{
+			return !IsDowned();
+		}
+		return false;
+	}
+
+	internal bool DriveMedicalRescue(float dt)
+	{
+		VikingNpc medicalPatient = m_medicalPatient;
+		if ((Object)medicalPatient == (Object)null || (Object)medicalPatient.m_character == (Object)null)
+		{
+			return false;
+		}
+		if (!m_medicalCarrying)
+		{
+			if (!medicalPatient.IsDowned())
+			{
+				m_medicalPatient = null;
+				return false;
+			}
+			if (!Approach(((Component)medicalPatient).transform.position, ((Component)medicalPatient).transform.position, DoorRouteCheckSeconds, dt, medicalPatient, 1.8f))
+			{
+				return true;
+			}
+			medicalPatient.Revive();
+			medicalPatient.StopBleeding();
+			medicalPatient.AssignPatientBed(out m_medicalCarryBed);
+			medicalPatient.Zdo.Set(RecoveryUntilKey, Now + TimeSpan.FromSeconds(medicalPatient.RecoverySeconds(90.0)).Ticks);
+			m_medicalCarrying = true;
+			m_zanim.SetTrigger("interact");
+			Say("$vnpc_say_carrying");
+		}
+		if ((Object)m_medicalCarryBed == (Object)null)
+		{
+			FinishMedicalCarry(atBed: false);
+			return true;
+		}
+		Vector3 bedPosition = (((Object)(object)m_medicalCarryBed.m_spawnPoint != (Object)null) ? ((Component)m_medicalCarryBed.m_spawnPoint).transform.position : ((Component)m_medicalCarryBed).transform.position);
+		((Component)medicalPatient).transform.position = ((Component)this).transform.position - ((Component)this).transform.forward * DodgeInvulnerable + Vector3.up * 0.65f;
+		((Component)medicalPatient).transform.rotation = ((Component)this).transform.rotation * Quaternion.Euler(0f, 0f, AssaultSeconds);
+		((BaseAI)medicalPatient.m_ai).StopMoving();
+		medicalPatient.m_zanim.SetBool(DownedAnimation, true);
+		if (Approach(bedPosition, bedPosition, DoorRouteCheckSeconds, dt, m_medicalCarryBed, 1.8f))
+		{
+			FinishMedicalCarry(atBed: true);
+		}
+		return true;
+	}
+
+	private void FinishMedicalCarry(bool atBed)
+	{
+		VikingNpc medicalPatient = m_medicalPatient;
+		if ((Object)medicalPatient != (Object)null)
+		{
+			if (atBed && (Object)m_medicalCarryBed != (Object)null)
+			{
+				Vector3 bedPosition = (((Object)(object)m_medicalCarryBed.m_spawnPoint != (Object)null) ? ((Component)m_medicalCarryBed.m_spawnPoint).transform.position : ((Component)m_medicalCarryBed).transform.position);
+				((Component)medicalPatient).transform.position = bedPosition;
+				if ((Object)m_medicalCarryBed.m_spawnPoint != (Object)null)
+				{
+					((Component)medicalPatient).transform.rotation = ((Component)m_medicalCarryBed.m_spawnPoint).transform.rotation;
+				}
+			}
+			medicalPatient.m_zanim.SetBool(DownedAnimation, true);
+		}
+		m_medicalPatient = null;
+		m_medicalCarryBed = null;
+		m_medicalCarrying = false;
+	}
+
+	internal void StopBleeding()
+	{
+		if (!IsBleeding())
+		{
+			return;
+		}
+		if (!m_nview.IsOwner())
+		{
+			m_nview.InvokeRPC("VNPC_StopBleeding", Array.Empty<object>());
+			return;
+		}
+		double totalSeconds = TimeSpan.FromTicks(Math.Max(0L, Now - Zdo.GetLong(BleedingAtKey, Now))).TotalSeconds;
+		Zdo.Set(BleedingKey, false);
+		Zdo.Set(BleedingDeathKey, 0L);
+		Zdo.Set(BleedImmuneUntilKey, Now + TimeSpan.FromSeconds(120.0).Ticks);
+		AssignPatientBed(out var _);
+		Zdo.Set(RecoveryUntilKey, Now + TimeSpan.FromSeconds(RecoverySeconds(90.0 + Math.Min(totalSeconds, 300.0) * 0.75)).Ticks);
+		HealEffect(((Component)this).transform.position);
+		Say("$vnpc_say_bleeding_stopped");
+		MedicalAlerts.RefreshSoon();
+	}
+}
