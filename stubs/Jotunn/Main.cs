@@ -1,0 +1,13 @@
+// Stand-in for the Jotunn library: Jotunn is itself a BepInEx plug-in, which the mod's plug-ins depend on by GUID.
+using BepInEx;
+
+namespace Jotunn
+{
+    [BepInPlugin(ModGuid, ModName, Version)]
+    public class Main : BaseUnityPlugin
+    {
+        public const string ModGuid = "com.jotunn.jotunn";
+        public const string ModName = "Jotunn";
+        public const string Version = "2.20.0";
+    }
+}

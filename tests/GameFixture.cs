@@ -1,0 +1,50 @@
+using System;
+using System.IO;
+using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Xunit;
+
+namespace ValheimNpc.Tests
+{
+    /// <summary>Starts the plug-ins once, as the example starts them, with a fresh config folder, and keeps what they print.</summary>
+    public sealed class GameFixture
+    {
+        private readonly StringWriter m_output = new StringWriter();
+
+        public GameFixture()
+        {
+            Console.SetOut(new TeeWriter(Console.Out, m_output));
+            string root = Path.Combine(Path.GetTempPath(), "vnpc-tests-" + Guid.NewGuid().ToString("N"));
+            Paths.SetRoot(root);
+            Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
+            ValheimHost.StartWorld();
+        }
+
+        public string Output
+        {
+            get { lock (Console.Out) return m_output.ToString(); }
+        }
+
+        /// <summary>Runs a console line and returns what it printed.</summary>
+        public string Run(string line)
+        {
+            int from = Output.Length;
+            ValheimHost.RunConsole(line);
+            return Output.Substring(from);
+        }
+
+        private sealed class TeeWriter : TextWriter
+        {
+            private readonly TextWriter m_a, m_b;
+            public TeeWriter(TextWriter a, TextWriter b) { m_a = a; m_b = b; }
+            public override Encoding Encoding => Encoding.UTF8;
+            public override void Write(char value) { m_a.Write(value); m_b.Write(value); }
+            public override void Write(string value) { m_a.Write(value); m_b.Write(value); }
+            public override void WriteLine(string value) { m_a.WriteLine(value); m_b.WriteLine(value); }
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture> { }
+}
