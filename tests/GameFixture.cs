@@ -14,7 +14,7 @@ namespace ValheimNpc.Tests
 
         public GameFixture()
         {
-            Console.SetOut(new TeeWriter(Console.Out, m_output));
+            System.Console.SetOut(new TeeWriter(System.Console.Out, m_output));
             string root = Path.Combine(Path.GetTempPath(), "vnpc-tests-" + Guid.NewGuid().ToString("N"));
             Paths.SetRoot(root);
             Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
@@ -23,7 +23,7 @@ namespace ValheimNpc.Tests
 
         public string Output
         {
-            get { lock (Console.Out) return m_output.ToString(); }
+            get { lock (System.Console.Out) return m_output.ToString(); }
         }
 
         /// <summary>Runs a console line and returns what it printed.</summary>

@@ -218,7 +218,7 @@ namespace ValheimNpc
         }
 
         [Flags]
-        internal enum For { Freeholders = 1, Outlaws = 2, Both = 3 }
+        internal enum For { Freeholders = 1, Outlaws = 2, Both = 3, All = Freeholders | Outlaws }
 
         internal static IReadOnlyList<Template> All => s_templates;
 

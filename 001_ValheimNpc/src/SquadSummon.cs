@@ -115,7 +115,7 @@ internal static class SquadSummon
             !zdo.GetBool(VikingNpc.WorkerKey) &&
             !zdo.GetBool(VikingNpc.TraderKey) &&
             zdo.GetInt(VikingNpc.JobKey) == (int)VikingJob.None &&
-            zdo.GetInt(VikingNpc.ModeKey) != (int)OrderMode.Hunt &&
+            zdo.GetInt(VikingNpc.ModeKey) != (int)VikingMode.Home &&
             zdo.GetLong(VikingNpc.RestUntilKey) <= now &&
             zdo.GetLong(VikingNpc.JoinAfterRestKey) == 0).ToList();
 
@@ -270,8 +270,8 @@ internal static class SquadSummon
                 zdo.Set(VikingNpc.SleepingKey, false);
                 zdo.Set(VikingNpc.GoingHomeKey, false);
                 zdo.Set(VikingNpc.PortalPendingKey, false);
-                if (zdo.GetInt(VikingNpc.ModeKey) != (int)OrderMode.Kill)
-                    zdo.Set(VikingNpc.ModeKey, (int)OrderMode.Stay);
+                if (zdo.GetInt(VikingNpc.ModeKey) != (int)VikingMode.Formation)
+                    zdo.Set(VikingNpc.ModeKey, (int)VikingMode.Follow);
                 zdo.Set(VikingNpc.FollowKey, zdo.GetString(VikingNpc.OwnerNameKey));
                 zdo.Set(ZDOVars.s_patrol, false);
                 zdo.SetOwner(0);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ValheimNpc
 {
-    internal static class Translations
+    internal static partial class Translations
     {
         private static Dictionary<string, string> ChineseSimplified()
         {

@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace ValheimNpc
 {
-    internal static class Translations
+    internal static partial class Translations
     {
         private static Dictionary<string, string> ChineseTraditional()
         {

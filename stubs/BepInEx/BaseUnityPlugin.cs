@@ -14,7 +14,7 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta?.Name ?? GetType().Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().Name) + ".cfg"), true, meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? GetType().Name) + ".cfg"), false, meta);
         }
 
         public PluginInfo Info { get; }

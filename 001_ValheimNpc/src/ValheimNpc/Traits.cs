@@ -36,7 +36,19 @@ public enum VikingTrait
     Rover,
     Chilly,
     Northerner,
-    AfraidOfWater
+    AfraidOfWater,
+    Grumpy,
+    Veteran,
+    Cheerful,
+    AnimalLover,
+    Superstitious,
+    Loner,
+    Chatterbox,
+    Native,
+    Loyal,
+    JackOfAllTrades,
+    Dreamer,
+    Curious
 }
 
 public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver

@@ -194,7 +194,11 @@ namespace ValheimNpc
             Jump,
             Detour,
             Memory,
-            Stairs
+            Stairs,
+            Stuck,
+            StepBack,
+            Scrape,
+            Bypass
         }
 
         private enum TaskKind
@@ -218,7 +222,11 @@ namespace ValheimNpc
             Sit,
             Walk,
             Ask,
-            Custom
+            Custom,
+            Cull,
+            // удар по дереву и по камню — та же задача Hit
+            Fell = Hit,
+            Mine = Hit
         }
 
         private enum GuardShift
@@ -242,7 +250,8 @@ namespace ValheimNpc
             Seat,
             Stroll,
             Fire,
-            Chat
+            Chat,
+            Fireside
         }
     }
 

@@ -1,0 +1,43 @@
+// Stand-in for the Jotunn library: Jotunn's Harmony patches on the game, by which the managers learn that the game has
+// started (ObjectDB.Awake) and that it loaded a language (Localization.SetupLanguage).
+using System;
+using System.Reflection;
+using HarmonyLib;
+using Jotunn.Managers;
+
+namespace Jotunn
+{
+    internal static class GameHooks
+    {
+        private static bool s_applied;
+
+        internal static void Apply()
+        {
+            if (s_applied) return;
+            s_applied = true;
+            var harmony = new Harmony(Main.ModGuid);
+            Postfix(harmony, typeof(ObjectDB), "Awake", nameof(ObjectDBAwake));
+            Postfix(harmony, typeof(Localization), "SetupLanguage", nameof(LanguageLoaded));
+        }
+
+        private static void Postfix(Harmony harmony, Type type, string method, string postfix)
+        {
+            MethodInfo original = AccessTools.Method(type, method);
+            if (original == null) { Logger.LogWarning($"{type.Name}.{method} not found, not hooked"); return; }
+            harmony.Patch(original, postfix: new HarmonyMethod(typeof(GameHooks), postfix));
+        }
+
+        /// <summary>The game started: the vanilla prefabs exist, the mods make theirs, then they are registered.</summary>
+        private static void ObjectDBAwake(ObjectDB __instance)
+        {
+            PrefabManager.RaiseVanillaPrefabsAvailable();
+            if (ZNetScene.instance != null) PrefabManager.Instance.RegisterAll(ZNetScene.instance);
+            ItemManager.Instance.RegisterAll(__instance);
+        }
+
+        private static void LanguageLoaded()
+        {
+            LocalizationManager.Instance.Apply();
+        }
+    }
+}

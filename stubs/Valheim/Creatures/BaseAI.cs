@@ -1,0 +1,585 @@
+// Stand-in for the game itself: BaseAI (movement in straight lines at the character's speed), MonsterAI (targets, following,
+// patrol point, alert), AnimalAI (fleeing), StaticTarget, and the factions' enmity rules.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class BaseAI : MonoBehaviour
+{
+    public enum AggravatedReason { Damage, Building, Theif }
+
+    private static readonly List<BaseAI> s_instances = new List<BaseAI>();
+    private static readonly int s_alertKey = "alert".GetStableHashCode();
+    private static readonly int s_huntPlayerKey = "huntplayer".GetStableHashCode();
+    private static readonly int s_aggravatedKey = "aggravated".GetStableHashCode();
+
+    public float m_viewRange = 50f;
+    public float m_viewAngle = 90f;
+    public float m_hearRange = 9999f;
+    public bool m_mistVision;
+    public EffectList m_alertedEffects = new EffectList();
+    public EffectList m_idleSound = new EffectList();
+    public float m_idleSoundInterval = 5f;
+    public float m_idleSoundChance = 0.5f;
+    public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
+    public float m_moveMinAngle = 10f;
+    public bool m_smoothMovement = true;
+    public bool m_serpentMovement;
+    public float m_jumpInterval;
+    public bool m_randomCircleInterval;
+    public float m_randomMoveInterval = 5f;
+    public float m_randomMoveRange = 4f;
+    public bool m_randomFly;
+    public bool m_avoidFire;
+    public bool m_afraidOfFire;
+    public bool m_avoidWater = true;
+    public bool m_avoidLava = true;
+    public bool m_aggravatable;
+    public bool m_passiveAggresive;
+    public string m_spawnMessage = "";
+    public string m_deathMessage = "";
+    public string m_alertedMessage = "";
+    public float m_fleeRange = 25f;
+    public float m_fleeAngle = 45f;
+    public float m_fleeInterval = 2f;
+
+    public Action<AggravatedReason> m_onBecameAggravated;
+
+    protected ZNetView m_nview;
+    protected Character m_character;
+    protected Rigidbody m_body;
+    protected Tameable m_tamable;
+    protected List<Vector3> m_path = new List<Vector3>();
+    protected Vector3 m_randomMoveTarget;
+    protected float m_randomMoveUpdateTimer;
+    protected float m_timeSinceHurt = 99999f;
+    protected bool m_alerted;
+    protected Vector3 m_patrolPoint = Vector3.zero;
+    protected bool m_patrol;
+    protected Vector3 m_spawnPoint;
+    protected float m_lastMoveToTime;
+    protected bool m_huntPlayer;
+
+    public static List<BaseAI> Instances => s_instances;
+
+    public static List<BaseAI> BaseAIInstances => s_instances;
+
+    protected virtual void Awake()
+    {
+        s_instances.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_character = GetComponent<Character>();
+        m_body = GetComponent<Rigidbody>();
+        m_tamable = GetComponent<Tameable>();
+        m_spawnPoint = transform.position;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_alerted = m_nview.GetZDO().GetBool(s_alertKey, false);
+            m_huntPlayer = m_nview.GetZDO().GetBool(s_huntPlayerKey, m_huntPlayer);
+            m_patrol = m_nview.GetZDO().GetBool(ZDOVars.s_patrol, false);
+            m_patrolPoint = m_nview.GetZDO().GetVec3(ZDOVars.s_patrolPoint, Vector3.zero);
+            m_nview.Register<bool>("SetAlerted", RPC_SetAlerted);
+        }
+    }
+
+    protected virtual void OnDestroy()
+    {
+        s_instances.Remove(this);
+    }
+
+    /// <summary>Кадр ИИ: только у владельца.</summary>
+    protected virtual void FixedUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_character == null) return;
+        float dt = Time.fixedDeltaTime;
+        m_timeSinceHurt += dt;
+        UpdateAI(dt);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual bool UpdateAI(float dt)
+    {
+        return true;
+    }
+
+    public virtual void OnDamaged(float damage, Character attacker)
+    {
+        m_timeSinceHurt = 0f;
+        SetAlerted(true);
+    }
+
+    public float GetTimeSinceHurt() => m_timeSinceHurt;
+
+    // ---------- движение ----------
+
+    /// <summary>Идёт к точке по прямой; true, когда дошёл ближе dist.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
+    {
+        m_lastMoveToTime = Time.time;
+        if (m_path.Count == 0 || Vector3.Distance(m_path[m_path.Count - 1], point) > 0.1f)
+        {
+            m_path.Clear();
+            m_path.Add(point);
+        }
+        Vector3 pos = transform.position;
+        float distance = m_character.m_flying ? Vector3.Distance(point, pos) : Utils.DistanceXZ(point, pos);
+        if (distance < dist)
+        {
+            StopMoving();
+            m_path.Clear();
+            return true;
+        }
+        Vector3 next = m_path.Count > 0 ? m_path[0] : point;
+        if (m_path.Count > 1 && Utils.DistanceXZ(next, pos) < 0.5f)
+        {
+            m_path.RemoveAt(0);
+            next = m_path[0];
+        }
+        Vector3 dir = next - pos;
+        if (!m_character.m_flying) dir.y = 0f;
+        if (dir.sqrMagnitude < 0.0001f) dir = point - pos;
+        MoveTowards(dir.normalized, run);
+        return false;
+    }
+
+    /// <summary>Тот же MoveTo для вызова извне (хост, тесты).</summary>
+    public bool MoveToPoint(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
+
+    protected bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MoveTowards(Vector3 dir, bool run)
+    {
+        dir = dir.normalized;
+        LookTowards(dir);
+        m_character.SetRun(run);
+        m_character.SetMoveDir(dir);
+    }
+
+    public void LookTowards(Vector3 dir)
+    {
+        m_character.SetLookDir(dir);
+    }
+
+    public bool IsLookingTowards(Vector3 dir, float minAngle)
+    {
+        dir.y = 0f;
+        Vector3 forward = transform.forward;
+        forward.y = 0f;
+        return Vector3.Angle(dir, forward) < minAngle;
+    }
+
+    public bool IsLookingAt(Vector3 point, float minAngle, bool inverted = false)
+    {
+        Vector3 dir = point - transform.position;
+        if (inverted) dir = -dir;
+        return IsLookingTowards(dir, minAngle);
+    }
+
+    public void StopMoving()
+    {
+        if (m_character == null) return;
+        m_character.SetMoveDir(Vector3.zero);
+        m_character.SetRun(false);
+    }
+
+    public bool FindPath(Vector3 target)
+    {
+        m_path.Clear();
+        m_path.Add(target);
+        return true;
+    }
+
+    public bool HavePath(Vector3 target) => true;
+
+    /// <summary>Следует за объектом: подходит на 3 м, бежит, если дальше 10 м.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void Follow(GameObject go, float dt)
+    {
+        if (go == null) return;
+        float distance = Vector3.Distance(go.transform.position, transform.position);
+        bool run = distance > 10f;
+        if (distance < 3f) StopMoving();
+        else MoveTo(dt, go.transform.position, 0f, run);
+    }
+
+    /// <summary>Бродит вокруг точки появления (или точки патруля).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected void IdleMovement(float dt)
+    {
+        Vector3 centerPoint = m_character.IsTamed() || HavePatrolPoint() ? transform.position : m_spawnPoint;
+        if (GetPatrolPoint(out Vector3 patrol)) centerPoint = patrol;
+        RandomMovement(dt, centerPoint);
+    }
+
+    protected void RandomMovement(float dt, Vector3 centerPoint, bool snapToGround = false)
+    {
+        m_randomMoveUpdateTimer += dt;
+        if (m_randomMoveUpdateTimer > m_randomMoveInterval)
+        {
+            m_randomMoveUpdateTimer = 0f;
+            Vector2 offset = UnityEngine.Random.insideUnitCircle * m_randomMoveRange;
+            m_randomMoveTarget = centerPoint + new Vector3(offset.x, 0f, offset.y);
+        }
+        if (m_randomMoveTarget == Vector3.zero) m_randomMoveTarget = centerPoint;
+        MoveTo(dt, m_randomMoveTarget, 0.5f, false);
+    }
+
+    // ---------- тревога, патруль ----------
+
+    public bool IsAlerted() => m_alerted;
+
+    public virtual void SetAlerted(bool alert)
+    {
+        if (m_alerted == alert) return;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        RPC_SetAlerted(0L, alert);
+    }
+
+    private void RPC_SetAlerted(long sender, bool alert)
+    {
+        m_alerted = alert;
+        if (m_nview.IsOwner()) m_nview.GetZDO().Set(s_alertKey, alert);
+        if (alert) m_alertedEffects.Create(transform.position, Quaternion.identity);
+    }
+
+    public void SetHuntPlayer(bool hunt)
+    {
+        m_huntPlayer = hunt;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_huntPlayerKey, hunt);
+    }
+
+    public virtual bool HuntPlayer() => m_huntPlayer;
+
+    public void SetPatrolPoint() => SetPatrolPoint(transform.position);
+
+    public void SetPatrolPoint(Vector3 point)
+    {
+        m_patrol = true;
+        m_patrolPoint = point;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_patrolPoint, point);
+        m_nview.GetZDO().Set(ZDOVars.s_patrol, true);
+    }
+
+    public void ResetPatrolPoint()
+    {
+        m_patrol = false;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(ZDOVars.s_patrol, false);
+    }
+
+    public bool GetPatrolPoint(out Vector3 point)
+    {
+        point = m_patrolPoint;
+        return m_patrol;
+    }
+
+    private bool HavePatrolPoint() => m_patrol;
+
+    public bool IsAggravated() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_aggravatedKey, false);
+
+    public void SetAggravated(bool aggro, AggravatedReason reason)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.GetZDO().Set(s_aggravatedKey, aggro);
+        if (aggro) m_onBecameAggravated?.Invoke(reason);
+    }
+
+    public bool IsAggravatable() => m_aggravatable;
+
+    // ---------- враги ----------
+
+    /// <summary>Ближайший видимый враг в пределах обзора.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected Character FindEnemy()
+    {
+        Character best = null;
+        float bestDistance = float.MaxValue;
+        foreach (Character other in Character.GetAllCharacters())
+        {
+            if (other == m_character || other.IsDead() || !IsEnemy(m_character, other)) continue;
+            float distance = Vector3.Distance(other.transform.position, transform.position);
+            if (distance > m_viewRange || distance >= bestDistance) continue;
+            best = other;
+            bestDistance = distance;
+        }
+        return best;
+    }
+
+    public bool CanSenseTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
+
+    public bool CanSeeTarget(Character target) => CanSenseTarget(target);
+
+    public static bool HaveEnemyInRange(Character me, Vector3 point, float range)
+    {
+        foreach (Character other in Character.GetAllCharacters())
+            if (other != me && !other.IsDead() && IsEnemy(me, other) && Vector3.Distance(other.transform.position, point) < range) return true;
+        return false;
+    }
+
+    public static Character FindClosestEnemy(Character me, Vector3 point, float maxDistance)
+    {
+        Character best = null;
+        float bestDistance = maxDistance;
+        foreach (Character other in Character.GetAllCharacters())
+        {
+            if (other == me || other.IsDead() || !IsEnemy(me, other)) continue;
+            float distance = Vector3.Distance(other.transform.position, point);
+            if (distance < bestDistance)
+            {
+                best = other;
+                bestDistance = distance;
+            }
+        }
+        return best;
+    }
+
+    /// <summary>Враги ли двое: по фракциям, приручению и раздражению.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool IsEnemy(Character a, Character b)
+    {
+        if (a == null || b == null || a == b) return false;
+        string groupA = a.GetGroup();
+        if (groupA.Length > 0 && groupA == b.GetGroup()) return false;
+        Character.Faction fa = a.GetFaction();
+        Character.Faction fb = b.GetFaction();
+        bool tamedA = a.IsTamed();
+        bool tamedB = b.IsTamed();
+        bool aggroA = a.GetBaseAI() != null && a.GetBaseAI().IsAggravated();
+        bool aggroB = b.GetBaseAI() != null && b.GetBaseAI().IsAggravated();
+        if (tamedA || tamedB)
+        {
+            if (tamedA && tamedB) return false;
+            if (tamedA && fb == Character.Faction.Players) return false;
+            if (tamedB && fa == Character.Faction.Players) return false;
+            if (tamedA && fb == Character.Faction.PlayerSpawned || tamedB && fa == Character.Faction.PlayerSpawned) return false;
+            return true;
+        }
+        if ((aggroA || aggroB) && (fa == Character.Faction.Players && fb == Character.Faction.Dverger
+            || fb == Character.Faction.Players && fa == Character.Faction.Dverger)) return true;
+        if (fa == fb) return false;
+        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
+        if (fa == Character.Faction.TrainingDummy || fb == Character.Faction.TrainingDummy) return false;
+        if (fa == Character.Faction.Dverger || fb == Character.Faction.Dverger) return false;
+        if (fa == Character.Faction.PlayerSpawned && fb == Character.Faction.Players
+            || fb == Character.Faction.PlayerSpawned && fa == Character.Faction.Players) return false;
+        if (fa == Character.Faction.Players || fb == Character.Faction.Players) return true;
+        if (fa == Character.Faction.PlayerSpawned || fb == Character.Faction.PlayerSpawned) return true;
+        return false;
+    }
+
+    public bool IsEnemy(Character other) => IsEnemy(m_character, other);
+
+    public Character GetCharacter() => m_character;
+
+    public virtual Character GetTargetCreature() => null;
+}
+
+/// <summary>Цель-постройка для ИИ.</summary>
+public class StaticTarget : MonoBehaviour
+{
+    public bool m_primaryTarget = true;
+    public bool m_randomTarget = true;
+
+    public Vector3 GetCenter() => transform.position;
+
+    public bool IsValid() => this != null;
+}
+
+/// <summary>ИИ монстров: цель-существо или постройка, следование, атака и бегство при малом здоровье.</summary>
+public class MonsterAI : BaseAI
+{
+    public float m_alertRange = 9999f;
+    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
+    public float m_fleeUnreachableSinceAttacking = 30f;
+    public float m_fleeUnreachableSinceHurt = 20f;
+    public bool m_fleeIfNotAlerted;
+    public float m_fleeIfLowHealth;
+    public float m_fleeTimeSinceHurt = 20f;
+    public bool m_fleeInLava = true;
+    public bool m_circulateWhileCharging;
+    public bool m_circulateWhileChargingFlying;
+    public bool m_enableHuntPlayer;
+    public bool m_attackPlayerObjects = true;
+    public int m_privateAreaTriggerTreshold = 4;
+    public float m_interceptTimeMax;
+    public float m_interceptTimeMin;
+    public float m_maxChaseDistance;
+    public float m_minAttackInterval;
+    public float m_circleTargetInterval;
+    public float m_circleTargetDuration = 5f;
+    public float m_circleTargetDistance = 10f;
+    public bool m_sleeping;
+    public float m_wakeupRange = 5f;
+    public bool m_noiseWakeup;
+    public float m_maxNoiseWakeupRange = 50f;
+    public EffectList m_wakeupEffects = new EffectList();
+    public float m_wakeUpDelayMin;
+    public float m_wakeUpDelayMax;
+    public bool m_avoidLand;
+    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 2f;
+    public float m_consumeSearchRange = 5f;
+    public float m_consumeSearchInterval = 10f;
+
+    private Character m_targetCreature;
+    private StaticTarget m_targetStatic;
+    private Vector3 m_lastKnownTargetPos = Vector3.zero;
+    private bool m_beenAtLastPos;
+    private float m_timeSinceSensedTargetCreature;
+    private GameObject m_follow;
+    private float m_updateTargetTimer;
+    private float m_timeSinceAttacking;
+    private bool m_despawnInDay;
+    private bool m_eventCreature;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        if (m_nview != null && m_nview.IsValid()) m_nview.Register("RPC_Wakeup", (long sender) => m_sleeping = false);
+    }
+
+    /// <summary>Цель → подход и атака; иначе следование; иначе прогулка.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        if (m_character.IsDead()) return true;
+        m_timeSinceAttacking += dt;
+        m_updateTargetTimer -= dt;
+        if (m_updateTargetTimer <= 0f)
+        {
+            m_updateTargetTimer = 2f;
+            // цель держится, пока жива и не ушла далеко; новую ищет только без цели
+            if (m_targetCreature != null && (m_targetCreature.IsDead()
+                || Vector3.Distance(m_targetCreature.transform.position, transform.position) > m_viewRange * 2f))
+                m_targetCreature = null;
+            if (m_targetCreature == null)
+            {
+                // кому нельзя выбирать цели самому, тот их не ищет
+                Character enemy = m_character.m_aiCannotTargetOthers ? null : FindEnemy();
+                if (enemy != null && (IsAlerted() || Vector3.Distance(enemy.transform.position, transform.position) < m_viewRange))
+                {
+                    m_targetCreature = enemy;
+                    m_timeSinceSensedTargetCreature = 0f;
+                    SetAlerted(true);
+                }
+            }
+        }
+        if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+
+        if (m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth && m_timeSinceHurt < m_fleeTimeSinceHurt
+            && m_targetCreature != null)
+        {
+            Vector3 away = transform.position - m_targetCreature.transform.position;
+            away.y = 0f;
+            MoveTowards(away.sqrMagnitude > 0.001f ? away.normalized : transform.forward, true);
+            return true;
+        }
+
+        Humanoid humanoid = m_character as Humanoid;
+        m_timeSinceSensedTargetCreature += dt;
+        if (m_targetCreature != null)
+        {
+            m_lastKnownTargetPos = m_targetCreature.transform.position;
+            m_beenAtLastPos = false;
+            ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
+            float range = weapon != null ? Mathf.Max(weapon.m_shared.m_aiAttackRange, 1.5f) : 2f;
+            float distance = Vector3.Distance(m_targetCreature.transform.position, transform.position);
+            if (distance > range)
+            {
+                MoveTo(dt, m_targetCreature.transform.position, range * 0.8f, true);
+            }
+            else
+            {
+                StopMoving();
+                LookTowards(m_targetCreature.transform.position - transform.position);
+                if (humanoid != null && !humanoid.InAttack() && m_timeSinceAttacking > Mathf.Max(1f, weapon?.m_shared.m_aiAttackInterval ?? 1f)
+                    && humanoid.StartAttack(m_targetCreature, false))
+                    m_timeSinceAttacking = 0f;
+            }
+            return true;
+        }
+        if (m_targetStatic != null)
+        {
+            if (MoveTo(dt, m_targetStatic.GetCenter(), 2f, true) && humanoid != null && !humanoid.InAttack()) humanoid.StartAttack(null, false);
+            return true;
+        }
+        if (m_follow != null)
+        {
+            Follow(m_follow, dt);
+            return true;
+        }
+        IdleMovement(dt);
+        return true;
+    }
+
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        if (attacker != null && m_targetCreature == null && !m_character.m_aiCannotTargetOthers && IsEnemy(m_character, attacker))
+            m_targetCreature = attacker;
+    }
+
+    public override Character GetTargetCreature() => m_targetCreature;
+
+    public StaticTarget GetStaticTarget() => m_targetStatic;
+
+    public void SetTarget(Character target) => m_targetCreature = target;
+
+    public void ClearTargets()
+    {
+        m_targetCreature = null;
+        m_targetStatic = null;
+    }
+
+    public void SetFollowTarget(GameObject go) => m_follow = go;
+
+    public GameObject GetFollowTarget() => m_follow;
+
+    public bool IsSleeping() => m_sleeping;
+
+    public void Wakeup() => m_sleeping = false;
+
+    public bool IsEventCreature() => m_eventCreature;
+
+    public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
+
+    public bool DespawnInDay() => m_despawnInDay;
+}
+
+/// <summary>ИИ животных: бродят, а после удара убегают.</summary>
+public class AnimalAI : BaseAI
+{
+    public float m_timeToSafe = 4f;
+
+    private Character m_target;
+    private float m_inDangerTimer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override bool UpdateAI(float dt)
+    {
+        if (!base.UpdateAI(dt)) return false;
+        m_inDangerTimer += dt;
+        if (m_target != null && m_inDangerTimer < m_timeToSafe)
+        {
+            Vector3 away = transform.position - m_target.transform.position;
+            away.y = 0f;
+            MoveTowards(away.sqrMagnitude > 0.001f ? away.normalized : transform.forward, true);
+            return true;
+        }
+        m_target = null;
+        IdleMovement(dt);
+        return true;
+    }
+
+    public override void OnDamaged(float damage, Character attacker)
+    {
+        base.OnDamaged(damage, attacker);
+        m_inDangerTimer = 0f;
+        m_target = attacker;
+    }
+}

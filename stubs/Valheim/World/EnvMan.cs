@@ -1,0 +1,58 @@
+// Stand-in for the game itself: EnvMan, the day cycle and weather. Days and the time of day come from the network
+// time (ZNet.GetTimeSeconds, which the frame loop advances); the weather is always clear.
+using UnityEngine;
+
+public class EnvSetup
+{
+    public string m_name = "Clear";
+    public bool m_isWet;
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance { get; private set; }
+
+    public long m_dayLengthSec = 1800L;
+
+    private readonly EnvSetup m_currentEnv = new EnvSetup();
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private double NetTime => ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
+
+    /// <summary>The day number: a new day starts a little before dawn (at fraction 0.15).</summary>
+    public int GetDay(double time) => (int)((time - m_dayLengthSec * 0.15) / m_dayLengthSec);
+
+    public int GetDay() => GetDay(NetTime);
+
+    /// <summary>0 at midnight, 0.5 at noon.</summary>
+    public float GetDayFraction()
+    {
+        double t = NetTime / m_dayLengthSec;
+        return (float)(t - System.Math.Floor(t));
+    }
+
+    public static bool IsNight()
+    {
+        if (instance == null) return false;
+        float f = instance.GetDayFraction();
+        return f <= 0.25f || f >= 0.75f;
+    }
+
+    public static bool IsDaylight() => !IsNight();
+    public static bool IsWet() => instance != null && instance.m_currentEnv.m_isWet;
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+
+    public float GetWindIntensity() => 0.5f;
+
+    /// <summary>Direction the sunlight travels: down at noon, level at dawn and dusk.</summary>
+    public Vector3 GetSunDirection()
+    {
+        float angle = (GetDayFraction() - 0.25f) * Mathf.PI * 2f;
+        return -new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0.2f).normalized;
+    }
+}
