@@ -9,7 +9,7 @@ Paths.SetRoot(Path.Combine(AppContext.BaseDirectory, "BepInEx"));
 Chainloader.Start();
 ValheimHost.StartWorld();
 string line;
-while ((line = Console.In.ReadLine()) != null)
+while ((line = System.Console.In.ReadLine()) != null)
 {
     if (line.Trim().Length > 0)
         ValheimHost.RunConsole(line);

@@ -9,7 +9,7 @@ namespace ValheimNpc;
 /// Доска сделана Hoverable + Interactable, чтобы у неё было всё, что есть у
 /// кровати: имя в прицеле, подсказка с клавишей, открытие по «Use».
 /// </summary>
-public sealed class QuestBoard : MonoBehaviour, Hoverable, Interactable
+public sealed partial class QuestBoard : MonoBehaviour, Hoverable, Interactable
 {
     private readonly List<(int slot, MeshRenderer note)> m_notes = [];
     private float m_notesAt;

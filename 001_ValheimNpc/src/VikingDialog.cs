@@ -21,7 +21,7 @@ internal static class VikingDialog
         public readonly Action OnClick;
         public Sprite Icon;
 
-        public Option(string label, bool enabled, Action onClick) { Label = label; Enabled = enabled; OnClick = onClick; }
+        public Option(string label, bool enabled = true, Action onClick = null) { Label = label; Enabled = enabled; OnClick = onClick; }
 
         // Builder form: an option with an icon is shown as a round icon button with a short caption
         // instead of a wide text button.

@@ -563,7 +563,7 @@ namespace ValheimNpc
             var pos = transform.position;
             Character nearest = null;
             float range = 14f;
-            foreach (var other in Character.GetAllCharacters())
+            foreach (var other in global::Character.GetAllCharacters())
             {
                 if (other == null || other == m_character || other.IsDead() || other.IsPlayer() || IsViking(other))
                     continue;

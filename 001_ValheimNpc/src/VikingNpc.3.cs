@@ -180,7 +180,7 @@ namespace ValheimNpc
                 && leader.GetHealthPercentage() < DodgeInvulnerable
                 && Vector3.Distance(leader.transform.position, transform.position) < 25f)
             {
-                Character coverTarget = Character.GetAllCharacters().FirstOrDefault(c =>
+                Character coverTarget = global::Character.GetAllCharacters().FirstOrDefault(c =>
                 {
                     if (c == null || c.IsDead())
                     {
@@ -214,7 +214,7 @@ namespace ValheimNpc
                     && Vector3.Distance(npc.transform.position, transform.position) < 15f);
                 if (fallen != null)
                 {
-                    Character attacker = Character.GetAllCharacters().FirstOrDefault(c =>
+                    Character attacker = global::Character.GetAllCharacters().FirstOrDefault(c =>
                         c != null
                         && !c.IsDead()
                         && !c.IsPlayer()
@@ -537,7 +537,7 @@ namespace ValheimNpc
         private void Taunt()
         {
             bool anyColdTargetChanged = false;
-            foreach (Character character in Character.GetAllCharacters())
+            foreach (Character character in global::Character.GetAllCharacters())
             {
                 if (character == null || character.IsDead() || character.IsPlayer() || IsViking(character)
                     || Vector3.Distance(character.transform.position, transform.position) > 10f * SpecTauntFactor()

@@ -55,7 +55,7 @@ namespace ValheimNpc
                                     urgent.Zdo.Set(VikingNpc.SickUntilKey, VikingNpc.Now);
                                     urgent.Zdo.Set(VikingNpc.RecoveryUntilKey, VikingNpc.Now + TimeSpan.FromSeconds(urgent.RecoverySeconds(90.0)).Ticks);
                                 }
-                                this.HealEffect(urgent.transform.position);
+                                HealEffect(urgent.transform.position);
                                 this.Say("$vnpc_say_medic_heal_1");
                             }
                             return true;
@@ -83,7 +83,7 @@ namespace ValheimNpc
                             0L,
                             false
                         });
-                        this.HealEffect(downed.transform.position);
+                        HealEffect(downed.transform.position);
                         this.Say("$vnpc_say_medic_revive");
                         return true;
                     }
@@ -150,7 +150,7 @@ namespace ValheimNpc
                 {
                     this.m_zanim.SetTrigger("interact");
                     patient.Heal(Mathf.Max(20f, patient.GetMaxHealth() * 0.3f), true);
-                    this.HealEffect(patient.transform.position);
+                    HealEffect(patient.transform.position);
                     this.m_healedAt[patient.GetInstanceID()] = Time.time;
                     if (UnityEngine.Random.value < 0.5f)
                     {
@@ -168,11 +168,11 @@ namespace ValheimNpc
                 return false;
             }
             VikingNpc npc;
-            if (b.GetFaction() == Character.Faction.TrainingDummy && VikingNpc.TryGet(a, out npc))
+            if (b.GetFaction() == global::Character.Faction.TrainingDummy && VikingNpc.TryGet(a, out npc))
             {
                 return true;
             }
-            if (a.GetFaction() == Character.Faction.TrainingDummy && VikingNpc.TryGet(b, out npc))
+            if (a.GetFaction() == global::Character.Faction.TrainingDummy && VikingNpc.TryGet(b, out npc))
             {
                 return true;
             }
@@ -181,7 +181,7 @@ namespace ValheimNpc
 
         private static bool IsDummy(Character character)
         {
-            if (character != null && !character.IsDead() && character.GetFaction() == Character.Faction.TrainingDummy)
+            if (character != null && !character.IsDead() && character.GetFaction() == global::Character.Faction.TrainingDummy)
             {
                 ZNetView nview = character.GetComponent<ZNetView>();
                 if (nview != null)
@@ -261,7 +261,7 @@ namespace ValheimNpc
                                                                                                                                 { return this.InZone(d.transform.position); })
                                orderby Vector3.Distance(d.transform.position, this.transform.position)
                                select d).FirstOrDefault();
-            ArcheryTarget range = dummy == null ? this.NearestArchery(this.WorkCenter, this.ZoneRadius) : null;
+            ArcheryTarget range = dummy == null ? NearestArchery(this.WorkCenter, this.ZoneRadius) : null;
             Component spot = dummy != null ? dummy : (Component)range;
             if (spot == null)
             {
@@ -308,7 +308,7 @@ namespace ValheimNpc
                 if (this.IsWorker() && this.GetJob() == VikingJob.Guard)
                 {
                     Character target = this.m_ai.GetTargetCreature();
-                    if (target != null && target.GetFaction() == Character.Faction.TrainingDummy)
+                    if (target != null && target.GetFaction() == global::Character.Faction.TrainingDummy)
                     {
                         VikingNpc.s_targetCreature(this.m_ai) = null;
                     }
@@ -337,7 +337,7 @@ namespace ValheimNpc
             {
                 this.StopWork();
             }
-            if (this.IsRanged() && this.PracticeShooting(this.NearestArchery(coach.transform.position, 30f)))
+            if (this.IsRanged() && this.PracticeShooting(NearestArchery(coach.transform.position, 30f)))
             {
                 return;
             }
@@ -398,7 +398,7 @@ namespace ValheimNpc
         private void StopTraining()
         {
             Character target = this.m_ai.GetTargetCreature();
-            if (target != null && target.GetFaction() == Character.Faction.TrainingDummy)
+            if (target != null && target.GetFaction() == global::Character.Faction.TrainingDummy)
             {
                 VikingNpc.s_targetCreature(this.m_ai) = null;
             }

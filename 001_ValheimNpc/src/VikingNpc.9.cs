@@ -15,7 +15,7 @@ public partial class VikingNpc
         host = null;
         Character closest = null;
         float closestDistance = 3f;
-        foreach (Character character in Character.GetAllCharacters())
+        foreach (Character character in global::Character.GetAllCharacters())
         {
             if (!(character is Humanoid humanoid) || character == m_character || character.IsDead())
             {

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -53,8 +52,7 @@ public partial class VikingNpc
     /// <summary>Строка «Дом» в диалоге: поселение и кровать.</summary>
     private string HomeLine()
     {
-        string bed = !HasHome() ? (HasBase() ? "$vnpc_home_no_bed" : "$vnpc_no_home")
-            : BedLost() ? "$vnpc_home_bed_lost" : "$vnpc_home_has_bed";
+        string bed = !HasHome() ? "$vnpc_home_no_bed" : BedLost() ? "$vnpc_home_bed_lost" : "$vnpc_home_has_bed";
         if (!HasBase())
         {
             return HasHome() ? "$vnpc_home: " + bed : "$vnpc_home_none";

@@ -33,28 +33,28 @@ namespace ValheimNpc
         private static readonly int[] CapHats = { 0, 2, 3, 4, 5, 13, 15 };
         private static readonly int[] HeadscarfHats = { 6, 7, 8, 9, 10, 11, 12 };
 
-        // Цвет волос и кожи по родному краю (порядок Tiers.Biomes).
-        private static readonly Vector3[] HairByOrigin =
+        // Палитры цвета волос и кожи по родному краю (порядок Tiers.Biomes); Blend смешивает два цвета палитры.
+        private static readonly Vector3[][] HairByOrigin =
         {
-            new Vector3(0.72f, 0.56f, 0.34f), // луга: русые
-            new Vector3(0.42f, 0.28f, 0.17f), // чёрный лес: каштановые
-            new Vector3(0.22f, 0.16f, 0.11f), // болото: тёмные
-            new Vector3(0.86f, 0.76f, 0.52f), // горы: светлые
-            new Vector3(0.66f, 0.32f, 0.14f), // равнины: рыжие
-            new Vector3(0.12f, 0.10f, 0.09f), // туманные земли: чёрные
-            new Vector3(0.45f, 0.17f, 0.10f), // пепельные земли: тёмно-рыжие
-            new Vector3(0.90f, 0.86f, 0.70f), // дальний север: белёсые
+            new[] { new Vector3(0.72f, 0.56f, 0.34f), new Vector3(0.55f, 0.40f, 0.24f), new Vector3(0.80f, 0.66f, 0.42f) }, // луга: русые
+            new[] { new Vector3(0.42f, 0.28f, 0.17f), new Vector3(0.30f, 0.20f, 0.12f), new Vector3(0.55f, 0.40f, 0.24f) }, // чёрный лес: каштановые
+            new[] { new Vector3(0.22f, 0.16f, 0.11f), new Vector3(0.30f, 0.20f, 0.12f), new Vector3(0.15f, 0.12f, 0.10f) }, // болото: тёмные
+            new[] { new Vector3(0.86f, 0.76f, 0.52f), new Vector3(0.80f, 0.66f, 0.42f), new Vector3(0.90f, 0.84f, 0.64f) }, // горы: светлые
+            new[] { new Vector3(0.66f, 0.32f, 0.14f), new Vector3(0.55f, 0.25f, 0.12f), new Vector3(0.72f, 0.56f, 0.34f) }, // равнины: рыжие
+            new[] { new Vector3(0.12f, 0.10f, 0.09f), new Vector3(0.22f, 0.16f, 0.11f), new Vector3(0.30f, 0.20f, 0.12f) }, // туманные земли: чёрные
+            new[] { new Vector3(0.45f, 0.17f, 0.10f), new Vector3(0.30f, 0.12f, 0.08f), new Vector3(0.15f, 0.12f, 0.10f) }, // пепельные земли: тёмно-рыжие
+            new[] { new Vector3(0.90f, 0.86f, 0.70f), new Vector3(0.86f, 0.76f, 0.52f), new Vector3(0.80f, 0.66f, 0.42f) }, // дальний север: белёсые
         };
-        private static readonly Vector3[] SkinByOrigin =
+        private static readonly Vector3[][] SkinByOrigin =
         {
-            new Vector3(1f, 0.95f, 0.90f),
-            new Vector3(0.95f, 0.88f, 0.80f),
-            new Vector3(0.85f, 0.78f, 0.68f),
-            new Vector3(1f, 0.97f, 0.95f),
-            new Vector3(0.88f, 0.74f, 0.60f),
-            new Vector3(0.80f, 0.70f, 0.62f),
-            new Vector3(0.78f, 0.64f, 0.52f),
-            new Vector3(1f, 0.98f, 0.97f),
+            new[] { new Vector3(1f, 0.95f, 0.90f), new Vector3(0.95f, 0.88f, 0.80f) },
+            new[] { new Vector3(0.95f, 0.88f, 0.80f), new Vector3(0.90f, 0.82f, 0.72f) },
+            new[] { new Vector3(0.85f, 0.78f, 0.68f), new Vector3(0.90f, 0.82f, 0.72f) },
+            new[] { new Vector3(1f, 0.97f, 0.95f), new Vector3(1f, 0.95f, 0.90f) },
+            new[] { new Vector3(0.88f, 0.74f, 0.60f), new Vector3(0.95f, 0.88f, 0.80f) },
+            new[] { new Vector3(0.80f, 0.70f, 0.62f), new Vector3(0.88f, 0.74f, 0.60f) },
+            new[] { new Vector3(0.78f, 0.64f, 0.52f), new Vector3(0.70f, 0.56f, 0.44f) },
+            new[] { new Vector3(1f, 0.98f, 0.97f), new Vector3(1f, 0.95f, 0.90f) },
         };
         private static readonly Vector3 GreyHair = new Vector3(0.55f, 0.55f, 0.55f);
         private static readonly Vector3 WhiteHair = new Vector3(0.85f, 0.85f, 0.83f);

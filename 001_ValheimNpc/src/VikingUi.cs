@@ -288,7 +288,7 @@ namespace ValheimNpc
         }
 
         internal static Text Label(Transform parent, string text, Vector2 pos, Vector2 size, int fontSize,
-            Color color, TextAnchor align = TextAnchor.MiddleCenter, bool bold = false)
+            Color color, TextAnchor align = TextAnchor.MiddleCenter, bool bold = false, bool wrap = true)
         {
             RectTransform rt = Rect(parent, "Text", pos, size);
             var t = rt.gameObject.AddComponent<Text>();
@@ -297,7 +297,7 @@ namespace ValheimNpc
             t.color = color;
             t.alignment = align;
             t.supportRichText = true;
-            t.horizontalOverflow = HorizontalWrapMode.Wrap;
+            t.horizontalOverflow = wrap ? HorizontalWrapMode.Wrap : HorizontalWrapMode.Overflow;
             t.verticalOverflow = VerticalWrapMode.Overflow;
             t.raycastTarget = false;
             t.text = Localization.instance.Localize(text ?? "");
@@ -353,7 +353,7 @@ namespace ValheimNpc
         }
 
         // Big round button with a caption under it (the top action row of the panel).
-        internal static Button RoundButton(Transform parent, Vector2 pos, float diameter, Sprite icon, string caption, bool enabled, Action onClick, Action<bool> onHover)
+        internal static Button RoundButton(Transform parent, Vector2 pos, float diameter, Sprite icon, string caption, bool enabled, Action onClick, Action<bool> onHover = null)
         {
             var root = Rect(parent, "RoundButton", pos, new Vector2(diameter + 36f, diameter + 36f));
             var disc = Rect(root, "Circle", Vector2.zero, new Vector2(diameter, diameter));

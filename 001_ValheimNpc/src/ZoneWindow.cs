@@ -591,7 +591,7 @@ internal static class ZoneWindow
             return null;
         if (!s_seedIcons.TryGetValue(seed, out var icon))
         {
-            var item = VikingNpc.FarmSeeds().FirstOrDefault(entry => entry.seed == seed).icon;
+            var item = VikingNpc.FarmSeeds().FirstOrDefault(entry => entry.seed == seed).prototype;
             icon = item != null ? VikingUi.Icon(item) : null;
             s_seedIcons[seed] = icon;
         }

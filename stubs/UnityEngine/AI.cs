@@ -11,11 +11,9 @@ namespace UnityEngine.AI
         public float agentHeight { get; set; }
         public float agentSlope { get; set; }
         public float agentClimb { get; set; }
-        public float minRegionArea { get; set; }
+
         public bool overrideVoxelSize { get; set; }
         public float voxelSize { get; set; }
-        public bool overrideTileSize { get; set; }
-        public int tileSize { get; set; }
     }
 
     public struct NavMeshLinkData
@@ -32,28 +30,12 @@ namespace UnityEngine.AI
     public struct NavMeshLinkInstance
     {
         internal int m_id;
-        public bool valid => NavMesh.IsLinkValid(this);
-        public void Remove() => NavMesh.RemoveLink(this);
-        public Object owner { get; set; }
-    }
-
-    public struct NavMeshHit
-    {
-        public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public int mask { get; set; }
-        public bool hit { get; set; }
     }
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
         private static readonly Dictionary<int, NavMeshLinkData> s_links = new Dictionary<int, NavMeshLinkData>();
         private static int s_nextLink = 1;
-
-        /// <summary>The links added so far (stand-in: for a host or a path finder to read).</summary>
-        public static IEnumerable<NavMeshLinkData> Links => s_links.Values;
 
         public static NavMeshLinkInstance AddLink(NavMeshLinkData link)
         {
@@ -62,7 +44,6 @@ namespace UnityEngine.AI
             return new NavMeshLinkInstance { m_id = id };
         }
 
-        public static NavMeshLinkInstance AddLink(NavMeshLinkData link, Vector3 position, Quaternion rotation) => AddLink(link);
         public static void RemoveLink(NavMeshLinkInstance handle) => s_links.Remove(handle.m_id);
         public static bool IsLinkValid(NavMeshLinkInstance handle) => s_links.ContainsKey(handle.m_id);
     }

@@ -6,16 +6,11 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
     [Serializable]
     public abstract class UnityEventBase
     {
-        public int GetPersistentEventCount() => 0;
         public abstract void RemoveAllListeners();
-        public int GetListenerCount() => Count;
-        internal abstract int Count { get; }
     }
 
     [Serializable]
@@ -25,7 +20,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => m_calls.Add(call);
         public void RemoveListener(UnityAction call) => m_calls.Remove(call);
         public override void RemoveAllListeners() => m_calls.Clear();
-        internal override int Count => m_calls.Count;
         public void Invoke() { foreach (UnityAction a in m_calls.ToArray()) a(); }
     }
 
@@ -36,18 +30,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
         public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
         public override void RemoveAllListeners() => m_calls.Clear();
-        internal override int Count => m_calls.Count;
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in m_calls.ToArray()) a(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        private readonly List<UnityAction<T0, T1>> m_calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => m_calls.Remove(call);
-        public override void RemoveAllListeners() => m_calls.Clear();
-        internal override int Count => m_calls.Count;
-        public void Invoke(T0 arg0, T1 arg1) { foreach (UnityAction<T0, T1> a in m_calls.ToArray()) a(arg0, arg1); }
     }
 }

@@ -5,8 +5,8 @@
 // 50 frames are one second and a run repeats exactly. In each frame, in order:
 //   Time advances (time, frameCount); Input takes the presses and releases queued by the host (Input.Press...);
 //   Start on behaviours that have not started; FixedUpdate (once, the fixed step equals the frame); Update;
-//   due Invoke/InvokeRepeating calls; coroutines; LateUpdate; WaitForEndOfFrame coroutines; then the objects that
-//   Object.Destroy marked this frame (or whose delay ran out) are destroyed.
+//   due Invoke/InvokeRepeating calls; coroutines (yield return null, WaitForSeconds, a nested IEnumerator or
+//   Coroutine); LateUpdate; then the objects that Object.Destroy marked this frame (or whose delay ran out) are destroyed.
 // Only behaviours that are enabled on active GameObjects get Start/Update/FixedUpdate/LateUpdate.
 using System;
 using System.Collections;
@@ -58,9 +58,8 @@ namespace UnityEngine
                 Call(all, "FixedUpdate");
                 Call(all, "Update");
                 RunInvokes();
-                RunCoroutines(false);
+                RunCoroutines();
                 Call(all, "LateUpdate");
-                RunCoroutines(true);
             }
             finally
             {
@@ -119,12 +118,12 @@ namespace UnityEngine
 
         // ---- Coroutines ----
 
-        private static void RunCoroutines(bool endOfFrame)
+        private static void RunCoroutines()
         {
             foreach (Coroutine c in s_coroutines.ToArray())
             {
                 if (c.m_finished || !c.m_owner) { c.m_finished = true; s_coroutines.Remove(c); continue; }
-                if ((!endOfFrame && c.m_stepFrame == Time.frameCount) || c.WaitsForEndOfFrame != endOfFrame || !c.Ready()) continue;
+                if (c.m_stepFrame == Time.frameCount || !c.Ready()) continue;
                 c.Step();
                 if (c.m_finished) s_coroutines.Remove(c);
             }
@@ -139,16 +138,15 @@ namespace UnityEngine
 
         /// <summary>Game time in seconds at the start of this frame (0 before the first frame).</summary>
         public static float time => s_time;
-        public static double timeAsDouble => s_time;
+
         public static float deltaTime => s_deltaTime;
         public static float fixedDeltaTime { get; set; } = FrameLoop.FrameSeconds;
-        public static float fixedTime => s_time;
+
         public static float unscaledTime => s_unscaledTime;
         public static float unscaledDeltaTime => s_unscaledDeltaTime;
         /// <summary>Follows the frame clock too (not the wall clock), so runs repeat.</summary>
         public static float realtimeSinceStartup => s_unscaledTime;
-        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
-        public static float timeSinceLevelLoad => s_time;
+
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
@@ -172,52 +170,12 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { m_seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add => value?.Invoke(this); remove { } }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public virtual void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float m_until;
-        public WaitForSecondsRealtime(float time) { m_until = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < m_until;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
     /// <summary>A running coroutine: a stack of enumerators (a yielded IEnumerator runs nested) and what it waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly IEnumerator m_root;
-        internal string m_methodName;
+
         internal bool m_finished;
         internal int m_stepFrame = -1;
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
@@ -231,15 +189,12 @@ namespace UnityEngine
             m_stack.Push(routine);
         }
 
-        internal bool WaitsForEndOfFrame => m_wait is WaitForEndOfFrame;
-
         internal bool Ready()
         {
             switch (m_wait)
             {
                 case WaitForSeconds _: return Time.time >= m_waitUntil - 1E-05f;
                 case Coroutine other: return other.m_finished;
-                case CustomYieldInstruction custom: return !custom.keepWaiting;
                 default: return true;
             }
         }
@@ -264,12 +219,6 @@ namespace UnityEngine
                 }
                 if (!more) { m_stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is CustomYieldInstruction custom)
-                {
-                    if (!custom.keepWaiting) continue;
-                    m_wait = custom;
-                    return;
-                }
                 if (y is IEnumerator nested) { m_stack.Push(nested); continue; }
                 if (y is WaitForSeconds w) m_waitUntil = Time.time + w.m_seconds;
                 m_wait = y;

@@ -34,12 +34,11 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
+
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public string tag { get => m_tag; set => m_tag = value ?? "Untagged"; }
         public bool CompareTag(string tag) => m_tag == tag;
-        public SceneManagement.Scene scene => default;
 
         public bool activeSelf => m_activeSelf;
 
@@ -212,55 +211,6 @@ namespace UnityEngine
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInParent<T>(includeInactive)); }
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => SelfAndAncestors(includeInactive).SelectMany(go => go.GetComponents(type)).ToArray();
 
-        // ---- Messages ----
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (Component c in m_components.ToArray())
-                if (!c.m_destroyed && c is MonoBehaviour && Messages.Find(c.GetType(), methodName, value) != null)
-                {
-                    Messages.Invoke(c, methodName, value, false);
-                    any = true;
-                }
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName) => BroadcastMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object value) => BroadcastMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void BroadcastMessage(string methodName, object value, SendMessageOptions options)
-        {
-            foreach (GameObject go in SelfAndDescendants(false).ToArray())
-                go.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-
-        // ---- Static lookups ----
-
-        public static GameObject Find(string name)
-        {
-            if (name == null) return null;
-            if (name.Contains("/"))
-            {
-                string path = name.TrimStart('/');
-                string first = path.Split('/')[0];
-                foreach (GameObject root in s_all.ToArray())
-                {
-                    if (root.m_destroyed || root.m_transform.m_parent != null || root.name != first || !root.activeInHierarchy) continue;
-                    Transform t = path.Length > first.Length ? root.m_transform.Find(path.Substring(first.Length + 1)) : root.m_transform;
-                    if (t != null && t.m_gameObject.activeInHierarchy) return t.m_gameObject;
-                }
-                return null;
-            }
-            return s_all.FirstOrDefault(go => !go.m_destroyed && go.name == name && go.activeInHierarchy);
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => s_all.FirstOrDefault(go => !go.m_destroyed && go.m_tag == tag && go.activeInHierarchy);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => s_all.Where(go => !go.m_destroyed && go.m_tag == tag && go.activeInHierarchy).ToArray();
-
         /// <summary>A GameObject with a MeshFilter, a MeshRenderer and the collider that fits the shape.</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -305,10 +255,4 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name => "main";
-        public bool IsValid() => true;
-        public bool isLoaded => true;
-    }
 }

@@ -1,5 +1,5 @@
 // Part of the Unity engine stand-in: materials, shaders, textures, sprites, cameras, lights, line renderers, text
-// meshes, fonts, Screen and Cursor. They hold what is set on them and draw nothing.
+// meshes, fonts and Screen. They hold what is set on them and draw nothing (Graphics.Blit only copies pixels).
 using System;
 using System.Collections.Generic;
 
@@ -16,9 +16,7 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum TextAlignment { Left, Center, Right }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ, Local = 1 }
-    public enum CursorLockMode { None, Locked, Confined }
+
     public enum SpriteMeshType { FullRect, Tight }
 
     public class Shader : Object
@@ -45,8 +43,6 @@ namespace UnityEngine
             foreach (KeyValuePair<string, int> kv in s_ids) if (kv.Value == id) return kv.Key;
             return "#" + id;
         }
-
-        public bool isSupported => true;
     }
 
     public class Material : Object
@@ -69,31 +65,23 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public string[] shaderKeywords { get => new List<string>(m_keywords).ToArray(); set { m_keywords.Clear(); foreach (string k in value) m_keywords.Add(k); } }
 
         /// <summary>A property is there once something set it (plus the usual colour and texture).</summary>
         public bool HasProperty(string name) => m_props.ContainsKey(name) || name == "_Color" || name == "_MainTex";
         public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
+
         public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
         public Color GetColor(int nameID) => GetColor(Shader.IdToName(nameID));
-        public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_props.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
+
         public void SetInt(string name, int value) => m_props[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public Vector4 GetVector(string name) => m_props.TryGetValue(name, out object v) && v is Vector4 f ? f : Vector4.zero;
+
         public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
+
         public Texture GetTexture(string name) => m_props.TryGetValue(name, out object v) ? v as Texture : null;
-        public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
+
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
-        public void CopyPropertiesFromMaterial(Material mat) { foreach (KeyValuePair<string, object> kv in mat.m_props) m_props[kv.Key] = kv.Value; }
     }
 
     public sealed class MaterialPropertyBlock
@@ -101,13 +89,7 @@ namespace UnityEngine
         private readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         public void SetColor(string name, Color value) => m_props[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
-        public Color GetColor(string name) => m_props.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
-        public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_props.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public bool isEmpty => m_props.Count == 0;
+
         public void Clear() => m_props.Clear();
         internal void CopyTo(MaterialPropertyBlock other) { other.m_props.Clear(); foreach (KeyValuePair<string, object> kv in m_props) other.m_props[kv.Key] = kv.Value; }
     }
@@ -118,7 +100,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     public sealed class Texture2D : Texture
@@ -138,30 +119,19 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format { get; private set; }
-        public bool isReadable => true;
 
         public static Texture2D whiteTexture { get { Texture2D t = new Texture2D(4, 4); Color[] p = t.m_pixels; for (int i = 0; i < p.Length; i++) p[i] = Color.white; return t; } }
-        public static Texture2D blackTexture { get { Texture2D t = new Texture2D(4, 4); Color[] p = t.m_pixels; for (int i = 0; i < p.Length; i++) p[i] = Color.black; return t; } }
 
         public Color GetPixel(int x, int y) => m_pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            Color[] r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
+
         public void SetPixels(Color[] colors) { Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-        public Color32[] GetPixels32() { Color32[] r = new Color32[m_pixels.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_pixels[i]; return r; }
+
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_pixels.Length); i++) m_pixels[i] = colors[i]; }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
-        public bool Reinitialize(int width, int height) { this.width = width; this.height = height; m_pixels = new Color[width * height]; return true; }
+
         /// <summary>Copies from the active RenderTexture (what Graphics.Blit put there).</summary>
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
         {
@@ -188,12 +158,9 @@ namespace UnityEngine
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
-        public int antiAliasing { get; set; } = 1;
+
         public static RenderTexture active { get; set; }
-        public bool Create() => true;
-        public void Release() { }
-        public bool IsCreated() => true;
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
+
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default) => new RenderTexture(width, height, depthBuffer, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
     }
@@ -211,8 +178,7 @@ namespace UnityEngine
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
             // pivot is given normalised (0..1) and kept in pixels, as Unity reports it.
             => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture != null ? texture.name : "" };
@@ -224,12 +190,8 @@ namespace UnityEngine
         public Font(string name) { this.name = name; }
         public Material material { get; set; } = new Material((Shader)null) { name = "Font Material" };
         public int fontSize { get; set; }
-        public bool dynamic => true;
-        public string[] fontNames { get; set; } = new string[0];
 
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontSize = size };
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames.Length > 0 ? fontnames[0] : "") { fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
     }
 
     public sealed class TextMesh : Component
@@ -238,14 +200,11 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float offsetZ { get; set; }
+
         public TextAnchor anchor { get; set; }
         public TextAlignment alignment { get; set; }
-        public FontStyle fontStyle { get; set; }
+
         public Color color { get; set; } = Color.white;
-        public bool richText { get; set; } = true;
-        public float tabSize { get; set; } = 4f;
     }
 
     public sealed class Camera : Behaviour
@@ -257,9 +216,6 @@ namespace UnityEngine
 
         /// <summary>The first enabled camera tagged "MainCamera".</summary>
         public static Camera main => s_cameras.Find(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
-        public static Camera current => main;
-        public static Camera[] allCameras => s_cameras.FindAll(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -267,7 +223,7 @@ namespace UnityEngine
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public float aspect { get; set; } = 16f / 9f;
-        public float depth { get; set; }
+
         public int cullingMask { get; set; } = -1;
         public Color backgroundColor { get; set; } = Color.black;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
@@ -275,30 +231,11 @@ namespace UnityEngine
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
-        public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
+
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
         public void Render() { }
-        public void ResetAspect() { }
-
-        /// <summary>Perspective projection of a world point: x, y in pixels (origin bottom left), z the distance in front.</summary>
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float w = pixelWidth, h = pixelHeight;
-            if (orthographic)
-                return new Vector3(w / 2f + local.x / (orthographicSize * aspect) * w / 2f, h / 2f + local.y / orthographicSize * h / 2f, local.z);
-            float f = h / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-            float z = Math.Abs(local.z) < 1E-06f ? 1E-06f : local.z;
-            return new Vector3(w / 2f + local.x / z * f, h / 2f + local.y / z * f, local.z);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
-        }
 
         public Vector3 ScreenToWorldPoint(Vector3 position)
         {
@@ -314,17 +251,11 @@ namespace UnityEngine
             return transform.position + transform.rotation * local;
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 position) => ScreenToWorldPoint(new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-
         public Ray ScreenPointToRay(Vector3 pos)
         {
             Vector3 far = ScreenToWorldPoint(new Vector3(pos.x, pos.y, 1f));
             return new Ray(transform.position, far - transform.position);
         }
-
-        public Ray ViewportPointToRay(Vector3 pos) => ScreenPointToRay(ViewportToScreenPoint(pos));
     }
 
     public sealed class Light : Behaviour
@@ -333,15 +264,9 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public float bounceIntensity { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
-    }
 
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
+        public LightShadows shadows { get; set; }
+    }
 
     public sealed class LineRenderer : Renderer
     {
@@ -362,48 +287,20 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
 
         public void SetPosition(int index, Vector3 position) => m_positions[index] = position;
-        public Vector3 GetPosition(int index) => m_positions[index];
+
         public void SetPositions(Vector3[] positions) { positionCount = positions.Length; Array.Copy(positions, m_positions, positions.Length); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_positions.Length); Array.Copy(m_positions, positions, n); return n; }
-        public void SetWidth(float start, float end) { startWidth = start; endWidth = end; }
-        public void SetColors(Color start, Color end) { startColor = start; endColor = end; }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; }
-        public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
     }
-
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-    }
-
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-        public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
-    }
-
-    public enum CursorMode { Auto, ForceSoftware }
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest, Vector2.one, Vector2.zero);
-
         /// <summary>Copies the source's pixels (nearest sample of the scaled and offset region) into dest.</summary>
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
@@ -415,7 +312,5 @@ namespace UnityEngine
                     dest.m_pixels[y * dest.width + x] = src.GetPixel((int)(u * src.width), (int)(v * src.height));
                 }
         }
-
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
     }
 }

@@ -67,33 +67,13 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out KeyCode k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out KeyCode k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out KeyCode k) && GetKeyUp(k);
+
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
+
         public static Vector3 mousePosition { get; private set; }
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static string inputString => "";
-
-        /// <summary>No axes or buttons are configured: 0 and false.</summary>
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static bool GetButtonUp(string buttonName) => false;
-
-        private static bool TryKey(string name, out KeyCode key)
-        {
-            key = KeyCode.None;
-            if (string.IsNullOrEmpty(name)) return false;
-            if (name.Length == 1 && char.IsLetterOrDigit(name[0]))
-                return System.Enum.TryParse(char.IsDigit(name[0]) ? "Alpha" + name : name.ToUpperInvariant(), out key);
-            return System.Enum.TryParse(name.Replace(" ", ""), true, out key);
-        }
     }
 
     public enum KeyCode

@@ -80,8 +80,6 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj) => DestroyNow(obj);
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-
         internal static void DestroyNow(Object obj)
         {
             if (!obj) return;
@@ -96,13 +94,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        // ---- Instantiate ----
-
-        public static Object Instantiate(Object original) => Instantiator.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Instantiator.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Instantiator.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiator.Clone(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Instantiator.Clone(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiator.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiator.Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiator.Clone(original, parent, worldPositionStays, null, null);
@@ -141,17 +132,13 @@ namespace UnityEngine
             if (sortMode == FindObjectsSortMode.InstanceID) Array.Sort(found, (a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return found;
         }
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => LiveObjects(type, false).ToArray();
+
         public static T FindFirstObjectByType<T>() where T : Object => (T)LiveObjects(typeof(T), false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)LiveObjects(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)LiveObjects(typeof(T), includeInactive).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => LiveObjects(type, false).FirstOrDefault();
+
         public static T[] FindObjectsOfType<T>() where T : Object => LiveObjects(typeof(T), false).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => LiveObjects(typeof(T), includeInactive).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfType(Type type) => LiveObjects(type, false).ToArray();
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => LiveObjects(type, includeInactive).ToArray();
     }
 
     public class Component : Object
@@ -168,7 +155,6 @@ namespace UnityEngine
             set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; }
         }
 
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
         public bool CompareTag(string tag) => m_gameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
@@ -198,13 +184,6 @@ namespace UnityEngine
         public void GetComponentsInParent<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInParent(includeInactive, results);
         public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInParent(type, includeInactive);
 
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_gameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName) => m_gameObject.BroadcastMessage(methodName);
-        public void BroadcastMessage(string methodName, object value) => m_gameObject.BroadcastMessage(methodName, value);
-        public void BroadcastMessage(string methodName, object value, SendMessageOptions options) => m_gameObject.BroadcastMessage(methodName, value, options);
-
         /// <summary>Turns the component off and removes it from its GameObject (OnDisable, OnDestroy).</summary>
         internal virtual void DestroyComponent()
         {
@@ -226,8 +205,6 @@ namespace UnityEngine
         /// <summary>Called when the component's GameObject becomes active or inactive in the hierarchy.</summary>
         internal virtual void OnActivation(bool active) { }
     }
-
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public class Behaviour : Component
     {
@@ -254,18 +231,12 @@ namespace UnityEngine
     {
         internal bool m_started;
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
-
         // ---- Invoke ----
 
         public void Invoke(string methodName, float time) => FrameLoop.AddInvoke(this, methodName, time, -1f);
         public void InvokeRepeating(string methodName, float time, float repeatRate) => FrameLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => FrameLoop.s_invokes.RemoveAll(i => i.m_target == this);
         public void CancelInvoke(string methodName) => FrameLoop.s_invokes.RemoveAll(i => i.m_target == this && i.m_method == methodName);
-        public bool IsInvoking() => FrameLoop.s_invokes.Any(i => i.m_target == this);
-        public bool IsInvoking(string methodName) => FrameLoop.s_invokes.Any(i => i.m_target == this && i.m_method == methodName);
 
         // ---- Coroutines ----
 
@@ -283,32 +254,9 @@ namespace UnityEngine
             return c;
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            object r = Messages.Invoke(this, methodName, value, true);
-            if (!(r is IEnumerator e)) return null;
-            Coroutine c = StartCoroutine(e);
-            if (c != null) c.m_methodName = methodName;
-            return c;
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.m_finished = true;
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in FrameLoop.s_coroutines)
-                if (c.m_owner == this && c.m_root == routine) c.m_finished = true;
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine c in FrameLoop.s_coroutines)
-                if (c.m_owner == this && c.m_methodName == methodName) c.m_finished = true;
         }
 
         public void StopAllCoroutines()

@@ -11,26 +11,24 @@ namespace UnityEngine
 
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set { m_vertices = value ?? new Vector3[0]; RecalculateBounds(); } }
         public int[] triangles { get; set; } = new int[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-        public Vector2[] uv { get; set; } = new Vector2[0];
+
         public Color[] colors { get; set; } = new Color[0];
-        public int vertexCount => m_vertices.Length;
+
         public Bounds bounds { get => m_bounds; set => m_bounds = value; }
 
         public UnityEngine.Rendering.IndexFormat indexFormat { get; set; }
         public MeshTopology topology { get; private set; } = MeshTopology.Triangles;
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
+
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
+
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) { triangles = indices; this.topology = topology; }
         public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices.ToArray(), topology, submesh);
-        public int[] GetIndices(int submesh) => triangles;
+
         public void MarkDynamic() { }
-        public void SetTriangles(int[] tris, int submesh) => triangles = tris;
+
         public void SetTriangles(List<int> tris, int submesh) => triangles = tris.ToArray();
         public void Clear() { m_vertices = new Vector3[0]; triangles = new int[0]; m_bounds = default; }
-        public void RecalculateNormals() { }
 
         public void RecalculateBounds()
         {
@@ -44,7 +42,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -57,12 +54,10 @@ namespace UnityEngine
         public UnityEngine.Rendering.ShadowCastingMode shadowCastingMode { get; set; } = UnityEngine.Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
+
         public void SetPropertyBlock(MaterialPropertyBlock properties) { m_block = new MaterialPropertyBlock(); properties?.CopyTo(m_block); }
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (m_block != null) m_block.CopyTo(dest); else dest.Clear(); }
-        public bool HasPropertyBlock() => m_block != null;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
+
         public Material sharedMaterial { get => m_materials.Length > 0 ? m_materials[0] : null; set => m_materials = new[] { value }; }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = value ?? new Material[0]; }
@@ -89,21 +84,10 @@ namespace UnityEngine
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        public Transform rootBone { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
-        public bool updateWhenOffscreen { get; set; }
-    }
-
     public sealed class SpriteRenderer : Renderer
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public Vector2 size { get; set; } = Vector2.one;
     }
 }
 

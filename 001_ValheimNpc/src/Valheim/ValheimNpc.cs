@@ -79,7 +79,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         });
 
         Vector3 here = transform.position;
-        foreach (Character c in Character.GetAllCharacters())
+        foreach (Character c in global::Character.GetAllCharacters())
         {
             if (m_sightings.Count >= 8) break;
             if (c != null && !c.IsDead() && IsPrey(c) && Vector3.Distance(c.transform.position, here) <= 30f && !m_sightings.Contains(c.GetZDOID()))

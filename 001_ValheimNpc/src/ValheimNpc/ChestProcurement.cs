@@ -71,7 +71,7 @@ namespace ValheimNpc
             List<Container> chests = AreaScan.Components<Container>(banPos, banRadius + 15f,
                     LayerMask.GetMask("piece", "piece_nonsolid"), QueryTriggerInteraction.UseGlobal)
                 .Where(c => c != null && VikingNpc.IsStorageChest(c) && !c.IsInUse() && !Plugin.IsIgnoredContainer(c)
-                    && NpcSettlements.PieceFaction(c) == Character.Faction.Players
+                    && NpcSettlements.PieceFaction(c) == VikingFaction.None
                     && ChestTags.ModeOf(ChestTags.RuleZdo(c)) != ChestTags.Mode.Treasury
                     && ChestTags.ModeOf(ChestTags.RuleZdo(c)) != ChestTags.Mode.DoNotTouch)
                 .Distinct().ToList();

@@ -25,7 +25,7 @@ namespace ValheimNpc
                 WearNTear wnt = hit.GetComponentInParent<WearNTear>();
                 if (wnt == null || !done.Add(wnt)) continue;
                 // Постройки игроков, печи и верстаки не трогаем.
-                if (NpcSettlements.PieceFaction(wnt) == Character.Faction.Players) continue;
+                if (NpcSettlements.PieceFaction(wnt) == VikingFaction.None) continue;
                 if (wnt.GetComponent<Fireplace>() != null || wnt.GetComponent<CraftingStation>() != null) continue;
                 wnt.Remove(false);
             }

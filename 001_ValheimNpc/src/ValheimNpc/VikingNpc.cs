@@ -41,7 +41,7 @@ namespace ValheimNpc
         /// <summary>
         /// Arrives beside the target, or does nothing.
         /// </summary>
-        private bool TeleportNear(Vector3 target, float distance, object key)
+        private bool TeleportNear(Vector3 target, float distance, object key = null)
         {
             if (key != null && object.Equals(key, m_teleportedFor)) { return false; }
             Vector3 away = transform.position - target;

@@ -82,7 +82,7 @@ public class Attack
         m_triggered = false;
         if (weapon != null && !string.IsNullOrEmpty(weapon.m_shared.m_ammoType) && m_attackProjectile == null)
         {
-            // лук: нужна стрела — надетая или первая подходящая в инвентаре, одна тратится
+            // bow: needs an arrow, the equipped one or the first fitting one in the inventory; one is used up
             m_ammoItem = character.GetAmmoItem();
             if (m_ammoItem == null || !character.GetInventory().ContainsItem(m_ammoItem))
                 m_ammoItem = character.GetInventory().GetAmmoItem(weapon.m_shared.m_ammoType);
@@ -96,7 +96,7 @@ public class Attack
 
     internal void SetTarget(Character target) => m_target = target;
 
-    /// <summary>Удар срабатывает через четверть секунды после начала.</summary>
+    /// <summary>The hit lands a quarter second after the start.</summary>
     public void Update(float dt)
     {
         if (m_triggered) return;
@@ -144,7 +144,7 @@ public class Attack
         return hit;
     }
 
-    /// <summary>Ближний удар: все цели в радиусе атаки перед персонажем.</summary>
+    /// <summary>Melee hit: every target within attack range in front of the character.</summary>
     private void DoMeleeAttack()
     {
         Vector3 origin = m_character.transform.position + Vector3.up * m_attackHeight + m_character.transform.forward * m_attackOffset;
@@ -199,7 +199,7 @@ public class Attack
         aimDir = m_target != null ? (m_target.GetCenterPoint() - spawnPoint).normalized : m_character.transform.forward;
     }
 
-    /// <summary>Предмет, появляющийся там, где удар попал в землю.</summary>
+    /// <summary>The object that appears where a hit struck the ground.</summary>
     public static GameObject SpawnOnHitTerrain(Vector3 hitPoint, GameObject prefab, Character character, float attackHitNoise,
         ItemDrop.ItemData weapon, ItemDrop.ItemData ammo, bool randomRotation)
     {
@@ -215,7 +215,7 @@ public interface IProjectile
     string GetTooltipString(int itemQuality);
 }
 
-/// <summary>Снаряд: летит по прямой и бьёт первого персонажа на пути.</summary>
+/// <summary>Projectile: flies in a straight line and hits the first character on its way.</summary>
 public class Projectile : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
@@ -306,7 +306,7 @@ public class Projectile : MonoBehaviour, IProjectile
         Destroy(gameObject);
     }
 
-    /// <summary>Объект, в который попали: тот, у кого есть ZNetView, иначе сам объект коллайдера.</summary>
+    /// <summary>The object hit: the one with a ZNetView, else the collider's own object.</summary>
     public static GameObject FindHitObject(Collider collider)
     {
         if (collider == null) return null;
@@ -315,7 +315,7 @@ public class Projectile : MonoBehaviour, IProjectile
     }
 }
 
-/// <summary>Удар по площади: один раз бьёт всех персонажей в радиусе.</summary>
+/// <summary>Area hit: strikes every character within the radius once.</summary>
 public class Aoe : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
@@ -399,13 +399,13 @@ public class Aoe : MonoBehaviour, IProjectile
     }
 }
 
-/// <summary>Изменение рельефа от удара; здесь лишь флаг, которым моды его отключают.</summary>
+/// <summary>Terrain change from a hit; here only the flag mods use to turn it off.</summary>
 public class TerrainOp : MonoBehaviour
 {
     public static bool m_forceDisableTerrainOps;
 }
 
-/// <summary>Призыв существ (посохом): при появлении ставит m_spawnPrefab рядом.</summary>
+/// <summary>Summoning (staff): places m_spawnPrefab nearby when it appears.</summary>
 public class SpawnAbility : MonoBehaviour, IProjectile
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];

@@ -30,7 +30,7 @@ public class EffectList
         return false;
     }
 
-    /// <summary>Создаёт копии префабов эффектов в точке.</summary>
+    /// <summary>Creates copies of the effect prefabs at a point.</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         List<GameObject> made = new List<GameObject>();
@@ -82,7 +82,7 @@ public class StatusEffect : ScriptableObject
         return m_nameHash;
     }
 
-    /// <summary>Копия эффекта (как Instantiate в игре) с тем же именем и хешем имени.</summary>
+    /// <summary>A copy of the effect (Instantiate, as the game does) with the same name and name hash.</summary>
     public StatusEffect Clone()
     {
         int hash = NameHash();
@@ -192,7 +192,7 @@ public class SE_Demister : StatusEffect
 {
 }
 
-/// <summary>Статус-эффекты персонажа: добавляются, тикают во времени и снимаются.</summary>
+/// <summary>A character's status effects: added, ticked over time and removed.</summary>
 public class SEMan
 {
     private readonly Character m_character;
@@ -274,7 +274,7 @@ public class SEMan
         foreach (StatusEffect se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker);
     }
 
-    /// <summary>Тик эффектов; истёкшие снимаются.</summary>
+    /// <summary>Ticks the effects; expired ones are removed.</summary>
     public void Update(float dt)
     {
         for (int i = m_statusEffects.Count - 1; i >= 0; i--)

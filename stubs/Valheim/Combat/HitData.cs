@@ -146,7 +146,7 @@ public class HitData
 
     public bool HaveAttacker() => GetAttacker() != null;
 
-    /// <summary>Нападающий: запомненный персонаж, иначе живой персонаж с тем же ZDOID.</summary>
+    /// <summary>The attacker: the remembered character, else the live character with that ZDOID.</summary>
     public Character GetAttacker()
     {
         if (m_attackerCharacter != null) return m_attackerCharacter;

@@ -88,7 +88,7 @@ public class BaseAI : MonoBehaviour
         s_instances.Remove(this);
     }
 
-    /// <summary>Кадр ИИ: только у владельца.</summary>
+    /// <summary>AI frame: on the owner only.</summary>
     protected virtual void FixedUpdate()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_character == null) return;
@@ -111,9 +111,9 @@ public class BaseAI : MonoBehaviour
 
     public float GetTimeSinceHurt() => m_timeSinceHurt;
 
-    // ---------- движение ----------
+    // ---------- movement ----------
 
-    /// <summary>Идёт к точке по прямой; true, когда дошёл ближе dist.</summary>
+    /// <summary>Walks to the point in a straight line; true once closer than dist.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
@@ -144,7 +144,7 @@ public class BaseAI : MonoBehaviour
         return false;
     }
 
-    /// <summary>Тот же MoveTo для вызова извне (хост, тесты).</summary>
+    /// <summary>The same MoveTo, callable from outside (host, tests).</summary>
     public bool MoveToPoint(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
 
     protected bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
@@ -194,7 +194,7 @@ public class BaseAI : MonoBehaviour
 
     public bool HavePath(Vector3 target) => true;
 
-    /// <summary>Следует за объектом: подходит на 3 м, бежит, если дальше 10 м.</summary>
+    /// <summary>Follows an object: comes within 3 m, runs when farther than 10 m.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void Follow(GameObject go, float dt)
     {
@@ -205,7 +205,7 @@ public class BaseAI : MonoBehaviour
         else MoveTo(dt, go.transform.position, 0f, run);
     }
 
-    /// <summary>Бродит вокруг точки появления (или точки патруля).</summary>
+    /// <summary>Wanders around the spawn point (or the patrol point).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void IdleMovement(float dt)
     {
@@ -227,7 +227,7 @@ public class BaseAI : MonoBehaviour
         MoveTo(dt, m_randomMoveTarget, 0.5f, false);
     }
 
-    // ---------- тревога, патруль ----------
+    // ---------- alert, patrol ----------
 
     public bool IsAlerted() => m_alerted;
 
@@ -290,9 +290,9 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravatable() => m_aggravatable;
 
-    // ---------- враги ----------
+    // ---------- enemies ----------
 
-    /// <summary>Ближайший видимый враг в пределах обзора.</summary>
+    /// <summary>The nearest enemy within view range.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected Character FindEnemy()
     {
@@ -337,7 +337,7 @@ public class BaseAI : MonoBehaviour
         return best;
     }
 
-    /// <summary>Враги ли двое: по фракциям, приручению и раздражению.</summary>
+    /// <summary>Whether two characters are enemies: by faction, taming and aggravation.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
@@ -378,7 +378,7 @@ public class BaseAI : MonoBehaviour
     public virtual Character GetTargetCreature() => null;
 }
 
-/// <summary>Цель-постройка для ИИ.</summary>
+/// <summary>A static target for the AI.</summary>
 public class StaticTarget : MonoBehaviour
 {
     public bool m_primaryTarget = true;
@@ -389,7 +389,7 @@ public class StaticTarget : MonoBehaviour
     public bool IsValid() => this != null;
 }
 
-/// <summary>ИИ монстров: цель-существо или постройка, следование, атака и бегство при малом здоровье.</summary>
+/// <summary>Monster AI: creature or static target, following, attacking, fleeing at low health.</summary>
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
@@ -442,7 +442,7 @@ public class MonsterAI : BaseAI
         if (m_nview != null && m_nview.IsValid()) m_nview.Register("RPC_Wakeup", (long sender) => m_sleeping = false);
     }
 
-    /// <summary>Цель → подход и атака; иначе следование; иначе прогулка.</summary>
+    /// <summary>Target: approach and attack; else follow; else wander.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override bool UpdateAI(float dt)
     {
@@ -453,13 +453,13 @@ public class MonsterAI : BaseAI
         if (m_updateTargetTimer <= 0f)
         {
             m_updateTargetTimer = 2f;
-            // цель держится, пока жива и не ушла далеко; новую ищет только без цели
+            // a target is kept while alive and near; a new one is sought only without one
             if (m_targetCreature != null && (m_targetCreature.IsDead()
                 || Vector3.Distance(m_targetCreature.transform.position, transform.position) > m_viewRange * 2f))
                 m_targetCreature = null;
             if (m_targetCreature == null)
             {
-                // кому нельзя выбирать цели самому, тот их не ищет
+                // one not allowed to pick targets itself does not look for them
                 Character enemy = m_character.m_aiCannotTargetOthers ? null : FindEnemy();
                 if (enemy != null && (IsAlerted() || Vector3.Distance(enemy.transform.position, transform.position) < m_viewRange))
                 {
@@ -551,7 +551,7 @@ public class MonsterAI : BaseAI
     public bool DespawnInDay() => m_despawnInDay;
 }
 
-/// <summary>ИИ животных: бродят, а после удара убегают.</summary>
+/// <summary>Animal AI: wanders, flees after being hit.</summary>
 public class AnimalAI : BaseAI
 {
     public float m_timeToSafe = 4f;

@@ -132,7 +132,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return false;
     }
 
-    // ---------- кадр ----------
+    // ---------- frame ----------
 
     protected virtual void FixedUpdate()
     {
@@ -144,7 +144,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (!IsDead()) UpdateWalking(dt);
     }
 
-    /// <summary>Ходьба: по прямой со скоростью шага или бега, без физики.</summary>
+    /// <summary>Walking: in a straight line at walking or running speed, no physics.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateWalking(float dt)
     {
@@ -161,7 +161,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_currentVel.sqrMagnitude > 0f)
         {
             Vector3 pos = transform.position + m_currentVel * dt;
-            // не уходит под землю: поднятая земля поднимает и его
+            // never below the ground: raised terrain lifts the character too
             if (!m_flying && ZoneSystem.instance != null) pos.y = Mathf.Max(pos.y, ZoneSystem.instance.GetGroundHeight(pos));
             transform.position = pos;
         }
@@ -180,13 +180,13 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         return m_run ? m_runSpeed : m_speed;
     }
 
-    // ---------- сеть ----------
+    // ---------- network ----------
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
-    // ---------- здоровье ----------
+    // ---------- health ----------
 
     public float GetHealth()
     {
@@ -243,11 +243,11 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
 
-    // ---------- урон ----------
+    // ---------- damage ----------
 
     public DestructibleType GetDestructibleType() => DestructibleType.Character;
 
-    /// <summary>Удар по персонажу: уходит его владельцу (здесь — сразу сюда).</summary>
+    /// <summary>A hit on the character: goes to its owner (here, straight in).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Damage(HitData hit)
     {
@@ -287,7 +287,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (GetHealth() <= 0f) OnDeath();
     }
 
-    /// <summary>Смерть: эффекты, добыча, уведомления, затем объект уничтожается.</summary>
+    /// <summary>Death: effects, drops, notifications, then the object is destroyed.</summary>
     protected virtual void OnDeath()
     {
         m_dead = true;
@@ -301,7 +301,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public HitData GetLastHit() => m_lastHit;
 
-    // ---------- движение ----------
+    // ---------- movement ----------
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
@@ -414,7 +414,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual float GetEquipmentHeatResistanceModifier() => 0f;
 
-    // ---------- кто это ----------
+    // ---------- identity ----------
 
     public bool IsPlayer() => this is Player;
 
@@ -461,7 +461,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual float GetBodyArmor() => 0f;
 
-    /// <summary>Сопротивления персонажа (с учётом статус-эффектов, здесь — только свои).</summary>
+    /// <summary>The character's resistances (its own only here).</summary>
     public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null) => m_damageModifiers.Clone();
 
     public virtual ItemDrop.ItemData GetCurrentWeapon() => null;
@@ -470,7 +470,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
 
-    // ---------- наведение ----------
+    // ---------- hover ----------
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverText()
@@ -487,7 +487,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 }
 
-/// <summary>Уязвимое место на теле существа со своими сопротивлениями.</summary>
+/// <summary>A weak spot on a creature's body with its own resistances.</summary>
 public class WeakSpot : MonoBehaviour
 {
     public HitData.DamageModifiers m_damageModifiers;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Навыки игрока: уровень растёт от применения.</summary>
+/// <summary>Player skills: levels grow with use.</summary>
 public class Skills : MonoBehaviour
 {
     public enum SkillType
@@ -32,7 +32,7 @@ public class Skills : MonoBehaviour
     }
 }
 
-/// <summary>Приручаемое животное: имя, сытость, эффект поглаживания.</summary>
+/// <summary>Tameable animal: name, feeding, petting effect.</summary>
 public class Tameable : MonoBehaviour, Interactable, TextReceiver
 {
     private static readonly int s_tameLastFeedingKey = "TameLastFeeding".GetStableHashCode();
@@ -111,7 +111,7 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
     }
 }
 
-/// <summary>Размножение приручённых (здесь потомство не появляется само).</summary>
+/// <summary>Procreation of tamed animals (no offspring appears by itself here).</summary>
 public class Procreation : MonoBehaviour
 {
     public float m_updateInterval = 10f;
@@ -130,7 +130,7 @@ public class Procreation : MonoBehaviour
     public bool IsPregnant() => false;
 }
 
-/// <summary>Детёныш, который со временем вырастает во взрослого.</summary>
+/// <summary>A young creature that grows up over time.</summary>
 public class Growup : MonoBehaviour
 {
     public float m_growTime = 60f;
@@ -138,7 +138,7 @@ public class Growup : MonoBehaviour
     public GameObject m_grownPrefab;
 }
 
-/// <summary>Яйцо, из которого вылупляется существо.</summary>
+/// <summary>An egg a creature hatches from.</summary>
 public class EggGrow : MonoBehaviour
 {
     public float m_growTime = 60f;
@@ -150,7 +150,7 @@ public class EggGrow : MonoBehaviour
     public float m_requireCoverPercentige = 0.7f;
 }
 
-/// <summary>Добыча с существа при смерти.</summary>
+/// <summary>What a creature drops when it dies.</summary>
 public class CharacterDrop : MonoBehaviour
 {
     [Serializable]
@@ -172,7 +172,7 @@ public class CharacterDrop : MonoBehaviour
 
     public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
-    /// <summary>Разбрасывает выпавшее рядом с местом смерти.</summary>
+    /// <summary>Scatters the drops around the place of death.</summary>
     public void OnDeath()
     {
         if (!m_dropsEnabled) return;
@@ -193,7 +193,7 @@ public class CharacterDrop : MonoBehaviour
     }
 }
 
-/// <summary>Рыба (в воде её не бывает; есть ради префабов, которые её несут).</summary>
+/// <summary>Fish (never in water here; exists for prefabs that carry it).</summary>
 public class Fish : MonoBehaviour
 {
     public string m_name = "Fish";
@@ -203,7 +203,7 @@ public class Fish : MonoBehaviour
     public int m_pickupItemStackSize = 1;
 }
 
-/// <summary>Навигация: путь — прямая от точки к точке; куски сетки есть лишь как записи с временем сборки.</summary>
+/// <summary>Navigation: a path is a straight line between points; navmesh tiles exist only as records with a build time.</summary>
 public class Pathfinding : MonoBehaviour
 {
     public enum AgentType
@@ -274,7 +274,7 @@ public class Pathfinding : MonoBehaviour
         return settings;
     }
 
-    /// <summary>Кусок сетки отмечается нужным; при первом обращении он «собирается».</summary>
+    /// <summary>Marks a tile as needed; the first time it is "built".</summary>
     private void PokeTile(Vector3Int tileID)
     {
         if (!m_tiles.TryGetValue(tileID, out NavMeshTile tile))

@@ -89,7 +89,7 @@ public class Humanoid : Character
 
     public override Inventory GetInventory() => m_inventory;
 
-    // ---------- снаряжение ----------
+    // ---------- equipment ----------
 
     public void GiveDefaultItems()
     {
@@ -136,7 +136,7 @@ public class Humanoid : Character
             || m_hiddenLeftItem == item || m_hiddenRightItem == item;
     }
 
-    /// <summary>Надевает вещь в её слот; двуручное освобождает обе руки.</summary>
+    /// <summary>Equips an item into its slot; two-handed frees both hands.</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null || !item.IsEquipable()) return false;
@@ -190,6 +190,7 @@ public class Humanoid : Character
             default: return false;
         }
         item.m_equipped = true;
+        if (this is Player player && item.m_shared.m_buildPieces != null) player.SetBuildPieces(item.m_shared.m_buildPieces);
         if (triggerEquipEffects) m_equipEffects.Create(transform.position, Quaternion.identity);
         SetupEquipment();
         return true;
@@ -210,6 +211,8 @@ public class Humanoid : Character
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         item.m_equipped = false;
+        if (this is Player player && item.m_shared.m_buildPieces != null && player.GetBuildPieces() == item.m_shared.m_buildPieces)
+            player.SetBuildPieces(null);
         SetupEquipment();
     }
 
@@ -272,7 +275,7 @@ public class Humanoid : Character
         return weight;
     }
 
-    /// <summary>Выбирает лучшее оружие из инвентаря (наибольший урон).</summary>
+    /// <summary>Picks the best weapon in the inventory (highest damage).</summary>
     public ItemDrop.ItemData EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
     {
         ItemDrop.ItemData best = null;
@@ -285,7 +288,7 @@ public class Humanoid : Character
         return best ?? GetCurrentWeapon();
     }
 
-    /// <summary>Показывает надетое через VisEquipment.</summary>
+    /// <summary>Shows what is equipped through VisEquipment.</summary>
     protected void SetupEquipment()
     {
         if (m_visEquipment != null) SetupVisEquipment(m_visEquipment, false);
@@ -311,13 +314,13 @@ public class Humanoid : Character
         visEq.SetHairItem(m_hairItem);
     }
 
-    // ---------- атака ----------
+    // ---------- attack ----------
 
     public override bool InAttack() => m_currentAttack != null;
 
     public Attack GetCurrentAttack() => m_currentAttack;
 
-    /// <summary>Начинает атаку текущим оружием; сам удар срабатывает в следующих кадрах.</summary>
+    /// <summary>Starts an attack with the current weapon; the hit itself lands in later frames.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool StartAttack(Character target, bool secondaryAttack)
     {
@@ -345,7 +348,7 @@ public class Humanoid : Character
 
     public float GetTimeSinceLastAttack() => m_lastCombatTimer;
 
-    // ---------- вещи ----------
+    // ---------- items ----------
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
@@ -372,7 +375,7 @@ public class Humanoid : Character
         return true;
     }
 
-    /// <summary>Подбирает лежащий предмет в инвентарь.</summary>
+    /// <summary>Picks up an item lying in the world into the inventory.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {

@@ -44,6 +44,7 @@ public class Player : Humanoid
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
         m_faction = Faction.Players;
+        m_inventory.m_onChanged += UpdateKnownRecipesList;
         if (m_nview != null && m_nview.IsValid())
         {
             m_playerID = m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L);
@@ -62,7 +63,7 @@ public class Player : Humanoid
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
-    /// <summary>Игрок вошёл в мир: локальный становится Player.m_localPlayer.</summary>
+    /// <summary>The player entered the world: the local one becomes Player.m_localPlayer.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned(bool spawnValkyrie)
     {
@@ -84,7 +85,7 @@ public class Player : Humanoid
 
     public override string GetHoverName() => GetPlayerName();
 
-    // ---------- список игроков ----------
+    // ---------- player list ----------
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -131,9 +132,9 @@ public class Player : Humanoid
         return false;
     }
 
-    // ---------- сообщения ----------
+    // ---------- messages ----------
 
-    /// <summary>Сообщение игроку: печатается в стандартный вывод.</summary>
+    /// <summary>A message to the player: printed to standard output.</summary>
     public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool priority = false)
     {
         if (m_nview == null || !m_nview.IsValid() || this != m_localPlayer) return;
@@ -149,9 +150,9 @@ public class Player : Humanoid
 
     public void AddUniqueKey(string name) => m_uniques.Add(name);
 
-    // ---------- управление ----------
+    // ---------- controls ----------
 
-    /// <summary>Управление с клавиатуры: направление, бег, атака.</summary>
+    /// <summary>Controls: direction, running, attacking.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
@@ -166,7 +167,7 @@ public class Player : Humanoid
 
     public override bool IsCrouching() => m_crouchToggled;
 
-    /// <summary>Взаимодействие с объектом: первый Interactable на нём или у его родителей.</summary>
+    /// <summary>Interacts with an object: the first Interactable on it or its parents.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Interact(GameObject go, bool hold, bool alt)
     {
@@ -176,7 +177,7 @@ public class Player : Humanoid
         interactable.Interact(this, hold, alt);
     }
 
-    /// <summary>Для хоста: игрок жмёт «использовать» на объекте.</summary>
+    /// <summary>For the host: the player presses "use" on an object.</summary>
     public void InteractWith(GameObject go, bool hold = false, bool alt = false) => Interact(go, hold, alt);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -223,7 +224,7 @@ public class Player : Humanoid
         m_onDeath?.Invoke();
     }
 
-    // ---------- строительство ----------
+    // ---------- building ----------
 
     public void SetBuildPieces(PieceTable buildPieces)
     {
@@ -242,7 +243,7 @@ public class Player : Humanoid
         SetupPlacementGhost();
     }
 
-    public bool PlacementCostDisabled() => m_noPlacementCost;
+    public bool PlacementCostDisabled => m_noPlacementCost;
 
     public bool NoCostCheat() => m_noPlacementCost;
 
@@ -272,7 +273,7 @@ public class Player : Humanoid
         m_placementStatus = PlacementStatus.Valid;
     }
 
-    /// <summary>Ставит выбранную постройку перед игроком (для хоста и тестов).</summary>
+    /// <summary>Places the selected piece in front of the player (for the host and tests).</summary>
     public Piece PlaceSelectedPiece()
     {
         Piece piece = GetSelectedPiece();
@@ -338,9 +339,9 @@ public class Player : Humanoid
         }
     }
 
-    // ---------- известные рецепты ----------
+    // ---------- known recipes ----------
 
-    /// <summary>Известными считаются постройки молота, чьи материалы игрок уже держал.</summary>
+    /// <summary>Known are the hammer's pieces whose materials the player has held.</summary>
     private void UpdateKnownRecipesList()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) m_knownMaterial.Add(item.m_shared.m_name);

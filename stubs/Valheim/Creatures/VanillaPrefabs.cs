@@ -11,7 +11,7 @@ public static class VanillaPrefabs
     private static ZNetScene s_scene;
     private static ObjectDB s_db;
 
-    // Имена префабов предметов, которые называет проект.
+    // Names of the item prefabs the project names.
     private static readonly string[] ItemNames =
     {
         "Amber", "AmberPearl", "ArmorBronzeChest", "ArmorBronzeLegs", "ArmorCarapaceChest", "ArmorCarapaceLegs", "ArmorDress", "ArmorDress1",
@@ -53,7 +53,7 @@ public static class VanillaPrefabs
         "YmirRemains",
     };
 
-    // Еда: сытость, выносливость.
+    // Food: health, stamina.
     private static readonly Dictionary<string, (float hp, float stamina)> Foods = new Dictionary<string, (float, float)>
     {
         { "Raspberry", (7f, 20f) }, { "Blueberries", (8f, 25f) }, { "Honey", (8f, 35f) }, { "CookedMeat", (30f, 10f) },
@@ -64,7 +64,7 @@ public static class VanillaPrefabs
         { "Vineberry", (30f, 30f) }, { "SparklingShroomshake", (30f, 30f) }, { "RawMeat", (0f, 0f) },
     };
 
-    // Существа: здоровье, фракция, животное ли (AnimalAI), трофей.
+    // Creatures: health, faction, animal (AnimalAI) or not, trophy.
     private static readonly (string name, float health, Character.Faction faction, bool animal, string trophy)[] Creatures =
     {
         ("Greyling", 30f, Character.Faction.ForestMonsters, false, ""),
@@ -96,7 +96,7 @@ public static class VanillaPrefabs
         ("Morgen", 2500f, Character.Faction.Demon, false, "TrophyMorgen"),
     };
 
-    /// <summary>Строит ванильные префабы и кладёт их в ZNetScene и ObjectDB (один раз).</summary>
+    /// <summary>Builds the vanilla prefabs and puts them in ZNetScene and ObjectDB (once).</summary>
     public static void Register(ZNetScene scene, ObjectDB db)
     {
         if (s_root != null && s_scene == scene && s_db == db) return;
@@ -153,7 +153,7 @@ public static class VanillaPrefabs
 
     private static ItemDrop Item(string name) => s_db.GetItemPrefab(name)?.GetComponent<ItemDrop>();
 
-    /// <summary>Английское слово для токена ванильного объекта: имя префаба, разбитое по заглавным буквам.</summary>
+    /// <summary>English word for a vanilla object's token: the prefab name split at its capitals.</summary>
     private static void AddWord(string token, string prefabName)
     {
         if (string.IsNullOrEmpty(token) || token[0] != '$') return;
@@ -167,7 +167,7 @@ public static class VanillaPrefabs
         Localization.instance.AddWord(token.Substring(1), text.ToString());
     }
 
-    // ---------- предметы ----------
+    // ---------- items ----------
 
     private static void BuildItems()
     {
@@ -185,7 +185,7 @@ public static class VanillaPrefabs
             s_db.m_items.Add(go);
             AddToScene(go);
         }
-        // безоружный удар для людей и существ
+        // the unarmed blow of people and creatures
         GameObject unarmed = NewPrefab("PlayerUnarmed");
         ItemDrop fist = unarmed.AddComponent<ItemDrop>();
         fist.m_itemData.m_shared = MakeShared("PlayerUnarmed");
@@ -212,7 +212,7 @@ public static class VanillaPrefabs
         return false;
     }
 
-    /// <summary>Общие данные предмета, выведенные из его имени: тип, вес, стопка, цена, урон, броня, еда.</summary>
+    /// <summary>An item's shared data worked out from its name: type, weight, stack, value, damage, armor, food.</summary>
     private static ItemDrop.ItemData.SharedData MakeShared(string name)
     {
         ItemDrop.ItemData.SharedData shared = new ItemDrop.ItemData.SharedData
@@ -429,7 +429,7 @@ public static class VanillaPrefabs
         shared.m_maxDurability = 200f;
     }
 
-    /// <summary>Грубый уровень предмета по материалу в имени.</summary>
+    /// <summary>Rough tier of an item from the material in its name.</summary>
     private static int Tier(string name)
     {
         if (name.Contains("Flametal") || name.Contains("Ashlands") || name.Contains("Charred") || name.Contains("Niedhogg") || name.Contains("Asksvin") || name.Contains("DNHeavy") || name.Contains("SkollAndHati")) return 7;
@@ -442,7 +442,7 @@ public static class VanillaPrefabs
         return 1;
     }
 
-    // ---------- статус-эффекты ----------
+    // ---------- status effects ----------
 
     private static void BuildStatusEffects()
     {
@@ -463,7 +463,7 @@ public static class VanillaPrefabs
         Item("Demister").m_itemData.m_shared.m_equipStatusEffect = demister;
     }
 
-    // ---------- постройки ----------
+    // ---------- pieces ----------
 
     private static PieceTable NewPieceTable(string name)
     {
@@ -649,7 +649,7 @@ public static class VanillaPrefabs
         portal.GetComponent<Piece>().m_craftingStation = bench;
         pieces.Add(portal);
 
-        // могила игрока — не постройка молота
+        // the player's grave is not a hammer piece
         GameObject tomb = NewPrefab("Player_tombstone");
         tomb.AddComponent<BoxCollider>();
         Container grave = tomb.AddComponent<Container>();
@@ -664,7 +664,7 @@ public static class VanillaPrefabs
         return hammer;
     }
 
-    // ---------- игрок ----------
+    // ---------- player ----------
 
     private static GameObject Body(string name, float height, float radius)
     {
@@ -684,7 +684,7 @@ public static class VanillaPrefabs
         return go;
     }
 
-    /// <summary>"Player": тело, сеть, Player с его полями, внешность, навыки.</summary>
+    /// <summary>"Player": body, network, Player with its fields, looks, skills.</summary>
     private static void BuildPlayer()
     {
         GameObject go = Body("Player", 1.85f, 0.4f);
@@ -714,7 +714,7 @@ public static class VanillaPrefabs
         AddToScene(go);
     }
 
-    // ---------- существа и торговцы ----------
+    // ---------- creatures and traders ----------
 
     private static void BuildCreatures()
     {
@@ -771,20 +771,20 @@ public static class VanillaPrefabs
     }
 }
 
-/// <summary>Ввод игрока с клавиатуры (здесь ввода нет; компонент есть на префабе "Player").</summary>
+/// <summary>Keyboard input of the player (there is none here; the component sits on the "Player" prefab).</summary>
 public class PlayerController : MonoBehaviour
 {
     private static float s_takeInputDelay;
 
     public float m_minDodgeTime = 0.2f;
 
-    /// <summary>Ввод игрока не принимается ещё delay секунд (после закрытия меню).</summary>
+    /// <summary>Player input is ignored for delay more seconds (after a menu closes).</summary>
     public static void SetTakeInputDelay(float delay) => s_takeInputDelay = Time.time + delay;
 
     public static bool TakeInput() => Time.time >= s_takeInputDelay;
 }
 
-/// <summary>Могила игрока с его вещами.</summary>
+/// <summary>A player's grave with their items.</summary>
 public class TombStone : MonoBehaviour
 {
     public string m_text = "$piece_tombstone";

@@ -72,7 +72,7 @@ public class VisEquipment : MonoBehaviour
 
     private bool Valid() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO() != null;
 
-    /// <summary>Чужой персонаж берёт надетое из ZDO; смена шлема и волос проходит через SetHelmetEquipped.</summary>
+    /// <summary>A remote character takes its equipment from the ZDO; helmet and hair changes go through SetHelmetEquipped.</summary>
     private void UpdateVisuals()
     {
         if (Valid() && !m_nview.IsOwner())
@@ -233,7 +233,7 @@ public class VisEquipment : MonoBehaviour
     public Vector3 GetHairColor() => m_hairColor;
 }
 
-/// <summary>События анимации персонажа (здесь без анимации).</summary>
+/// <summary>Character animation events (no animation here).</summary>
 public class CharacterAnimEvent : MonoBehaviour
 {
     public bool m_footIK;
@@ -244,14 +244,14 @@ public class CharacterAnimEvent : MonoBehaviour
     public Transform m_rightFoot;
 }
 
-/// <summary>Звук и следы шагов (здесь без звука).</summary>
+/// <summary>Footstep sounds and marks (silent here).</summary>
 public class FootStep : MonoBehaviour
 {
     public float m_footstepCullDistance = 20f;
     public Transform[] m_feet = new Transform[0];
 }
 
-/// <summary>Тело после смерти: исчезает через m_ttl секунд.</summary>
+/// <summary>The body after death: goes away after m_ttl seconds.</summary>
 public class Ragdoll : MonoBehaviour
 {
     public float m_ttl = 8f;

@@ -86,7 +86,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    // ---------- сохранение ----------
+    // ---------- saving ----------
 
     private void OnContainerChanged()
     {
@@ -116,7 +116,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_loading = false;
     }
 
-    /// <summary>Кто-то поменял ZDO напрямую (например, другой код): перечитываем.</summary>
+    /// <summary>Someone changed the ZDO directly (other code): reload.</summary>
     private void CheckForChanges()
     {
         if (m_nview.GetZDO().DataRevision != m_lastRevision) Load();
@@ -139,7 +139,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory.RemoveAll();
     }
 
-    // ---------- открытие ----------
+    // ---------- opening ----------
 
     private void RPC_RequestOpen(long uid, long playerID)
     {
@@ -178,7 +178,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Таблица выпадения: сколько и чего выпадает (по весам).</summary>
+/// <summary>Drop table: how many of what drops (by weight).</summary>
 [Serializable]
 public class DropTable
 {
@@ -207,7 +207,7 @@ public class DropTable
 
     public bool IsEmpty() => m_drops.Count == 0;
 
-    /// <summary>Выпавшие префабы по одному на каждую штуку стопки.</summary>
+    /// <summary>Dropped prefabs, one per piece of each stack.</summary>
     public List<GameObject> GetDropList() => GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));
 
     public List<GameObject> GetDropList(int amount)

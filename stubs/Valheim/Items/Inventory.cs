@@ -40,7 +40,7 @@ public class Inventory
         m_height = h;
     }
 
-    // ---------- чтение ----------
+    // ---------- reading ----------
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
 
@@ -104,7 +104,7 @@ public class Inventory
         return false;
     }
 
-    /// <summary>Сколько штук с таким именем (токеном, как "$item_coins"); качество −1 — любое.</summary>
+    /// <summary>How many pieces with this name (token, like "$item_coins"); quality -1 means any.</summary>
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int count = 0;
@@ -151,7 +151,7 @@ public class Inventory
         return true;
     }
 
-    // ---------- добавление ----------
+    // ---------- adding ----------
 
     private Vector2i FindEmptySlot(bool topFirst = true)
     {
@@ -176,7 +176,7 @@ public class Inventory
         return space;
     }
 
-    /// <summary>Влезет ли стопка (или stack штук): в свободное место стопок того же предмета и в пустые клетки.</summary>
+    /// <summary>Whether the stack (or stack pieces) fits: into free room of stacks of the same item and into empty slots.</summary>
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
@@ -191,7 +191,7 @@ public class Inventory
         return drop != null && CanAddItem(drop.m_itemData, stack);
     }
 
-    /// <summary>Кладёт предмет: сначала доливает стопки того же предмета, остаток — в пустые клетки.</summary>
+    /// <summary>Adds an item: first tops up stacks of the same item, the rest goes to empty slots.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
         if (item == null || item.m_stack <= 0) return false;
@@ -259,7 +259,7 @@ public class Inventory
         return AddItem(copy, new Vector2i(x, y));
     }
 
-    /// <summary>Кладёт amount штук предмета по префабу; сколько не влезло — не кладётся.</summary>
+    /// <summary>Adds amount pieces of the prefab's item; what does not fit is not added.</summary>
     public ItemDrop.ItemData AddItem(GameObject prefab, int amount)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -271,7 +271,7 @@ public class Inventory
         return AddItem(item) ? item : null;
     }
 
-    /// <summary>Кладёт предмет по имени префаба (как "Coins"); возвращает последнюю созданную стопку или null.</summary>
+    /// <summary>Adds an item by prefab name (like "Coins"); returns the last stack made, or null.</summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         bool pickedUp = false, bool worldLevelBased = false)
     {
@@ -299,7 +299,7 @@ public class Inventory
         return last;
     }
 
-    // ---------- удаление ----------
+    // ---------- removing ----------
 
     public bool RemoveItem(ItemDrop.ItemData item)
     {
@@ -326,7 +326,7 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Убирает amount штук с таким именем (токеном), начиная с неполных стопок.</summary>
+    /// <summary>Removes amount pieces with this name (token), smallest stacks first.</summary>
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         List<ItemDrop.ItemData> matching = new List<ItemDrop.ItemData>();
@@ -356,7 +356,7 @@ public class Inventory
         Changed();
     }
 
-    // ---------- перенос ----------
+    // ---------- moving between inventories ----------
 
     public void MoveAll(Inventory fromInventory)
     {
@@ -386,7 +386,7 @@ public class Inventory
         return true;
     }
 
-    /// <summary>Доливает в свои стопки всё подходящее из другого инвентаря; возвращает, сколько штук перешло.</summary>
+    /// <summary>Tops up own stacks with matching items from another inventory; returns how many moved.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int StackAll(Inventory fromInventory, bool stackAlsoEquipped = false)
     {
@@ -407,7 +407,7 @@ public class Inventory
         return moved;
     }
 
-    // ---------- изменения и сохранение ----------
+    // ---------- changes and saving ----------
 
     public void Changed()
     {
@@ -421,7 +421,7 @@ public class Inventory
         foreach (ItemDrop.ItemData item in m_inventory) m_totalWeight += item.GetWeight();
     }
 
-    /// <summary>Пишет содержимое: имя префаба, стопка, прочность, клетка, качество, вариант, мастер, свои данные.</summary>
+    /// <summary>Writes the contents: prefab name, stack, durability, slot, quality, variant, crafter, custom data.</summary>
     public void Save(ZPackage pkg)
     {
         pkg.Write(Version);

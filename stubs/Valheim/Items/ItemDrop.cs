@@ -154,7 +154,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [NonSerialized] public float m_lastAttackTime;
         [NonSerialized] public GameObject m_lastProjectile;
 
-        /// <summary>Копия с общими данными по ссылке (как в игре) и своими полями.</summary>
+        /// <summary>A copy sharing the shared data (as in the game) with its own fields.</summary>
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
@@ -280,7 +280,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public static List<ItemDrop> GetInstances() => s_instances;
 
-    /// <summary>Стопка, качество и прочность лежащего предмета живут в его ZDO.</summary>
+    /// <summary>Stack, quality and durability of an item in the world live in its ZDO.</summary>
     public void Load()
     {
         ZDO zdo = m_nview.GetZDO();
@@ -329,7 +329,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         else Destroy(gameObject);
     }
 
-    /// <summary>Бросает предмет в мир копией его префаба.</summary>
+    /// <summary>Drops an item into the world as a copy of its prefab.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         GameObject prefab = item.m_dropPrefab;

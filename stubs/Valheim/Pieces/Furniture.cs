@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>Кровать: владелец в ZDO, точка сна, сон.</summary>
+/// <summary>Bed: owner in the ZDO, spawn point, sleeping.</summary>
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_ownerNameKey = "ownerName".GetStableHashCode();
@@ -51,7 +51,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => Localization.instance.Localize("$piece_bed");
 
-    /// <summary>Пустую кровать игрок берёт себе; свою — ложится спать.</summary>
+    /// <summary>A player claims an unowned bed; on their own bed they lie down.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid human, bool repeat, bool alt)
     {
@@ -75,7 +75,7 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>Стул, скамья, трон: точка, куда садятся.</summary>
+/// <summary>Chair, bench, throne: the point to sit at.</summary>
 public class Chair : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Chair";
@@ -104,7 +104,7 @@ public class Chair : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>Дверь: состояние (0 — закрыта, 1/−1 — открыта) в ZDO.</summary>
+/// <summary>Door: state in the ZDO (0 closed, 1/-1 open).</summary>
 public class Door : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "door";
@@ -165,7 +165,7 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Табличка: текст в ZDO.</summary>
+/// <summary>Sign: text in the ZDO.</summary>
 public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
     public TMPro.TextMeshProUGUI m_textWidget;
@@ -204,7 +204,7 @@ public class Sign : MonoBehaviour, Hoverable, Interactable, TextReceiver
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>Подставка под предмет: имя префаба предмета в ZDO.</summary>
+/// <summary>Item stand: the item's prefab name in the ZDO.</summary>
 public class ItemStand : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_itemKey = "item".GetStableHashCode();
@@ -263,7 +263,7 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Лестница: точка, куда переносит.</summary>
+/// <summary>Ladder: the point it takes you to.</summary>
 public class Ladder : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_targetPos;
@@ -284,7 +284,7 @@ public class Ladder : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>Портал: связан с другим порталом с тем же тегом.</summary>
+/// <summary>Portal: linked to another portal with the same tag.</summary>
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceiver
 {
     private static readonly int s_tagKey = "tag".GetStableHashCode();
@@ -349,7 +349,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>Точка телепорта в подземелье и обратно.</summary>
+/// <summary>A teleport point into a dungeon and back.</summary>
 public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
     public string m_hoverText = "$location_enter";

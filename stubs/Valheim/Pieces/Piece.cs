@@ -127,7 +127,7 @@ public class Piece : StaticTarget
 
     public int GetComfort() => m_comfort;
 
-    /// <summary>Разбор постройки: ресурсы выпадают рядом, если их можно вернуть.</summary>
+    /// <summary>Drops the piece's recoverable resources nearby.</summary>
     public void DropResources(HitData hitData = null)
     {
         foreach (Requirement requirement in m_resources)
@@ -150,7 +150,7 @@ public class Piece : StaticTarget
     public void SetInvalidPlacementHeightlight(bool enabled) { }
 }
 
-/// <summary>Список построек инструмента (молота, мотыги, культиватора).</summary>
+/// <summary>A tool's list of pieces (hammer, hoe, cultivator).</summary>
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
@@ -205,7 +205,7 @@ public class PieceTable : MonoBehaviour
     }
 }
 
-/// <summary>Прочность постройки: урон, разрушение и разбор; здоровье лежит в ZDO.</summary>
+/// <summary>A piece's durability: damage, destruction and removal; health lives in the ZDO.</summary>
 public class WearNTear : MonoBehaviour, IDestructible
 {
     public enum MaterialType { Wood, Stone, Iron, HardWood, Marble, Ashstone, Ancient }
@@ -262,7 +262,7 @@ public class WearNTear : MonoBehaviour, IDestructible
 
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
-    /// <summary>Постройку поставили.</summary>
+    /// <summary>The piece was placed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnPlaced()
     {
@@ -304,7 +304,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         if (health <= 0f) Destroy(hit, false);
     }
 
-    /// <summary>Разбор молотом: ресурсы возвращаются.</summary>
+    /// <summary>Removed with the hammer: resources come back.</summary>
     public void Remove(bool blockDrop = false)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
@@ -320,7 +320,7 @@ public class WearNTear : MonoBehaviour, IDestructible
         ZNetScene.instance.Destroy(gameObject);
     }
 
-    /// <summary>Разрушение: ресурсы выпадают, объект исчезает.</summary>
+    /// <summary>Destruction: resources drop, the object goes away.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Destroy(HitData hitData = null, bool blockDrop = false)
     {
@@ -338,7 +338,7 @@ public class WearNTear : MonoBehaviour, IDestructible
     public bool HaveRoof() => false;
 }
 
-/// <summary>Верстак и прочие станции: уровень по пристройкам рядом.</summary>
+/// <summary>Workbench and other stations.</summary>
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
@@ -427,7 +427,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-/// <summary>При уничтожении объекта выбрасывает добычу из таблицы.</summary>
+/// <summary>Drops loot from its table when the object is destroyed.</summary>
 public class DropOnDestroyed : MonoBehaviour
 {
     public DropTable m_dropWhenDestroyed = new DropTable();
@@ -445,7 +445,7 @@ public class DropOnDestroyed : MonoBehaviour
     }
 }
 
-/// <summary>Пристройка к станции (поднимает её уровень, если стоит рядом).</summary>
+/// <summary>Station extension.</summary>
 public class StationExtension : MonoBehaviour
 {
     public CraftingStation m_craftingStation;
@@ -459,7 +459,7 @@ public class StationExtension : MonoBehaviour
     }
 }
 
-/// <summary>Мишень для стрельбы.</summary>
+/// <summary>Archery target.</summary>
 public class ArcheryTarget : MonoBehaviour
 {
 }

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Костёр: топливо убывает со временем.</summary>
+/// <summary>Fire: fuel burns down over time.</summary>
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_lastTimeKey = "fireplace_lastTime".GetStableHashCode();
@@ -85,7 +85,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Очаг для готовки: слоты с едой, которая готовится за m_cookTime и подгорает.</summary>
+/// <summary>Cooking station: slots of food that cooks in m_cookTime and may burn.</summary>
 public class CookingStation : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
@@ -237,7 +237,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, fuel + 1f));
     }
 
-    /// <summary>Снимает готовое: появляется предмет рядом.</summary>
+    /// <summary>Takes a finished item off: it appears nearby.</summary>
     private void RPC_RemoveDoneItem(long sender, Vector3 userPoint, int amount)
     {
         if (!m_nview.IsOwner()) return;
@@ -289,7 +289,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Плавильня, печь, мельница: очередь сырья (в ZDO) превращается в продукт по одному за m_secPerProduct.</summary>
+/// <summary>Smelter, kiln, mill: the queue of input (in the ZDO) turns into products, one per m_secPerProduct.</summary>
 public class Smelter : MonoBehaviour, Hoverable
 {
     [Serializable]
@@ -401,7 +401,7 @@ public class Smelter : MonoBehaviour, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Ветряк для мельницы.</summary>
+/// <summary>Windmill for the mill.</summary>
 public class Windmill : MonoBehaviour
 {
     public float m_minWindSpeed = 0.1f;
@@ -409,14 +409,14 @@ public class Windmill : MonoBehaviour
     public float GetPowerOutput() => 1f;
 }
 
-/// <summary>Дым над плавильней (без частиц).</summary>
+/// <summary>Smoke over a smelter (no particles).</summary>
 public class SmokeSpawner : MonoBehaviour
 {
     public GameObject m_smokePrefab;
     public float m_interval = 0.5f;
 }
 
-/// <summary>Бродильня: одна порция основы (в ZDO) бродит m_fermentationDuration секунд мирового времени.</summary>
+/// <summary>Fermenter: one batch of base (in the ZDO) ferments for m_fermentationDuration seconds of world time.</summary>
 public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
@@ -530,14 +530,14 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Переключатель-часть станции.</summary>
+/// <summary>A switch that is part of a station.</summary>
 public class Switch : MonoBehaviour
 {
     public string m_hoverText = "";
     public string m_name = "";
 }
 
-/// <summary>Улей: мёд копится со временем (уровень в ZDO).</summary>
+/// <summary>Beehive: honey builds up over time (level in the ZDO).</summary>
 public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_productKey = "product".GetStableHashCode();

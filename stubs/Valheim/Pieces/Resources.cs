@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-/// <summary>Собираемое: ягоды, грибы, урожай; сорванность и время в ZDO.</summary>
+/// <summary>Pickable: berries, mushrooms, crops; picked state and time in the ZDO.</summary>
 public class Pickable : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_pickedKey = "picked".GetStableHashCode();
@@ -62,7 +62,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(!picked);
     }
 
-    /// <summary>Сбор у владельца: предметы появляются рядом, а без времени отрастания объект исчезает.</summary>
+    /// <summary>Picking, on the owner: items appear nearby; without a respawn time the object goes away.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Pick(long sender, int bonus)
     {
@@ -106,7 +106,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => GetPicked() ? "" : Localization.instance.Localize(GetHoverName() + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
 }
 
-/// <summary>Посаженный росток: через m_growTime мирового времени становится одним из m_grownPrefabs.</summary>
+/// <summary>A planted sapling: after m_growTime of world time it becomes one of m_grownPrefabs.</summary>
 public class Plant : MonoBehaviour, Hoverable
 {
     private static readonly int s_plantTimeKey = "plantTime".GetStableHashCode();
@@ -172,7 +172,7 @@ public class Plant : MonoBehaviour, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Дерево: рубится топором, падая, даёт бревно (m_logPrefab) или добычу.</summary>
+/// <summary>Tree: chopped with an axe; when it falls it leaves a log (m_logPrefab) or drops.</summary>
 public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
@@ -231,7 +231,7 @@ public class TreeBase : MonoBehaviour, IDestructible
     }
 }
 
-/// <summary>Бревно поваленного дерева: рубится на части (m_subLogPrefab) и добычу.</summary>
+/// <summary>A felled tree's log: chopped into parts (m_subLogPrefab) and drops.</summary>
 public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
@@ -287,7 +287,7 @@ public class TreeLog : MonoBehaviour, IDestructible
     }
 }
 
-/// <summary>Камень или рудная жила: разбивается киркой в добычу.</summary>
+/// <summary>Rock or ore vein: broken with a pickaxe into drops.</summary>
 public class MineRock : MonoBehaviour, IDestructible, Hoverable
 {
     public string m_name = "";
@@ -336,7 +336,7 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Большая жила из частей (здесь как одна часть).</summary>
+/// <summary>A large deposit made of parts (here a single part).</summary>
 public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 {
     public string m_name = "";
@@ -383,7 +383,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Разрушаемое: куст, пень, бочка; при разрушении может оставить другой объект.</summary>
+/// <summary>Destructible: bush, stump, barrel; may leave another object when destroyed.</summary>
 public class Destructible : MonoBehaviour, IDestructible
 {
     public DestructibleType m_destructibleType = DestructibleType.Default;

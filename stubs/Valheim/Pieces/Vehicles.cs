@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Корабль: скорость-ступень в ZDO; по воде здесь никто не ходит.</summary>
+/// <summary>Ship: speed setting; nothing sails here.</summary>
 public class Ship : MonoBehaviour
 {
     public enum Speed { Stop, Back, Slow, Half, Full }
@@ -77,7 +77,7 @@ public class Ship : MonoBehaviour
     public void RemovePlayer(Player player) => m_players.Remove(player);
 }
 
-/// <summary>Штурвал корабля.</summary>
+/// <summary>Ship controls.</summary>
 public class ShipControlls : MonoBehaviour
 {
     public string m_hoverText = "";
@@ -88,7 +88,7 @@ public class ShipControlls : MonoBehaviour
     public string m_attachAnimation = "attach_chair";
 }
 
-/// <summary>Телега: кто в неё впряжён.</summary>
+/// <summary>Cart: who is attached to it.</summary>
 public class Vagon : MonoBehaviour
 {
     private static readonly List<Vagon> m_instances = new List<Vagon>();
@@ -135,7 +135,7 @@ public class Vagon : MonoBehaviour
     public void Detach() => m_attachedTo = null;
 }
 
-/// <summary>Торговец: список товаров и цен, фразы.</summary>
+/// <summary>Trader: goods with prices, lines.</summary>
 public class Trader : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]

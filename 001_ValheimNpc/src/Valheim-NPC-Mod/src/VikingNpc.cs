@@ -483,7 +483,7 @@ namespace ValheimNpc
         {
             Character best = null;
             float bestDist = 80f;
-            foreach (var ch in Character.GetAllCharacters())
+            foreach (var ch in global::Character.GetAllCharacters())
             {
                 if (ch == null || ch.IsDead() || ch.IsPlayer() || ch.IsTamed() || !BaseAI.IsEnemy(m_character, ch))
                     continue;

@@ -54,7 +54,7 @@ namespace ValheimNpc
             {
                 return;
             }
-            MonoBehaviour monoBehaviour = this.FindBreakable(targetId);
+            MonoBehaviour monoBehaviour = FindBreakable(targetId);
             if (monoBehaviour == null || VikingNpc.IsPieceOf(monoBehaviour, playerId))
             {
                 return;
@@ -367,7 +367,7 @@ namespace ValheimNpc
                 return false;
             }
             Character attacker = lastHit?.GetAttacker();
-            if ((this.IsFreeholderResident() && this.IsPlayerLedAttack(attacker)) || (attacker is Player && (VikingNpc.AreEnemies(attacker, this.m_character) || VikingNpc.ArePvpOpponents(attacker, this.m_character))) || (this.IsPlayerLedAttack(attacker) && VikingNpc.AreEnemies(attacker, this.m_character)))
+            if ((this.IsFreeholderResident() && IsPlayerLedAttack(attacker)) || (attacker is Player && (VikingNpc.AreEnemies(attacker, this.m_character) || VikingNpc.ArePvpOpponents(attacker, this.m_character))) || (IsPlayerLedAttack(attacker) && VikingNpc.AreEnemies(attacker, this.m_character)))
             {
                 return false;
             }
@@ -690,7 +690,7 @@ namespace ValheimNpc
                         if (!leashed || this.DistanceToGuardLine(character3.transform.position) <= VikingNpc.GuardLeash)
                         {
                             float num5 = Vector3.Distance(character3.transform.position, base.transform.position);
-                            if (this.UnderRoof(character3.transform.position) && Utils.DistanceXZ(character3.transform.position, workCenter) <= num2)
+                            if (UnderRoof(character3.transform.position) && Utils.DistanceXZ(character3.transform.position, workCenter) <= num2)
                             {
                                 if (num5 < num3)
                                 {
@@ -709,7 +709,7 @@ namespace ValheimNpc
             }
             if (character != null)
             {
-                if (creature == null || creature == character || !this.UnderRoof(creature.transform.position))
+                if (creature == null || creature == character || !UnderRoof(creature.transform.position))
                 {
                     this.AimAiAt(character);
                     return;

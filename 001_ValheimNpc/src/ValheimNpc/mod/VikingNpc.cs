@@ -64,7 +64,7 @@ namespace ValheimNpc
         private readonly List<VikingJob> m_jobs = new List<VikingJob>();
         private readonly Dictionary<int, float> m_blacklist = new Dictionary<int, float>();
         private readonly List<PendingPlant> m_pendingPlants = new List<PendingPlant>();
-        private readonly Dictionary<int, (bool, bool, Vector3, float)> m_fellPlans = new Dictionary<int, (bool, bool, Vector3, float)>();
+        private readonly Dictionary<int, (bool ok, bool needStand, Vector3 dir, float until)> m_fellPlans = new Dictionary<int, (bool, bool, Vector3, float)>();
         private float m_felledAt = -1000f;
         private readonly Dictionary<string, float> m_reservedSupply = new Dictionary<string, float>();
         private float m_outOfReachSince = -1f;

@@ -94,7 +94,7 @@ namespace ValheimNpc
                 {
                     GUILayout.BeginHorizontal();
                     Button("$vnpc_test_trader_debt", () => TestTools.TraderDebt(10));
-                    Button("$vnpc_test_trader_kill", () => TestTools.TraderDebt(0, kill: true));
+                    Button("$vnpc_test_trader_kill", () => TestTools.TraderDebt(0, expire: true));
                     GUILayout.EndHorizontal();
                 }
                 if (VikingModules.Settlement)

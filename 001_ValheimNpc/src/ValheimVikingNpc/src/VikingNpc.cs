@@ -50,7 +50,7 @@ namespace ValheimNpc
             m_enemyInSettlementAt = Time.time + 3f;
             Vector3 center = WorkCenter;
             float radius = HasBase() ? MyRadius : 30f;
-            m_enemyInSettlement = Character.GetAllCharacters().Any(c =>
+            m_enemyInSettlement = global::Character.GetAllCharacters().Any(c =>
                 c != null && !c.IsDead() && !c.IsPlayer() && !IsViking(c) && !c.IsTamed() &&
                 c.GetBaseAI() is MonsterAI && BaseAI.IsEnemy(m_character, c) &&
                 !IgnoredCreatures.IsIgnored(c) &&
@@ -397,7 +397,7 @@ namespace ValheimNpc
             {
                 m_animalsCheckAt = Time.time + 6f;
                 Vector3 pos = transform.position;
-                m_animalsNear = Character.GetAllCharacters().Any(other =>
+                m_animalsNear = global::Character.GetAllCharacters().Any(other =>
                     other != null && other.IsTamed() && !other.IsPlayer() && !other.IsDead() && !IsViking(other) && Vector3.Distance(other.transform.position, pos) < 12f);
             }
             return m_animalsNear;

@@ -329,7 +329,7 @@ namespace ValheimNpc
             Character target = m_ai.GetTargetCreature();
             if ((UnityEngine.Object)target != (UnityEngine.Object)null && target.IsFlying())
                 return;
-            Character flyer = (from c in Character.GetAllCharacters()
+            Character flyer = (from c in global::Character.GetAllCharacters()
                                where (UnityEngine.Object)c != (UnityEngine.Object)null && !c.IsDead() && c.IsFlying() && !c.IsPlayer() && !IsViking(c) && BaseAI.IsEnemy(m_character, c) && Vector3.Distance(c.transform.position, transform.position) < 35f
                                orderby Vector3.Distance(c.transform.position, transform.position)
                                select c).FirstOrDefault();
@@ -414,7 +414,7 @@ namespace ValheimNpc
             Vagon cart = CartOf(m_ai.GetFollowTarget());
             if (!((UnityEngine.Object)cart == (UnityEngine.Object)null))
             {
-                Character threat = (from c in Character.GetAllCharacters()
+                Character threat = (from c in global::Character.GetAllCharacters()
                                     where (UnityEngine.Object)c != (UnityEngine.Object)null && !c.IsDead() && !c.IsPlayer() && !IsViking(c) && BaseAI.IsEnemy(m_character, c) && Vector3.Distance(c.transform.position, cart.transform.position) < 12f
                                     orderby Vector3.Distance(c.transform.position, cart.transform.position)
                                     select c).FirstOrDefault();

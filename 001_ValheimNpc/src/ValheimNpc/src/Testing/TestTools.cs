@@ -80,7 +80,7 @@ internal static class TestTools
 
     // Sets the shop debt of the local player's traders to a number of days,
     // optionally expired, for testing the forgive branches.
-    public static string TraderDebt(int days, bool expire)
+    public static string TraderDebt(int days, bool expire = false)
     {
         Player player = Player.m_localPlayer;
         int count = 0;
