@@ -5,6 +5,9 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using Xunit;
 
+// The plug-ins and the stand-in world are one static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ValheimNpc.Tests
 {
     /// <summary>Starts the plug-ins once, as the example starts them, with a fresh config folder, and keeps what they print.</summary>

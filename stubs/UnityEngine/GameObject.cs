@@ -117,6 +117,9 @@ namespace UnityEngine
                 }
                 return m_transform;
             }
+            foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (Type t in new[] { req.m_Type0, req.m_Type1 })
+                    if (t != null && GetComponent(t) == null) AddComponent(t);
             Component c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (activeInHierarchy) Wake(c);

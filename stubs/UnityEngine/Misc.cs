@@ -62,6 +62,7 @@ namespace UnityEngine
     }
 
     /// <summary>Holds its settings in modules (struct views onto the particle system, as in Unity); emits nothing.</summary>
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed class ParticleSystem : Component
     {
         internal ParticleSystemMinMaxGradient m_startColor = new ParticleSystemMinMaxGradient(Color.white);
