@@ -20,9 +20,15 @@ namespace ValheimNpc.Tests
             System.Console.SetOut(new TeeWriter(System.Console.Out, m_output));
             string root = Path.Combine(Path.GetTempPath(), "vnpc-tests-" + Guid.NewGuid().ToString("N"));
             Paths.SetRoot(root);
-            Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins"));
+            // The main plug-in alone, as a player installs the one DLL: with no module beside it every part is on.
+            foreach (string dll in new[] { "Jotunn.dll", "ValheimNpc.dll" })
+                File.Copy(Path.Combine(BuiltPlugins, dll), Path.Combine(Paths.PluginPath, dll));
+            Chainloader.Start();
             ValheimHost.StartWorld();
         }
+
+        /// <summary>The plug-ins the build copied beside the tests, the modules among them.</summary>
+        public static string BuiltPlugins => Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins");
 
         public string Output
         {

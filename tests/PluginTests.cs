@@ -13,7 +13,7 @@ namespace ValheimNpc.Tests
         public void PluginStartsAndAddsItsConsoleCommands()
         {
             Assert.True(Chainloader.PluginInfos.ContainsKey(Plugin.Guid));
-            Assert.Contains("Модули:", m_game.Output);
+            Assert.Contains("Модулей рядом нет — работает всё", m_game.Output);
             foreach (string command in new[] { "vnpc_spawn", "vnpc_trust", "vnpc_sleepless", "vnpc_trader", "vnpc_ignore", "vnpc_bounty", "vnpc_path" })
                 Assert.True(Terminal.commands.ContainsKey(command), command);
             Assert.Contains("Доверие:", m_game.Run("vnpc_trust"));

@@ -12,6 +12,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void ChainloaderLoadsJotunnAndBothModules()
         {
+            Chainloader.Start(GameFixture.BuiltPlugins);
             Assert.True(Chainloader.PluginInfos.ContainsKey(Jotunn.Main.ModGuid));
             Assert.True(Chainloader.PluginInfos.ContainsKey(ValheimNpc.Modules.FactionsModule.Guid));
             Assert.True(Chainloader.PluginInfos.ContainsKey(ValheimNpc.Modules.WorldModule.Guid));

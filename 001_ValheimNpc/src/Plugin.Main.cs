@@ -42,6 +42,17 @@ namespace ValheimNpc
 
             PrefabManager.OnVanillaPrefabsAvailable += NpcPrefab.Create;
             PrefabManager.OnVanillaPrefabsAvailable += NpcModules.Register;
+            // Предметы и постройки мода: каждый отписывается сам при первом вызове.
+            PrefabManager.OnVanillaPrefabsAvailable += Settlements.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += SettlementRooms.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += ChestTags.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += ChestSigns.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += FieldMarkers.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += GuardPosts.RegisterPieces;
+            PrefabManager.OnVanillaPrefabsAvailable += DiningTables.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += Blueprints.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += QuestBoards.RegisterPiece;
+            PrefabManager.OnVanillaPrefabsAvailable += BlueprintItems.RegisterItem;
 
             CommandManager.Instance.AddConsoleCommand(new SpawnVikingCommand());
             CommandManager.Instance.AddConsoleCommand(new TrustCommand());
@@ -72,6 +83,8 @@ namespace ValheimNpc
             // окна: каждое само закрывается, когда ему нечего показывать
             VikingDialog.Update();
             OrderWindow.Update();
+            TradeWindow.Update();
+            LookWindow.Update();
             RosterPanel.Update();
             ZoneWindow.Update();
             ArchitectWindow.Update();
