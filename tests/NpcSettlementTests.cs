@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -12,18 +10,11 @@ namespace ValheimNpc.Tests
         private readonly GameFixture m_game;
         public NpcSettlementTests(GameFixture game) { m_game = game; }
 
-        // NpcSettlements — внутренний класс плагина: как кнопки проверки в DebugSettings, только через отражение.
-        private static object Call(string method, params object[] args)
-        {
-            Type type = typeof(Plugin).Assembly.GetType("ValheimNpc.NpcSettlements", true);
-            return type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
-        }
-
         private static ZDO[] NpcBannersNear(Vector3 point, float radius) =>
             UnityEngine.Object.FindObjectsByType<SettlementBanner>(FindObjectsSortMode.None)
                 .Where(b => b != null && Vector3.Distance(b.transform.position, point) <= radius)
                 .Select(b => b.GetComponent<ZNetView>())
-                .Where(v => v != null && v.IsValid() && (bool)Call("IsNpcBanner", v.GetZDO()))
+                .Where(v => v != null && v.IsValid() && NpcSettlements.IsNpcBanner(v.GetZDO()))
                 .Select(v => v.GetZDO())
                 .ToArray();
 
@@ -35,14 +26,14 @@ namespace ValheimNpc.Tests
             Vector3 at = player.transform.position;
             Assert.Empty(NpcBannersNear(at, 150f));
 
-            string said = (string)Call("SpawnForTest", VikingFaction.Freeholders, 1);
+            string said = NpcSettlements.SpawnForTest(VikingFaction.Freeholders, 1);
             FrameLoop.Step(5);
             Assert.Equal("$vnpc_npc_spawned_friendly", said);
             ZDO banner = Assert.Single(NpcBannersNear(at, 150f));
-            Assert.Equal(VikingFaction.Freeholders, (VikingFaction)Call("FactionOf", banner));
+            Assert.Equal(VikingFaction.Freeholders, NpcSettlements.FactionOf(banner));
             ZDOID id = banner.m_uid;
 
-            string removed = (string)Call("RemoveNear", 150f);
+            string removed = NpcSettlements.RemoveNear(150f);
             FrameLoop.Step(5);
             Assert.Equal(string.Format(Localization.instance.Localize("$vnpc_test_npc_removed"), 1), removed);
             Assert.Null(ZDOMan.instance.GetZDO(id));

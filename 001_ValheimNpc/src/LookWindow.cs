@@ -97,13 +97,13 @@ namespace ValheimNpc
                     d => l.Hair = Cycle(l.Hair, d, VikingNpc.HairCount + 1));
                 Choice(row++, "$vnpc_look_beard", l.Female ? "$vnpc_look_none" : Numbered(l.Beard, VikingNpc.BeardCount), !l.Female,
                     d => l.Beard = Cycle(l.Beard, d, VikingNpc.BeardCount + 1));
-                ColorChoice(row++, "$vnpc_look_haircolor", VikingNpc.HairColorChoices(), l.HairColor, false, c => l.HairColor = c);
-                ColorChoice(row++, "$vnpc_look_skin", VikingNpc.SkinColorChoices(), l.SkinColor, false, c => l.SkinColor = c);
+                ColorChoice(row++, "$vnpc_look_haircolor", HairColors(), l.HairColor, false, c => l.HairColor = c);
+                ColorChoice(row++, "$vnpc_look_skin", SkinColors(), l.SkinColor, false, c => l.SkinColor = c);
                 Choice(row++, "$vnpc_look_height", Percent(l.Height), true, d => l.Height = Step(l.Height, d, 0.9f, 1.1f));
                 Choice(row++, "$vnpc_look_build", Percent(l.Build), true, d => l.Build = Step(l.Build, d, 0.88f, 1.12f));
-                Choice(row++, "$vnpc_look_outfit", l.Outfit == 0 ? "$vnpc_look_auto" : VikingNpc.LookAsName(VikingNpc.OutfitItem(l.Outfit - 1)), true,
-                    d => l.Outfit = Cycle(l.Outfit, d, VikingNpc.OutfitChoices + 1));
-                Choice(row++, "$vnpc_look_hat", HatName(l.Hat), true, d => l.Hat = Cycle(l.Hat, d, VikingNpc.HatChoices + 2));
+                Choice(row++, "$vnpc_look_outfit", l.Outfit == 0 ? "$vnpc_look_auto" : VikingNpc.LookAsName(VikingNpc.Outfits[l.Outfit - 1]), true,
+                    d => l.Outfit = Cycle(l.Outfit, d, VikingNpc.Outfits.Length + 1));
+                Choice(row++, "$vnpc_look_hat", HatName(l.Hat), true, d => l.Hat = Cycle(l.Hat, d, VikingNpc.Hats.Length + 2));
                 int variants = s_npc.ShieldVariants();
                 if (variants > 0)
                     Choice(row++, "$vnpc_look_shield", l.ShieldStyle == 0 ? "$vnpc_look_shield_auto" : Numbered(l.ShieldStyle, variants), true,
@@ -178,8 +178,15 @@ namespace ValheimNpc
         {
             if (hat == 0) return "$vnpc_look_auto";
             if (hat == 1) return "$vnpc_look_none";
-            return VikingNpc.LookAsName(VikingNpc.HatItem(hat - 2));
+            string hatItem = VikingNpc.Hats[hat - 2];
+            return VikingNpc.LookAsName(VikingNpc.ResolveItem(hatItem) ?? hatItem);
         }
+
+        // Цвета волос всех краёв и седые; цвета кожи всех краёв.
+        private static List<Vector3> HairColors() =>
+            VikingNpc.HairByOrigin.SelectMany(palette => palette).Append(VikingNpc.GreyHair).Append(VikingNpc.WhiteHair).Distinct().ToList();
+
+        private static List<Vector3> SkinColors() => VikingNpc.SkinByOrigin.SelectMany(palette => palette).Distinct().ToList();
 
         private static string LookAsValue(string prefab)
         {
@@ -195,22 +202,5 @@ namespace ValheimNpc
                 if ((palette[i] - color).sqrMagnitude < (palette[best] - color).sqrMagnitude) best = i;
             return best;
         }
-    }
-
-    // Таблицы внешности (VikingNpc.Tables.cs) закрыты; окну облика нужны из них только выборы.
-    public partial class VikingNpc
-    {
-        internal static int OutfitChoices => Outfits.Length;
-
-        internal static int HatChoices => Hats.Length;
-
-        internal static string OutfitItem(int index) => Outfits[index];
-
-        internal static string HatItem(int index) => ResolveItem(Hats[index]) ?? Hats[index];
-
-        internal static List<Vector3> HairColorChoices() =>
-            HairByOrigin.SelectMany(palette => palette).Append(GreyHair).Append(WhiteHair).Distinct().ToList();
-
-        internal static List<Vector3> SkinColorChoices() => SkinByOrigin.SelectMany(palette => palette).Distinct().ToList();
     }
 }

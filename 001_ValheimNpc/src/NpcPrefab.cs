@@ -40,13 +40,13 @@ namespace ValheimNpc
             Object.DestroyImmediate(player);
 
             prefab.AddComponent<MonsterAI>();
+            // VikingNpc раньше сумки: «Использовать» игрока берёт первый Interactable на теле — разговор, не сумку.
+            prefab.AddComponent<VikingNpc>();
 
             Container backpack = prefab.AddComponent<Container>();
             backpack.m_name = "$vnpc_backpack";
             backpack.m_width = 8;
             backpack.m_height = 4;
-
-            prefab.AddComponent<VikingNpc>();
 
             PrefabManager.Instance.AddPrefab(prefab);
             Prefab = prefab;

@@ -12,7 +12,7 @@ namespace ValheimNpc
         // ===== Внешность =====
 
         // Мирная одежда: 0–9 рубахи, 10–19 платья (номер рубахи и платья совпадает).
-        private static readonly string[] Outfits =
+        internal static readonly string[] Outfits =
         {
             "ArmorTunic1", "ArmorTunic2", "ArmorTunic3", "ArmorTunic4", "ArmorTunic5",
             "ArmorTunic6", "ArmorTunic7", "ArmorTunic8", "ArmorTunic9", "ArmorTunic10",
@@ -21,7 +21,7 @@ namespace ValheimNpc
         };
 
         // Мирные шапки; «|» — запасные имена префаба. Кожаные шлемы — не украшение (IsCosmeticHat).
-        private static readonly string[] Hats =
+        internal static readonly string[] Hats =
         {
             "HelmetLeather", "HelmetTrollLeather",
             "HelmetHat1", "HelmetHat2", "HelmetHat3", "HelmetHat4", "HelmetHat5",
@@ -34,7 +34,7 @@ namespace ValheimNpc
         private static readonly int[] HeadscarfHats = { 6, 7, 8, 9, 10, 11, 12 };
 
         // Палитры цвета волос и кожи по родному краю (порядок Tiers.Biomes); Blend смешивает два цвета палитры.
-        private static readonly Vector3[][] HairByOrigin =
+        internal static readonly Vector3[][] HairByOrigin =
         {
             new[] { new Vector3(0.72f, 0.56f, 0.34f), new Vector3(0.55f, 0.40f, 0.24f), new Vector3(0.80f, 0.66f, 0.42f) }, // луга: русые
             new[] { new Vector3(0.42f, 0.28f, 0.17f), new Vector3(0.30f, 0.20f, 0.12f), new Vector3(0.55f, 0.40f, 0.24f) }, // чёрный лес: каштановые
@@ -45,7 +45,7 @@ namespace ValheimNpc
             new[] { new Vector3(0.45f, 0.17f, 0.10f), new Vector3(0.30f, 0.12f, 0.08f), new Vector3(0.15f, 0.12f, 0.10f) }, // пепельные земли: тёмно-рыжие
             new[] { new Vector3(0.90f, 0.86f, 0.70f), new Vector3(0.86f, 0.76f, 0.52f), new Vector3(0.80f, 0.66f, 0.42f) }, // дальний север: белёсые
         };
-        private static readonly Vector3[][] SkinByOrigin =
+        internal static readonly Vector3[][] SkinByOrigin =
         {
             new[] { new Vector3(1f, 0.95f, 0.90f), new Vector3(0.95f, 0.88f, 0.80f) },
             new[] { new Vector3(0.95f, 0.88f, 0.80f), new Vector3(0.90f, 0.82f, 0.72f) },
@@ -56,8 +56,8 @@ namespace ValheimNpc
             new[] { new Vector3(0.78f, 0.64f, 0.52f), new Vector3(0.70f, 0.56f, 0.44f) },
             new[] { new Vector3(1f, 0.98f, 0.97f), new Vector3(1f, 0.95f, 0.90f) },
         };
-        private static readonly Vector3 GreyHair = new Vector3(0.55f, 0.55f, 0.55f);
-        private static readonly Vector3 WhiteHair = new Vector3(0.85f, 0.85f, 0.83f);
+        internal static readonly Vector3 GreyHair = new Vector3(0.55f, 0.55f, 0.55f);
+        internal static readonly Vector3 WhiteHair = new Vector3(0.85f, 0.85f, 0.83f);
 
         // Слоты «выглядит как» и окраски: 0 шлем, 1 грудь, 2 ноги, 3 плащ.
         private static readonly ItemType[] LookAsTypes = { ItemType.Helmet, ItemType.Chest, ItemType.Legs, ItemType.Shoulder };

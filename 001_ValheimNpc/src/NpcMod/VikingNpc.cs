@@ -441,7 +441,7 @@ namespace ValheimNpc
             if (!(user is Player player)) return false;
 
             if (TryMedicalInteract(player)) return true;
-            if (IsHostile() && !IsBountyHunter() && Zdo.GetLong(HostileToKey, 0L) == player.GetPlayerID()) {
+            if (IsHostile() && !IsBountyHunter() && !IsNpcResident() && Zdo.GetLong(HostileToKey, 0L) == player.GetPlayerID()) {
                 OpenSettleDialog(player);
                 return true;
             }

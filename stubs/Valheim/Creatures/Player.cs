@@ -256,8 +256,13 @@ public class Player : Humanoid
         m_placementGhost = null;
         Piece piece = GetSelectedPiece();
         if (piece == null) return;
+        bool disabled = ZNetView.m_forceDisableInit;
+        ZNetView.m_forceDisableInit = true; // the ghost is no networked object: no ZDO
         m_placementGhost = Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
+        ZNetView.m_forceDisableInit = disabled;
         m_placementGhost.name = piece.gameObject.name;
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true))
+            part.gameObject.layer = LayerMask.NameToLayer("ghost"); // searches for pieces don't find the ghost
         m_placementGhost.SetActive(true);
     }
 

@@ -117,6 +117,7 @@ public static class VanillaPrefabs
             BuildPlayer();
             BuildCreatures();
             BuildTraders();
+            BuildTrees();
         }
         finally
         {
@@ -504,6 +505,25 @@ public static class VanillaPrefabs
         return go;
     }
 
+    /// <summary>Trees the woodcutter fells: felled, a tree drops its wood at once (no log to cut up).</summary>
+    private static void BuildTrees()
+    {
+        foreach ((string name, string wood, int tier) in new[] { ("Beech1", "Wood", 0), ("Birch1", "Wood", 0), ("Pine", "RoundLog", 0), ("Oak1", "FineWood", 2) })
+        {
+            GameObject go = NewPrefab(name);
+            CapsuleCollider trunk = go.AddComponent<CapsuleCollider>();
+            trunk.radius = 0.4f;
+            trunk.height = 8f;
+            trunk.center = new Vector3(0f, 4f, 0f);
+            TreeBase tree = go.AddComponent<TreeBase>();
+            tree.m_minToolTier = tier;
+            tree.m_dropWhenDestroyed.m_dropMin = tree.m_dropWhenDestroyed.m_dropMax = 3;
+            tree.m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = s_db.GetItemPrefab(wood), m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+            SetLayer(go, "static_solid");
+            AddToScene(go);
+        }
+    }
+
     private static Transform Child(GameObject go, string name, Vector3 localPosition)
     {
         GameObject child = new GameObject(name);
@@ -529,7 +549,7 @@ public static class VanillaPrefabs
         pieces.Add(workbench);
 
         foreach ((string name, int wood) in new[] { ("wood_floor", 2), ("wood_wall_half", 1), ("wood_roof", 2), ("wood_roof_45", 2), ("wood_pole", 1),
-            ("wood_pole2", 1), ("wood_wall_roof", 2), ("wood_wall_roof_45", 2) })
+            ("wood_pole2", 1), ("wood_wall_roof", 2), ("wood_wall_roof_45", 2), ("woodwall", 2) })
         {
             GameObject part = NewPiece(name, "$piece_" + name.Replace("wood_", "wood"), build, 150f, ("Wood", wood));
             part.GetComponent<Piece>().m_craftingStation = bench;

@@ -179,10 +179,22 @@ public class TextInput : MonoBehaviour
 
     public static bool IsVisible() => false;
 
-    /// <summary>Asks the player for a text; here the request is printed and the receiver keeps its text.</summary>
+    private TextReceiver m_queued;
+
+    /// <summary>Asks the player for a text; here the request is printed and the receiver keeps its text until the host
+    /// types one (Submit).</summary>
     public void RequestText(TextReceiver sender, string topic, int charLimit)
     {
+        m_queued = sender;
         System.Console.WriteLine("[TextInput] " + Localization.instance.Localize(topic) + ": " + sender.GetText());
+    }
+
+    /// <summary>For the host: the player types a text into the open request and presses Enter.</summary>
+    public void Submit(string text)
+    {
+        TextReceiver receiver = m_queued;
+        m_queued = null;
+        receiver?.SetText(text);
     }
 }
 

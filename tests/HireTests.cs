@@ -1,0 +1,283 @@
+using System.Linq;
+using Jotunn.Managers;
+using UnityEngine;
+using UnityEngine.UI;
+using Valheim.UI;
+using Xunit;
+
+namespace ValheimNpc.Tests
+{
+    [Collection("game")]
+    public class HireTests
+    {
+        private static readonly Vector3 Area = new Vector3(300f, 0f, 0f);
+        private readonly GameFixture m_game;
+        public HireTests(GameFixture game) { m_game = game; }
+
+        [Fact]
+        public void PayingCoinsInTheDialogHiresTheViking()
+        {
+            Player player = Arrive(new Vector3(0f, 0f, 0f));
+            VikingNpc viking = SpawnWanderer();
+            Inventory inventory = player.GetInventory();
+            int cost = viking.GetHireCostFor(player);
+            Purse(player, cost);
+            int coins = inventory.CountItems("$item_coins", -1);
+            long hiredBy = 0;
+            System.Action<Character, long> onHired = (character, id) => { if (character == viking.Character) hiredBy = id; };
+            VikingsApi.Hired += onHired;
+            int from = m_game.Output.Length;
+            try { Hire(player, viking); }
+            finally { VikingsApi.Hired -= onHired; }
+
+            Assert.True(cost > 0);
+            Assert.Equal(coins - cost, inventory.CountItems("$item_coins", -1));
+            Assert.Equal(player.GetPlayerID(), VikingsApi.GetOwner(viking.Character));
+            Assert.Equal(player.GetPlayerID(), hiredBy);
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+            Dismiss(player, viking);
+        }
+
+        [Fact]
+        public void CompanionStaysAndFollowsOnOrdersFromTheDialog()
+        {
+            Player player = Arrive(new Vector3(0f, 0f, 40f));
+            int from = m_game.Output.Length;
+            VikingNpc viking = HireWithFreeSlot(player);
+            Assert.True(viking.IsCompanion());
+
+            Talk(player, viking);
+            Click("$vnpc_order_stay");
+            Vector3 post = viking.transform.position;
+            player.transform.position = post + new Vector3(15f, 0f, 0f);
+            FrameLoop.Step(250);
+            Assert.True(Vector3.Distance(viking.transform.position, post) < 1f, "ушёл с места");
+
+            Talk(player, viking);
+            Click("$vnpc_order_follow");
+            Vector3 away = viking.transform.position + new Vector3(0f, 0f, 20f);
+            player.transform.position = away;
+            FrameLoop.Step(500);
+            float distance = Vector3.Distance(viking.transform.position, away);
+            Assert.True(distance < 8f, "не пошёл следом: " + distance);
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+            Dismiss(player, viking);
+        }
+
+        // Горячая клавиша меню отряда (Y) открывает колесо приказов; приказ из него получает весь отряд рядом.
+        [Fact]
+        public void SquadWheelOrdersTheCompanionsToStay()
+        {
+            Player player = Arrive(new Vector3(0f, 0f, 120f));
+            int from = m_game.Output.Length;
+            VikingNpc first = HireWithFreeSlot(player);
+            VikingNpc second = HireWithFreeSlot(player);
+
+            UnityEngine.Input.Tap(KeyCode.Y);
+            FrameLoop.Step(3);
+            Assert.True(SquadRadialConfig.IsOpen);
+            RadialBase wheel = Hud.instance.m_radialMenu;
+            RadialMenuElement stay = wheel.GetComponentsInChildren<RadialMenuElement>()
+                .First(element => element.Name == Localization.instance.Localize("$vnpc_order_stay"));
+            Assert.True(stay.Interact());
+            if (stay.CloseOnInteract()) wheel.QueuedClose();
+
+            Vector3 firstPost = first.transform.position, secondPost = second.transform.position;
+            player.transform.position += new Vector3(15f, 0f, 0f);
+            FrameLoop.Step(250);
+            Assert.True(Vector3.Distance(first.transform.position, firstPost) < 1f, "первый ушёл с места");
+            Assert.True(Vector3.Distance(second.transform.position, secondPost) < 1f, "второй ушёл с места");
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+            Dismiss(player, first);
+            Dismiss(player, second);
+        }
+
+        [Fact]
+        public void DismissingInTheDialogEndsTheService()
+        {
+            Player player = Arrive(new Vector3(0f, 0f, 80f));
+            VikingNpc viking = HireWithFreeSlot(player);
+            Character left = null;
+            System.Action<Character> onLeft = character => left = character;
+            VikingsApi.LeftService += onLeft;
+            try { Dismiss(player, viking); }
+            finally { VikingsApi.LeftService -= onLeft; }
+
+            Assert.Equal(0L, VikingsApi.GetOwner(viking.Character));
+            Assert.False(viking.IsHired());
+            Assert.Equal(viking.Character, left);
+        }
+
+        // Без денег или без доверия кнопка найма закрыта, а сам найм ничего не берёт.
+        [Fact]
+        public void HireIsRefusedWithoutEnoughCoinsOrTrust()
+        {
+            Player player = Arrive(new Vector3(40f, 0f, 0f));
+            VikingNpc viking = SpawnWanderer();
+            Inventory inventory = player.GetInventory();
+            inventory.RemoveItem("$item_coins", inventory.CountItems("$item_coins", -1), -1, true);
+            int cost = viking.GetHireCostFor(player);
+            inventory.AddItem("Coins", cost - 1, 1, 0, 0L, "", false, false);
+            Refused(player, viking, "$vnpc_reason_no_coins");
+            Assert.Equal(cost - 1, inventory.CountItems("$item_coins", -1));
+
+            Purse(player, cost);
+            int coins = inventory.CountItems("$item_coins", -1);
+            int trust = Reputation.Get(player);
+            m_game.Run("vnpc_trust -10");
+            try { Refused(player, viking, "$vnpc_reason_no_trust"); }
+            finally { m_game.Run("vnpc_trust " + trust); }
+            Assert.Equal(coins, inventory.CountItems("$item_coins", -1));
+        }
+
+        // «Нанять в долг»: монеты не берутся, долг записан; пока он не уплачен, уволить нельзя, уплата снимает его.
+        [Fact]
+        public void PromisedHireOwesTheCostUntilTheDebtIsPaid()
+        {
+            Player player = Arrive(new Vector3(80f, 0f, 0f));
+            VikingNpc viking = SpawnWanderer();
+            Inventory inventory = player.GetInventory();
+            int cost = viking.GetHireCostFor(player);
+            Purse(player, cost);
+            int coins = inventory.CountItems("$item_coins", -1);
+            Talk(player, viking);
+            Click("$vnpc_opt_promise");
+            FrameLoop.Step(5);
+            Assert.True(viking.IsOwnedBy(player));
+            Assert.Equal(cost, viking.GetDebt());
+            Assert.Equal(coins, inventory.CountItems("$item_coins", -1));
+
+            Talk(player, viking);
+            Assert.False(Find("$vnpc_opt_dismiss", out _).interactable);
+            Click("$vnpc_opt_pay");
+            FrameLoop.Step(5);
+            Assert.Equal(0, viking.GetDebt());
+            Assert.Equal(coins - cost, inventory.CountItems("$item_coins", -1));
+            Dismiss(player, viking);
+            Assert.False(viking.IsHired());
+        }
+
+        // В отряде столько спутников, сколько даёт BaseCompanions; следующий нанятый идёт в работники.
+        [Fact]
+        public void HireBeyondTheSquadLimitMakesAWorker()
+        {
+            Player player = Arrive(new Vector3(40f, 0f, 40f));
+            VikingNpc companion = HireWithFreeSlot(player);
+            Assert.True(companion.IsCompanion());
+
+            VikingNpc worker = SpawnWanderer();
+            Hire(player, worker);
+            Assert.True(worker.IsOwnedBy(player));
+            Assert.True(worker.IsWorker());
+            Assert.False(worker.IsCompanion());
+            Dismiss(player, companion);
+            Dismiss(player, worker);
+        }
+
+        private void Refused(Player player, VikingNpc viking, string reason)
+        {
+            Talk(player, viking);
+            Button hire = Find("$vnpc_opt_hire", out string label);
+            Assert.False(hire.interactable);
+            Assert.Contains(Localization.instance.Localize(reason), label);
+            hire.onClick.Invoke();
+            FrameLoop.Step(5);
+            Assert.Equal(0L, VikingsApi.GetOwner(viking.Character));
+            VikingDialog.Close();
+            FrameLoop.Step(1);
+        }
+
+        // Нанять нового викинга, пока в отряде есть место: BaseCompanions на время найма — на одного больше, чем спутников.
+        private VikingNpc HireWithFreeSlot(Player player)
+        {
+            VikingNpc viking = SpawnWanderer();
+            int before = Plugin.BaseCompanions.Value;
+            Plugin.BaseCompanions.Value = VikingNpc.CountCompanions(player) + 1 - VikingNpc.BossesDefeated() * Plugin.CompanionsPerBoss.Value;
+            try { Hire(player, viking); }
+            finally { Plugin.BaseCompanions.Value = before; }
+            Assert.True(viking.IsOwnedBy(player));
+            return viking;
+        }
+
+        // Заплатить за найм в диалоге. Викинги, нанятые другими тестами, не упираются в MaxHiredPerPlayer: на время найма место есть.
+        private static void Hire(Player player, VikingNpc viking)
+        {
+            Purse(player, viking.GetHireCostFor(player));
+            int before = Plugin.MaxHiredPerPlayer.Value;
+            Plugin.MaxHiredPerPlayer.Value = Mathf.Max(before, VikingNpc.CountHired(player) + 1);
+            try
+            {
+                Talk(player, viking);
+                Click("$vnpc_opt_hire");
+                FrameLoop.Step(5);
+            }
+            finally { Plugin.MaxHiredPerPlayer.Value = before; }
+        }
+
+        // Монет в кошельке не меньше amount (лишних не добавлять: монеты из других тестов уже занимают место в инвентаре).
+        private static void Purse(Player player, int amount)
+        {
+            Inventory inventory = player.GetInventory();
+            int need = amount - inventory.CountItems("$item_coins", -1);
+            if (need > 0) inventory.AddItem("Coins", need, 1, 0, 0L, "", false, false);
+        }
+
+        // Игрок в своей области, с доверием не ниже нуля; offset — место внутри неё, чтобы тесты не мешали друг другу.
+        private static Player Arrive(Vector3 offset)
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = Area + offset;
+            if (Reputation.Get(player) < 0) ValheimHost.RunConsole("vnpc_trust 0"); // доверие, уроненное в других тестах
+            FrameLoop.Step(2);
+            return player;
+        }
+
+        // Бродячий викинг, которого можно нанять: торговцы и отшельники (их выпадает по случаю) остаются стоять рядом.
+        private VikingNpc SpawnWanderer()
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                VikingNpc[] before = Object.FindObjectsOfType<VikingNpc>();
+                m_game.Run("vnpc_spawn 1");
+                FrameLoop.Step(20);
+                VikingNpc viking = Object.FindObjectsOfType<VikingNpc>().Except(before).Single();
+                if (!viking.IsTrader() && !viking.IsHermit()) return viking;
+            }
+            throw new Xunit.Sdk.XunitException("одни торговцы и отшельники");
+        }
+
+        // Подойти вплотную и «использовать» викинга, как делает игра с объектом под прицелом.
+        private static void Talk(Player player, VikingNpc viking)
+        {
+            player.transform.position = viking.transform.position + viking.transform.forward * 2f;
+            Assert.True(viking.Interact(player, false, false));
+            Assert.True(VikingDialog.IsOpen);
+        }
+
+        private static void Dismiss(Player player, VikingNpc viking)
+        {
+            Talk(player, viking);
+            Click("$vnpc_opt_dismiss");
+            FrameLoop.Step(5);
+        }
+
+        // Нажать кнопку диалога с подписью пункта token.
+        private static void Click(string token)
+        {
+            Button button = Find(token, out string label);
+            Assert.True(button.interactable, label + " недоступно");
+            button.onClick.Invoke();
+        }
+
+        // Кнопка диалога, чья подпись начинается с пункта token, и её полная подпись (подсказка при наведении).
+        private static Button Find(string token, out string label)
+        {
+            string caption = Localization.instance.Localize(token);
+            Text text = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().FirstOrDefault(t => t.text.StartsWith(caption));
+            Assert.True(text != null, string.Join(" | ", GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Select(t => t.text)));
+            Button button = text.GetComponentInParent<Button>() ?? text.transform.parent.GetComponentInChildren<Button>();
+            label = text.text;
+            return button;
+        }
+    }
+}
