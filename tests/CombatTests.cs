@@ -42,6 +42,8 @@ namespace ValheimNpc.Tests
             Assert.True(foe == null, "грейдварф жив: " + (foe != null ? foe.GetHealth() : 0f));
             Assert.Equal(npc.GetComponent<Character>(), killer);
             Assert.Contains("Greydwarf died", m_game.Output.Substring(from));
+            Assert.Equal(1, npc.NetView.GetZDO().GetInt(VikingNpc.KillsKey)); // убийство засчитано и дало опыт
+            Assert.True(npc.NetView.GetZDO().GetInt(VikingNpc.XpKey) > 0);
             Assert.False(npc.IsDowned());
             Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
         }

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Valheim.UI;
 using Xunit;
+using static ValheimNpc.Tests.GameSteps;
 
 namespace ValheimNpc.Tests
 {
@@ -18,7 +19,7 @@ namespace ValheimNpc.Tests
         public void PayingCoinsInTheDialogHiresTheViking()
         {
             Player player = Arrive(new Vector3(0f, 0f, 0f));
-            VikingNpc viking = SpawnWanderer();
+            VikingNpc viking = Wanderer(m_game);
             Inventory inventory = player.GetInventory();
             int cost = viking.GetHireCostFor(player);
             Purse(player, cost);
@@ -113,7 +114,7 @@ namespace ValheimNpc.Tests
         public void HireIsRefusedWithoutEnoughCoinsOrTrust()
         {
             Player player = Arrive(new Vector3(40f, 0f, 0f));
-            VikingNpc viking = SpawnWanderer();
+            VikingNpc viking = Wanderer(m_game);
             Inventory inventory = player.GetInventory();
             inventory.RemoveItem("$item_coins", inventory.CountItems("$item_coins", -1), -1, true);
             int cost = viking.GetHireCostFor(player);
@@ -135,7 +136,7 @@ namespace ValheimNpc.Tests
         public void PromisedHireOwesTheCostUntilTheDebtIsPaid()
         {
             Player player = Arrive(new Vector3(80f, 0f, 0f));
-            VikingNpc viking = SpawnWanderer();
+            VikingNpc viking = Wanderer(m_game);
             Inventory inventory = player.GetInventory();
             int cost = viking.GetHireCostFor(player);
             Purse(player, cost);
@@ -165,7 +166,7 @@ namespace ValheimNpc.Tests
             VikingNpc companion = HireWithFreeSlot(player);
             Assert.True(companion.IsCompanion());
 
-            VikingNpc worker = SpawnWanderer();
+            VikingNpc worker = Wanderer(m_game);
             Hire(player, worker);
             Assert.True(worker.IsOwnedBy(player));
             Assert.True(worker.IsWorker());
@@ -190,36 +191,13 @@ namespace ValheimNpc.Tests
         // Нанять нового викинга, пока в отряде есть место: BaseCompanions на время найма — на одного больше, чем спутников.
         private VikingNpc HireWithFreeSlot(Player player)
         {
-            VikingNpc viking = SpawnWanderer();
+            VikingNpc viking = Wanderer(m_game);
             int before = Plugin.BaseCompanions.Value;
             Plugin.BaseCompanions.Value = VikingNpc.CountCompanions(player) + 1 - VikingNpc.BossesDefeated() * Plugin.CompanionsPerBoss.Value;
             try { Hire(player, viking); }
             finally { Plugin.BaseCompanions.Value = before; }
             Assert.True(viking.IsOwnedBy(player));
             return viking;
-        }
-
-        // Заплатить за найм в диалоге. Викинги, нанятые другими тестами, не упираются в MaxHiredPerPlayer: на время найма место есть.
-        private static void Hire(Player player, VikingNpc viking)
-        {
-            Purse(player, viking.GetHireCostFor(player));
-            int before = Plugin.MaxHiredPerPlayer.Value;
-            Plugin.MaxHiredPerPlayer.Value = Mathf.Max(before, VikingNpc.CountHired(player) + 1);
-            try
-            {
-                Talk(player, viking);
-                Click("$vnpc_opt_hire");
-                FrameLoop.Step(5);
-            }
-            finally { Plugin.MaxHiredPerPlayer.Value = before; }
-        }
-
-        // Монет в кошельке не меньше amount (лишних не добавлять: монеты из других тестов уже занимают место в инвентаре).
-        private static void Purse(Player player, int amount)
-        {
-            Inventory inventory = player.GetInventory();
-            int need = amount - inventory.CountItems("$item_coins", -1);
-            if (need > 0) inventory.AddItem("Coins", need, 1, 0, 0L, "", false, false);
         }
 
         // Игрок в своей области, с доверием не ниже нуля; offset — место внутри неё, чтобы тесты не мешали друг другу.
@@ -230,54 +208,6 @@ namespace ValheimNpc.Tests
             if (Reputation.Get(player) < 0) ValheimHost.RunConsole("vnpc_trust 0"); // доверие, уроненное в других тестах
             FrameLoop.Step(2);
             return player;
-        }
-
-        // Бродячий викинг, которого можно нанять: торговцы и отшельники (их выпадает по случаю) остаются стоять рядом.
-        private VikingNpc SpawnWanderer()
-        {
-            for (int i = 0; i < 20; i++)
-            {
-                VikingNpc[] before = Object.FindObjectsOfType<VikingNpc>();
-                m_game.Run("vnpc_spawn 1");
-                FrameLoop.Step(20);
-                VikingNpc viking = Object.FindObjectsOfType<VikingNpc>().Except(before).Single();
-                if (!viking.IsTrader() && !viking.IsHermit()) return viking;
-            }
-            throw new Xunit.Sdk.XunitException("одни торговцы и отшельники");
-        }
-
-        // Подойти вплотную и «использовать» викинга, как делает игра с объектом под прицелом.
-        private static void Talk(Player player, VikingNpc viking)
-        {
-            player.transform.position = viking.transform.position + viking.transform.forward * 2f;
-            Assert.True(viking.Interact(player, false, false));
-            Assert.True(VikingDialog.IsOpen);
-        }
-
-        private static void Dismiss(Player player, VikingNpc viking)
-        {
-            Talk(player, viking);
-            Click("$vnpc_opt_dismiss");
-            FrameLoop.Step(5);
-        }
-
-        // Нажать кнопку диалога с подписью пункта token.
-        private static void Click(string token)
-        {
-            Button button = Find(token, out string label);
-            Assert.True(button.interactable, label + " недоступно");
-            button.onClick.Invoke();
-        }
-
-        // Кнопка диалога, чья подпись начинается с пункта token, и её полная подпись (подсказка при наведении).
-        private static Button Find(string token, out string label)
-        {
-            string caption = Localization.instance.Localize(token);
-            Text text = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().FirstOrDefault(t => t.text.StartsWith(caption));
-            Assert.True(text != null, string.Join(" | ", GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Select(t => t.text)));
-            Button button = text.GetComponentInParent<Button>() ?? text.transform.parent.GetComponentInChildren<Button>();
-            label = text.text;
-            return button;
         }
     }
 }

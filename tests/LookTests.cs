@@ -26,13 +26,13 @@ namespace ValheimNpc.Tests
         {
             Player player = Player.m_localPlayer;
             player.transform.position = Area;
-            VikingNpc viking = NavigationTests.HiredViking(m_game, player, Area + new Vector3(3f, 0f, 0f));
+            VikingNpc viking = GameSteps.HiredViking(m_game, player, Area + new Vector3(3f, 0f, 0f));
             ZDO zdo = viking.NetView.GetZDO();
             float height = zdo.GetFloat(VikingNpc.HeightKey, 1f);
             int from = m_game.Output.Length;
 
-            NavigationTests.Talk(player, viking);
-            NavigationTests.Click("$vnpc_opt_look");
+            GameSteps.Talk(player, viking);
+            GameSteps.Click("$vnpc_opt_look");
             Assert.False(VikingDialog.IsOpen);
             RowButton("$vnpc_look_height", height > 1f ? "‹" : "›").onClick.Invoke();
             FrameLoop.Step(2);
@@ -51,7 +51,7 @@ namespace ValheimNpc.Tests
         {
             Player player = Player.m_localPlayer;
             player.transform.position = Area + new Vector3(0f, 0f, 10f);
-            VikingNpc wanderer = NavigationTests.Wanderer(m_game);
+            VikingNpc wanderer = GameSteps.Wanderer(m_game);
             ZDO zdo = wanderer.NetView.GetZDO();
             float height = zdo.GetFloat(VikingNpc.HeightKey, 1f);
 
@@ -62,7 +62,7 @@ namespace ValheimNpc.Tests
             FrameLoop.Step(2);
             Assert.Equal(height, zdo.GetFloat(VikingNpc.HeightKey, 1f));
 
-            VikingNpc hired = NavigationTests.HiredViking(m_game, player, player.transform.position + new Vector3(3f, 0f, 0f));
+            VikingNpc hired = GameSteps.HiredViking(m_game, player, player.transform.position + new Vector3(3f, 0f, 0f));
             hired.RequestSetLook(look);
             FrameLoop.Step(2);
             Assert.Equal(1.1f, hired.NetView.GetZDO().GetFloat(VikingNpc.HeightKey, 1f));
@@ -74,7 +74,7 @@ namespace ValheimNpc.Tests
         {
             Player player = Player.m_localPlayer;
             player.transform.position = Area + new Vector3(0f, 0f, 20f);
-            VikingNpc viking = NavigationTests.Wanderer(m_game);
+            VikingNpc viking = GameSteps.Wanderer(m_game);
             // Черты хранятся в ZDO числами через запятую, как их пишет бросок черт.
             viking.NetView.GetZDO().Set(VikingNpc.TraitsKey, ((int)VikingTrait.Grumpy).ToString());
 
@@ -95,7 +95,7 @@ namespace ValheimNpc.Tests
             }
 
             Player.m_localPlayer.transform.position = Area + new Vector3(0f, 0f, 30f);
-            VikingNpc viking = NavigationTests.Wanderer(m_game);
+            VikingNpc viking = GameSteps.Wanderer(m_game);
             var opposites = (ValueTuple<VikingTrait, VikingTrait>[])typeof(VikingNpc)
                 .GetField("Opposites", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             MethodInfo roll = typeof(VikingNpc).GetMethod("RollTraits", BindingFlags.NonPublic | BindingFlags.Instance);

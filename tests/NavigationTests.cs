@@ -4,6 +4,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static ValheimNpc.Tests.GameSteps;
 
 namespace ValheimNpc.Tests
 {
@@ -79,55 +80,6 @@ namespace ValheimNpc.Tests
             ZNetScene.instance.Destroy(banner);
             FrameLoop.Step(1);
             Assert.Null(NavMap.At(at));
-        }
-
-        // Викинг из vnpc_spawn, нанятый игроком за монеты через пункт диалога; стоит в точке at, игрок — где был.
-        internal static VikingNpc HiredViking(GameFixture game, Player player, Vector3 at)
-        {
-            Vector3 stand = player.transform.position;
-            VikingNpc viking = Wanderer(game);
-            player.GetInventory().AddItem("Coins", 5000, 1, 0, 0L, "", false, false);
-            Talk(player, viking);
-            Click("$vnpc_opt_hire");
-            FrameLoop.Step(5);
-            Assert.True(viking.IsOwnedBy(player));
-            VikingDialog.Close();
-            viking.transform.position = at;
-            player.transform.position = stand;
-            FrameLoop.Step(2);
-            return viking;
-        }
-
-        // Новый странник из vnpc_spawn перед игроком; торговцев (их выпадает TraderChance %) не нанять — пропустить.
-        internal static VikingNpc Wanderer(GameFixture game)
-        {
-            for (int tries = 0; ; tries++)
-            {
-                VikingNpc[] before = Object.FindObjectsOfType<VikingNpc>();
-                game.Run("vnpc_spawn 1");
-                FrameLoop.Step(20);
-                VikingNpc viking = Object.FindObjectsOfType<VikingNpc>().Except(before).Single();
-                if (!viking.IsTrader() || tries == 10) return viking;
-            }
-        }
-
-        // Подойти к викингу и «использовать» его, как игра — объект под прицелом: открывается диалог.
-        internal static void Talk(Player player, VikingNpc viking)
-        {
-            player.transform.position = viking.transform.position + viking.transform.forward * 2f;
-            Assert.True(viking.Interact(player, false, false));
-            Assert.True(VikingDialog.IsOpen);
-        }
-
-        // Нажать кнопку диалога с подписью пункта token.
-        internal static void Click(string token)
-        {
-            string caption = Localization.instance.Localize(token);
-            Text[] texts = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>();
-            Text label = texts.FirstOrDefault(text => text.text.StartsWith(caption));
-            Assert.True(label != null, $"нет пункта «{caption}» среди: " + string.Join(" | ", texts.Select(text => text.text)));
-            Button button = label.GetComponentInParent<Button>() ?? label.transform.parent.GetComponentInChildren<Button>();
-            button.onClick.Invoke();
         }
     }
 }

@@ -22,9 +22,7 @@ namespace ValheimNpc.Tests
             VikingDialog.Close();
             foreach (VikingNpc viking in m_hired.Where(v => v != null && v.IsOwnedBy(Player.m_localPlayer)))
             {
-                Talk(Player.m_localPlayer, viking);
-                Click("$vnpc_opt_dismiss");
-                FrameLoop.Step(2);
+                GameSteps.Dismiss(Player.m_localPlayer, viking);
             }
         }
 
@@ -255,12 +253,9 @@ namespace ValheimNpc.Tests
             // без черт характера: часы работы и сна — обычные (сова спит днём, трудяга работает ночью);
             // пустая строка — «ещё не выпали», потому «нет черт» записано как None
             viking.NetView.GetZDO().Set(VikingNpc.TraitsKey, ((int)VikingTrait.None).ToString());
-            player.GetInventory().AddItem("Coins", viking.GetHireCostFor(player), 1, 0, 0L, "", false, false);
-            Talk(player, viking);
-            Click("$vnpc_opt_hire");
+            GameSteps.Hire(player, viking);
             m_hired.Add(viking);
-            FrameLoop.Step(5);
-            Talk(player, viking);
+            GameSteps.Talk(player, viking);
             Click("$vnpc_opt_job");
             Click(VikingNpc.JobToken(job));
             FrameLoop.Step(5); // список поселений приходит ответом RPC
@@ -269,13 +264,6 @@ namespace ValheimNpc.Tests
             Assert.True(viking.IsWorker() && viking.HasBase(), "не стал работником поселения");
             player.transform.position = stood;
             return viking;
-        }
-
-        private static void Talk(Player player, VikingNpc viking)
-        {
-            player.transform.position = viking.transform.position + viking.transform.forward * 2f;
-            Assert.True(viking.Interact(player, false, false));
-            Assert.True(VikingDialog.IsOpen);
         }
 
         // Пункты открытого диалога: (кнопка, доступен, действие, полная подпись).

@@ -344,10 +344,7 @@ namespace ValheimNpc.Tests
         private static void Hire(VikingNpc viking)
         {
             Player player = Player.m_localPlayer;
-            player.GetInventory().AddItem("Coins", 999, 1, 0, 0L, "", false, false);
-            Assert.True(viking.Interact(player, false, false));
-            Choose(Localization.instance.Localize("$vnpc_opt_hire"));
-            FrameLoop.Step(3);
+            GameSteps.Hire(player, viking);
             Assert.True(viking.IsOwnedBy(player));
         }
 

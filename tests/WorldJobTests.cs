@@ -464,6 +464,53 @@ namespace ValheimNpc.Tests
         }
 
         [Fact]
+        public void KillingAPeacefulVikingCostsTrust()
+        {
+            Player player = AtArea(-40f);
+            m_game.Run("vnpc_trust 0");
+            VikingNpc viking = GameSteps.Wanderer(m_game);
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = 10000f;
+            hit.SetAttacker(player);
+            viking.GetComponent<Character>().Damage(hit);
+            FrameLoop.Step(10);
+            Assert.Equal(Plugin.TrustKill.Value, Reputation.Get(player));
+            m_game.Run("vnpc_trust 0");
+        }
+
+        [Fact]
+        public void HuntersComeWithANewDayOnlyBelowTheTrustThreshold()
+        {
+            Player player = AtArea(40f);
+            float chance = Plugin.BountyChance.Value;
+            Plugin.BountyChance.Value = 100f;
+            VikingNpc[] before = VikingNpc.All.ToArray();
+            VikingNpc[] Hunters() => VikingNpc.All.Except(before).Where(npc => npc.IsBountyHunter()).ToArray();
+            void NextDay()
+            {
+                ZNet.instance.SetNetTime((EnvMan.instance.GetDay() + 1.4) * EnvMan.instance.m_dayLengthSec);
+                FrameLoop.Step(5);
+            }
+            try
+            {
+                m_game.Run("vnpc_trust " + Plugin.BountyTrustThreshold.Value);
+                NextDay();
+                Assert.Empty(Hunters());
+                m_game.Run("vnpc_trust " + (Plugin.BountyTrustThreshold.Value - 1));
+                FrameLoop.Step(50);
+                Assert.Empty(Hunters()); // в тот же день — не раньше следующего
+                NextDay();
+                Assert.InRange(Hunters().Length, 2, 5);
+            }
+            finally
+            {
+                foreach (VikingNpc npc in Hunters()) ZNetScene.instance.Destroy(npc.gameObject);
+                Plugin.BountyChance.Value = chance;
+                m_game.Run("vnpc_trust 0");
+            }
+        }
+
+        [Fact]
         public void BountyHuntersArriveAndGoForTheOathbreaker()
         {
             Player player = AtArea();

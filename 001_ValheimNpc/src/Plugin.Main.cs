@@ -104,6 +104,7 @@ namespace ValheimNpc
             {
                 Quests.Update(player);
                 QuestBoards.Update(player);
+                if (VikingModules.World) BountyHunters.Update(player);
             }
             VikingNpc.UpdateTalk();
             VikingNpc.UpdateSpeechQueue();

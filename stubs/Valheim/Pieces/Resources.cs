@@ -172,6 +172,23 @@ public class Plant : MonoBehaviour, Hoverable
     public string GetHoverName() => m_name;
 }
 
+/// <summary>
+/// A tool hit on a tree, log or rock: the tool's own damage (chop or pickaxe) in full and a share of the rest come off
+/// the health kept in the ZDO, and the hit effect plays where it struck; true when no health is left.
+/// </summary>
+internal static class ToolHit
+{
+    internal static bool Breaks(ZNetView nview, HitData hit, int minToolTier, float maxHealth, float toolDamage, float share,
+        EffectList hitEffect, Transform parent)
+    {
+        if (!nview.IsOwner() || hit.m_toolTier < minToolTier) return false;
+        float health = nview.GetZDO().GetFloat(ZDOVars.s_health, maxHealth) - toolDamage - hit.GetTotalDamage() * share;
+        nview.GetZDO().Set(ZDOVars.s_health, health);
+        hitEffect.Create(hit.m_point, Quaternion.identity, parent);
+        return health <= 0f;
+    }
+}
+
 /// <summary>Tree: chopped with an axe; when it falls it leaves a log (m_logPrefab) or drops.</summary>
 public class TreeBase : MonoBehaviour, IDestructible
 {
@@ -208,11 +225,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop - hit.GetTotalDamage() * 0.25f;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (health <= 0f) Shake();
+        if (ToolHit.Breaks(m_nview, hit, m_minToolTier, m_health, hit.m_damage.m_chop, 0.25f, m_hitEffect, transform)) Shake();
     }
 
     private void Shake()
@@ -265,11 +278,7 @@ public class TreeLog : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_chop - hit.GetTotalDamage() * 0.25f;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (health <= 0f) Destroy(hit);
+        if (ToolHit.Breaks(m_nview, hit, m_minToolTier, m_health, hit.m_damage.m_chop, 0.25f, m_hitEffect, transform)) Destroy(hit);
     }
 
     private void Destroy(HitData hitData)
@@ -320,11 +329,7 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
 
     private void RPC_Hit(long sender, HitData hit, int hitAreaIndex)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_pickaxe - hit.GetTotalDamage() * 0.1f;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
-        if (health > 0f) return;
+        if (!ToolHit.Breaks(m_nview, hit, m_minToolTier, m_health, hit.m_damage.m_pickaxe, 0.1f, m_hitEffect, null)) return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
         foreach (GameObject drop in m_dropItems.GetDropList())
             Instantiate(drop, transform.position + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);
@@ -367,11 +372,7 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 
     private void RPC_Damage(long sender, HitData hit, int hitAreaIndex)
     {
-        if (!m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
-        float health = m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) - hit.m_damage.m_pickaxe - hit.GetTotalDamage() * 0.1f;
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        m_hitEffect.Create(hit.m_point, Quaternion.identity);
-        if (health > 0f) return;
+        if (!ToolHit.Breaks(m_nview, hit, m_minToolTier, m_health, hit.m_damage.m_pickaxe, 0.1f, m_hitEffect, null)) return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
         foreach (GameObject drop in m_dropItems.GetDropList())
             Instantiate(drop, transform.position + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.5f, Quaternion.identity);

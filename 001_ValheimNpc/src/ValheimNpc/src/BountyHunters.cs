@@ -9,6 +9,17 @@ namespace ValheimNpc
     internal static class BountyHunters
     {
         private const float Distance = 35f;
+        private static int s_rolledDay = -1;
+
+        /// <summary>Раз в игровой день: при доверии ниже порога отряд приходит с шансом BountyChance.</summary>
+        internal static void Update(Player player)
+        {
+            if (EnvMan.instance == null || EnvMan.instance.GetDay() == s_rolledDay) return;
+            s_rolledDay = EnvMan.instance.GetDay();
+            int trust = Reputation.Get(player);
+            if (trust < Plugin.BountyTrustThreshold.Value && Random.value * 100f < Plugin.BountyChance.Value)
+                Spawn(player, trust);
+        }
 
         /// <summary>Высылает отряд за игроком; возвращает число охотников (0 — рядом нет суши).</summary>
         internal static int Spawn(Player player, int trust)
