@@ -30,6 +30,7 @@ namespace ValheimNpc.Tests
         public void CompanionFightsAndKillsAGreydwarf()
         {
             VikingNpc npc = Companion(new Vector3(600f, 0f, 0f));
+            ChooseRole(npc, "Melee");
             LeaveAlone(npc);
             int from = m_game.Output.Length;
             Character foe = Spawn("Greydwarf", npc.transform.position + new Vector3(8f, 0f, 8f));
@@ -46,6 +47,24 @@ namespace ValheimNpc.Tests
             Assert.True(npc.NetView.GetZDO().GetInt(VikingNpc.XpKey) > 0);
             Assert.False(npc.IsDowned());
             Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
+        [Fact]
+        public void AVikingsBlowsFollowTheBalanceAndHisRoleTakesTheBlowsHeGets()
+        {
+            VikingNpc npc = Companion(new Vector3(600f, 0f, -70f));
+            ChooseRole(npc, "Tank");
+            LeaveAlone(npc);
+            Character foe = Spawn("Troll", npc.transform.position + new Vector3(40f, 0f, 0f));
+
+            float foeBefore = foe.GetHealth();
+            Hit(foe, npc.Character, 10f);
+            Assert.Equal(foeBefore - 10f * Plugin.DamageMultiplier.Value * npc.GetDamageMultiplier(), foe.GetHealth(), 3);
+
+            float before = npc.Character.GetHealth();
+            Hit(npc.Character, foe, 10f);
+            Assert.True(npc.RoleDamageTakenFactor() < 1f);
+            Assert.Equal(before - 10f * npc.RoleDamageTakenFactor(), npc.Character.GetHealth(), 3);
         }
 
         [Fact]
