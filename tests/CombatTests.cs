@@ -68,6 +68,19 @@ namespace ValheimNpc.Tests
         }
 
         [Fact]
+        public void CompanionTakesUpTheTargetThePlayerHitsFarAway()
+        {
+            VikingNpc npc = Companion(new Vector3(740f, 0f, 0f));
+            Character foe = Spawn("Greydwarf", npc.transform.position + new Vector3(70f, 0f, 0f));
+            FrameLoop.Step(5);
+            Assert.Null(npc.GetComponent<MonsterAI>().GetTargetCreature());
+
+            Hit(foe, Player.m_localPlayer, 1f);
+            FrameLoop.Step(2);
+            Assert.Equal(foe, npc.GetComponent<MonsterAI>().GetTargetCreature());
+        }
+
+        [Fact]
         public void CombatRoleChosenInTheDialogArmsTheCompanion()
         {
             VikingNpc npc = Companion(new Vector3(600f, 0f, 70f));
@@ -250,18 +263,22 @@ namespace ValheimNpc.Tests
         }
 
         [Fact]
-        public void UntreatedBleedingKillsTheWorkerInsteadOfKnockingHimOut()
+        public void UntreatedBleedingKillsTheWorkerInsteadOfKnockingHimOutAndHisBagGoesToHisGrave()
         {
             VikingNpc npc = Worker(new Vector3(740f, 0f, -70f));
             Character body = npc.GetComponent<Character>();
+            npc.BagInventory.AddItem("Wood", 5, 1, 0, 0L, "", false, false);
             Bleed(npc);
             double left = (new DateTime(npc.NetView.GetZDO().GetLong(VikingNpc.BleedingDeathKey)) - ZNet.instance.GetTime()).TotalSeconds;
 
             FrameLoop.Step((int)((left - 5) / 0.02));
             Assert.True(npc.IsBleeding() && !body.IsDead(), "умер раньше срока");
+            Vector3 at = body.transform.position;
             FrameLoop.Step(400);
 
             Assert.True(body == null || body.IsDead(), "жив после срока кровотечения");
+            Assert.Contains(Object.FindObjectsOfType<TombStone>(), tomb => Vector3.Distance(tomb.transform.position, at) < 10f
+                && tomb.GetComponent<Container>().GetInventory().CountItems("$item_wood", -1) == 5);
         }
 
         // ---------- помощники ----------

@@ -158,6 +158,32 @@ namespace ValheimNpc.Tests
             Assert.False(viking.IsHired());
         }
 
+        // Обещание, не сдержанное к сроку, стоит доверия при следующем входе в мир — один раз.
+        [Fact]
+        public void ABrokenPromiseCostsTrustAtTheNextLogin()
+        {
+            Player player = Arrive(new Vector3(80f, 0f, 80f));
+            VikingNpc viking = Wanderer(m_game);
+            Purse(player, viking.GetHireCostFor(player));
+            Talk(player, viking);
+            Click("$vnpc_opt_promise");
+            FrameLoop.Step(5);
+            int trust = Reputation.Get(player);
+            double now = ZNet.instance.GetTimeSeconds();
+            ZNet.instance.SetNetTime(now + (Reputation.ContractDays(trust) + 1) * EnvMan.instance.m_dayLengthSec);
+            try
+            {
+                player.OnSpawned(false);
+                Assert.Equal(trust + Plugin.TrustBrokenPromise.Value, Reputation.Get(player));
+                player.OnSpawned(false);
+                Assert.Equal(trust + Plugin.TrustBrokenPromise.Value, Reputation.Get(player));
+            }
+            finally { ZNet.instance.SetNetTime(now); m_game.Run("vnpc_trust " + trust); }
+            Talk(player, viking);
+            Click("$vnpc_opt_pay");
+            Dismiss(player, viking);
+        }
+
         // В отряде столько спутников, сколько даёт BaseCompanions; следующий нанятый идёт в работники.
         [Fact]
         public void HireBeyondTheSquadLimitMakesAWorker()

@@ -395,6 +395,67 @@ namespace ValheimNpc.Tests
         }
 
         [Fact]
+        public void ASettledTradersSeatIsTheChairThePlayerPicksAfterTheDialogOption()
+        {
+            Player player = AtArea(100f);
+            Vector3 at = player.transform.position;
+            GameObject banner = Object.Instantiate(Settlements.BannerPrefab, at + new Vector3(0f, 0f, 8f), Quaternion.identity);
+            GameObject chair = Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chair"), at + new Vector3(-3f, 0f, 8f), Quaternion.identity);
+            GameObject bed = Object.Instantiate(ZNetScene.instance.GetPrefab("bed"), at + new Vector3(3f, 0f, 8f), Quaternion.identity);
+            m_game.Run("vnpc_trader");
+            VikingNpc trader = NearestTrader(player);
+            try
+            {
+                player.InteractWith(trader.gameObject);
+                Click(string.Format("$vnpc_trader_invite — {0} $vnpc_coins $vnpc_trader_per_day", trader.TraderDailyRate()));
+                FrameLoop.Step(5);
+                ClickStartingWith(Settlements.NameOf(banner.GetComponent<ZNetView>().GetZDO()) + " — ");
+                FrameLoop.Step(5);
+                Assert.True(trader.IsHired() && trader.HasBase());
+                player.transform.position = trader.transform.position + Vector3.back * 2f;
+                player.InteractWith(trader.gameObject);
+                Click("$vnpc_trader_seat_set");
+                VikingDialog.Close();
+                player.transform.position = chair.transform.position + Vector3.back;
+                player.InteractWith(chair);
+                FrameLoop.Step(2);
+                Assert.True(trader.NetView.GetZDO().GetBool(VikingNpc.TraderSeatSetKey, false));
+                Assert.Equal(chair.GetComponent<Chair>().m_attachPoint.position, trader.NetView.GetZDO().GetVec3(VikingNpc.TraderSeatKey, Vector3.zero));
+            }
+            finally
+            {
+                VikingDialog.Close();
+                foreach (GameObject go in new[] { trader.gameObject, chair, bed, banner }) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void AnOutlawKilledByThePlayerPaysItsBountyInCoinsAndTrust()
+        {
+            Player player = AtArea(80f);
+            (ZDO banner, VikingNpc[] outlaws) = SpawnSettlement(player, VikingFaction.Outlaws, 1);
+            try
+            {
+                VikingNpc outlaw = outlaws.First();
+                int times = outlaw.NpcRoleOf() == NpcRole.Chief ? 3 : 1;
+                Vector3 at = outlaw.transform.position;
+                if (Reputation.Get(player) > 0) ValheimHost.RunConsole("vnpc_trust 0");
+                int from = m_game.Output.Length;
+                HitData hit = new HitData();
+                hit.m_damage.m_blunt = 100000f;
+                hit.SetAttacker(player);
+                outlaw.GetComponent<Character>().Damage(hit);
+                FrameLoop.Step(5);
+                Assert.True(outlaw == null || outlaw.GetComponent<Character>().IsDead());
+                Assert.Equal(Plugin.OutlawBountyTrust.Value * times, Reputation.Get(player));
+                Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), drop => drop.m_itemData.m_shared.m_name == "$item_coins"
+                    && Vector3.Distance(drop.transform.position, at) < 3f && drop.m_itemData.m_stack > 0);
+                Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+            }
+            finally { NpcSettlements.RemoveNear(150f); }
+        }
+
+        [Fact]
         public void HittingAFreeholderStartsAFeudThatCoinsAtTheirDoorEnd()
         {
             Player player = AtArea(-20f);

@@ -115,6 +115,7 @@ namespace ValheimNpc
             TamedPassThrough.Update();
             TraderDebts.Update();
             SettlementRoomAssignment.Update();
+            ChestSignAssignment.Update();
             SettlementPerformance.Update();
 
             // навигация и обход мира
@@ -124,9 +125,11 @@ namespace ValheimNpc
             NavMemory.Update();
             NavTrails.Update();
             NavMapOverlay.Update();
+            MemoryMiniMap.Update();
 
             // замеры и проверка версии
             CombatLog.Update();
+            VikingNpc.LogWorkerBags();
             LoadMeter.Update();
             UpdateCheck.Update();
         }

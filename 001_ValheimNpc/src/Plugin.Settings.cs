@@ -417,6 +417,8 @@ namespace ValheimNpc
                 "Показывать память путей. / Show the path memory.");
             LogWorkerBags = Bind(Debugging, "LogWorkerBags", false,
                 "Писать в лог содержимое сумок работников. / Log the contents of workers' bags.");
+            System.EventHandler refresh = (sender, args) => VikingNpc.RefreshMaxHealthAll(); // здоровье живых викингов — по новым значениям
+            Health.SettingChanged += refresh; HealthPerTier.SettingChanged += refresh; HealthPerLevel.SettingChanged += refresh; OutlawHealthPercent.SettingChanged += refresh;
         }
     }
 }

@@ -10,7 +10,7 @@ internal static class KillXpPatch
 {
     private static void Prefix(Character __instance)
     {
-        if (VikingNpc.TryGet(__instance, out VikingNpc victim) && !victim.IsHostile()
+        if (VikingNpc.TryGet(__instance, out VikingNpc victim) && !victim.IsHostile() && !victim.IsOutlaw()
             && __instance.GetLastHit()?.GetAttacker() is Player player)
             Reputation.Change(player, Plugin.TrustKill.Value, "$vnpc_reason_kill");
         if (__instance.IsPlayer() || VikingNpc.IsViking(__instance)
