@@ -9,12 +9,6 @@ namespace BepInEx.Configuration
 {
     public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     {
-        private static readonly KeyCode[] s_modifierKeys =
-        {
-            KeyCode.LeftControl, KeyCode.RightControl, KeyCode.LeftShift, KeyCode.RightShift,
-            KeyCode.LeftAlt, KeyCode.RightAlt, KeyCode.LeftCommand, KeyCode.RightCommand,
-        };
-
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
 
         private readonly KeyCode[] m_modifiers;
@@ -29,23 +23,6 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
         public IEnumerable<KeyCode> Modifiers => m_modifiers ?? new KeyCode[0];
-
-        /// <summary>The main key went down this frame while exactly these modifiers are held.</summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key is held with exactly these modifiers.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key went up this frame while exactly these modifiers are held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
-        private bool ModifiersHeld()
-        {
-            KeyCode main = MainKey;
-            IEnumerable<KeyCode> wanted = Modifiers;
-            return wanted.All(Input.GetKey)
-                && s_modifierKeys.Where(k => k != main && !wanted.Contains(k)).All(k => !Input.GetKey(k));
-        }
 
         public string Serialize() =>
             MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

@@ -21,9 +21,6 @@ namespace Jotunn.Managers
         /// <summary>The full-screen root for a mod's HUD parts, behind the game's GUI.</summary>
         public static GameObject CustomGUIBack => s_back != null ? s_back : s_back = MakeRoot("CustomGUIBack", 0);
 
-        /// <summary>Whether some window blocks the player's input now.</summary>
-        public static bool IsInputBlocked => s_inputBlocks > 0;
-
         /// <summary>Each window that opens blocks the player's input until it closes; the input comes back when none is left.</summary>
         public static void BlockInput(bool block)
         {

@@ -33,12 +33,6 @@ namespace Jotunn.Managers
             return localization;
         }
 
-        public void AddLocalization(CustomLocalization customLocalization)
-        {
-            if (!m_localizations.Contains(customLocalization)) m_localizations.Add(customLocalization);
-            Apply();
-        }
-
         /// <summary>Hands the lines to the game's Localization, if the game has one yet.</summary>
         internal void Apply()
         {

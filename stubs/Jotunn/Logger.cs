@@ -7,11 +7,9 @@ namespace Jotunn
     {
         private static readonly ManualLogSource s_log = BepInEx.Logging.Logger.CreateLogSource("Jotunn");
 
-        public static void LogFatal(object data) => s_log.LogFatal(data);
         public static void LogError(object data) => s_log.LogError(data);
         public static void LogWarning(object data) => s_log.LogWarning(data);
-        public static void LogMessage(object data) => s_log.LogMessage(data);
-        public static void LogInfo(object data) => s_log.LogInfo(data);
+
         public static void LogDebug(object data) => s_log.LogDebug(data);
     }
 }

@@ -8,22 +8,11 @@ public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 
-    public enum HitPointType { Closest, Average, First }
-
     public AttackType m_attackType;
     public string m_attackAnimation = "";
-    public int m_attackRandomAnimations;
-    public int m_attackChainLevels;
+
     public bool m_loopingAttack;
-    public bool m_consumeItem;
-    public bool m_hitTerrain = true;
-    public bool m_isHomeItem;
-    public float m_attackStamina = 20f;
-    public float m_attackEitr;
-    public float m_attackHealth;
-    public float m_speedFactor = 0.2f;
-    public float m_speedFactorRotation = 0.2f;
-    public float m_attackStartNoise = 10f;
+
     public float m_attackHitNoise = 30f;
     public float m_damageMultiplier = 1f;
     public float m_forceMultiplier = 1f;
@@ -32,30 +21,18 @@ public class Attack
     public float m_attackHeight = 0.6f;
     public float m_attackOffset;
     public float m_attackAngle = 90f;
-    public float m_attackRayWidth;
-    public float m_maxYAngle;
-    public bool m_lowerDamagePerHit = true;
-    public bool m_useCharacterFacing;
-    public bool m_useCharacterFacingYAim;
-    public bool m_requiresReload;
-    public float m_reloadTime = 2f;
-    public bool m_bowDraw;
-    public float m_drawDurationMin;
+
     public GameObject m_spawnOnTrigger;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 10f;
-    public float m_projectileVelMin = 2f;
-    public float m_projectileAccuracy = 10f;
+
     public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
-    public float m_burstInterval;
-    public bool m_destroyPreviousProjectile;
+
     public string m_attackOriginJoint = "";
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_hitTerrainEffect = new EffectList();
+
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
-    public EffectList m_trailStartEffect = new EffectList();
 
     [NonSerialized] private Humanoid m_character;
     [NonSerialized] private Transform m_attachTarget;
@@ -66,8 +43,6 @@ public class Attack
     [NonSerialized] private bool m_triggered;
 
     public Attack Clone() => (Attack)MemberwiseClone();
-
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
 
     public bool IsDone() => m_triggered;
 
@@ -222,15 +197,11 @@ public class Projectile : MonoBehaviour, IProjectile
     public float m_ttl = 4f;
     public float m_gravity;
     public float m_rayRadius;
-    public float m_aoe;
-    public bool m_canHitWater;
-    public bool m_stayAfterHitStatic;
+
     public GameObject m_spawnOnHit;
-    public float m_spawnOnHitChance = 1f;
+
     public List<GameObject> m_randomSpawnOnHit = new List<GameObject>();
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_hitWaterEffects = new EffectList();
-    public string m_statusEffect = "";
 
     private Character m_owner;
     private Vector3 m_vel;
@@ -249,8 +220,6 @@ public class Projectile : MonoBehaviour, IProjectile
     }
 
     public string GetTooltipString(int itemQuality) => "";
-
-    public Character GetOwner() => m_owner;
 
     public Vector3 GetVelocity() => m_vel;
 
@@ -322,11 +291,11 @@ public class Aoe : MonoBehaviour, IProjectile
     public float m_radius = 4f;
     public float m_ttl = 4f;
     public bool m_hitOwner;
-    public bool m_hitSame;
+
     public bool m_hitFriendly = true;
     public bool m_hitEnemy = true;
     public bool m_hitCharacters = true;
-    public bool m_hitProps = true;
+
     public string m_statusEffect = "";
     public string m_statusEffectIfBoss = "";
     public string m_statusEffectIfPlayer = "";
@@ -409,7 +378,7 @@ public class TerrainOp : MonoBehaviour
 public class SpawnAbility : MonoBehaviour, IProjectile
 {
     public GameObject[] m_spawnPrefab = new GameObject[0];
-    public bool m_spawnOnAwake;
+
     public bool m_tamed;
     public float m_spawnRadius = 3f;
     public int m_minToSpawn = 1;

@@ -13,12 +13,6 @@ public class EffectList
         public bool m_enabled = true;
         public int m_variant = -1;
         public bool m_attach;
-        public bool m_follow;
-        public bool m_inheritParentRotation;
-        public bool m_inheritParentScale;
-        public bool m_randomRotation;
-        public bool m_scale;
-        public string m_childTransform = "";
     }
 
     public EffectData[] m_effectPrefabs = new EffectData[0];
@@ -48,27 +42,14 @@ public class EffectList
 
 public class StatusEffect : ScriptableObject
 {
-    public enum StatusAttribute
-    {
-        None = 0, ColdResistance = 1, DoubleImpactDamage = 2, SailingPower = 4,
-    }
-
     public string m_name = "";
-    public string m_category = "";
+
     public Sprite m_icon;
-    public bool m_flashIcon;
-    public bool m_cooldownIcon;
+
     public string m_tooltip = "";
-    public StatusAttribute m_attributes;
-    public string m_startMessage = "";
-    public string m_stopMessage = "";
-    public string m_repeatMessage = "";
-    public float m_repeatInterval;
+
     public float m_ttl;
     public EffectList m_startEffects = new EffectList();
-    public EffectList m_stopEffects = new EffectList();
-    public float m_cooldown;
-    public string m_activationAnimation = "gpower";
 
     [NonSerialized] public float m_time;
     [NonSerialized] public Character m_character;
@@ -116,10 +97,6 @@ public class StatusEffect : ScriptableObject
 
     public virtual void ResetTime() => m_time = 0f;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
-    public float GetDuration() => m_time;
-
     public virtual void ModifyHealthRegen(ref float regenMultiplier) { }
 
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
@@ -129,14 +106,7 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
-    public float m_healthOverTime;
-    public float m_healthOverTimeDuration;
-    public float m_healthOverTimeInterval = 5f;
     public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
-    public float m_speedModifier;
-    public float m_addMaxCarryWeight;
-    public HitData.DamageModifiers m_mods;
 
     public override void ModifyHealthRegen(ref float regenMultiplier) => regenMultiplier *= m_healthRegenMultiplier;
 }
@@ -144,9 +114,7 @@ public class SE_Stats : StatusEffect
 public class SE_Shield : StatusEffect
 {
     public float m_absorbDamage = 100f;
-    public float m_absorbDamageWorldLevel = 100f;
-    public float m_levelUpSkillFactor = 1f;
-    public float m_ttlPerItemLevel;
+
     public float m_absorbDamagePerSkillLevel;
 
     [NonSerialized] public float m_totalAbsorbDamage;
@@ -174,18 +142,6 @@ public class SE_Shield : StatusEffect
 
 public class SE_Rested : SE_Stats
 {
-    public float m_baseTTL = 300f;
-    public float m_TTLPerComfortLevel = 60f;
-}
-
-public class SE_Burning : StatusEffect
-{
-    public float m_damageInterval = 1f;
-}
-
-public class SE_Poison : StatusEffect
-{
-    public float m_damageInterval = 1f;
 }
 
 public class SE_Demister : StatusEffect
@@ -243,30 +199,13 @@ public class SEMan
         return true;
     }
 
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
-
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
-
-    public bool HaveStatusEffect(string name) => HaveStatusEffect(name.GetStableHashCode());
 
     public StatusEffect GetStatusEffect(int nameHash)
     {
         foreach (StatusEffect se in m_statusEffects)
             if (se.NameHash() == nameHash) return se;
         return null;
-    }
-
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
-
-    public void RemoveAllStatusEffects(bool quiet = false)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.Stop();
-        m_statusEffects.Clear();
-    }
-
-    public void ModifyHealthRegen(ref float regenMultiplier)
-    {
-        foreach (StatusEffect se in m_statusEffects) se.ModifyHealthRegen(ref regenMultiplier);
     }
 
     public void OnDamaged(HitData hit, Character attacker)

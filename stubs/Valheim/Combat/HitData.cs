@@ -43,10 +43,6 @@ public class HitData
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
-
         public void Modify(float multiplier)
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;
@@ -63,8 +59,6 @@ public class HitData
             m_lightning += other.m_lightning * multiplier; m_poison += other.m_poison * multiplier;
             m_spirit += other.m_spirit * multiplier;
         }
-
-        public bool HaveDamage() => GetTotalDamage() + m_chop + m_pickaxe > 0f;
     }
 
     public struct DamageModifiers
@@ -102,13 +96,12 @@ public class HitData
     }
 
     public DamageTypes m_damage;
-    public bool m_dodgeable;
-    public bool m_blockable;
+
     public bool m_ranged;
-    public bool m_ignorePVP;
+
     public short m_toolTier;
     public float m_pushForce;
-    public float m_backstabBonus = 1f;
+
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
@@ -116,12 +109,10 @@ public class HitData
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
+
     public short m_itemLevel;
-    public short m_itemWorldLevel;
-    public float m_healthReturn;
+
     public HitType m_hitType;
-    public Collider m_hitCollider;
 
     private Character m_attackerCharacter;
 
@@ -143,8 +134,6 @@ public class HitData
         m_attackerCharacter = attacker;
         m_attacker = attacker != null ? attacker.GetZDOID() : ZDOID.None;
     }
-
-    public bool HaveAttacker() => GetAttacker() != null;
 
     /// <summary>The attacker: the remembered character, else the live character with that ZDOID.</summary>
     public Character GetAttacker()

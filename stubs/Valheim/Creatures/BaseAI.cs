@@ -7,44 +7,19 @@ using UnityEngine;
 
 public class BaseAI : MonoBehaviour
 {
-    public enum AggravatedReason { Damage, Building, Theif }
-
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
     private static readonly int s_alertKey = "alert".GetStableHashCode();
     private static readonly int s_huntPlayerKey = "huntplayer".GetStableHashCode();
     private static readonly int s_aggravatedKey = "aggravated".GetStableHashCode();
 
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
-    public float m_hearRange = 9999f;
-    public bool m_mistVision;
+
     public EffectList m_alertedEffects = new EffectList();
-    public EffectList m_idleSound = new EffectList();
-    public float m_idleSoundInterval = 5f;
-    public float m_idleSoundChance = 0.5f;
+
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
-    public float m_moveMinAngle = 10f;
-    public bool m_smoothMovement = true;
-    public bool m_serpentMovement;
-    public float m_jumpInterval;
-    public bool m_randomCircleInterval;
+
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
-    public bool m_randomFly;
-    public bool m_avoidFire;
-    public bool m_afraidOfFire;
-    public bool m_avoidWater = true;
-    public bool m_avoidLava = true;
-    public bool m_aggravatable;
-    public bool m_passiveAggresive;
-    public string m_spawnMessage = "";
-    public string m_deathMessage = "";
-    public string m_alertedMessage = "";
-    public float m_fleeRange = 25f;
-    public float m_fleeAngle = 45f;
-    public float m_fleeInterval = 2f;
-
-    public Action<AggravatedReason> m_onBecameAggravated;
 
     protected ZNetView m_nview;
     protected Character m_character;
@@ -60,10 +35,6 @@ public class BaseAI : MonoBehaviour
     protected Vector3 m_spawnPoint;
     protected float m_lastMoveToTime;
     protected bool m_huntPlayer;
-
-    public static List<BaseAI> Instances => s_instances;
-
-    public static List<BaseAI> BaseAIInstances => s_instances;
 
     protected virtual void Awake()
     {
@@ -109,8 +80,6 @@ public class BaseAI : MonoBehaviour
         SetAlerted(true);
     }
 
-    public float GetTimeSinceHurt() => m_timeSinceHurt;
-
     // ---------- movement ----------
 
     /// <summary>Walks to the point in a straight line; true once closer than dist.</summary>
@@ -143,11 +112,6 @@ public class BaseAI : MonoBehaviour
         MoveTowards(dir.normalized, run);
         return false;
     }
-
-    /// <summary>The same MoveTo, callable from outside (host, tests).</summary>
-    public bool MoveToPoint(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
-
-    protected bool MoveAndAvoid(float dt, Vector3 point, float dist, bool run) => MoveTo(dt, point, dist, run);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MoveTowards(Vector3 dir, bool run)
@@ -184,15 +148,6 @@ public class BaseAI : MonoBehaviour
         m_character.SetMoveDir(Vector3.zero);
         m_character.SetRun(false);
     }
-
-    public bool FindPath(Vector3 target)
-    {
-        m_path.Clear();
-        m_path.Add(target);
-        return true;
-    }
-
-    public bool HavePath(Vector3 target) => true;
 
     /// <summary>Follows an object: comes within 3 m, runs when farther than 10 m.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -281,15 +236,6 @@ public class BaseAI : MonoBehaviour
 
     public bool IsAggravated() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(s_aggravatedKey, false);
 
-    public void SetAggravated(bool aggro, AggravatedReason reason)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        m_nview.GetZDO().Set(s_aggravatedKey, aggro);
-        if (aggro) m_onBecameAggravated?.Invoke(reason);
-    }
-
-    public bool IsAggravatable() => m_aggravatable;
-
     // ---------- enemies ----------
 
     /// <summary>The nearest enemy within view range.</summary>
@@ -309,32 +255,11 @@ public class BaseAI : MonoBehaviour
         return best;
     }
 
-    public bool CanSenseTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
-
-    public bool CanSeeTarget(Character target) => CanSenseTarget(target);
-
     public static bool HaveEnemyInRange(Character me, Vector3 point, float range)
     {
         foreach (Character other in Character.GetAllCharacters())
             if (other != me && !other.IsDead() && IsEnemy(me, other) && Vector3.Distance(other.transform.position, point) < range) return true;
         return false;
-    }
-
-    public static Character FindClosestEnemy(Character me, Vector3 point, float maxDistance)
-    {
-        Character best = null;
-        float bestDistance = maxDistance;
-        foreach (Character other in Character.GetAllCharacters())
-        {
-            if (other == me || other.IsDead() || !IsEnemy(me, other)) continue;
-            float distance = Vector3.Distance(other.transform.position, point);
-            if (distance < bestDistance)
-            {
-                best = other;
-                bestDistance = distance;
-            }
-        }
-        return best;
     }
 
     /// <summary>Whether two characters are enemies: by faction, taming and aggravation.</summary>
@@ -373,57 +298,26 @@ public class BaseAI : MonoBehaviour
 
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
 
-    public Character GetCharacter() => m_character;
-
     public virtual Character GetTargetCreature() => null;
 }
 
 /// <summary>A static target for the AI.</summary>
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget = true;
-    public bool m_randomTarget = true;
-
     public Vector3 GetCenter() => transform.position;
-
-    public bool IsValid() => this != null;
 }
 
 /// <summary>Monster AI: creature or static target, following, attacking, fleeing at low health.</summary>
 public class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
-    public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public float m_fleeUnreachableSinceAttacking = 30f;
-    public float m_fleeUnreachableSinceHurt = 20f;
-    public bool m_fleeIfNotAlerted;
+
     public float m_fleeIfLowHealth;
     public float m_fleeTimeSinceHurt = 20f;
-    public bool m_fleeInLava = true;
-    public bool m_circulateWhileCharging;
-    public bool m_circulateWhileChargingFlying;
-    public bool m_enableHuntPlayer;
-    public bool m_attackPlayerObjects = true;
-    public int m_privateAreaTriggerTreshold = 4;
-    public float m_interceptTimeMax;
-    public float m_interceptTimeMin;
-    public float m_maxChaseDistance;
-    public float m_minAttackInterval;
-    public float m_circleTargetInterval;
-    public float m_circleTargetDuration = 5f;
-    public float m_circleTargetDistance = 10f;
+
     public bool m_sleeping;
-    public float m_wakeupRange = 5f;
-    public bool m_noiseWakeup;
-    public float m_maxNoiseWakeupRange = 50f;
-    public EffectList m_wakeupEffects = new EffectList();
-    public float m_wakeUpDelayMin;
-    public float m_wakeUpDelayMax;
-    public bool m_avoidLand;
+
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
-    public float m_consumeSearchInterval = 10f;
 
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
@@ -433,8 +327,6 @@ public class MonsterAI : BaseAI
     private GameObject m_follow;
     private float m_updateTargetTimer;
     private float m_timeSinceAttacking;
-    private bool m_despawnInDay;
-    private bool m_eventCreature;
 
     protected override void Awake()
     {
@@ -526,29 +418,9 @@ public class MonsterAI : BaseAI
 
     public override Character GetTargetCreature() => m_targetCreature;
 
-    public StaticTarget GetStaticTarget() => m_targetStatic;
-
-    public void SetTarget(Character target) => m_targetCreature = target;
-
-    public void ClearTargets()
-    {
-        m_targetCreature = null;
-        m_targetStatic = null;
-    }
-
     public void SetFollowTarget(GameObject go) => m_follow = go;
 
     public GameObject GetFollowTarget() => m_follow;
-
-    public bool IsSleeping() => m_sleeping;
-
-    public void Wakeup() => m_sleeping = false;
-
-    public bool IsEventCreature() => m_eventCreature;
-
-    public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
-
-    public bool DespawnInDay() => m_despawnInDay;
 }
 
 /// <summary>Animal AI: wanders, flees after being hit.</summary>

@@ -12,56 +12,39 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy,
     }
 
-    public enum GroundTiltType { None, Pitch, Full, PitchRaycast, FullRaycast, Flying }
-
     private static readonly List<Character> s_characters = new List<Character>();
-    private static readonly int s_deadKey = "dead".GetStableHashCode();
 
     public string m_name = "";
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
-    public bool m_dontHideBossHud;
-    public string m_bossEvent = "";
-    public string m_defeatSetGlobalKey = "";
-    public bool m_aiSkipTarget;
+
     public bool m_aiCannotTargetOthers;
     public float m_crouchSpeed = 2f;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
-    public float m_turnSpeed = 300f;
+
     public float m_runSpeed = 20f;
-    public float m_runTurnSpeed = 300f;
+
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
-    public float m_flyTurnSpeed = 12f;
-    public float m_acceleration = 1f;
-    public float m_jumpForce = 10f;
-    public float m_swimDepth = 2f;
+
     public float m_swimSpeed = 2f;
-    public float m_swimTurnSpeed = 100f;
+
     public bool m_flying;
-    public bool m_canSwim = true;
-    public bool m_tolerateWater = true;
-    public bool m_tolerateFire;
-    public bool m_tolerateSmoke = true;
-    public bool m_tolerateTar;
-    public bool m_staggerWhenBlocked = true;
-    public float m_staggerDamageFactor;
+
     public float m_health = 10f;
     public HitData.DamageModifiers m_damageModifiers;
     public Transform m_eye;
     public EffectList m_hitEffects = new EffectList();
-    public EffectList m_critHitEffects = new EffectList();
-    public EffectList m_backstabHitEffects = new EffectList();
+
     public EffectList m_deathEffects = new EffectList();
-    public EffectList m_waterEffects = new EffectList();
+
     public EffectList m_jumpEffects = new EffectList();
 
     public Action<float, Character> m_onDamaged;
     public Action m_onDeath;
     public Action<int> m_onLevelSet;
-    public Action<Vector3> m_onLand;
 
     protected ZNetView m_nview;
     protected Rigidbody m_body;
@@ -80,7 +63,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_dead;
     protected bool m_blocking;
     protected float m_staggerTimer;
-    protected float m_standUpTimer;
+
     protected Rigidbody m_lastGroundBody;
     protected Vector3 m_currentVel = Vector3.zero;
     protected float m_lastGroundTouch;
@@ -118,19 +101,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
-
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character character in s_characters)
-            if (Vector3.Distance(character.transform.position, point) < radius) characters.Add(character);
-    }
-
-    public static bool IsCharacterInRange(Vector3 point, float range)
-    {
-        foreach (Character character in s_characters)
-            if (Vector3.Distance(character.transform.position, point) < range) return true;
-        return false;
-    }
 
     // ---------- frame ----------
 
@@ -183,8 +153,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     // ---------- network ----------
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
     // ---------- health ----------
 
@@ -240,8 +208,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual bool IsDead() => m_dead;
 
     public bool IsStaggering() => m_staggerTimer > 0f;
-
-    public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
 
     // ---------- damage ----------
 
@@ -310,14 +276,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public void SetRun(bool run) => m_run = run;
 
-    public void SetWalk(bool walk) => m_walk = walk;
-
-    public bool GetWalk() => m_walk;
-
-    public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.01f;
-
-    public bool IsWalking() => !m_run && m_moveDir.sqrMagnitude > 0.01f;
-
     public void SetLookDir(Vector3 dir, float transitionTime = 0f)
     {
         if (dir.sqrMagnitude > 0.001f) m_lookDir = dir.normalized;
@@ -353,8 +311,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool InWater() => false;
 
     public bool InLava() => false;
-
-    public bool InTar() => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsCrouching() => false;
@@ -455,8 +411,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public GameObject GetVisual() => m_visual;
 
-    public ZSyncAnimation GetZAnim() => m_zanim;
-
     public virtual Inventory GetInventory() => null;
 
     public virtual float GetBodyArmor() => 0f;
@@ -490,5 +444,4 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 /// <summary>A weak spot on a creature's body with its own resistances.</summary>
 public class WeakSpot : MonoBehaviour
 {
-    public HitData.DamageModifiers m_damageModifiers;
 }

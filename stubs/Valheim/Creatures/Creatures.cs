@@ -25,11 +25,6 @@ public class Skills : MonoBehaviour
         if (skill == SkillType.None) return;
         m_levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + 0.1f * factor);
     }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        if (Enum.TryParse(name, true, out SkillType skill)) m_levels[skill] = Mathf.Clamp(GetSkillLevel(skill) + value, 0f, 100f);
-    }
 }
 
 /// <summary>Tameable animal: name, feeding, petting effect.</summary>
@@ -38,15 +33,13 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
     private static readonly int s_tameLastFeedingKey = "TameLastFeeding".GetStableHashCode();
 
     public float m_fedDuration = 30f;
-    public float m_tamingTime = 1800f;
+
     public bool m_startsTamed;
     public EffectList m_tamedEffect = new EffectList();
-    public EffectList m_sootheEffect = new EffectList();
+
     public EffectList m_petEffect = new EffectList();
     public bool m_commandable;
-    public float m_unsummonDistance;
-    public ItemDrop m_saddleItem;
-    public bool m_dropSaddleOnDeath = true;
+
     public List<string> m_randomStartingName = new List<string>();
 
     private ZNetView m_nview;
@@ -66,13 +59,6 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
         if (m_nview == null || !m_nview.IsValid()) return false;
         long last = m_nview.GetZDO().GetLong(s_tameLastFeedingKey, 0L);
         return ZNet.instance == null || (ZNet.instance.GetTime() - new DateTime(last)).TotalSeconds > m_fedDuration;
-    }
-
-    public void OnConsumedItem(ItemDrop item)
-    {
-        if (m_nview == null || !m_nview.IsValid() || ZNet.instance == null) return;
-        m_nview.GetZDO().Set(s_tameLastFeedingKey, ZNet.instance.GetTime().Ticks);
-        m_sootheEffect.Create(transform.position, transform.rotation);
     }
 
     public void Tame()
@@ -111,43 +97,9 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
     }
 }
 
-/// <summary>Procreation of tamed animals (no offspring appears by itself here).</summary>
-public class Procreation : MonoBehaviour
-{
-    public float m_updateInterval = 10f;
-    public float m_totalCheckRange = 10f;
-    public int m_maxCreatures = 4;
-    public float m_partnerCheckRange = 3f;
-    public float m_pregnancyChance = 0.5f;
-    public float m_pregnancyDuration = 10f;
-    public int m_requiredLovePoints = 4;
-    public GameObject m_offspring;
-    public int m_minOffspringLevel;
-    public float m_spawnOffset = 2f;
-    public EffectList m_birthEffects = new EffectList();
-    public EffectList m_loveEffects = new EffectList();
-
-    public bool IsPregnant() => false;
-}
-
 /// <summary>A young creature that grows up over time.</summary>
 public class Growup : MonoBehaviour
 {
-    public float m_growTime = 60f;
-    public bool m_inheritTame = true;
-    public GameObject m_grownPrefab;
-}
-
-/// <summary>An egg a creature hatches from.</summary>
-public class EggGrow : MonoBehaviour
-{
-    public float m_growTime = 60f;
-    public GameObject m_grownPrefab;
-    public bool m_tamed;
-    public float m_updateInterval = 5f;
-    public bool m_requireNearbyFire = true;
-    public bool m_requireUnderRoof = true;
-    public float m_requireCoverPercentige = 0.7f;
 }
 
 /// <summary>What a creature drops when it dies.</summary>
@@ -160,17 +112,14 @@ public class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
+
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
     public List<Drop> m_drops = new List<Drop>();
 
     private bool m_dropsEnabled = true;
-
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     /// <summary>Scatters the drops around the place of death.</summary>
     public void OnDeath()
@@ -197,10 +146,6 @@ public class CharacterDrop : MonoBehaviour
 public class Fish : MonoBehaviour
 {
     public string m_name = "Fish";
-    public float m_swimRange = 20f;
-    public float m_speed = 10f;
-    public ItemDrop m_pickupItem;
-    public int m_pickupItemStackSize = 1;
 }
 
 /// <summary>Navigation: a path is a straight line between points; navmesh tiles exist only as records with a build time.</summary>
@@ -216,10 +161,6 @@ public class Pathfinding : MonoBehaviour
     {
         public AgentType m_type;
         public UnityEngine.AI.NavMeshBuildSettings m_build;
-        public bool m_canWalk = true;
-        public bool m_avoidWater;
-        public bool m_canSwim = true;
-        public float m_swimDepth;
     }
 
     private class NavMeshTile
@@ -233,11 +174,8 @@ public class Pathfinding : MonoBehaviour
     public static Pathfinding instance;
 
     public float m_tileSize = 32f;
-    public float m_defaultCost = 1f;
-    public float m_waterCost = 4f;
-    public float m_linkCost = 10f;
+
     public float m_tileTimeout = 30f;
-    public float m_updateInterval = 0.05f;
 
     private readonly Dictionary<Vector3Int, NavMeshTile> m_tiles = new Dictionary<Vector3Int, NavMeshTile>();
     private readonly Dictionary<AgentType, AgentSettings> m_agentSettings = new Dictionary<AgentType, AgentSettings>();
@@ -316,10 +254,4 @@ public class Pathfinding : MonoBehaviour
     }
 
     public bool HavePath(Vector3 from, Vector3 to, AgentType agentType) => true;
-
-    public bool FindValidPoint(out Vector3 point, Vector3 center, float range, AgentType agentType)
-    {
-        point = center;
-        return true;
-    }
 }

@@ -15,8 +15,6 @@ public class Humanoid : Character
 
     private static readonly int s_defaultGivenKey = "vanilla_default_items_given".GetStableHashCode();
 
-    public float m_equipStaminaDrain = 10f;
-    public float m_blockStaminaDrain = 25f;
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
     public GameObject[] m_randomArmor = new GameObject[0];
@@ -29,7 +27,6 @@ public class Humanoid : Character
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_consumeItemEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
-    public EffectList m_perfectBlockEffect = new EffectList();
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     protected VisEquipment m_visEquipment;
@@ -223,29 +220,6 @@ public class Humanoid : Character
         m_hiddenRightItem = null;
     }
 
-    public void HideHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        if (m_leftItem == null && m_rightItem == null) return;
-        if (!onlyRightHand)
-        {
-            m_hiddenLeftItem = m_leftItem;
-            m_leftItem = null;
-        }
-        m_hiddenRightItem = m_rightItem;
-        m_rightItem = null;
-        SetupEquipment();
-    }
-
-    public void ShowHandItems(bool onlyRightHand = false, bool animation = true)
-    {
-        ItemDrop.ItemData left = m_hiddenLeftItem;
-        ItemDrop.ItemData right = m_hiddenRightItem;
-        m_hiddenLeftItem = null;
-        m_hiddenRightItem = null;
-        if (left != null && !onlyRightHand) EquipItem(left, false);
-        if (right != null) EquipItem(right, false);
-    }
-
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
     protected ItemDrop.ItemData GetCurrentBlocker()
@@ -253,10 +227,6 @@ public class Humanoid : Character
         if (m_leftItem != null && m_leftItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) return m_leftItem;
         return GetCurrentWeapon();
     }
-
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
     public override ItemDrop.ItemData GetCurrentWeapon()
     {
@@ -267,13 +237,6 @@ public class Humanoid : Character
     }
 
     public override bool IsTeleportable() => m_inventory.IsTeleportable();
-
-    public float GetEquipmentWeight()
-    {
-        float weight = 0f;
-        foreach (ItemDrop.ItemData item in GetEquipedItems()) weight += item.m_shared.m_weight;
-        return weight;
-    }
 
     /// <summary>Picks the best weapon in the inventory (highest damage).</summary>
     public ItemDrop.ItemData EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
@@ -318,8 +281,6 @@ public class Humanoid : Character
 
     public override bool InAttack() => m_currentAttack != null;
 
-    public Attack GetCurrentAttack() => m_currentAttack;
-
     /// <summary>Starts an attack with the current weapon; the hit itself lands in later frames.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool StartAttack(Character target, bool secondaryAttack)
@@ -343,10 +304,6 @@ public class Humanoid : Character
         m_lastCombatTimer = 0f;
         return true;
     }
-
-    public void AbortAttack() => m_currentAttack = null;
-
-    public float GetTimeSinceLastAttack() => m_lastCombatTimer;
 
     // ---------- items ----------
 

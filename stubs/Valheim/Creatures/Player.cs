@@ -16,12 +16,8 @@ public class Player : Humanoid
     private static readonly List<Player> s_players = new List<Player>();
     private static readonly int s_playerNameKey = "playerName".GetStableHashCode();
 
-    public float m_maxPlaceDistance = 5f;
-    public float m_maxInteractDistance = 5f;
-    public float m_baseHP = 25f;
-    public float m_autoPickupRange = 2f;
     public float m_maxCarryWeight = 300f;
-    public EffectList m_placeEffect = new EffectList();
+
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
     private GameObject m_placementGhost;
@@ -29,7 +25,7 @@ public class Player : Humanoid
     private PieceTable m_buildPieces;
     private readonly HashSet<string> m_knownRecipes = new HashSet<string>();
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
-    private readonly HashSet<string> m_knownStations = new HashSet<string>();
+
     private readonly HashSet<string> m_shownTutorials = new HashSet<string>();
     private readonly HashSet<string> m_uniques = new HashSet<string>();
     private bool m_noPlacementCost;
@@ -112,23 +108,10 @@ public class Player : Humanoid
         return closest;
     }
 
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
-    {
-        foreach (Player player in s_players)
-            if (Vector3.Distance(player.transform.position, point) < range) players.Add(player);
-    }
-
     public static bool IsPlayerInRange(Vector3 point, float range)
     {
         foreach (Player player in s_players)
             if (Vector3.Distance(player.transform.position, point) < range) return true;
-        return false;
-    }
-
-    public static bool IsPlayerInRange(Vector3 point, float range, long playerID)
-    {
-        foreach (Player player in s_players)
-            if (player.GetPlayerID() == playerID && Vector3.Distance(player.transform.position, point) < range) return true;
         return false;
     }
 
@@ -147,8 +130,6 @@ public class Player : Humanoid
     public bool HaveSeenTutorial(string name) => m_shownTutorials.Contains(name);
 
     public bool HaveUniqueKey(string name) => m_uniques.Contains(name);
-
-    public void AddUniqueKey(string name) => m_uniques.Add(name);
 
     // ---------- controls ----------
 
@@ -192,8 +173,6 @@ public class Player : Humanoid
 
     public override bool InEmote() => m_emoteState.Length > 0;
 
-    public string GetEmote() => m_emoteState;
-
     public override bool IsTeleporting() => m_teleporting;
 
     public bool IsSleeping() => m_attached && m_attachPoint != null && m_attachPoint.GetComponentInParent<Bed>() != null;
@@ -206,8 +185,6 @@ public class Player : Humanoid
         transform.rotation = rot;
         return true;
     }
-
-    public Skills GetSkills() => m_skills;
 
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillFactor(skill) : 0f;
 
@@ -244,10 +221,6 @@ public class Player : Humanoid
     }
 
     public bool PlacementCostDisabled => m_noPlacementCost;
-
-    public bool NoCostCheat() => m_noPlacementCost;
-
-    public void SetNoPlacementCost(bool value) => m_noPlacementCost = value;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupPlacementGhost()
@@ -370,11 +343,5 @@ public class Player : Humanoid
 
     public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
 
-    public void AddKnownPiece(Piece piece) => m_knownRecipes.Add(piece.m_name);
-
     public bool IsKnownMaterial(string name) => m_knownMaterial.Contains(name);
-
-    public void AddKnownItem(ItemDrop.ItemData item) => m_knownMaterial.Add(item.m_shared.m_name);
-
-    public bool KnowStationLevel(string name, int level) => m_knownStations.Contains(name);
 }

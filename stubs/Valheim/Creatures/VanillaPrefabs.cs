@@ -796,32 +796,13 @@ public class PlayerController : MonoBehaviour
 {
     private static float s_takeInputDelay;
 
-    public float m_minDodgeTime = 0.2f;
-
     /// <summary>Player input is ignored for delay more seconds (after a menu closes).</summary>
     public static void SetTakeInputDelay(float delay) => s_takeInputDelay = Time.time + delay;
-
-    public static bool TakeInput() => Time.time >= s_takeInputDelay;
 }
 
 /// <summary>A player's grave with their items.</summary>
 public class TombStone : MonoBehaviour
 {
-    public string m_text = "$piece_tombstone";
-    public float m_spawnUpVel = 5f;
-
-    public string GetOwnerName()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        return view != null && view.IsValid() ? view.GetZDO().GetString(ZDOVars.s_ownerName, "") : "";
-    }
-
-    public long GetOwner()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        return view != null && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_owner, 0L) : 0L;
-    }
-
     public void Setup(string ownerName, long ownerUID)
     {
         ZNetView view = GetComponent<ZNetView>();

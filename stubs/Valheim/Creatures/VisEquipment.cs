@@ -21,15 +21,9 @@ public class VisEquipment : MonoBehaviour
     public Transform m_leftHand;
     public Transform m_rightHand;
     public Transform m_helmet;
-    public Transform m_backShield;
-    public Transform m_backMelee;
-    public Transform m_backTwohandedMelee;
-    public Transform m_backBow;
-    public Transform m_backTool;
-    public Transform m_backAtgeir;
+
     public GameObject[] m_models = new GameObject[0];
     public bool m_isPlayer;
-    public bool m_useAllTrails;
 
     private ZNetView m_nview;
     private int m_leftItem;
@@ -217,49 +211,14 @@ public class VisEquipment : MonoBehaviour
     }
 
     public int GetModelIndex() => Valid() ? m_nview.GetZDO().GetInt(ZDOVars.s_modelIndex, m_modelIndex) : m_modelIndex;
-
-    public int GetHelmetItem() => m_helmetItem;
-
-    public int GetChestItem() => m_chestItem;
-
-    public int GetLegItem() => m_legItem;
-
-    public int GetHairItem() => m_hairItem;
-
-    public int GetBeardItem() => m_beardItem;
-
-    public Vector3 GetSkinColor() => m_skinColor;
-
-    public Vector3 GetHairColor() => m_hairColor;
 }
 
 /// <summary>Character animation events (no animation here).</summary>
 public class CharacterAnimEvent : MonoBehaviour
 {
-    public bool m_footIK;
-    public bool m_headRotation = true;
-    public Transform m_head;
-    public Transform m_eyes;
-    public Transform m_leftFoot;
-    public Transform m_rightFoot;
 }
 
 /// <summary>Footstep sounds and marks (silent here).</summary>
 public class FootStep : MonoBehaviour
 {
-    public float m_footstepCullDistance = 20f;
-    public Transform[] m_feet = new Transform[0];
-}
-
-/// <summary>The body after death: goes away after m_ttl seconds.</summary>
-public class Ragdoll : MonoBehaviour
-{
-    public float m_ttl = 8f;
-    public EffectList m_removeEffect = new EffectList();
-
-    private void Update()
-    {
-        m_ttl -= Time.deltaTime;
-        if (m_ttl <= 0f) Destroy(gameObject);
-    }
 }

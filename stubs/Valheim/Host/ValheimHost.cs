@@ -60,10 +60,4 @@ public static class ValheimHost
         Console.instance.TryRunCommand(line);
         FrameLoop.Step(10);
     }
-
-    /// <summary>Ends the world session, as quitting the game does (Game.Shutdown, which saves the world).</summary>
-    public static void StopWorld()
-    {
-        Game.instance.Shutdown();
-    }
 }

@@ -15,12 +15,11 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public bool m_checkGuardStone;
     public bool m_autoDestroyEmpty;
     public DropTable m_defaultItems = new DropTable();
-    public GameObject m_open;
-    public GameObject m_closed;
+
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
     public ZNetView m_rootObjectOverride;
-    public Vagon m_wagon;
+
     public GameObject m_destroyedLootPrefab;
 
     private static readonly int s_addedDefaultItemsKey = "addedDefaultItems".GetStableHashCode();
@@ -62,8 +61,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
 
-    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
-
     public bool IsInUse() => m_inUse || (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1);
 
     public void SetInUse(bool inUse)
@@ -73,8 +70,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         (inUse ? m_openEffects : m_closeEffects).Create(transform.position, transform.rotation);
     }
-
-    public long GetCreator() => m_piece != null ? m_piece.GetCreator() : 0L;
 
     public bool CheckAccess(long playerID)
     {
@@ -132,13 +127,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public void DropAllItems()
-    {
-        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
-            ItemDrop.DropItem(item, 0, transform.position + Vector3.up * 0.5f + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
-        m_inventory.RemoveAll();
-    }
-
     // ---------- opening ----------
 
     private void RPC_RequestOpen(long uid, long playerID)
@@ -189,7 +177,6 @@ public class DropTable
         public int m_stackMin;
         public int m_stackMax;
         public float m_weight;
-        public bool m_dontScale;
     }
 
     public List<DropData> m_drops = new List<DropData>();

@@ -28,40 +28,9 @@ public class Inventory
 
     public string GetName() => m_name;
 
-    public Sprite GetBkg() => m_bkg;
-
-    public int GetWidth() => m_width;
-
-    public int GetHeight() => m_height;
-
-    public void SetSize(int w, int h)
-    {
-        m_width = w;
-        m_height = h;
-    }
-
     // ---------- reading ----------
 
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
-
-    public void GetAllItems(string name, List<ItemDrop.ItemData> items)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_name == name) items.Add(item);
-    }
-
-    public void GetAllItems(ItemDrop.ItemData.ItemType type, List<ItemDrop.ItemData> items)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_itemType == type) items.Add(item);
-    }
-
-    public List<ItemDrop.ItemData> GetAllItemsSortedByName()
-    {
-        List<ItemDrop.ItemData> items = new List<ItemDrop.ItemData>(m_inventory);
-        items.Sort((a, b) => string.CompareOrdinal(a.m_shared.m_name, b.m_shared.m_name));
-        return items;
-    }
 
     public List<ItemDrop.ItemData> GetEquippedItems()
     {
@@ -73,18 +42,7 @@ public class Inventory
 
     public int NrOfItems() => m_inventory.Count;
 
-    public int NrOfItemsIncludingStacks()
-    {
-        int count = 0;
-        foreach (ItemDrop.ItemData item in m_inventory) count += item.m_stack;
-        return count;
-    }
-
-    public float SlotsUsedPercentage() => m_width * m_height > 0 ? 100f * m_inventory.Count / (m_width * m_height) : 0f;
-
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
-
-    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
@@ -92,15 +50,6 @@ public class Inventory
     {
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_shared.m_name == name) return true;
-        return false;
-    }
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => ContainsItemByName(name);
-
-    public bool HaveItem(ItemDrop.ItemData.ItemType type, bool matchWorldLevel = true)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-            if (item.m_shared.m_itemType == type) return true;
         return false;
     }
 
@@ -122,8 +71,6 @@ public class Inventory
         }
         return null;
     }
-
-    public ItemDrop.ItemData GetItem(int index) => index >= 0 && index < m_inventory.Count ? m_inventory[index] : null;
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
     {
@@ -347,12 +294,6 @@ public class Inventory
     public void RemoveAll()
     {
         m_inventory.Clear();
-        Changed();
-    }
-
-    public void RemoveUnequipped()
-    {
-        m_inventory.RemoveAll(item => !item.m_equipped);
         Changed();
     }
 

@@ -16,56 +16,32 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             AmmoNonEquipable = 23, Trinket = 24,
         }
 
-        public enum AnimationState
-        {
-            Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow,
-            Knives, Staves, Greatsword, MagicItem, DualAxes, Feaster, Scythe,
-        }
-
         public enum AiTarget { Enemy, FriendHurt, Friend }
-
-        public enum HelmetHairType { Default, Hidden, HiddenHat, HiddenHood, HiddenNeck, HiddenScarf }
-
-        public enum AccessoryType { Hair, Beard }
 
         [Serializable]
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
+
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
+
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
+
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
+
             public float m_weight = 1f;
             public float m_scaleWeightByQuality;
             public int m_value;
             public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
+
             public int m_variants;
-            public Vector2Int m_trophyPos = Vector2Int.zero;
+
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
+
             public StatusEffect m_equipStatusEffect;
-            public float m_eitrRegenModifier;
-            public float m_movementModifier;
-            public float m_homeItemsStaminaModifier;
-            public float m_heatResistanceModifier;
-            public float m_jumpStaminaModifier;
-            public float m_attackStaminaModifier;
-            public float m_blockStaminaModifier;
-            public float m_dodgeStaminaModifier;
-            public float m_swimStaminaModifier;
-            public float m_sneakStaminaModifier;
-            public float m_runStaminaModifier;
+
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -73,66 +49,31 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_foodRegen;
             public float m_armor;
             public float m_armorPerLevel = 1f;
-            public List<HitData.DamageModifier> m_damageModifiers = new List<HitData.DamageModifier>();
+
             public float m_blockPower = 10f;
-            public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
-            public AnimationState m_animationState = AnimationState.OneHanded;
+
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public int m_toolTier;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public float m_attackForce = 30f;
-            public float m_backstabBonus = 4f;
-            public bool m_dodgeable;
-            public bool m_blockable;
-            public bool m_tameOnly;
-            public bool m_alwaysRotate;
-            public StatusEffect m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
-            public GameObject m_spawnOnHit;
-            public GameObject m_spawnOnHitTerrain;
-            public bool m_projectileToolTier;
+
             public bool m_useDurability;
-            public bool m_destroyBroken = true;
+
             public bool m_canBeReparied = true;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
+
             public float m_aiAttackRange = 2f;
             public float m_aiAttackRangeMin;
             public float m_aiAttackInterval = 2f;
             public float m_aiAttackMaxAngle = 5f;
-            public bool m_aiInvertAngleCheck;
-            public bool m_aiWhenFlying = true;
-            public float m_aiWhenFlyingAltitudeMin;
-            public float m_aiWhenFlyingAltitudeMax = 999999f;
-            public bool m_aiWhenWalking = true;
-            public bool m_aiWhenSwiming = true;
-            public bool m_aiPrioritized;
-            public bool m_aiInDungeonOnly;
-            public bool m_aiInMistOnly;
-            public float m_aiMaxHealthPercentage = 1f;
-            public float m_aiMinHealthPercentage;
+
             public AiTarget m_aiTargetType;
-            public EffectList m_hitEffect = new EffectList();
-            public EffectList m_hitTerrainEffect = new EffectList();
-            public EffectList m_blockEffect = new EffectList();
-            public EffectList m_startEffect = new EffectList();
-            public EffectList m_holdStartEffect = new EffectList();
-            public EffectList m_equipEffect = new EffectList();
-            public EffectList m_unequipEffect = new EffectList();
-            public EffectList m_triggerEffect = new EffectList();
-            public EffectList m_trailStartEffect = new EffectList();
+
             public StatusEffect m_consumeStatusEffect;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public string m_ammoType = "";
-            public HelmetHairType m_helmetHideHair;
-            public HelmetHairType m_helmetHideBeard;
 
             public SharedData Clone() => (SharedData)MemberwiseClone();
         }
@@ -191,29 +132,15 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool IsTwoHanded() => m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft
             || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Attach_Atgeir;
 
-        public bool HavePrimaryAttack() => m_shared.m_attack != null && !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
-
-        public bool HaveSecondaryAttack() => m_shared.m_secondaryAttack != null && !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
-
         public float GetWeight(int stackOverride = -1)
         {
             int stack = stackOverride >= 0 ? stackOverride : m_stack;
             return (m_shared.m_weight + m_shared.m_scaleWeightByQuality * (m_quality - 1) * m_shared.m_weight) * stack;
         }
 
-        public float GetNonStackedWeight() => GetWeight(1);
-
-        public int GetValue() => m_shared.m_value * m_stack;
-
         public float GetMaxDurability() => GetMaxDurability(m_quality);
 
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-
-        public float GetDurabilityPercentage()
-        {
-            float max = GetMaxDurability();
-            return max > 0f ? Mathf.Clamp01(m_durability / max) : 1f;
-        }
 
         public HitData.DamageTypes GetDamage() => GetDamage(m_quality, m_worldLevel);
 
@@ -224,27 +151,10 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return damage;
         }
 
-        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
-
-        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
-
-        public float GetBaseBlockPower() => GetBaseBlockPower(m_quality);
-
-        public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Mathf.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
-
         public Sprite GetIcon()
         {
             if (m_shared.m_icons == null || m_shared.m_icons.Length == 0) return null;
             return m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)];
-        }
-
-        public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
-
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1)
-        {
-            string text = item.m_shared.m_description + "\n$item_weight: " + item.GetWeight(stackOverride).ToString("0.0");
-            if (item.m_shared.m_value > 0) text += "\n$item_value: " + item.GetValue();
-            return text;
         }
 
         public override string ToString() => m_shared.m_name + " x" + m_stack;
@@ -257,7 +167,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private static readonly int s_variantKey = "variant".GetStableHashCode();
 
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
+
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;
@@ -277,8 +187,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     {
         s_instances.Remove(this);
     }
-
-    public static List<ItemDrop> GetInstances() => s_instances;
 
     /// <summary>Stack, quality and durability of an item in the world live in its ZDO.</summary>
     public void Load()
@@ -355,10 +263,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         }
         return null;
     }
-
-    public static void OnCreateNew(GameObject go) { }
-
-    public static void OnCreateNew(ItemDrop item) { }
 
     public string GetHoverText()
     {

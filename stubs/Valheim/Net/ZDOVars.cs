@@ -25,15 +25,6 @@ public static class ZDOVars
     public static readonly int s_maxHealth = "maxHealth".GetStableHashCode();
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_inUse = "inUse".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_support = "support".GetStableHashCode();
-    public static readonly int s_picked = "picked".GetStableHashCode();
-    public static readonly int s_pickedTime = "pickedTime".GetStableHashCode();
-    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
-    public static readonly int s_item = "item".GetStableHashCode();
-    public static readonly int s_type = "type".GetStableHashCode();
-    public static readonly int s_tag = "tag".GetStableHashCode();
+
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
 }
-

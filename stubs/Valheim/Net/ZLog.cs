@@ -2,6 +2,6 @@
 public static class ZLog
 {
     public static void Log(object o) => System.Console.WriteLine(o);
-    public static void LogWarning(object o) => System.Console.WriteLine("[Warning] " + o);
+
     public static void LogError(object o) => System.Console.WriteLine("[Error] " + o);
 }

@@ -76,7 +76,6 @@ public class ZNet : MonoBehaviour
 
     public long GetWorldUID() => WorldGenerator.instance.m_world.m_uid;
     public string GetWorldName() => WorldGenerator.instance.m_world.m_name;
-    public bool LocalPlayerIsAdminOrHost() => true;
 
     public SimulationDistance GetSyncedSimulationDistance() => new SimulationDistance(2, 4, true);
 

@@ -23,34 +23,18 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(uint data) => m_writer.Write(data);
+
     public void Write(long data) => m_writer.Write(data);
-    public void Write(byte data) => m_writer.Write(data);
+
     public void Write(float data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-
-    public void Write(byte[] data)
-    {
-        m_writer.Write(data.Length);
-        m_writer.Write(data);
-    }
-
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public void Write(Vector3 v)
     {
         m_writer.Write(v.x);
         m_writer.Write(v.y);
         m_writer.Write(v.z);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
     }
 
     public void Write(ZDOID id)
@@ -60,16 +44,15 @@ public class ZPackage
     }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
+
     public long ReadLong() => m_reader.ReadInt64();
-    public byte ReadByte() => m_reader.ReadByte();
+
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
+
     public Vector3 ReadVector3() => new Vector3(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle());
+
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 
     public byte[] GetArray()

@@ -17,12 +17,9 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B>(string name, RoutedMethod<T, U, V, B>.Method f) => m_functions[name.GetStableHashCode()] = f;
-    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
         => InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);

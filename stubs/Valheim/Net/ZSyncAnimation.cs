@@ -11,5 +11,4 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetBool(string name, bool value) => m_values[name] = value;
     public void SetBool(int hash, bool value) => m_values[hash.ToString()] = value;
     public void SetFloat(string name, float value) => m_values[name] = value;
-    public void SetFloat(int hash, float value) => m_values[hash.ToString()] = value;
 }

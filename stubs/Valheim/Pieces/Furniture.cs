@@ -11,7 +11,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     private static readonly int s_ownerNameKey = "ownerName".GetStableHashCode();
 
     public Transform m_spawnPoint;
-    public float m_monsterCheckRadius = 20f;
 
     private ZNetView m_nview;
 
@@ -27,10 +26,6 @@ public class Bed : MonoBehaviour, Hoverable, Interactable
     public string GetOwnerName() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_ownerNameKey, "") : "";
 
     public bool IsMine() => Player.m_localPlayer != null && GetOwner() == Player.m_localPlayer.GetPlayerID();
-
-    public bool IsCurrent() => IsMine();
-
-    public Transform GetSpawnPoint() => m_spawnPoint;
 
     private void SetOwner(long uid, string name) => RPC_SetOwner(0L, uid, name);
 
@@ -110,9 +105,9 @@ public class Door : MonoBehaviour, Hoverable, Interactable
     public string m_name = "door";
     public ItemDrop m_keyItem;
     public bool m_canNotBeClosed;
-    public bool m_invertedOpenClosedText;
+
     public bool m_checkGuardStone = true;
-    public GameObject m_doorObject;
+
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
     public EffectList m_lockedEffects = new EffectList();
@@ -211,15 +206,13 @@ public class ItemStand : MonoBehaviour, Hoverable, Interactable
 
     public ZNetView m_netViewOverride;
     public string m_name = "";
-    public Transform m_attachOther;
+
     public Transform m_dropSpawnPoint;
     public bool m_canBeRemoved = true;
-    public bool m_autoAttach;
+
     public List<ItemDrop.ItemData.ItemType> m_supportedTypes = new List<ItemDrop.ItemData.ItemType>();
-    public List<ItemDrop> m_unsupportedItems = new List<ItemDrop>();
-    public List<ItemDrop> m_supportedItems = new List<ItemDrop>();
+
     public EffectList m_effects = new EffectList();
-    public EffectList m_destroyEffects = new EffectList();
 
     private ZNetView m_nview;
 
@@ -268,7 +261,6 @@ public class Ladder : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_targetPos;
     public string m_name = "Ladder";
-    public float m_useDistance = 2f;
 
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
@@ -290,10 +282,8 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     private static readonly int s_tagKey = "tag".GetStableHashCode();
     private static readonly List<TeleportWorld> s_portals = new List<TeleportWorld>();
 
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
     public Transform m_proximityRoot;
-    public bool m_allowAllItems;
 
     private ZNetView m_nview;
 
@@ -315,10 +305,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_tagKey, text);
     }
-
-    public bool HaveTarget() => FindTarget() != null;
-
-    public bool TargetFound() => HaveTarget();
 
     private TeleportWorld FindTarget()
     {
@@ -353,7 +339,7 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable, TextReceive
 public class Teleport : MonoBehaviour, Hoverable, Interactable
 {
     public string m_hoverText = "$location_enter";
-    public GameObject m_enterText;
+
     public Teleport m_targetPoint;
 
     public bool Interact(Humanoid character, bool hold, bool alt)

@@ -20,7 +20,7 @@ public class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
+
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
@@ -30,50 +30,19 @@ public class Piece : StaticTarget
     private static readonly List<Piece> s_allPieces = new List<Piece>();
     private static readonly int s_creatorKey = "creator".GetStableHashCode();
 
-    public bool m_targetNonPlayerBuilt = true;
     public Sprite m_icon;
     public string m_name = "";
     public string m_description = "";
     public bool m_enabled = true;
     public PieceCategory m_category;
-    public bool m_isUpgrade;
+
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public GameObject m_comfortObject;
-    public bool m_groundPiece;
-    public bool m_allowAltGroundPlacement;
-    public bool m_groundOnly;
-    public bool m_cultivatedGroundOnly;
-    public bool m_waterPiece;
-    public bool m_clipGround;
-    public bool m_clipEverything;
-    public bool m_noInWater;
-    public bool m_notOnWood;
-    public bool m_notOnTiltingSurface;
-    public bool m_inCeilingOnly;
-    public bool m_notOnFloor;
-    public bool m_noClipping;
-    public bool m_onlyInTeleportArea;
-    public bool m_allowedInDungeons;
-    public float m_spaceRequirement;
-    public bool m_repairPiece;
-    public bool m_canRotate = true;
-    public bool m_canBeRemoved = true;
-    public bool m_allowRotatedOverlap;
-    public bool m_vegetationGroundOnly;
-    public List<Piece> m_blockingPieces = new List<Piece>();
-    public float m_blockRadius;
-    public ZNetView m_mustConnectTo;
-    public float m_connectRadius;
-    public bool m_mustBeAboveConnected;
-    public bool m_noVines;
-    public int m_extraPlacementDistance;
-    public Heightmap.Biome m_onlyInBiome;
+
     public EffectList m_placeEffect = new EffectList();
-    public string m_dlc = "";
+
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
-    public GameObject m_destroyedLootPrefab;
 
     private ZNetView m_nview;
     private long m_creator;
@@ -90,21 +59,11 @@ public class Piece : StaticTarget
         s_allPieces.Remove(this);
     }
 
-    public static List<Piece> GetAllPieces() => s_allPieces;
-
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {
         foreach (Piece piece in s_allPieces)
             if (piece != null && Vector3.Distance(p, piece.transform.position) < radius) pieces.Add(piece);
     }
-
-    public static void GetSnapPoints(Vector3 point, float radius, List<Transform> points, List<Piece> pieces)
-    {
-        foreach (Piece piece in s_allPieces)
-            if (piece != null && Vector3.Distance(point, piece.transform.position) < radius) pieces.Add(piece);
-    }
-
-    public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
     public long GetCreator()
     {
@@ -117,15 +76,6 @@ public class Piece : StaticTarget
         m_creator = uid;
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(s_creatorKey, uid);
     }
-
-    public bool IsCreator()
-    {
-        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    }
-
-    public bool CanBeRemoved() => m_canBeRemoved;
-
-    public int GetComfort() => m_comfort;
 
     /// <summary>Drops the piece's recoverable resources nearby.</summary>
     public void DropResources(HitData hitData = null)
@@ -156,10 +106,8 @@ public class PieceTable : MonoBehaviour
     public List<GameObject> m_pieces = new List<GameObject>();
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
-    public bool m_useCategories = true;
+
     public bool m_canRemovePieces = true;
-    public Piece.PieceCategory m_selectedCategory;
-    public Vector2Int[] m_selectedPiece = new Vector2Int[10];
 
     private Piece m_selected;
 
@@ -174,35 +122,7 @@ public class PieceTable : MonoBehaviour
         return null;
     }
 
-    public GameObject GetSelectedPrefab()
-    {
-        Piece piece = GetSelectedPiece();
-        return piece != null ? piece.gameObject : null;
-    }
-
     public void SetSelected(Piece piece) => m_selected = piece;
-
-    public bool SetSelected(string prefabName)
-    {
-        foreach (GameObject prefab in m_pieces)
-        {
-            if (prefab == null || prefab.name != prefabName) continue;
-            m_selected = prefab.GetComponent<Piece>();
-            return m_selected != null;
-        }
-        return false;
-    }
-
-    public List<Piece> GetPiecesInSelectedCategory()
-    {
-        List<Piece> pieces = new List<Piece>();
-        foreach (GameObject prefab in m_pieces)
-        {
-            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
-            if (piece != null && (piece.m_category == m_selectedCategory || !m_useCategories)) pieces.Add(piece);
-        }
-        return pieces;
-    }
 }
 
 /// <summary>A piece's durability: damage, destruction and removal; health lives in the ZDO.</summary>
@@ -216,23 +136,17 @@ public class WearNTear : MonoBehaviour, IDestructible
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject m_wet;
-    public bool m_noRoofWear = true;
+
     public bool m_noSupportWear = true;
     public MaterialType m_materialType;
     public bool m_supports = true;
-    public Vector3 m_comOffset = Vector3.zero;
-    public bool m_burnable = true;
+
     public float m_health = 100f;
-    public HitData.DamageModifiers m_damages;
+
     public float m_minDamageTreshold;
-    public float m_hitNoise;
-    public float m_destroyNoise;
-    public bool m_triggerPrivateArea = true;
+
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_switchEffect = new EffectList();
-    public bool m_autoCreateFragments = true;
-    public GameObject m_fragmentRoots;
 
     public Action m_onDestroyed;
     public Action m_onDamaged;
@@ -258,8 +172,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         s_allInstances.Remove(this);
     }
 
-    public static List<WearNTear> GetAllInstances() => s_allInstances;
-
     public DestructibleType GetDestructibleType() => DestructibleType.Default;
 
     /// <summary>The piece was placed.</summary>
@@ -267,12 +179,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     public void OnPlaced()
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
-    }
-
-    public float GetHealthPercentage()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return 1f;
-        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
     }
 
     public bool Repair()
@@ -333,8 +239,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         ZNetScene.instance.Destroy(gameObject);
     }
 
-    public float GetSupport() => 100f;
-
     public bool HaveRoof() => false;
 }
 
@@ -344,22 +248,10 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     private static readonly List<CraftingStation> s_allStations = new List<CraftingStation>();
 
     public string m_name = "";
-    public Sprite m_icon;
-    public float m_discoverRange = 4f;
+
     public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
-    public bool m_craftRequireFire = true;
-    public Transform m_roofCheckPoint;
-    public Transform m_connectionPoint;
-    public bool m_showBasicRecipies;
-    public float m_useDistance = 2f;
-    public int m_useAnimation;
+
     public GameObject m_areaMarker;
-    public GameObject m_inUseObject;
-    public GameObject m_haveFireObject;
-    public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
-    public EffectList m_repairItemDoneEffects = new EffectList();
 
     private void Awake()
     {
@@ -371,46 +263,12 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         s_allStations.Remove(this);
     }
 
-    public static List<CraftingStation> GetAllStations() => s_allStations;
-
     public int GetLevel(bool checkExtensions = true) => 1;
-
-    public bool CheckUsable(Player player, bool showMessage) => true;
-
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        foreach (CraftingStation station in s_allStations)
-            if (Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
-        return null;
-    }
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (CraftingStation station in s_allStations)
-            if (station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
-        return null;
-    }
 
     public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations)
     {
         foreach (CraftingStation station in s_allStations)
             if (station.m_name == name && Vector3.Distance(station.transform.position, point) < range) stations.Add(station);
-    }
-
-    public static CraftingStation FindClosestStationInRange(string name, Vector3 point, float range)
-    {
-        CraftingStation best = null;
-        float bestDistance = range;
-        foreach (CraftingStation station in s_allStations)
-        {
-            float distance = Vector3.Distance(station.transform.position, point);
-            if (station.m_name == name && distance < bestDistance)
-            {
-                best = station;
-                bestDistance = distance;
-            }
-        }
-        return best;
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
@@ -448,15 +306,6 @@ public class DropOnDestroyed : MonoBehaviour
 /// <summary>Station extension.</summary>
 public class StationExtension : MonoBehaviour
 {
-    public CraftingStation m_craftingStation;
-    public float m_maxStationDistance = 5f;
-    public bool m_stack;
-
-    public CraftingStation FindClosestStationInRange(Vector3 point)
-    {
-        if (m_craftingStation == null) return null;
-        return CraftingStation.FindClosestStationInRange(m_craftingStation.m_name, point, m_maxStationDistance);
-    }
 }
 
 /// <summary>Archery target.</summary>

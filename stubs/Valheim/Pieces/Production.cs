@@ -7,14 +7,12 @@ using UnityEngine;
 /// <summary>Fire: fuel burns down over time.</summary>
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
-    private static readonly int s_lastTimeKey = "fireplace_lastTime".GetStableHashCode();
-
     public string m_name = "Fire";
     public float m_startFuel = 3f;
     public float m_maxFuel = 10f;
     public float m_secPerFuel = 3f;
     public bool m_infiniteFuel;
-    public bool m_canTurnOff;
+
     public bool m_canRefill = true;
     public GameObject m_enabledObject;
     public GameObject m_enabledObjectLow;
@@ -98,8 +96,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public bool m_requireFire = true;
-    public Transform[] m_fireCheckPoints = new Transform[0];
-    public float m_fireCheckRadius = 0.25f;
+
     public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
@@ -114,7 +111,6 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     public EffectList m_pickEffector = new EffectList();
     public string m_addItemTooltip = "$piece_cstand_cook";
     public Transform m_spawnPoint;
-    public float m_spawnForce = 5f;
 
     private ZNetView m_nview;
 
@@ -302,24 +298,18 @@ public class Smelter : MonoBehaviour, Hoverable
     private static readonly int s_bakeTimerKey = "smelter_bakeTimer".GetStableHashCode();
 
     public string m_name = "Smelter";
-    public string m_addOreTooltip = "$piece_smelter_additem";
-    public string m_emptyOreTooltip = "$piece_smelter_empty";
+
     public ItemDrop m_fuelItem;
     public int m_maxOre = 10;
     public int m_maxFuel = 10;
     public int m_fuelPerProduct = 4;
     public float m_secPerProduct = 10f;
-    public bool m_spawnStack;
-    public bool m_requiresRoof;
-    public Windmill m_windmill;
-    public SmokeSpawner m_smokeSpawner;
-    public float m_addOreAnimationDuration;
+
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public EffectList m_oreAddedEffects = new EffectList();
     public EffectList m_fuelAddedEffects = new EffectList();
     public EffectList m_produceEffects = new EffectList();
     public Transform m_outputPoint;
-    public Transform m_roofCheckPoint;
 
     private ZNetView m_nview;
 
@@ -401,21 +391,6 @@ public class Smelter : MonoBehaviour, Hoverable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>Windmill for the mill.</summary>
-public class Windmill : MonoBehaviour
-{
-    public float m_minWindSpeed = 0.1f;
-
-    public float GetPowerOutput() => 1f;
-}
-
-/// <summary>Smoke over a smelter (no particles).</summary>
-public class SmokeSpawner : MonoBehaviour
-{
-    public GameObject m_smokePrefab;
-    public float m_interval = 0.5f;
-}
-
 /// <summary>Fermenter: one batch of base (in the ZDO) ferments for m_fermentationDuration seconds of world time.</summary>
 public class Fermenter : MonoBehaviour, Hoverable, Interactable
 {
@@ -431,17 +406,12 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "Fermentation barrel";
     public float m_fermentationDuration = 2400f;
-    public GameObject m_fermentingObject;
-    public GameObject m_readyObject;
-    public GameObject m_topObject;
+
     public EffectList m_addedEffects = new EffectList();
     public EffectList m_tapEffects = new EffectList();
-    public EffectList m_spawnEffects = new EffectList();
-    public Switch m_addSwitch;
-    public Switch m_tapSwitch;
-    public float m_tapDelay = 1.5f;
+
     public Transform m_outputPoint;
-    public Transform m_roofCheckPoint;
+
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 
     private ZNetView m_nview;
@@ -530,24 +500,15 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     public string GetHoverName() => m_name;
 }
 
-/// <summary>A switch that is part of a station.</summary>
-public class Switch : MonoBehaviour
-{
-    public string m_hoverText = "";
-    public string m_name = "";
-}
-
 /// <summary>Beehive: honey builds up over time (level in the ZDO).</summary>
 public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_productKey = "product".GetStableHashCode();
 
     public string m_name = "";
-    public Transform m_coverPoint;
+
     public Transform m_spawnPoint;
-    public GameObject m_beeEffect;
-    public float m_maxCover = 0.25f;
-    public Heightmap.Biome m_biome;
+
     public float m_secPerUnit = 10f;
     public int m_maxHoney = 4;
     public ItemDrop m_honeyItem;

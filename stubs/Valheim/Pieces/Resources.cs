@@ -13,21 +13,17 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
 
     public GameObject m_itemPrefab;
     public int m_amount = 1;
-    public int m_minAmountScaled = 1;
-    public bool m_dontScale;
+
     public DropTable m_extraDrops = new DropTable();
     public string m_overrideName = "";
     public int m_respawnTimeMinutes;
-    public float m_respawnTimeInitMin;
-    public float m_respawnTimeInitMax;
+
     public float m_spawnOffset = 0.5f;
     public EffectList m_pickEffector = new EffectList();
     public bool m_pickEffectAtSpawnPoint;
-    public bool m_useInteractAnimation;
-    public bool m_tarPreventsPicking;
-    public float m_aggravateRange;
+
     public bool m_defaultPicked;
-    public bool m_defaultEnabled = true;
+
     public GameObject m_hideWhenPicked;
 
     private ZNetView m_nview;
@@ -115,20 +111,13 @@ public class Plant : MonoBehaviour, Hoverable
 
     public string m_name = "Plant";
     public float m_growTime = 10f;
-    public float m_growTimeMax = 2000f;
+
     public GameObject[] m_grownPrefabs = new GameObject[0];
-    public float m_minScale = 1f;
-    public float m_maxScale = 1f;
+
     public float m_growRadius = 1f;
-    public float m_growRadiusVines;
+
     public bool m_needCultivatedGround;
-    public bool m_destroyIfCantGrow;
-    public bool m_tolerateHeat;
-    public bool m_tolerateCold;
-    public GameObject m_healthy;
-    public GameObject m_unhealthy;
-    public GameObject m_healthyGrown;
-    public GameObject m_unhealthyGrown;
+
     public Heightmap.Biome m_biome;
     public EffectList m_growEffect = new EffectList();
 
@@ -153,10 +142,6 @@ public class Plant : MonoBehaviour, Hoverable
         long planted = m_nview.GetZDO().GetLong(s_plantTimeKey, 0L);
         return planted == 0L ? 0.0 : (ZNet.instance.GetTime() - new DateTime(planted)).TotalSeconds;
     }
-
-    public Status GetStatus() => Status.Healthy;
-
-    public float GetGrowTime() => m_growTime;
 
     private void Grow()
     {
@@ -193,12 +178,11 @@ internal static class ToolHit
 public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
-    public HitData.DamageModifiers m_damageModifiers;
+
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public EffectList m_respawnEffect = new EffectList();
-    public GameObject m_trunk;
+
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
     public Transform m_logSpawnPoint;
@@ -248,7 +232,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 public class TreeLog : MonoBehaviour, IDestructible
 {
     public float m_health = 60f;
-    public HitData.DamageModifiers m_damages;
+
     public int m_minToolTier;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
@@ -256,8 +240,6 @@ public class TreeLog : MonoBehaviour, IDestructible
     public GameObject m_subLogPrefab;
     public Transform[] m_subLogPoints = new Transform[0];
     public bool m_useSubLogPointRotation;
-    public float m_spawnDistance = 2f;
-    public float m_hitNoise = 100f;
 
     private ZNetView m_nview;
 
@@ -302,10 +284,9 @@ public class MineRock : MonoBehaviour, IDestructible, Hoverable
     public string m_name = "";
     public float m_health = 2f;
     public bool m_removeWhenDestroyed = true;
-    public HitData.DamageModifiers m_damageModifiers;
+
     public int m_minToolTier;
-    public GameObject m_areaRoot;
-    public GameObject m_baseModel;
+
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -346,9 +327,9 @@ public class MineRock5 : MonoBehaviour, IDestructible, Hoverable
 {
     public string m_name = "";
     public float m_health = 2f;
-    public HitData.DamageModifiers m_damageModifiers;
+
     public int m_minToolTier;
-    public bool m_supportCheck = true;
+
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public DropTable m_dropItems = new DropTable();
@@ -389,17 +370,15 @@ public class Destructible : MonoBehaviour, IDestructible
 {
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
-    public HitData.DamageModifiers m_damages;
+
     public float m_minDamageTreshold;
     public int m_minToolTier;
     public float m_hitNoise;
     public float m_destroyNoise;
-    public bool m_triggerPrivateArea;
-    public float m_ttl;
+
     public GameObject m_spawnWhenDestroyed;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
-    public bool m_autoCreateFragments;
 
     public Action m_onDestroyed;
     public Action m_onDamaged;

@@ -20,13 +20,6 @@ public class MessageHud : MonoBehaviour
     {
         instance = this;
     }
-
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false)
-    {
-        string line = Localization.instance.Localize(text);
-        if (amount > 1) line += " x" + amount;
-        System.Console.WriteLine("[" + type + "] " + line);
-    }
 }
 
 public class Hud : MonoBehaviour
@@ -84,7 +77,7 @@ public class Minimap : MonoBehaviour
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
         public Sprite m_icon;
-        public RectTransform m_uiElement;
+
         public UnityEngine.UI.Image m_iconElement;
     }
 
@@ -113,7 +106,6 @@ public class Minimap : MonoBehaviour
     public void ShowPointOnMap(Vector3 point)
     {
     }
-
 }
 
 public class EnemyHud : MonoBehaviour

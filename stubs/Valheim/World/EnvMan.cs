@@ -42,7 +42,6 @@ public class EnvMan : MonoBehaviour
         return f <= 0.25f || f >= 0.75f;
     }
 
-    public static bool IsDaylight() => !IsNight();
     public static bool IsWet() => instance != null && instance.m_currentEnv.m_isWet;
 
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;

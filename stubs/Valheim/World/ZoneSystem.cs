@@ -16,7 +16,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_name;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public static ZoneSystem instance { get; private set; }
@@ -50,7 +49,6 @@ public class ZoneSystem : MonoBehaviour
         return new Vector3(zone.x * size, 0f, zone.y * size);
     }
 
-    public bool IsZoneLoaded(Vector3 point) => true;
     public bool IsZoneLoaded(Vector2s zone) => true;
 
     private bool PokeLocalZone(Vector2s zone) => true;
