@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Collections.Generic;
+using System.Collections;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
@@ -94,5 +97,85 @@ namespace ValheimNpc.Tests
             label = text.text;
             return button;
         }
+
+        // Молот в руке, «Знамя поселения» выбрано, дерево на него в сумке — поставить перед собой.
+        internal static SettlementBanner PlaceBanner(Player player) =>
+            Build(player, Settlements.PrefabName, player.transform.position + Vector3.forward * 2f).GetComponent<SettlementBanner>();
+
+        // Поставить постройку молотом так, чтобы она встала в точке at (игрок встаёт в 2 м перед ней и возвращается).
+        internal static Piece Build(Player player, string prefab, Vector3 at)
+        {
+            Vector3 stood = player.transform.position;
+            Piece piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+            player.SetBuildPieces(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces);
+            foreach (Piece.Requirement need in piece.m_resources)
+                player.GetInventory().AddItem(need.m_resItem.gameObject.name, need.m_amount, 1, 0, 0L, "", false, false);
+            player.transform.rotation = Quaternion.identity;
+            player.transform.position = at - Vector3.forward * 2f;
+            player.SetSelectedPiece(piece);
+            Piece placed = player.PlaceSelectedPiece();
+            Assert.True(placed != null, prefab + " не поставлен; в сумке: " + string.Join(", ", player.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "×" + i.m_stack)));
+            player.transform.position = stood;
+            FrameLoop.Step(2);
+            return placed;
+        }
+
+        // Время суток fraction (0.5 — полдень): сегодня, если оно ещё не прошло, иначе завтра.
+        internal static void SetDayFraction(float fraction)
+        {
+            double day = System.Math.Floor(ZNet.instance.GetTimeSeconds() / EnvMan.instance.m_dayLengthSec);
+            if (EnvMan.instance.GetDayFraction() > fraction) day++;
+            ZNet.instance.SetNetTime((day + fraction) * EnvMan.instance.m_dayLengthSec);
+        }
+
+        // Нанять нового викинга и через его диалог дать ему дело job и поселение у ближнего знамени.
+        internal static VikingNpc HireWorker(GameFixture game, Player player, VikingJob job)
+        {
+            VikingNpc[] before = Object.FindObjectsOfType<VikingNpc>();
+            Vector3 stood = player.transform.position;
+            VikingNpc viking = null;
+            // Странник на найм: торговец или отшельник (бывают случайно) не нанимается — тогда следующий.
+            // Ближний к игроку новый — его; поодаль могут появиться жители чужого поселения.
+            for (int i = 0; i < 10 && (viking == null || viking.IsTrader() || viking.IsHermit()); i++)
+            {
+                game.Run("vnpc_spawn 1");
+                viking = Object.FindObjectsOfType<VikingNpc>().Except(before)
+                    .OrderBy(npc => Vector3.Distance(npc.transform.position, stood)).First();
+                before = before.Append(viking).ToArray();
+            }
+            // без черт характера: часы работы и сна — обычные (сова спит днём, трудяга работает ночью);
+            // пустая строка — «ещё не выпали», потому «нет черт» записано как None
+            viking.NetView.GetZDO().Set(VikingNpc.TraitsKey, ((int)VikingTrait.None).ToString());
+            Hire(player, viking);
+            Talk(player, viking);
+            Choose("$vnpc_opt_job");
+            Choose(VikingNpc.JobToken(job));
+            FrameLoop.Step(5); // список поселений приходит ответом RPC
+            Choose("$vnpc_settlement");
+            FrameLoop.Step(5);
+            Assert.True(viking.IsWorker() && viking.HasBase(), "не стал работником поселения");
+            player.transform.position = stood;
+            return viking;
+        }
+
+        // Пункты открытого диалога: (кнопка, доступен, действие, полная подпись).
+        internal static IEnumerable<object> Options() =>
+            ((IList)typeof(VikingDialog).GetField("s_nav", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Cast<object>();
+
+        internal static T Part<T>(object option, string item) => (T)option.GetType().GetField(item).GetValue(option);
+
+        // Выбрать пункт открытого диалога, подпись которого начинается с token (как нажатие его кнопки).
+        internal static void Choose(string token)
+        {
+            string caption = Localization.instance.Localize(token);
+            object option = Options().FirstOrDefault(o => Part<string>(o, "Item4").StartsWith(caption));
+            Assert.True(option != null, caption + " нет среди: " + string.Join(" | ", Options().Select(o => Part<string>(o, "Item4"))));
+            Assert.True(Part<bool>(option, "Item2"), caption + " недоступно");
+            Part<System.Action>(option, "Item3")();
+        }
+
+        // Его заплечный мешок: пункт диалога «Мешок» открывает его игроку, вещи кладутся туда.
+        internal static Inventory Backpack(VikingNpc viking) =>
+            ((Container)typeof(VikingNpc).GetField("m_backpack", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(viking)).GetInventory();
     }
 }

@@ -5,7 +5,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private static GameObject s_root;
     private static ZNetScene s_scene;
