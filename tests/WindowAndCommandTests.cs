@@ -84,7 +84,10 @@ namespace ValheimNpc.Tests
             Player player = Player.m_localPlayer;
             player.transform.position = Area + new Vector3(-30f, 0f, 0f);
             VikingNpc viking = SpawnViking();
+            int companions = Plugin.BaseCompanions.Value;
+            Plugin.BaseCompanions.Value = VikingNpc.CountCompanions(player) + 1; // место в отряде есть: нанятый — спутник, идёт за игроком
             Hire(viking);
+            Plugin.BaseCompanions.Value = companions;
             FrameLoop.Step(5);
 
             UnityEngine.Input.Tap(KeyCode.J);
@@ -94,6 +97,7 @@ namespace ValheimNpc.Tests
             string name = Localization.instance.Localize(viking.GetNameToken());
             Transform row = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>()
                 .Single(text => text.text.StartsWith(name + " ")).transform.parent;
+            Assert.Contains(row.GetComponentsInChildren<Text>(), text => text.text == Localization.instance.Localize("$vnpc_place_with_you"));
             Button dismiss = row.GetComponentsInChildren<Button>()
                 .Single(button => button.GetComponentInChildren<Text>()?.text == Localization.instance.Localize("$vnpc_roster_dismiss"));
             dismiss.onClick.Invoke();

@@ -142,7 +142,7 @@ internal static class Roster
         VikingJob job = (VikingJob)zdo.GetInt(VikingNpc.JobKey, 0);
         bool worker = zdo.GetBool(VikingNpc.WorkerKey, false) || job != VikingJob.None;
         VikingMode mode = (VikingMode)zdo.GetInt(VikingNpc.ModeKey, 0);
-        bool following = (mode == VikingMode.Home || mode == VikingMode.Formation)
+        bool following = (mode == VikingMode.Follow || mode == VikingMode.Formation)
             && !string.IsNullOrEmpty(zdo.GetString(VikingNpc.FollowKey, ""));
         int missed = zdo.GetInt(VikingNpc.MissedNightsKey, 0);
         int debt = zdo.GetInt(VikingNpc.DebtKey, 0);

@@ -219,9 +219,10 @@ namespace ValheimNpc
             // Resolved per use: a rename shows at once, and a localisation change
             // re-resolves the name instead of showing a stale string.
             string token = m_nview.IsValid() ? GetNameToken() : m_character.m_name;
-            if (token != m_displayToken)
+            string key = token + "@" + Localization.instance.GetSelectedLanguage();
+            if (key != m_displayToken)
             {
-                m_displayToken = token;
+                m_displayToken = key;
                 m_displayName = Localization.instance.Localize(token);
             }
             return m_displayName;

@@ -318,7 +318,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		float exposure = Zdo.GetFloat(WetExposureKey, 0f);
-		bool exposed = EnvMan.IsWet() && !InShelter() && IsWorking();
+		bool exposed = EnvMan.IsWet() && !InShelter() && (IsWorking() || ShouldShelterForMedicine());
 		exposure = (exposed ? Mathf.Min(StewardPeaceEverySeconds, exposure + 1f) : Mathf.Max(0f, exposure - ((!InShelter()) ? 1f : 4f)));
 		Zdo.Set(WetExposureKey, exposure);
 		RainWorkPolicy rainWorkPolicy = RainPolicy();

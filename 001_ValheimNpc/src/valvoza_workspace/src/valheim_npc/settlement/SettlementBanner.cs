@@ -345,7 +345,7 @@ namespace ValheimNpc
                 return Localization.instance.Localize(NpcHoverText(zdo));
             int workers = VikingNpc.All.Count(npc => npc.GetSettlementId() == zdo.m_uid);
             int beds = Settlements.CountFreeBeds(Settlements.StandPoint(zdo));
-            int radiusInt = Mathf.RoundToInt(Settlements.Radius);
+            int radiusInt = Mathf.RoundToInt(Settlements.RadiusOf(zdo));
             string text = $"<color=#ffd070>{Settlements.NameOf(zdo)}</color>\n$vnpc_banner_workers: {workers} · $vnpc_banner_free_beds: {beds}" +
                           $"\n[<color=yellow><b>$KEY_Use</b></color>] {(RingShown ? "$vnpc_banner_hide_radius" : "$vnpc_banner_show_radius")} ({radiusInt} $vnpc_meters)";
             SettlementLevel.Info lvl = SettlementLevel.Get(Settlements.StandPoint(zdo), false);
