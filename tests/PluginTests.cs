@@ -16,7 +16,6 @@ namespace ValheimNpc.Tests
             Assert.Contains("Модулей рядом нет — работает всё", m_game.Output);
             foreach (string command in new[] { "vnpc_spawn", "vnpc_trust", "vnpc_sleepless", "vnpc_trader", "vnpc_ignore", "vnpc_bounty", "vnpc_path" })
                 Assert.True(Terminal.commands.ContainsKey(command), command);
-            Assert.Contains("Доверие:", m_game.Run("vnpc_trust"));
         }
     }
 }

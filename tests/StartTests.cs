@@ -1,23 +1,31 @@
-using BepInEx.Bootstrap;
+using System;
+using System.Diagnostics;
+using System.IO;
 using Xunit;
 
 namespace ValheimNpc.Tests
 {
-    [Collection("game")]
     public class StartTests
     {
-        private readonly GameFixture m_game;
-        public StartTests(GameFixture game) { m_game = game; }
-
+        // Пример-хост, собранный рядом с тестами, как его запускает пользователь: три плагина в BepInEx/plugins, пустой ввод.
         [Fact]
-        public void ChainloaderLoadsJotunnAndBothModules()
+        public void MainPluginFindsBothModulesBesideItAndTurnsOnlyTheirPartsOn()
         {
-            Chainloader.Start(GameFixture.BuiltPlugins);
-            Assert.True(Chainloader.PluginInfos.ContainsKey(Jotunn.Main.ModGuid));
-            Assert.True(Chainloader.PluginInfos.ContainsKey(ValheimNpc.Modules.FactionsModule.Guid));
-            Assert.True(Chainloader.PluginInfos.ContainsKey(ValheimNpc.Modules.WorldModule.Guid));
-            Assert.Contains("[Info   :Vikings for Hire - Factions] Модуль включён — чужие поселения", m_game.Output);
-            Assert.Contains("[Info   :Vikings for Hire - World Events] Модуль включён — события мира", m_game.Output);
+            DirectoryInfo built = new DirectoryInfo(AppContext.BaseDirectory); // tests/bin/<конфигурация>/net10.0
+            string host = Path.Combine(built.Parent.Parent.Parent.Parent.FullName, "example", "bin", built.Parent.Name, built.Name, "VikingsExample.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + host + "\"")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            };
+            using Process process = Process.Start(start);
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+
+            Assert.Equal(0, process.ExitCode);
+            Assert.Contains("[Info   :Vikings for Hire] Модули: включены — чужие поселения, события мира; нет DLL — спутники, поселение, торговцы", output);
         }
     }
 }

@@ -260,18 +260,6 @@ namespace ValheimNpc.Tests
             Assert.Equal(20f * 0.25f + 20f * 0.6f, before - viking.GetHealth(), 2);
         }
 
-        [Fact]
-        public void TrustCommandWithAValueSetsTheTrust()
-        {
-            int trust = Reputation.Get(Player.m_localPlayer);
-            try
-            {
-                Assert.Contains("Доверие: 42 ", m_game.Run("vnpc_trust 42"));
-                Assert.Equal(42, Reputation.Get(Player.m_localPlayer));
-            }
-            finally { m_game.Run("vnpc_trust " + trust); }
-        }
-
         // ---- вспомогательное ----
 
         // Молот в руке, «Знамя поселения» выбрано, дерево в сумке — поставить перед собой.

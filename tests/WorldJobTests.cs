@@ -511,7 +511,7 @@ namespace ValheimNpc.Tests
         public void TrustStaysWithinItsBoundsAndNamesItsTier()
         {
             Player player = AtArea();
-            m_game.Run("vnpc_trust 250");
+            Assert.Contains($"Доверие: {Reputation.Max} ({Localization.instance.Localize("$vnpc_title_legend")})", m_game.Run("vnpc_trust 250"));
             Assert.Equal(Reputation.Max, Reputation.Get(player));
             m_game.Run("vnpc_trust -250");
             Assert.Equal(Reputation.Min, Reputation.Get(player));
