@@ -118,6 +118,7 @@ public static partial class VanillaPrefabs
             BuildCreatures();
             BuildTraders();
             BuildTrees();
+            BuildPortal();
         }
         finally
         {
@@ -663,11 +664,6 @@ public static partial class VanillaPrefabs
         area.m_areaMarker.m_radius = 32f;
         ward.GetComponent<Piece>().m_craftingStation = bench;
         pieces.Add(ward);
-
-        GameObject portal = NewPiece("portal", "$piece_portal", misc, 1000f, ("FineWood", 20), ("GreydwarfEye", 10));
-        portal.AddComponent<TeleportWorld>();
-        portal.GetComponent<Piece>().m_craftingStation = bench;
-        pieces.Add(portal);
 
         // the player's grave is not a hammer piece
         GameObject tomb = NewPrefab("Player_tombstone");
