@@ -581,7 +581,7 @@ namespace ValheimNpc
             return true;
         }
 
-        private void DrinkMead(Container chest) { EatHoney(chest); }
+        private void DrinkMead(Container chest) { EatHoney(chest); GetDrunk(); DrinkTogether(); }
 
         /// <summary>
         /// Unless the viking drank today, it eats a honey from the nearest chest of its own faction.
