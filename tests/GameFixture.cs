@@ -23,6 +23,9 @@ namespace ValheimNpc.Tests
             // The main plug-in alone, as a player installs the one DLL: with no module beside it every part is on.
             foreach (string dll in new[] { "Jotunn.dll", "ValheimNpc.dll" })
                 File.Copy(Path.Combine(BuiltPlugins, dll), Path.Combine(Paths.PluginPath, dll));
+            // NPC settlements come by timer wherever the player stands: off in the fresh config, so none lands in
+            // another test's area (NpcSettlementWorldTests turns the setting on).
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"), "[4 - Поселения]\nNpcSettlementsEnabled = false\n");
             Chainloader.Start();
             ValheimHost.StartWorld();
         }

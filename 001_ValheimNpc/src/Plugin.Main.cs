@@ -71,9 +71,11 @@ namespace ValheimNpc
         {
             Player player = Player.m_localPlayer;
 
-            // горячие клавиши; окно привязок и захват клавиши — в Binds.Update
+            // горячие клавиши; окно привязок и захват клавиши — в Binds.Update;
+            // клавиша, что закончила захват, в том же кадре не жмёт своё действие
+            bool capturing = Binds.Capturing;
             Binds.Update();
-            if (player != null && !VikingSpawner.IsTypingOrInMenu())
+            if (player != null && !capturing && !VikingSpawner.IsTypingOrInMenu())
             {
                 if (Binds.Pressed(Binds.ActionId.SquadMenu) && VikingModules.Companions) SquadRadialConfig.Toggle();
                 if (Binds.Pressed(Binds.ActionId.Roster)) RosterPanel.Toggle();
@@ -110,8 +112,9 @@ namespace ValheimNpc
             VikingNpc.UpdateSpeechQueue();
             VikingNpc.UpdateTutorials();
             VikingNpc.UpdateOverboard();
-            VikingNpc.UpdateAurora();
-            VikingNpc.UpdateBandits();
+            if (VikingModules.World) VikingNpc.UpdateAurora();
+            if (VikingModules.Factions) VikingNpc.UpdateBandits();
+            NpcSettlements.Update();
             TamedPassThrough.Update();
             TraderDebts.Update();
             SettlementRoomAssignment.Update();
@@ -122,6 +125,7 @@ namespace ValheimNpc
             WorldScan.Update();
             VikingNavmesh.Update();
             StairLinks.Update();
+            if (player != null && SmartNavigation.Enabled) NavMemory.Track(player); // ступени и подъёмы игрока
             NavMemory.Update();
             NavTrails.Update();
             NavMapOverlay.Update();

@@ -419,6 +419,8 @@ namespace ValheimNpc
                 "Писать в лог содержимое сумок работников. / Log the contents of workers' bags.");
             System.EventHandler refresh = (sender, args) => VikingNpc.RefreshMaxHealthAll(); // здоровье живых викингов — по новым значениям
             Health.SettingChanged += refresh; HealthPerTier.SettingChanged += refresh; HealthPerLevel.SettingChanged += refresh; OutlawHealthPercent.SettingChanged += refresh;
+            HideHelmets.SettingChanged += (sender, args) => HideHelmetPatch.Refresh(); // шлемы, что уже надеты, — по новому значению
+            SchematicsNeedWorkbench.SettingChanged += (sender, args) => BlueprintItems.ApplyWorkbenchRule();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace ValheimNpc
     /// но с ключами NPC-поселения в ZDO; вокруг — дома из модулей (NpcModules) и шаблонов домов
     /// (HouseTemplates), их кровати, сундуки и жители. Работает только с частью «Фракции».
     /// </summary>
-    internal static class NpcSettlements
+    internal static partial class NpcSettlements
     {
         // Ключи знамени NPC-поселения.
         internal static readonly int NpcUidKey = "vnpc_npc_uid".GetStableHashCode();

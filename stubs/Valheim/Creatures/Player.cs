@@ -297,6 +297,24 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>For the host: the player, hammer in hand, removes the piece he aims at; its resources come back.</summary>
+    public bool RemovePiece(Piece piece)
+    {
+        if (piece == null || !CheckCanRemovePiece(piece)) return false;
+        WearNTear wear = piece.GetComponent<WearNTear>();
+        if (wear != null) wear.Remove();
+        else
+        {
+            piece.DropResources();
+            ZNetScene.instance.Destroy(piece.gameObject);
+        }
+        return true;
+    }
+
+    /// <summary>Whether the piece may be removed: here always (no station is needed, as for placing).</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)] // patched by name
+    private bool CheckCanRemovePiece(Piece piece) => true;
+
     public bool HaveRequirements(Piece piece)
     {
         foreach (Piece.Requirement requirement in piece.m_resources)
