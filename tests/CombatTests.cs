@@ -159,6 +159,35 @@ namespace ValheimNpc.Tests
             }
         }
 
+        [Fact]
+        public void KnockedDownPlayerHoldingJumpGivesUpAndDies()
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = new Vector3(740f, 0f, 70f);
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = player.GetMaxHealth() * 2f;
+            player.Damage(hit);
+            FrameLoop.Step(2);
+            Assert.True(PlayerDowned.LocalDowned, "игрок не ранен");
+            try
+            {
+                Input.Press(KeyCode.Space); // держать «Прыжок» — сдаться
+                FrameLoop.Advance(2.5f);
+                Assert.True(player.IsDead(), "не сдался");
+                Assert.False(PlayerDowned.LocalDowned);
+            }
+            finally
+            {
+                Input.Release(KeyCode.Space);
+                // игра после смерти даёт игроку новое тело там же
+                Player body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), player.transform.position, Quaternion.identity).GetComponent<Player>();
+                body.SetPlayerID(ValheimHost.LocalPlayerID, ValheimHost.LocalPlayerName);
+                body.OnSpawned(true);
+                ZNetScene.instance.Destroy(player.gameObject);
+                FrameLoop.Step(2);
+            }
+        }
+
         // ---------- правила ----------
 
         [Fact]

@@ -185,6 +185,28 @@ namespace ValheimNpc.Tests
             Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
         }
 
+        [Fact]
+        public void RaidNearTheBannerLightsItsSignalFireUntilTheRaidIsOver()
+        {
+            Player player = Arrive(new Vector3(120f, 0f, -120f));
+            int from = m_game.Output.Length;
+            SettlementBanner banner = PlaceBanner(player);
+
+            // набег у игрока, как его начинает игра (консольная команда event)
+            RandEventSystem.instance.SetRandomEventByName("army_eikthyr", player.transform.position);
+            FrameLoop.Advance(5f);
+
+            Transform fire = Object.FindObjectsOfType<Transform>().SingleOrDefault(t => t.name == "vnpc_signal_fire"
+                && Utils.DistanceXZ(t.position, banner.transform.position) < 3f);
+            Assert.True(fire != null, "у знамени нет сигнального огня");
+            Assert.Contains(Localization.instance.Localize("$vnpc_raid_signal"), m_game.Output.Substring(from));
+
+            FrameLoop.Advance(RandEventSystem.instance.GetCurrentRandomEvent().m_duration);
+            Assert.Null(RandEventSystem.instance.GetCurrentRandomEvent());
+            Assert.False(fire, "набег кончился, а огонь горит");
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
         // ---- шаги игрока ----
 
         // Ярлык молотом у сундука, в его диалоге — «Казна»; в сундук — монеты.

@@ -1,5 +1,6 @@
-// Stand-in for the Jotunn library: Jotunn's Harmony patches on the game, by which the managers learn that the game has
-// started (ObjectDB.Awake) and that it loaded a language (Localization.SetupLanguage).
+// Stand-in for the Jotunn library: Jotunn's Harmony patches on the game, by which the managers learn that the game's
+// prefabs are in memory (the main menu, FejdStartup.Awake), that a world has started (ObjectDB.Awake) and that the game
+// loaded a language (Localization.SetupLanguage).
 using System;
 using System.Reflection;
 using HarmonyLib;
@@ -16,6 +17,7 @@ namespace Jotunn
             if (s_applied) return;
             s_applied = true;
             var harmony = new Harmony(Main.ModGuid);
+            Postfix(harmony, typeof(FejdStartup), "Awake", nameof(MainMenuAwake));
             Postfix(harmony, typeof(ObjectDB), "Awake", nameof(ObjectDBAwake));
             Postfix(harmony, typeof(Localization), "SetupLanguage", nameof(LanguageLoaded));
         }
@@ -27,10 +29,15 @@ namespace Jotunn
             harmony.Patch(original, postfix: new HarmonyMethod(typeof(GameHooks), postfix));
         }
 
-        /// <summary>The game started: the vanilla prefabs exist, the mods make theirs, then they are registered.</summary>
-        private static void ObjectDBAwake(ObjectDB __instance)
+        /// <summary>The main menu is up: the vanilla prefabs exist, and the mods make theirs.</summary>
+        private static void MainMenuAwake()
         {
             PrefabManager.RaiseVanillaPrefabsAvailable();
+        }
+
+        /// <summary>A world started: the mods' prefabs and items are registered in its ZNetScene and ObjectDB.</summary>
+        private static void ObjectDBAwake(ObjectDB __instance)
+        {
             if (ZNetScene.instance != null) PrefabManager.Instance.RegisterAll(ZNetScene.instance);
             ItemManager.Instance.RegisterAll(__instance);
         }

@@ -1,5 +1,5 @@
 // Stand-in for the Jotunn library: PrefabManager clones and makes prefabs, keeps the mods' prefabs and registers them in
-// ZNetScene when the game starts, and raises OnVanillaPrefabsAvailable once the game's own prefabs exist.
+// ZNetScene when a world starts, and raises OnVanillaPrefabsAvailable at the main menu, once the game's own prefabs exist.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,7 +13,7 @@ namespace Jotunn.Managers
         private static PrefabManager s_instance;
         public static PrefabManager Instance => s_instance ??= new PrefabManager();
 
-        /// <summary>Raised when the game's prefabs exist (each time the game starts), before the mods' prefabs are registered.</summary>
+        /// <summary>Raised when the game's prefabs exist (each time the main menu comes up), before a world loads.</summary>
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, GameObject> m_prefabs = new Dictionary<string, GameObject>();
@@ -79,7 +79,7 @@ namespace Jotunn.Managers
             finally { ZNetView.m_forceDisableInit = disable; }
         }
 
-        /// <summary>Keeps the prefab; it is registered in ZNetScene when the game starts, or now if it has.</summary>
+        /// <summary>Keeps the prefab; it is registered in ZNetScene when a world starts, or now if one has.</summary>
         public void AddPrefab(GameObject prefab)
         {
             if (prefab == null) return;

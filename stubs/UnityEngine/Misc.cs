@@ -130,10 +130,15 @@ namespace UnityEngine
         internal GUILayoutOption() { }
     }
 
-    /// <summary>Immediate-mode GUI: nothing is drawn and nothing is ever clicked (Button returns false); fields
+    /// <summary>Immediate-mode GUI: nothing is drawn; a button is clicked only by the host (Click), and fields
     /// return the value they were given.</summary>
     public static class GUILayout
     {
+        private static readonly List<string> s_clicks = new List<string>();
+
+        /// <summary>Host side: clicks the button with this label the next time it is drawn.</summary>
+        public static void Click(string label) => s_clicks.Add(label);
+
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
 
         public static void EndHorizontal() { }
@@ -142,7 +147,8 @@ namespace UnityEngine
         public static void EndVertical() { }
         public static void Label(string text, params GUILayoutOption[] options) { }
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        /// <summary>True once for each click the host made on a button with this label.</summary>
+        public static bool Button(string text, params GUILayoutOption[] options) => s_clicks.Remove(text);
 
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
     }

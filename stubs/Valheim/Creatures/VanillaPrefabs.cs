@@ -1,6 +1,7 @@
 // Stand-in for the game itself: the vanilla prefabs that the project asks for by name (the "Player" prefab the viking is cloned
 // from, "Coins" and the other items, the hammer's pieces, creatures and traders), built as plain GameObjects with the components
-// the code looks up. ObjectDB.Awake calls Register once the ZNetScene exists.
+// the code looks up. They are built once, at the main menu (Load), into lists that stand for the game's own ZNetScene and
+// ObjectDB prefabs; the world's ObjectDB.Awake takes them in (TakeIn), as the world's registries carry the game's prefabs.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -96,10 +97,32 @@ public static partial class VanillaPrefabs
         ("Morgen", 2500f, Character.Faction.Demon, false, "TrophyMorgen"),
     };
 
-    /// <summary>Builds the vanilla prefabs and puts them in ZNetScene and ObjectDB (once).</summary>
-    public static void Register(ZNetScene scene, ObjectDB db)
+    /// <summary>Builds the vanilla prefabs (once) into the lists of an inactive holder, the game's registries as assets.</summary>
+    public static void Load()
     {
-        if (s_root != null && s_scene == scene && s_db == db) return;
+        if (s_root != null) return;
+        GameObject lists = new GameObject("_VanillaLists");
+        lists.SetActive(false); // their Awake does not run: they are not the world's registries
+        UnityEngine.Object.DontDestroyOnLoad(lists);
+        Register(lists.AddComponent<ZNetScene>(), lists.AddComponent<ObjectDB>());
+    }
+
+    /// <summary>The world's ZNetScene and ObjectDB take in the vanilla prefabs (built now if no main menu loaded them).</summary>
+    public static void TakeIn(ZNetScene scene, ObjectDB db)
+    {
+        Load();
+        foreach (GameObject go in s_scene.m_prefabs) if (!scene.m_prefabs.Contains(go)) scene.m_prefabs.Add(go);
+        foreach (GameObject go in s_scene.m_nonNetViewPrefabs) if (!scene.m_nonNetViewPrefabs.Contains(go)) scene.m_nonNetViewPrefabs.Add(go);
+        foreach (var named in s_scene.m_namedPrefabs) scene.m_namedPrefabs[named.Key] = named.Value;
+        foreach (GameObject go in s_db.m_items) if (!db.m_items.Contains(go)) db.m_items.Add(go);
+        foreach (Recipe recipe in s_db.m_recipes) if (!db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);
+        foreach (StatusEffect se in s_db.m_StatusEffects) if (!db.m_StatusEffects.Contains(se)) db.m_StatusEffects.Add(se);
+        if (Pathfinding.instance == null) new GameObject("_Pathfinding").AddComponent<Pathfinding>();
+    }
+
+    /// <summary>Builds the vanilla prefabs into these lists.</summary>
+    private static void Register(ZNetScene scene, ObjectDB db)
+    {
         s_scene = scene;
         s_db = db;
         bool disabled = ZNetView.m_forceDisableInit;
@@ -123,7 +146,6 @@ public static partial class VanillaPrefabs
         {
             ZNetView.m_forceDisableInit = disabled;
         }
-        if (Pathfinding.instance == null) new GameObject("_Pathfinding").AddComponent<Pathfinding>();
     }
 
     private static GameObject NewPrefab(string name, bool netView = true)

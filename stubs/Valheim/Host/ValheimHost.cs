@@ -1,5 +1,6 @@
 // Stand-in for the game itself: the game's own start-up, which the example and the tests call in place of the game's
-// executable — it brings up the network root, the registries, the world, the HUD and the local player, then runs frames.
+// executable — it shows the main menu (where the game's prefabs load), then brings up the network root, the registries,
+// the world, the HUD and the local player, and runs frames.
 using System;
 using UnityEngine;
 
@@ -12,6 +13,10 @@ public static class ValheimHost
     public static void StartWorld()
     {
         Localization.instance.SetupLanguage("English");
+
+        GameObject menu = new GameObject("_Menu");
+        menu.AddComponent<FejdStartup>(); // the game's prefabs in memory: Jotunn's OnVanillaPrefabsAvailable
+        UnityEngine.Object.DestroyImmediate(menu); // the menu's scene goes when the world's loads
 
         GameObject net = new GameObject("_NetScene");
         net.AddComponent<ZNet>();        // with ZDOMan and ZRoutedRpc

@@ -1,12 +1,21 @@
-// Stand-in for the game itself: the game's input layer (ZInput over Unity's Input; named buttons are never held
-// here), the game camera, and the interfaces that objects offer the player.
+// Stand-in for the game itself: the game's input layer (ZInput over Unity's Input: a named button follows the key the
+// game binds it to by default, so the host holds "Jump" with Input.Press(KeyCode.Space); gamepad buttons are never
+// held here), the game camera, and the interfaces that objects offer the player.
+using System.Collections.Generic;
 using UnityEngine;
 using System.Runtime.CompilerServices;
 
 public static class ZInput
 {
-    public static bool GetButton(string name) => false;
-    public static bool GetButtonDown(string name) => false;
+    // The game's default keys of the named buttons that the project reads.
+    private static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
+    {
+        { "Jump", KeyCode.Space },
+        { "Use", KeyCode.E },
+    };
+
+    public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
+    public static bool GetButtonDown(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
     public static float GetMouseScrollWheel() => 0f;

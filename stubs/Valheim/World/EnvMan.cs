@@ -1,5 +1,7 @@
 // Stand-in for the game itself: EnvMan, the day cycle and weather. Days and the time of day come from the network
-// time (ZNet.GetTimeSeconds, which the frame loop advances); the weather is always clear.
+// time (ZNet.GetTimeSeconds, which the frame loop advances). The weather is clear until the host forces one of the
+// game's environments by name (SetForceEnvironment("Rain")); "" gives the clear weather back.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class EnvSetup
@@ -14,7 +16,19 @@ public class EnvMan : MonoBehaviour
 
     public long m_dayLengthSec = 1800L;
 
-    private readonly EnvSetup m_currentEnv = new EnvSetup();
+    /// <summary>The game's weathers that the project tells apart; rain and thunderstorms are wet.</summary>
+    public List<EnvSetup> m_environments = new List<EnvSetup>
+    {
+        new EnvSetup { m_name = "Clear" },
+        new EnvSetup { m_name = "Misty" },
+        new EnvSetup { m_name = "LightRain", m_isWet = true },
+        new EnvSetup { m_name = "Rain", m_isWet = true },
+        new EnvSetup { m_name = "ThunderStorm", m_isWet = true },
+        new EnvSetup { m_name = "Snow" },
+        new EnvSetup { m_name = "SnowStorm" },
+    };
+
+    private string m_forceEnv = "";
 
     private void Awake()
     {
@@ -42,9 +56,13 @@ public class EnvMan : MonoBehaviour
         return f <= 0.25f || f >= 0.75f;
     }
 
-    public static bool IsWet() => instance != null && instance.m_currentEnv.m_isWet;
+    public static bool IsWet() => instance != null && instance.GetCurrentEnvironment().m_isWet;
 
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    /// <summary>The forced environment, else the first (clear).</summary>
+    public EnvSetup GetCurrentEnvironment() => m_environments.Find(env => env.m_name == m_forceEnv) ?? m_environments[0];
+
+    /// <summary>Forces an environment by name until another is forced; "" (or an unknown name) gives the usual weather back.</summary>
+    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
 
     public float GetWindIntensity() => 0.5f;
 

@@ -1,4 +1,5 @@
-// Stand-in for the game itself: small game types the project reads — random events (none run here), wards
+// Stand-in for the game itself: small game types the project reads — random events (one starts when the host calls
+// SetRandomEventByName, as the game's "event" console command does, and ends when its time is up), wards
 // (PrivateArea: no ward stands, so everybody has access), effect areas (heat, fire...), sound effects and emotes.
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,6 +10,9 @@ public class RandomEvent
     public string m_name = "";
     public Vector3 m_pos;
     public float m_eventRange = 96f;
+    /// <summary>How long the event lasts, in seconds, and how long it has run.</summary>
+    public float m_duration = 60f;
+    public float m_time;
 }
 
 public class RandEventSystem : MonoBehaviour
@@ -22,9 +26,22 @@ public class RandEventSystem : MonoBehaviour
         instance = this;
     }
 
+    /// <summary>The running event's time goes on; it ends when its duration is over.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)] // patched by name
     private void FixedUpdate()
     {
+        if (m_activeEvent == null) return;
+        m_activeEvent.m_time += Time.fixedDeltaTime;
+        if (m_activeEvent.m_time < m_activeEvent.m_duration) return;
+        System.Console.WriteLine("[Valheim] Event " + m_activeEvent.m_name + " is over");
+        m_activeEvent = null;
+    }
+
+    /// <summary>Starts the event of that name at pos (in place of a running one).</summary>
+    public void SetRandomEventByName(string name, Vector3 pos)
+    {
+        m_activeEvent = new RandomEvent { m_name = name, m_pos = pos };
+        System.Console.WriteLine($"[Valheim] Event {name} started at ({pos.x:0}, {pos.z:0})");
     }
 
     public RandomEvent GetCurrentRandomEvent() => m_activeEvent;

@@ -1,5 +1,5 @@
 // Stand-in for the game itself: ObjectDB, the registry of item prefabs, recipes and status effects.
-// Its Awake first takes in the vanilla prefabs (the host's VanillaPrefabs), so patches on Awake find them there.
+// Its Awake first takes in the vanilla prefabs (VanillaPrefabs, loaded at the main menu), so patches on Awake find them there.
 using System.Collections.Generic;
 using UnityEngine;
 using System.Runtime.CompilerServices;
@@ -16,7 +16,7 @@ public class ObjectDB : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        VanillaPrefabs.Register(ZNetScene.instance, this); // the game's own prefabs, before Awake's patches run
+        VanillaPrefabs.TakeIn(ZNetScene.instance, this); // the game's own prefabs, before Awake's patches run
     }
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
