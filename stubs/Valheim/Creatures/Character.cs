@@ -131,14 +131,30 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_currentVel.sqrMagnitude > 0f)
         {
             Vector3 pos = transform.position + m_currentVel * dt;
-            // never below the ground: raised terrain lifts the character too
-            if (!m_flying && ZoneSystem.instance != null) pos.y = Mathf.Max(pos.y, ZoneSystem.instance.GetGroundHeight(pos));
+            if (!m_flying && ZoneSystem.instance != null) pos.y = StandingHeight(pos);
             transform.position = pos;
         }
         Vector3 look = m_lookDir.sqrMagnitude > 0.001f ? m_lookDir : dir;
         look.y = 0f;
         if (look.sqrMagnitude > 0.001f) transform.rotation = Quaternion.LookRotation(look.normalized);
         m_lastGroundTouch = 0f;
+    }
+
+    private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "piece", "vehicle");
+
+    /// <summary>Height a walker stands at: never below the ground (raised terrain lifts him too); above it, on something
+    /// solid within a metre under his feet (a floor, a deck), else down on the ground, or in water deeper than his body
+    /// afloat with his feet that deep.</summary>
+    private float StandingHeight(Vector3 pos)
+    {
+        float ground = ZoneSystem.instance.GetGroundHeight(pos);
+        if (pos.y <= ground) return ground;
+        float support = float.MinValue;
+        foreach (RaycastHit hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
+            if (hit.point.y <= pos.y + 0.05f && hit.collider.GetComponentInParent<Character>() == null) support = Mathf.Max(support, hit.point.y);
+        if (support > ground) return support;
+        float water = ZoneSystem.instance.m_waterLevel;
+        return water - ground > GetHeight() ? water - GetHeight() : ground;
     }
 
     private float GetMoveSpeed()

@@ -1,5 +1,6 @@
-// Stand-in for the game itself: Heightmap, one 64 m square of terrain per zone, made when first asked for. The world
-// is flat at height 0; the TerrainComp of a square (made on demand) holds the edits that raise or lower it.
+// Stand-in for the game itself: Heightmap, one 64 m square of terrain per zone, made when first asked for. Its vertices
+// take the world's height from WorldGenerator (flat at 0 but for the lake); the TerrainComp of a square (made on demand)
+// holds the edits that raise or lower it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -58,13 +59,15 @@ public class Heightmap : MonoBehaviour
             }
     }
 
-    /// <summary>Height of a vertex, relative to the square's own height.</summary>
+    /// <summary>Height of a vertex, relative to the square's own height: the generated ground plus the edits.</summary>
     public float GetHeight(int x, int y)
     {
-        if (m_terrainComp == null) return 0f;
+        Vector3 vertex = VertexMaskToWorld(x, y);
+        float height = (WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(vertex.x, vertex.z) : 0f) - transform.position.y;
+        if (m_terrainComp == null) return height;
         int index = y * (m_width + 1) + x;
-        if (index < 0 || index >= m_terrainComp.m_levelDelta.Length) return 0f;
-        return m_terrainComp.m_levelDelta[index] + m_terrainComp.m_smoothDelta[index];
+        if (index < 0 || index >= m_terrainComp.m_levelDelta.Length) return height;
+        return height + m_terrainComp.m_levelDelta[index] + m_terrainComp.m_smoothDelta[index];
     }
 
     /// <summary>Height of the ground at a world point: the nearest vertex.</summary>

@@ -1,4 +1,5 @@
-// Stand-in for the game itself: WorldGenerator, which in this flat world answers Meadows and height 0 everywhere.
+// Stand-in for the game itself: WorldGenerator, which in this flat world answers Meadows and height 0 everywhere but the
+// lake (WorldGenerator.Water.cs).
 using UnityEngine;
 
 /// <summary>The loaded world's name and seed.</summary>
@@ -9,7 +10,7 @@ public class World
     public long m_uid = 20260101L;
 }
 
-public class WorldGenerator
+public partial class WorldGenerator
 {
     public static WorldGenerator instance { get; private set; }
 
@@ -23,5 +24,5 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy) => Heightmap.Biome.Meadows;
-    public float GetHeight(float wx, float wy) => 0f;
+    public float GetHeight(float wx, float wy) => LakeHeight(wx, wy);
 }

@@ -1,5 +1,5 @@
-// Stand-in for the game itself: ZoneSystem, the world's 64 m zones, ground height (a flat world, shaped only by
-// terrain edits), the global keys and the (absent) locations.
+// Stand-in for the game itself: ZoneSystem, the world's 64 m zones, ground height (a flat world with one lake, shaped
+// by terrain edits), the water level, the global keys and the (absent) locations.
 using System.Collections.Generic;
 using UnityEngine;
 using System.Runtime.CompilerServices;
