@@ -120,8 +120,9 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public Vector3 size { get; set; } = Vector3.one;
+        // the shape is serialized: Instantiate copies it
+        [field: SerializeField] public Vector3 center { get; set; } = Vector3.zero;
+        [field: SerializeField] public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBounds() => new Bounds(center, size);
 
         /// <summary>Exact for a box that is turned and scaled (worked out in the box's own space).</summary>
@@ -155,8 +156,8 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
+        [field: SerializeField] public Vector3 center { get; set; } = Vector3.zero;
+        [field: SerializeField] public float radius { get; set; } = 0.5f;
 
         private float WorldRadius { get { Vector3 s = transform.lossyScale; return radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z))); } }
 
@@ -188,11 +189,11 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        [field: SerializeField] public Vector3 center { get; set; } = Vector3.zero;
+        [field: SerializeField] public float radius { get; set; } = 0.5f;
+        [field: SerializeField] public float height { get; set; } = 2f;
         /// <summary>0 = X, 1 = Y, 2 = Z.</summary>
-        public int direction { get; set; } = 1;
+        [field: SerializeField] public int direction { get; set; } = 1;
 
         internal override Bounds LocalBounds()
         {

@@ -1,4 +1,5 @@
-// Stand-in for the game itself: Character (health, damage and death, movement in straight lines, faction, level).
+// Stand-in for the game itself: Character (health, damage and death, walking in straight lines on the ground, floors and
+// decks, swimming, faction, level).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -111,6 +112,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
+        if (m_attached && m_attachPoint != null) transform.position = m_attachPoint.position; // rides what he is attached to
         if (!IsDead()) UpdateWalking(dt);
     }
 
@@ -321,8 +323,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public bool IsFlying() => m_flying;
 
+    /// <summary>In water deeper than his body, his feet under its surface (and not attached to a seat or helm).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsSwimming() => false;
+    public bool IsSwimming()
+    {
+        if (m_flying || IsAttached() || ZoneSystem.instance == null) return false;
+        float water = ZoneSystem.instance.m_waterLevel;
+        Vector3 feet = transform.position;
+        return feet.y < water && water - ZoneSystem.instance.GetGroundHeight(feet) > GetHeight();
+    }
 
     public bool InWater() => false;
 
@@ -365,7 +374,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsAttachedToShip() => m_attachedToShip;
 
-    public Ship GetStandingOnShip() => null;
+    /// <summary>The ship whose deck is under his feet (within the metre a walker stands on), or null.</summary>
+    public Ship GetStandingOnShip()
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
+        {
+            Ship ship = hit.point.y <= transform.position.y + 0.05f ? hit.collider.GetComponentInParent<Ship>() : null;
+            if (ship != null) return ship;
+        }
+        return null;
+    }
 
     public virtual void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
         string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)

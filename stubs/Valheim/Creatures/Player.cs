@@ -1,4 +1,5 @@
-// Stand-in for the game itself: Player (the local player, the list of players, messages to standard output, building, emotes).
+// Stand-in for the game itself: Player (the local player, the list of players, messages to standard output, building, emotes,
+// a ship's helm).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -31,6 +32,7 @@ public class Player : Humanoid
     private bool m_noPlacementCost;
     private string m_emoteState = "";
     private bool m_teleporting;
+    private ShipControlls m_shipControl;
     private Skills m_skills;
     private long m_playerID;
 
@@ -138,6 +140,12 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold,
         bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
+        if (m_shipControl != null)
+        {
+            // at the helm the controls work the sail
+            m_shipControl.m_ship.ApplyControlls(movedir);
+            movedir = Vector3.zero;
+        }
         SetMoveDir(movedir);
         SetRun(run);
         if (crouch) m_crouchToggled = !m_crouchToggled;
@@ -147,6 +155,19 @@ public class Player : Humanoid
     }
 
     public override bool IsCrouching() => m_crouchToggled;
+
+    /// <summary>Takes a ship's helm: attached there, aboard.</summary>
+    public void StartShipControl(ShipControlls shipControl)
+    {
+        AttachStart(shipControl.m_attachPoint, shipControl.m_ship.gameObject, false, false, true, "attach_ship", Vector3.zero);
+        m_shipControl = shipControl;
+    }
+
+    public override void AttachStop()
+    {
+        base.AttachStop();
+        m_shipControl = null;
+    }
 
     /// <summary>Interacts with an object: the first Interactable on it or its parents.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
