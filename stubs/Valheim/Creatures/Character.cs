@@ -152,11 +152,18 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         float ground = ZoneSystem.instance.GetGroundHeight(pos);
         if (pos.y <= ground) return ground;
         float support = float.MinValue;
-        foreach (RaycastHit hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
-            if (hit.point.y <= pos.y + 0.05f && hit.collider.GetComponentInParent<Character>() == null) support = Mathf.Max(support, hit.point.y);
+        foreach (RaycastHit hit in Underfoot(pos))
+            if (hit.collider.GetComponentInParent<Character>() == null) support = Mathf.Max(support, hit.point.y);
         if (support > ground) return support;
         float water = ZoneSystem.instance.m_waterLevel;
         return water - ground > GetHeight() ? water - GetHeight() : ground;
+    }
+
+    /// <summary>What solid lies under feet at pos, down to a metre below them.</summary>
+    private static IEnumerable<RaycastHit> Underfoot(Vector3 pos)
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
+            if (hit.point.y <= pos.y + 0.05f) yield return hit;
     }
 
     private float GetMoveSpeed()
@@ -377,9 +384,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     /// <summary>The ship whose deck is under his feet (within the metre a walker stands on), or null.</summary>
     public Ship GetStandingOnShip()
     {
-        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
+        foreach (RaycastHit hit in Underfoot(transform.position))
         {
-            Ship ship = hit.point.y <= transform.position.y + 0.05f ? hit.collider.GetComponentInParent<Ship>() : null;
+            Ship ship = hit.collider.GetComponentInParent<Ship>();
             if (ship != null) return ship;
         }
         return null;
