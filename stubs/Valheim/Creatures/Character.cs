@@ -1,4 +1,5 @@
-// Stand-in for the game itself: Character (health, damage and death, movement in straight lines, faction, level).
+// Stand-in for the game itself: Character (health, damage and death, walking in straight lines on the ground, floors and
+// decks, swimming, faction, level).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -111,6 +112,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_seman.Update(dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         CheckDeath();
+        if (m_attached && m_attachPoint != null) transform.position = m_attachPoint.position; // rides what he is attached to
         if (!IsDead()) UpdateWalking(dt);
     }
 
@@ -131,14 +133,37 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_currentVel.sqrMagnitude > 0f)
         {
             Vector3 pos = transform.position + m_currentVel * dt;
-            // never below the ground: raised terrain lifts the character too
-            if (!m_flying && ZoneSystem.instance != null) pos.y = Mathf.Max(pos.y, ZoneSystem.instance.GetGroundHeight(pos));
+            if (!m_flying && ZoneSystem.instance != null) pos.y = StandingHeight(pos);
             transform.position = pos;
         }
         Vector3 look = m_lookDir.sqrMagnitude > 0.001f ? m_lookDir : dir;
         look.y = 0f;
         if (look.sqrMagnitude > 0.001f) transform.rotation = Quaternion.LookRotation(look.normalized);
         m_lastGroundTouch = 0f;
+    }
+
+    private static readonly int s_solidMask = LayerMask.GetMask("Default", "static_solid", "piece", "vehicle");
+
+    /// <summary>Height a walker stands at: never below the ground (raised terrain lifts him too); above it, on something
+    /// solid within a metre under his feet (a floor, a deck), else down on the ground, or in water deeper than his body
+    /// afloat with his feet that deep.</summary>
+    private float StandingHeight(Vector3 pos)
+    {
+        float ground = ZoneSystem.instance.GetGroundHeight(pos);
+        if (pos.y <= ground) return ground;
+        float support = float.MinValue;
+        foreach (RaycastHit hit in Underfoot(pos))
+            if (hit.collider.GetComponentInParent<Character>() == null) support = Mathf.Max(support, hit.point.y);
+        if (support > ground) return support;
+        float water = ZoneSystem.instance.m_waterLevel;
+        return water - ground > GetHeight() ? water - GetHeight() : ground;
+    }
+
+    /// <summary>What solid lies under feet at pos, down to a metre below them.</summary>
+    private static IEnumerable<RaycastHit> Underfoot(Vector3 pos)
+    {
+        foreach (RaycastHit hit in Physics.RaycastAll(pos + Vector3.up * 0.5f, Vector3.down, 1.5f, s_solidMask, QueryTriggerInteraction.Ignore))
+            if (hit.point.y <= pos.y + 0.05f) yield return hit;
     }
 
     private float GetMoveSpeed()
@@ -305,8 +330,15 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
 
     public bool IsFlying() => m_flying;
 
+    /// <summary>In water deeper than his body, his feet under its surface (and not attached to a seat or helm).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsSwimming() => false;
+    public bool IsSwimming()
+    {
+        if (m_flying || IsAttached() || ZoneSystem.instance == null) return false;
+        float water = ZoneSystem.instance.m_waterLevel;
+        Vector3 feet = transform.position;
+        return feet.y < water && water - ZoneSystem.instance.GetGroundHeight(feet) > GetHeight();
+    }
 
     public bool InWater() => false;
 
@@ -349,7 +381,16 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool IsAttachedToShip() => m_attachedToShip;
 
-    public Ship GetStandingOnShip() => null;
+    /// <summary>The ship whose deck is under his feet (within the metre a walker stands on), or null.</summary>
+    public Ship GetStandingOnShip()
+    {
+        foreach (RaycastHit hit in Underfoot(transform.position))
+        {
+            Ship ship = hit.collider.GetComponentInParent<Ship>();
+            if (ship != null) return ship;
+        }
+        return null;
+    }
 
     public virtual void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
         string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)

@@ -142,6 +142,7 @@ public static partial class VanillaPrefabs
             BuildTraders();
             BuildTrees();
             BuildPortal();
+            BuildShips();
         }
         finally
         {
