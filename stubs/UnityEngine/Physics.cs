@@ -120,8 +120,11 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public Vector3 size { get; set; } = Vector3.one;
+        [SerializeField] private Vector3 m_Center = Vector3.zero; // serialized, so that a copy keeps the box
+        [SerializeField] private Vector3 m_Size = Vector3.one;
+
+        public Vector3 center { get => m_Center; set => m_Center = value; }
+        public Vector3 size { get => m_Size; set => m_Size = value; }
         internal override Bounds LocalBounds() => new Bounds(center, size);
 
         /// <summary>Exact for a box that is turned and scaled (worked out in the box's own space).</summary>

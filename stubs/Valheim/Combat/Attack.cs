@@ -1,6 +1,7 @@
 // Stand-in for the game itself: Attack (a weapon's swing or shot), Projectile, Aoe (area hits), TerrainOp (terrain changes a hit may make).
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 [Serializable]
@@ -284,12 +285,14 @@ public class Projectile : MonoBehaviour, IProjectile
     }
 }
 
-/// <summary>Area hit: strikes every character within the radius once.</summary>
+/// <summary>Area hit: strikes every character within the radius once, or every m_hitInterval seconds when that is set (a
+/// fire); it is gone after m_ttl seconds, or stays while m_ttl is 0.</summary>
 public class Aoe : MonoBehaviour, IProjectile
 {
     public HitData.DamageTypes m_damage;
     public float m_radius = 4f;
     public float m_ttl = 4f;
+    public float m_hitInterval;
     public bool m_hitOwner;
 
     public bool m_hitFriendly = true;
@@ -307,6 +310,7 @@ public class Aoe : MonoBehaviour, IProjectile
     private Character m_owner;
     private HitData m_hitData;
     private bool m_done;
+    private float m_hitTimer;
 
     private void Awake()
     {
@@ -325,19 +329,23 @@ public class Aoe : MonoBehaviour, IProjectile
 
     private void Update()
     {
-        if (!m_done)
+        m_hitTimer -= Time.deltaTime;
+        if (!m_done || (m_hitInterval > 0f && m_hitTimer <= 0f))
         {
             m_done = true;
+            m_hitTimer = m_hitInterval;
             foreach (Character character in Character.GetAllCharacters().ToArray())
             {
                 if (Vector3.Distance(character.transform.position, transform.position) > m_radius) continue;
                 OnHit(character.GetComponent<Collider>(), character.GetCenterPoint());
             }
         }
+        if (m_ttl <= 0f) return;
         m_ttl -= Time.deltaTime;
         if (m_ttl <= 0f) Destroy(gameObject);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)] // patched by name
     private int GetStatusEffect(Character character)
     {
         if (character.IsBoss() && m_statusEffectIfBossHash != 0) return m_statusEffectIfBossHash;
@@ -345,6 +353,7 @@ public class Aoe : MonoBehaviour, IProjectile
         return m_statusEffectHash;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)] // patched by name
     private bool OnHit(Collider collider, Vector3 hitPoint)
     {
         if (collider == null) return false;

@@ -18,6 +18,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public string m_group = "";
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_defeatSetGlobalKey = "";
 
     public bool m_aiCannotTargetOthers;
     public float m_crouchSpeed = 2f;
@@ -253,7 +254,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (GetHealth() <= 0f) OnDeath();
     }
 
-    /// <summary>Death: effects, drops, notifications, then the object is destroyed.</summary>
+    /// <summary>Death: effects, drops, notifications, the world's key of a defeated boss, then the object is destroyed.</summary>
     protected virtual void OnDeath()
     {
         m_dead = true;
@@ -262,6 +263,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (drop != null) drop.OnDeath();
         System.Console.WriteLine("[Valheim] " + (m_name.Length > 0 ? Localization.instance.Localize(m_name) : name) + " died");
         m_onDeath?.Invoke();
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey); // a boss's fall
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) ZNetScene.instance.Destroy(gameObject);
     }
 

@@ -118,6 +118,7 @@ public static partial class VanillaPrefabs
             BuildCreatures();
             BuildTraders();
             BuildTrees();
+            BuildWorld();
         }
         finally
         {
@@ -347,8 +348,7 @@ public static partial class VanillaPrefabs
                 {
                     GameObject shieldAoe = NewPrefab("staff_shield_aoe", false);
                     Aoe aoe = shieldAoe.AddComponent<Aoe>();
-                    aoe.m_statusEffect = "Staff_shield";
-                    aoe.m_statusEffectIfPlayer = "Staff_shield";
+                    aoe.m_statusEffectIfPlayer = "Staff_shield"; // players are shielded; others get no effect of their own
                     aoe.m_hitEnemy = false;
                     aoe.m_hitOwner = true;
                     aoe.m_radius = 10f;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-/// <summary>Fire: fuel burns down over time.</summary>
+/// <summary>Fire: fuel burns down over time; its flames (m_enabledObject) are there while it burns.</summary>
 public class Fireplace : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Fire";
@@ -45,6 +45,7 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
 
     private void Update()
     {
+        if (m_enabledObject != null && m_enabledObject.activeSelf != IsBurning()) m_enabledObject.SetActive(IsBurning()); // the flames
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_infiniteFuel) return;
         float fuel = GetFuel();
         if (fuel <= 0f) return;

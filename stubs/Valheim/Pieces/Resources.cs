@@ -415,6 +415,7 @@ public class Destructible : MonoBehaviour, IDestructible
         if (health <= 0f) Destroy(hit);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)] // patched by name
     private void Destroy(HitData hit = null)
     {
         m_destroyed = true;

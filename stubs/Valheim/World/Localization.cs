@@ -1,5 +1,6 @@
 // Stand-in for the game itself: Localization, which replaces $tokens in text with the words registered for the
-// selected language (Jotunn's LocalizationManager adds them with AddWord; English words first, as a fallback).
+// selected language (the game's own English words for the vanilla tokens the mod shows, then Jotunn's LocalizationManager
+// adds the mods' with AddWord; English words first, as a fallback).
 using System.Collections.Generic;
 using System.Text;
 
@@ -11,13 +12,24 @@ public class Localization
     private string m_language = "English";
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
 
+    // The game's own words (English) for the vanilla tokens that the mod shows: biomes, key hints, the rename prompt.
+    private static readonly Dictionary<string, string> GameWords = new Dictionary<string, string>
+    {
+        { "biome_meadows", "Meadows" }, { "biome_blackforest", "Black Forest" }, { "biome_swamp", "Swamp" },
+        { "biome_mountain", "Mountain" }, { "biome_plains", "Plains" }, { "biome_mistlands", "Mistlands" },
+        { "biome_ashlands", "Ashlands" }, { "biome_deepnorth", "Deep North" }, { "biome_ocean", "Ocean" },
+        { "KEY_Use", "E" }, { "KEY_AltPlace", "Left Shift" }, { "hud_rename", "Rename" },
+    };
+
     public string GetSelectedLanguage() => m_language;
 
-    /// <summary>Selects a language and drops the words of the previous one (they are added again for the new one).</summary>
+    /// <summary>Selects a language and drops the words of the previous one (they are added again for the new one); the
+    /// game's own words come first.</summary>
     public bool SetupLanguage(string language)
     {
         m_language = language;
         m_translations.Clear();
+        foreach (KeyValuePair<string, string> word in GameWords) m_translations[word.Key] = word.Value;
         return true;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game itself: WorldGenerator, which in this flat world answers Meadows and height 0 everywhere.
+// Stand-in for the game itself: WorldGenerator, which in this flat world answers height 0 everywhere and the biome in rings.
 using UnityEngine;
 
 /// <summary>The loaded world's name and seed.</summary>
@@ -21,7 +21,25 @@ public class WorldGenerator
         m_world = world;
     }
 
+    // The rings of biomes, 1000 m wide each, from the world's centre outwards.
+    private static readonly Heightmap.Biome[] Rings =
+    {
+        Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+        Heightmap.Biome.Plains, Heightmap.Biome.Mistlands,
+    };
+
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
-    public Heightmap.Biome GetBiome(float wx, float wy) => Heightmap.Biome.Meadows;
+
+    /// <summary>The biome by distance from the centre: the rings, then Ashlands in the south and Deep North in the north
+    /// up to 10000 m, then Ocean.</summary>
+    public Heightmap.Biome GetBiome(float wx, float wy)
+    {
+        float distance = Mathf.Sqrt(wx * wx + wy * wy);
+        int ring = Mathf.FloorToInt(distance / 1000f);
+        if (ring < Rings.Length) return Rings[ring];
+        if (distance < 10000f) return wy < 0f ? Heightmap.Biome.AshLands : Heightmap.Biome.DeepNorth;
+        return Heightmap.Biome.Ocean;
+    }
+
     public float GetHeight(float wx, float wy) => 0f;
 }
