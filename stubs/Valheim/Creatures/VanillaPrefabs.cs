@@ -143,6 +143,7 @@ public static partial class VanillaPrefabs
             BuildTrees();
             BuildPortal();
             BuildShips();
+            BuildWorld();
         }
         finally
         {
@@ -371,8 +372,7 @@ public static partial class VanillaPrefabs
                 {
                     GameObject shieldAoe = NewPrefab("staff_shield_aoe", false);
                     Aoe aoe = shieldAoe.AddComponent<Aoe>();
-                    aoe.m_statusEffect = "Staff_shield";
-                    aoe.m_statusEffectIfPlayer = "Staff_shield";
+                    aoe.m_statusEffectIfPlayer = "Staff_shield"; // players are shielded; others get no effect of their own
                     aoe.m_hitEnemy = false;
                     aoe.m_hitOwner = true;
                     aoe.m_radius = 10f;
