@@ -1,4 +1,4 @@
-// Stand-in for the game itself: Attack (a weapon's swing or shot), Projectile, Aoe (area hits), TerrainOp (terrain changes a hit may make).
+// Stand-in for the game itself: Attack (a weapon's swing or shot), Projectile, Aoe (area hits), TerrainOp (terrain changes a hit or the cultivator makes).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -368,10 +368,39 @@ public class Aoe : MonoBehaviour, IProjectile
     }
 }
 
-/// <summary>Terrain change from a hit; here only the flag mods use to turn it off.</summary>
+/// <summary>
+/// Terrain change where the object appears (a hit's, or the cultivator's tilling): paints the ground around it, then goes
+/// away at the end of the frame. The flag turns it off (mods for their hits, the player for the placement ghost).
+/// </summary>
 public class TerrainOp : MonoBehaviour
 {
+    public enum PaintType { Dirt, Cultivate }
+
+    [Serializable]
+    public class Settings
+    {
+        public bool m_paintCleared;
+        public PaintType m_paintType;
+        public float m_paintRadius = 2f;
+    }
+
     public static bool m_forceDisableTerrainOps;
+
+    public Settings m_settings = new Settings();
+
+    private void Awake()
+    {
+        if (m_forceDisableTerrainOps) return;
+        if (m_settings.m_paintCleared)
+        {
+            Color paint = m_settings.m_paintType == PaintType.Cultivate ? Heightmap.m_paintMaskCultivated : Heightmap.m_paintMaskDirt;
+            List<Heightmap> maps = new List<Heightmap>();
+            Heightmap.FindHeightmap(transform.position, m_settings.m_paintRadius, maps);
+            foreach (Heightmap map in maps)
+                map.GetAndCreateTerrainCompiler().PaintCleared(transform.position, m_settings.m_paintRadius, paint);
+        }
+        Destroy(gameObject, 0f);
+    }
 }
 
 /// <summary>Summoning (staff): places m_spawnPrefab nearby when it appears.</summary>

@@ -229,10 +229,12 @@ public class Player : Humanoid
         m_placementGhost = null;
         Piece piece = GetSelectedPiece();
         if (piece == null) return;
-        bool disabled = ZNetView.m_forceDisableInit;
+        bool disabled = ZNetView.m_forceDisableInit, noTerrain = TerrainOp.m_forceDisableTerrainOps;
         ZNetView.m_forceDisableInit = true; // the ghost is no networked object: no ZDO
+        TerrainOp.m_forceDisableTerrainOps = true; // nor does it till or dig
         m_placementGhost = Instantiate(piece.gameObject, transform.position + transform.forward * 2f, transform.rotation);
         ZNetView.m_forceDisableInit = disabled;
+        TerrainOp.m_forceDisableTerrainOps = noTerrain;
         m_placementGhost.name = piece.gameObject.name;
         foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true))
             part.gameObject.layer = LayerMask.NameToLayer("ghost"); // searches for pieces don't find the ghost

@@ -114,9 +114,12 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     private ZNetView m_nview;
 
+    // A slot in the ZDO: "slot<i>" holds the item (string) and its time on the fire (float), "slotstatus<i>" raw, done or burnt.
+    private const int Raw = 0, Done = 1, Burnt = 2;
+
     private static int SlotKey(int slot) => ("slot" + slot).GetStableHashCode();
 
-    private static int SlotTimeKey(int slot) => ("slot" + slot + "_time").GetStableHashCode();
+    private static int SlotStatusKey(int slot) => ("slotstatus" + slot).GetStableHashCode();
 
     private void Awake()
     {
@@ -140,18 +143,19 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         for (int i = 0; i < m_slots.Length; i++)
         {
             string item = GetSlot(i);
-            if (item.Length == 0 || (m_overCookedItem != null && item == m_overCookedItem.name)) continue;
-            float time = m_nview.GetZDO().GetFloat(SlotTimeKey(i), 0f) + dt;
-            m_nview.GetZDO().Set(SlotTimeKey(i), time);
+            int status = GetSlotStatus(i);
+            if (item.Length == 0 || status == Burnt) continue;
+            float time = m_nview.GetZDO().GetFloat(SlotKey(i), 0f) + dt;
+            m_nview.GetZDO().Set(SlotKey(i), time);
             ItemConversion conversion = GetItemConversion(item);
-            if (conversion != null && time > conversion.m_cookTime)
+            if (status == Raw && conversion != null && time > conversion.m_cookTime)
             {
-                SetSlot(i, conversion.m_to.gameObject.name, 0f);
+                SetSlot(i, conversion.m_to.gameObject.name, time, Done);
                 m_doneEffect.Create(m_slots[i].position, Quaternion.identity);
             }
-            else if (m_canOvercookItems && conversion == null && IsDone(item) && time > 2f * CookTimeOf(item) && m_overCookedItem != null)
+            else if (status == Done && m_canOvercookItems && m_overCookedItem != null && time > 2f * CookTimeOf(item))
             {
-                SetSlot(i, m_overCookedItem.name, 0f);
+                SetSlot(i, m_overCookedItem.gameObject.name, time, Burnt);
                 m_overcookedEffect.Create(m_slots[i].position, Quaternion.identity);
             }
         }
@@ -166,10 +170,13 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
 
     private string GetSlot(int slot) => m_nview.GetZDO().GetString(SlotKey(slot), "");
 
-    private void SetSlot(int slot, string item, float time)
+    private int GetSlotStatus(int slot) => m_nview.GetZDO().GetInt(SlotStatusKey(slot), Raw);
+
+    private void SetSlot(int slot, string item, float time, int status)
     {
         m_nview.GetZDO().Set(SlotKey(slot), item);
-        m_nview.GetZDO().Set(SlotTimeKey(slot), time);
+        m_nview.GetZDO().Set(SlotKey(slot), time);
+        m_nview.GetZDO().Set(SlotStatusKey(slot), status);
     }
 
     private ItemConversion GetItemConversion(string itemName)
@@ -179,13 +186,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         return null;
     }
 
-    private bool IsDone(string itemName)
-    {
-        if (m_overCookedItem != null && itemName == m_overCookedItem.name) return true;
-        foreach (ItemConversion conversion in m_conversion)
-            if (conversion.m_to != null && conversion.m_to.gameObject.name == itemName) return true;
-        return false;
-    }
+    private bool IsDone(int slot) => GetSlot(slot).Length > 0 && GetSlotStatus(slot) != Raw;
 
     private bool IsFireLit()
     {
@@ -206,14 +207,14 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
     private bool HaveDoneItem()
     {
         for (int i = 0; i < m_slots.Length; i++)
-            if (IsDone(GetSlot(i))) return true;
+            if (IsDone(i)) return true;
         return false;
     }
 
     private bool HaveUncookedItem()
     {
         for (int i = 0; i < m_slots.Length; i++)
-            if (GetItemConversion(GetSlot(i)) != null) return true;
+            if (GetSlot(i).Length > 0 && GetSlotStatus(i) == Raw) return true;
         return false;
     }
 
@@ -222,7 +223,7 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         if (!m_nview.IsOwner() || GetItemConversion(itemName) == null) return;
         int slot = GetFreeSlot();
         if (slot < 0) return;
-        SetSlot(slot, itemName, 0f);
+        SetSlot(slot, itemName, 0f, Raw);
         m_addEffect.Create(m_slots[slot].position, Quaternion.identity);
     }
 
@@ -239,15 +240,15 @@ public class CookingStation : MonoBehaviour, Hoverable, Interactable
         if (!m_nview.IsOwner()) return;
         for (int i = 0; i < m_slots.Length && amount > 0; i++)
         {
+            if (!IsDone(i)) continue;
             string item = GetSlot(i);
-            if (!IsDone(item)) continue;
             GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
             if (prefab != null)
             {
                 Vector3 at = m_spawnPoint != null ? m_spawnPoint.position : m_slots[i].position;
                 Instantiate(prefab, at + (userPoint - at).normalized * 0.3f, Quaternion.identity);
             }
-            SetSlot(i, "", 0f);
+            SetSlot(i, "", 0f, Raw);
             m_pickEffector.Create(m_slots[i].position, Quaternion.identity);
             amount--;
         }
@@ -424,12 +425,15 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
         m_nview.Register("RPC_Tap", (long sender) => RPC_Tap(sender));
     }
 
-    private string GetContent() => m_nview.GetZDO().GetString(ZDOVars.s_content, "");
+    // The batch in the ZDO: the hash of the base's prefab name (0 while empty).
+    private int GetContent() => m_nview.GetZDO().GetInt(ZDOVars.s_content, 0);
 
-    private ItemConversion GetItemConversion(string itemName)
+    private ItemConversion GetItemConversion(string itemName) => GetItemConversion(itemName.GetStableHashCode());
+
+    private ItemConversion GetItemConversion(int nameHash)
     {
         foreach (ItemConversion conversion in m_conversion)
-            if (conversion.m_from != null && conversion.m_from.gameObject.name == itemName) return conversion;
+            if (conversion.m_from != null && conversion.m_from.gameObject.name.GetStableHashCode() == nameHash) return conversion;
         return null;
     }
 
@@ -442,7 +446,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 
     public Status GetStatus()
     {
-        if (GetContent().Length == 0) return Status.Empty;
+        if (GetContent() == 0) return Status.Empty;
         if (IsExposed()) return Status.Exposed;
         return GetFermentationTime() > m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
@@ -454,21 +458,17 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
     private void RPC_AddItem(long sender, int nameHash, bool showEffects)
     {
         if (!m_nview.IsOwner() || GetStatus() != Status.Empty) return;
-        foreach (ItemConversion conversion in m_conversion)
-        {
-            if (conversion.m_from == null || conversion.m_from.gameObject.name.GetStableHashCode() != nameHash) continue;
-            m_nview.GetZDO().Set(ZDOVars.s_content, conversion.m_from.gameObject.name);
-            m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 1L);
-            m_addedEffects.Create(transform.position, transform.rotation);
-            return;
-        }
+        if (GetItemConversion(nameHash) == null) return;
+        m_nview.GetZDO().Set(ZDOVars.s_content, nameHash);
+        m_nview.GetZDO().Set(ZDOVars.s_startTime, ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 1L);
+        m_addedEffects.Create(transform.position, transform.rotation);
     }
 
     private void RPC_Tap(long sender)
     {
         if (!m_nview.IsOwner() || GetStatus() != Status.Ready) return;
         ItemConversion conversion = GetItemConversion(GetContent());
-        m_nview.GetZDO().Set(ZDOVars.s_content, "");
+        m_nview.GetZDO().Set(ZDOVars.s_content, 0);
         m_nview.GetZDO().Set(ZDOVars.s_startTime, 0L);
         if (conversion == null || conversion.m_to == null) return;
         Vector3 at = m_outputPoint != null ? m_outputPoint.position : transform.position + Vector3.up;
@@ -504,6 +504,7 @@ public class Fermenter : MonoBehaviour, Hoverable, Interactable
 public class Beehive : MonoBehaviour, Hoverable, Interactable
 {
     private static readonly int s_productKey = "product".GetStableHashCode();
+    private static readonly int s_lastTimeKey = "lastTime".GetStableHashCode();
 
     public string m_name = "";
 
@@ -523,17 +524,18 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         m_nview.Register("RPC_Extract", (long sender) => RPC_Extract(sender));
     }
 
+    // Honey follows the world clock: the time since the last look (kept in the ZDO) is added to the product.
     private void Update()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || ZNet.instance == null) return;
+        long now = ZNet.instance.GetTime().Ticks;
+        long last = m_nview.GetZDO().GetLong(s_lastTimeKey, now);
+        m_nview.GetZDO().Set(s_lastTimeKey, now);
         int level = GetHoneyLevel();
         if (level >= m_maxHoney) return;
-        float product = m_nview.GetZDO().GetFloat(s_productKey, 0f) + Time.deltaTime;
-        if (product >= m_secPerUnit)
-        {
-            product = 0f;
-            m_nview.GetZDO().Set(ZDOVars.s_level, level + 1);
-        }
+        float product = m_nview.GetZDO().GetFloat(s_productKey, 0f) + (float)TimeSpan.FromTicks(now - last).TotalSeconds;
+        for (; product >= m_secPerUnit && level < m_maxHoney; product -= m_secPerUnit) level++;
+        m_nview.GetZDO().Set(ZDOVars.s_level, level);
         m_nview.GetZDO().Set(s_productKey, product);
     }
 

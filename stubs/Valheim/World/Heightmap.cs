@@ -1,5 +1,5 @@
 // Stand-in for the game itself: Heightmap, one 64 m square of terrain per zone, made when first asked for. The world
-// is flat at height 0; the TerrainComp of a square (made on demand) holds the edits that raise or lower it.
+// is flat at height 0; the TerrainComp of a square (made on demand) holds the edits that raise, lower or paint (till) it.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -22,6 +22,7 @@ public class Heightmap : MonoBehaviour
     }
 
     public static Color m_paintMaskDirt = new Color(1f, 0f, 0f, 1f);
+    public static Color m_paintMaskCultivated = new Color(0f, 1f, 0f, 1f);
 
     private static readonly Dictionary<Vector2s, Heightmap> s_heightmaps = new Dictionary<Vector2s, Heightmap>();
 
@@ -144,6 +145,24 @@ public class TerrainComp : MonoBehaviour
         m_modifiedPaint = new bool[count];
         m_paintMask = new Color[count];
         m_initialized = true;
+    }
+
+    /// <summary>Paints the vertices within radius of center (XZ) with paint, as one operation.</summary>
+    internal void PaintCleared(Vector3 center, float radius, Color paint)
+    {
+        int verts = m_hmap.m_width + 1;
+        for (int y = 0; y < verts; y++)
+            for (int x = 0; x < verts; x++)
+            {
+                Vector3 at = m_hmap.VertexMaskToWorld(x, y);
+                if (Utils.DistanceXZ(at, center) > radius) continue;
+                m_paintMask[y * verts + x] = paint;
+                m_modifiedPaint[y * verts + x] = true;
+            }
+        m_operations++;
+        m_lastOpPoint = center;
+        m_lastOpRadius = radius;
+        Save(false);
     }
 
     private void Save(bool delayed)
