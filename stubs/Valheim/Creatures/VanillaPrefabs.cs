@@ -144,6 +144,7 @@ public static partial class VanillaPrefabs
             BuildPortal();
             BuildShips();
             BuildWorld();
+            BuildProduction();
         }
         finally
         {
