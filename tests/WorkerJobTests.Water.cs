@@ -5,7 +5,7 @@ using static ValheimNpc.Tests.GameSteps;
 
 namespace ValheimNpc.Tests
 {
-    /// <summary>Рыбак у озера (середина — (600, 0, 900), радиус с берегом 90 м): ловит рыбу в сундук поселения.</summary>
+    /// <summary>Рыбак у озера (середина — (600, 0, 900), радиус с берегом 90 м, Чёрный лес): ловит рыбу в сундук поселения.</summary>
     public partial class WorkerJobTests
     {
         // Южный берег озера: ровная земля, до воды — около 40 м под уклон.
@@ -25,7 +25,7 @@ namespace ValheimNpc.Tests
             VikingNpc viking = GameSteps.HireWorker(m_game, player, VikingJob.Fisher);
             m_hired.Add(viking);
             Backpack(viking).AddItem("FishingRod", 1, 1, 0, 0L, "", false, false);
-            Backpack(viking).AddItem("FishingBait", 30, 1, 0, 0L, "", false, false);
+            Backpack(viking).AddItem("FishingBaitForest", 30, 1, 0, 0L, "", false, false); // озеро — в Чёрном лесу
 
             // клёв случаен, а улов несут в сундук, когда мешок полон: ждать рыбы в сундуке, не дольше часа игры
             for (int i = 0; i < 1800 && !HasFish(chest); i++) FrameLoop.Step(100);
