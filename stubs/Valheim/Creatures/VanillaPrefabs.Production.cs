@@ -58,7 +58,11 @@ public static partial class VanillaPrefabs
 
     private static void BuildProduction()
     {
-        foreach (string name in ProductionItemNames) BuildProductionItem(name);
+        foreach (string name in ProductionItemNames)
+        {
+            ItemDrop drop = BuildItem(name);
+            if (name.StartsWith("MeadBase", System.StringComparison.Ordinal)) drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+        }
         BuildRocks();
         BuildWildPickables();
         BuildCultivatorPieces(Item("Cultivator").m_itemData.m_shared.m_buildPieces);
@@ -67,22 +71,6 @@ public static partial class VanillaPrefabs
     }
 
     /// <summary>An item as BuildItems makes them; mead bases and raw meat are materials, not something to drink or eat.</summary>
-    private static void BuildProductionItem(string name)
-    {
-        GameObject go = NewPrefab(name);
-        go.AddComponent<Rigidbody>();
-        go.AddComponent<BoxCollider>();
-        ItemDrop drop = go.AddComponent<ItemDrop>();
-        drop.m_itemData.m_shared = MakeShared(name);
-        if (name.StartsWith("MeadBase", System.StringComparison.Ordinal)) drop.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
-        drop.m_itemData.m_dropPrefab = go;
-        drop.m_itemData.m_durability = drop.m_itemData.m_shared.m_maxDurability;
-        AddWord(drop.m_itemData.m_shared.m_name, name);
-        SetLayer(go, "item");
-        s_db.m_items.Add(go);
-        AddToScene(go);
-    }
-
     private static DropTable Drops(int min, int max, params string[] items)
     {
         DropTable table = new DropTable { m_dropMin = min, m_dropMax = max };

@@ -160,6 +160,23 @@ public static partial class VanillaPrefabs
         return go;
     }
 
+    /// <summary>An item prefab: a dropped item with its shared data made from its name, in ObjectDB and the scene.</summary>
+    private static ItemDrop BuildItem(string name)
+    {
+        GameObject go = NewPrefab(name);
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        drop.m_itemData.m_shared = MakeShared(name);
+        drop.m_itemData.m_dropPrefab = go;
+        drop.m_itemData.m_durability = drop.m_itemData.m_shared.m_maxDurability;
+        AddWord(drop.m_itemData.m_shared.m_name, name);
+        SetLayer(go, "item");
+        s_db.m_items.Add(go);
+        AddToScene(go);
+        return drop;
+    }
+
     private static void SetLayer(GameObject go, string layer)
     {
         go.layer = LayerMask.NameToLayer(layer);
@@ -198,20 +215,7 @@ public static partial class VanillaPrefabs
 
     private static void BuildItems()
     {
-        foreach (string name in ItemNames)
-        {
-            GameObject go = NewPrefab(name);
-            go.AddComponent<Rigidbody>();
-            go.AddComponent<BoxCollider>();
-            ItemDrop drop = go.AddComponent<ItemDrop>();
-            drop.m_itemData.m_shared = MakeShared(name);
-            drop.m_itemData.m_dropPrefab = go;
-            drop.m_itemData.m_durability = drop.m_itemData.m_shared.m_maxDurability;
-            AddWord(drop.m_itemData.m_shared.m_name, name);
-            SetLayer(go, "item");
-            s_db.m_items.Add(go);
-            AddToScene(go);
-        }
+        foreach (string name in ItemNames) BuildItem(name);
         // the unarmed blow of people and creatures
         GameObject unarmed = NewPrefab("PlayerUnarmed");
         ItemDrop fist = unarmed.AddComponent<ItemDrop>();
