@@ -1,5 +1,5 @@
 // Stand-in for the game itself: BaseAI (movement in straight lines at the character's speed), MonsterAI (targets, following,
-// patrol point, alert), AnimalAI (fleeing), StaticTarget, and the factions' enmity rules.
+// patrol point, alert, eating food it finds), AnimalAI (fleeing), StaticTarget, and the factions' enmity rules.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -318,6 +318,8 @@ public class MonsterAI : BaseAI
     public bool m_sleeping;
 
     public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
+    public float m_consumeRange = 1f;
+    public float m_consumeSearchRange = 5f;
 
     private Character m_targetCreature;
     private StaticTarget m_targetStatic;
@@ -327,6 +329,8 @@ public class MonsterAI : BaseAI
     private GameObject m_follow;
     private float m_updateTargetTimer;
     private float m_timeSinceAttacking;
+    private ItemDrop m_consumeTarget;
+    private float m_consumeSearchTimer;
 
     protected override void Awake()
     {
@@ -400,6 +404,7 @@ public class MonsterAI : BaseAI
             if (MoveTo(dt, m_targetStatic.GetCenter(), 2f, true) && humanoid != null && !humanoid.InAttack()) humanoid.StartAttack(null, false);
             return true;
         }
+        if (UpdateConsumeItem(dt)) return true;
         if (m_follow != null)
         {
             Follow(m_follow, dt);
@@ -407,6 +412,42 @@ public class MonsterAI : BaseAI
         }
         IdleMovement(dt);
         return true;
+    }
+
+    /// <summary>A hungry tameable animal walks to food it eats lying near and eats it.</summary>
+    private bool UpdateConsumeItem(float dt)
+    {
+        if (m_consumeItems.Count == 0 || m_tamable == null || !m_tamable.IsHungry()) return false;
+        m_consumeSearchTimer -= dt;
+        if (m_consumeSearchTimer <= 0f)
+        {
+            m_consumeSearchTimer = 1f;
+            m_consumeTarget = FindClosestConsumableItem();
+        }
+        if (m_consumeTarget == null) return false;
+        if (!MoveTo(dt, m_consumeTarget.transform.position, m_consumeRange, false)) return true;
+        LookTowards(m_consumeTarget.transform.position - transform.position);
+        ItemDrop eaten = m_consumeTarget;
+        m_consumeTarget = null;
+        m_tamable.OnConsumedItem();
+        if (!eaten.RemoveOne()) ZNetScene.instance.Destroy(eaten.gameObject);
+        return true;
+    }
+
+    private ItemDrop FindClosestConsumableItem()
+    {
+        ItemDrop best = null;
+        float bestDistance = float.MaxValue;
+        foreach (Collider collider in Physics.OverlapSphere(transform.position, m_consumeSearchRange, LayerMask.GetMask("item")))
+        {
+            ItemDrop drop = collider.attachedRigidbody != null ? collider.attachedRigidbody.GetComponent<ItemDrop>() : null;
+            if (drop == null || !m_consumeItems.Exists(food => food != null && food.m_itemData.m_shared.m_name == drop.m_itemData.m_shared.m_name)) continue;
+            float distance = Vector3.Distance(drop.transform.position, transform.position);
+            if (distance >= bestDistance) continue;
+            best = drop;
+            bestDistance = distance;
+        }
+        return best;
     }
 
     public override void OnDamaged(float damage, Character attacker)

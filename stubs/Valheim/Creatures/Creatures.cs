@@ -89,6 +89,12 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    /// <summary>The animal ate food it found (MonsterAI): a hungry one is fed now.</summary>
+    public void OnConsumedItem()
+    {
+        if (IsHungry()) m_nview.GetZDO().Set(s_tameLastFeedingKey, ZNet.instance.GetTime().Ticks);
+    }
+
     public string GetText() => GetName();
 
     public void SetText(string text)
@@ -97,9 +103,34 @@ public class Tameable : MonoBehaviour, Interactable, TextReceiver
     }
 }
 
-/// <summary>A young creature that grows up over time.</summary>
+/// <summary>A young creature that grows up over time: after m_growTime seconds it is replaced by m_grownPrefab, tame if it was.</summary>
 public class Growup : MonoBehaviour
 {
+    private static readonly int s_spawnTimeKey = "spawntime".GetStableHashCode();
+
+    public float m_growTime = 60f;
+    public GameObject m_grownPrefab;
+
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(s_spawnTimeKey, 0L) == 0L)
+            m_nview.GetZDO().Set(s_spawnTimeKey, ZNet.instance.GetTime().Ticks);
+        InvokeRepeating(nameof(GrowUpdate), 10f, 10f);
+    }
+
+    private void GrowUpdate()
+    {
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_grownPrefab == null) return;
+        long born = m_nview.GetZDO().GetLong(s_spawnTimeKey, 0L);
+        if ((ZNet.instance.GetTime() - new DateTime(born)).TotalSeconds < m_growTime) return;
+        Character young = GetComponent<Character>();
+        Character grown = Instantiate(m_grownPrefab, transform.position, transform.rotation).GetComponent<Character>();
+        if (young != null && grown != null && young.IsTamed()) grown.SetTamed(true);
+        ZNetScene.instance.Destroy(gameObject);
+    }
 }
 
 /// <summary>What a creature drops when it dies.</summary>

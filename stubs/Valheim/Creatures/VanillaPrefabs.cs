@@ -118,6 +118,7 @@ public static partial class VanillaPrefabs
             BuildCreatures();
             BuildTraders();
             BuildTrees();
+            BuildAnimals();
         }
         finally
         {
