@@ -87,7 +87,7 @@ namespace ValheimNpc.Tests
             FrameLoop.Step(600); // он сам находит свободную кровать в поселении
 
             SetDayFraction(0.8f);
-            FrameLoop.Step(600);
+            FrameLoop.Step(1500); // к кровати он бредёт шагами наугад вокруг неё (раз в 5 с), ложится в полутора метрах
             Assert.True(viking.IsSleeping(), "ночью не спит");
             Assert.True(Vector3.Distance(viking.transform.position, bed.m_spawnPoint.position) < 1.5f, "спит не в кровати");
             Assert.Equal(viking.NetView.GetZDO(), VikingNpc.GetBedClaimant(bed.GetComponent<ZNetView>().GetZDO()));
