@@ -145,6 +145,7 @@ public static partial class VanillaPrefabs
             BuildShips();
             BuildWorld();
             BuildProduction();
+            BuildAnimals();
         }
         finally
         {
