@@ -244,7 +244,9 @@ namespace ValheimNpc.Tests
         {
             Player.m_localPlayer.transform.position = Area + new Vector3(-30f, 0f, -30f);
             LoadEpicLoot();
-            Humanoid viking = SpawnViking().Character;
+            VikingNpc npc = SpawnViking();
+            npc.NetView.GetZDO().Set(VikingNpc.TraitsKey, ((int)VikingTrait.None).ToString()); // без черт: «осторожный» получает меньше
+            Humanoid viking = npc.Character;
             ItemDrop.ItemData chest = viking.GetInventory().AddItem("ArmorLeatherChest", 1, 1, 0, 0L, "", false, false);
             chest.m_customData["EpicLoot.AddFireResistancePercentage"] = "50";
             chest.m_customData["EpicLoot.AddElementalResistancePercentage"] = "40";

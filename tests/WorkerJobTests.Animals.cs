@@ -69,9 +69,11 @@ namespace ValheimNpc.Tests
             int level = trainee.GetLevel();
             VikingNpc trainer = AnimalsWorker(player, VikingJob.Trainer);
 
-            FrameLoop.Step(1500);
+            // к месту у чучела ученик выходит случайными шагами вокруг него: ждать опыта, не дольше двух минут
+            bool Gained() => trainee.GetLevel() > level || trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0) > before;
+            for (int i = 0; i < 60 && !Gained(); i++) FrameLoop.Step(100);
 
-            Assert.True(trainee.GetLevel() > level || trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0) > before, "не набрался опыта: " + trainer.WorkStatusToken());
+            Assert.True(Gained(), "не набрался опыта: " + trainer.WorkStatusToken());
             Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
         }
 
