@@ -8,10 +8,10 @@ namespace ValheimNpc.Tests
 {
     /// <summary>
     /// Работники поселения на вещах самого мира: каждое дело, выбранное в диалоге работника, находит свою работу
-    /// и доводит её до результата (камень в сундуке, урожай, мёд, сваренное, медовуха, мука).
+    /// и доводит её до результата (камень в сундуке, урожай, мёд, сваренное, медовуха, мука, рыба, добыча охоты, опыт ученика).
     /// </summary>
     [Collection("game")]
-    public partial class WorkerJobTests : System.IDisposable
+    public class WorkerJobTests : System.IDisposable
     {
         // Усадьба: место тестов этого файла, в ±100 м от неё; поселения тестов — в 90 м одно от другого.
         private static readonly Vector3 Homestead = new Vector3(0f, 0f, 600f);
@@ -195,6 +195,127 @@ namespace ValheimNpc.Tests
         private VikingNpc HireHand(Player player, VikingJob job)
         {
             VikingNpc viking = GameSteps.HireWorker(m_game, player, job);
+            m_hired.Add(viking);
+            return viking;
+        }
+
+        // ---- Рыбак у озера (середина — (600, 0, 900), радиус с берегом 90 м, Чёрный лес): ловит рыбу в сундук поселения. ----
+
+        // Южный берег озера: ровная земля, до воды — около 40 м под уклон.
+        private static readonly Vector3 LakeShore = new Vector3(600f, 0f, 805f);
+
+        [Fact]
+        public void FisherCatchesFishInTheLakeIntoTheSettlementChest()
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = LakeShore;
+            player.transform.rotation = Quaternion.identity;
+            FrameLoop.Step(2);
+            SetDayFraction(0.3f);
+            int from = m_game.Output.Length;
+            PlaceBanner(player);
+            Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, -3f)).GetComponent<Container>();
+            VikingNpc viking = GameSteps.HireWorker(m_game, player, VikingJob.Fisher);
+            m_hired.Add(viking);
+            Backpack(viking).AddItem("FishingRod", 1, 1, 0, 0L, "", false, false);
+            Backpack(viking).AddItem("FishingBaitForest", 30, 1, 0, 0L, "", false, false); // озеро — в Чёрном лесу
+
+            // клёв случаен, а улов несут в сундук, когда мешок полон: ждать рыбы в сундуке, не дольше часа игры
+            for (int i = 0; i < 1800 && !HasFish(chest); i++) FrameLoop.Step(100);
+
+            Assert.True(HasFish(chest), "в сундуке нет рыбы; в мешке: " + string.Join(", ", Backpack(viking).GetAllItems().Select(item => item.m_shared.m_name)));
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
+        private static bool HasFish(Container chest) =>
+            chest.GetInventory().GetAllItems().Any(item => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Fish);
+
+        // ---- Работы со зверьём и учением: охотник, пастух, наставник — у работника поселения игрока, дело выбрано в диалоге. ----
+
+        private static readonly Vector3 AnimalArea = new Vector3(-600f, 0f, 600f);
+
+        [Fact]
+        public void HunterKillsADeerAndPutsItsMeatInTheSettlementChest()
+        {
+            Player player = AnimalsArrive(new Vector3(0f, 0f, -80f));
+            SetDayFraction(0.3f);
+            int from = m_game.Output.Length;
+            PlaceBanner(player);
+            Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, 3f)).GetComponent<Container>();
+            VikingNpc hunter = AnimalsWorker(player, VikingJob.Hunter);
+            Backpack(hunter).AddItem("SpearFlint", 1, 1, 0, 0L, "", false, false);
+            GameObject deer = Object.Instantiate(ZNetScene.instance.GetPrefab("Deer"), player.transform.position + new Vector3(25f, 0f, 25f), Quaternion.identity);
+
+            FrameLoop.Step(1500);
+
+            Assert.False(deer, "олень жив: " + hunter.WorkStatusToken());
+            Assert.True(chest.GetInventory().CountItems("$item_rawmeat") > 0, "в сундуке нет мяса");
+            Assert.True(chest.GetInventory().CountItems("$item_deerhide") > 0, "в сундуке нет шкуры");
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
+        [Fact]
+        public void KeeperFeedsAHungryTameBoarWithCarrotsFromTheSettlementChest()
+        {
+            Player player = AnimalsArrive(new Vector3(0f, 0f, 0f));
+            SetDayFraction(0.3f);
+            int from = m_game.Output.Length;
+            PlaceBanner(player);
+            Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, 3f)).GetComponent<Container>();
+            chest.GetInventory().AddItem("Carrot", 10, 1, 0, 0L, "", false, false);
+            GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), player.transform.position + new Vector3(8f, 0f, 6f), Quaternion.identity);
+            boar.GetComponent<Tameable>().Tame();
+            Assert.True(boar.GetComponent<Tameable>().IsHungry());
+            VikingNpc keeper = AnimalsWorker(player, VikingJob.Keeper);
+
+            FrameLoop.Step(1500);
+
+            Assert.False(boar.GetComponent<Tameable>().IsHungry(), "кабан голоден: " + keeper.WorkStatusToken());
+            Assert.True(chest.GetInventory().CountItems("$item_carrot") < 10, "морковь из сундука не взята");
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
+        [Fact]
+        public void TrainerCoachesAWorkerWithoutAJobAtTheTrainingDummyAndHeGainsExperience()
+        {
+            Player player = AnimalsArrive(new Vector3(0f, 0f, 80f));
+            SetDayFraction(0.3f);
+            int from = m_game.Output.Length;
+            PlaceBanner(player);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("TrainingDummy"), player.transform.position + new Vector3(6f, 0f, 6f), Quaternion.identity);
+            VikingNpc trainee = AnimalsWorker(player, VikingJob.Woodcutter);
+            // без дела: работник поселения, которого учат
+            Talk(player, trainee);
+            Choose("$vnpc_opt_job");
+            Choose(VikingNpc.JobToken(VikingJob.None));
+            FrameLoop.Step(5);
+            VikingDialog.Close();
+            int before = trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0);
+            int level = trainee.GetLevel();
+            VikingNpc trainer = AnimalsWorker(player, VikingJob.Trainer);
+
+            // к месту у чучела ученик выходит случайными шагами вокруг него: ждать опыта, не дольше двух минут
+            bool Gained() => trainee.GetLevel() > level || trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0) > before;
+            for (int i = 0; i < 60 && !Gained(); i++) FrameLoop.Step(100);
+
+            Assert.True(Gained(), "не набрался опыта: " + trainer.WorkStatusToken());
+            Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
+        }
+
+        // Игрок в области этих тестов; offset — место теста внутри неё.
+        private static Player AnimalsArrive(Vector3 offset)
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = AnimalArea + offset;
+            player.transform.rotation = Quaternion.identity;
+            FrameLoop.Step(2);
+            return player;
+        }
+
+        // Работник поселения с делом job, выбранным в его диалоге; рассчитать в Dispose.
+        private VikingNpc AnimalsWorker(Player player, VikingJob job)
+        {
+            VikingNpc viking = HireWorker(m_game, player, job);
             m_hired.Add(viking);
             return viking;
         }
