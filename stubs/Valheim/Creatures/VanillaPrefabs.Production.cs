@@ -260,7 +260,7 @@ public static partial class VanillaPrefabs
     /// <summary>The cauldron's dishes as ObjectDB recipes made at the cauldron.</summary>
     private static void BuildCauldronRecipes()
     {
-        CraftingStation cauldron = s_scene.GetPrefab("cauldron").GetComponent<CraftingStation>();
+        CraftingStation cauldron = s_scene.GetPrefab("piece_cauldron").GetComponent<CraftingStation>();
         foreach ((string dish, int amount, (string item, int amount)[] needs) in CauldronDishes)
         {
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();

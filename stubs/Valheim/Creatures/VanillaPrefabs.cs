@@ -682,7 +682,7 @@ public static partial class VanillaPrefabs
         cartography.GetComponent<Piece>().m_craftingStation = bench;
         pieces.Add(cartography);
 
-        GameObject cauldron = NewPiece("cauldron", "$piece_cauldron", craft, 300f, ("Tin", 10));
+        GameObject cauldron = NewPiece("piece_cauldron", "$piece_cauldron", craft, 300f, ("Tin", 10));
         CraftingStation cook = cauldron.AddComponent<CraftingStation>();
         cook.m_name = "$piece_cauldron";
         pieces.Add(cauldron);
