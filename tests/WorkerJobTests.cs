@@ -32,7 +32,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void MinerBreaksTheWorldsRockAndPutsTheStoneInTheSettlementChest()
         {
-            Player player = AtHomestead(new Vector3(-90f, 0f, -90f));
+            Player player = Arrive(Homestead + new Vector3(-90f, 0f, -90f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             GameObject rock = Object.Instantiate(ZNetScene.instance.GetPrefab("Rock_4"), player.transform.position + new Vector3(8f, 0f, 8f), Quaternion.identity);
@@ -49,7 +49,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void FarmerSowsTheTilledGroundAndHarvestsTheCrop()
         {
-            Player player = AtHomestead(new Vector3(0f, 0f, -90f));
+            Player player = Arrive(Homestead + new Vector3(0f, 0f, -90f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             Vector3 bed = player.transform.position + new Vector3(5f, 0f, -5f);
@@ -77,7 +77,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void GathererPicksBerriesAndTakesHoneyFromAFullHive()
         {
-            Player player = AtHomestead(new Vector3(90f, 0f, -90f));
+            Player player = Arrive(Homestead + new Vector3(90f, 0f, -90f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             Build(player, "piece_beehive", player.transform.position + new Vector3(-6f, 0f, -4f));
@@ -97,7 +97,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void CookGrillsTheMeatOnTheCookingStationOverTheFire()
         {
-            Player player = AtHomestead(new Vector3(-90f, 0f, 0f));
+            Player player = Arrive(Homestead + new Vector3(-90f, 0f, 0f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             Vector3 fire = player.transform.position + new Vector3(5f, 0f, 5f);
@@ -115,7 +115,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void BrewerFillsTheFermenterAndTapsTheMead()
         {
-            Player player = AtHomestead(new Vector3(0f, 0f, 0f));
+            Player player = Arrive(Homestead + new Vector3(0f, 0f, 0f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             Fermenter fermenter = Build(player, "fermenter", player.transform.position + new Vector3(5f, 0f, 5f)).GetComponent<Fermenter>();
@@ -135,7 +135,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void MillerGrindsTheBarleyInTheWindmillIntoFlour()
         {
-            Player player = AtHomestead(new Vector3(90f, 0f, 0f));
+            Player player = Arrive(Homestead + new Vector3(90f, 0f, 0f));
             int from = m_game.Output.Length;
             Container chest = Settle(player);
             Build(player, "windmill", player.transform.position + new Vector3(6f, 0f, 6f));
@@ -150,11 +150,11 @@ namespace ValheimNpc.Tests
 
         // ---- шаги игрока ----
 
-        // Игрок в усадьбе (offset — место теста в ней) утром.
-        private static Player AtHomestead(Vector3 offset)
+        // Игрок в точке at утром.
+        private static Player Arrive(Vector3 at)
         {
             Player player = Player.m_localPlayer;
-            player.transform.position = Homestead + offset;
+            player.transform.position = at;
             player.transform.rotation = Quaternion.identity;
             SetDayFraction(0.3f);
             FrameLoop.Step(2);
@@ -207,16 +207,11 @@ namespace ValheimNpc.Tests
         [Fact]
         public void FisherCatchesFishInTheLakeIntoTheSettlementChest()
         {
-            Player player = Player.m_localPlayer;
-            player.transform.position = LakeShore;
-            player.transform.rotation = Quaternion.identity;
-            FrameLoop.Step(2);
-            SetDayFraction(0.3f);
+            Player player = Arrive(LakeShore);
             int from = m_game.Output.Length;
             PlaceBanner(player);
             Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, -3f)).GetComponent<Container>();
-            VikingNpc viking = GameSteps.HireWorker(m_game, player, VikingJob.Fisher);
-            m_hired.Add(viking);
+            VikingNpc viking = HireHand(player, VikingJob.Fisher);
             Backpack(viking).AddItem("FishingRod", 1, 1, 0, 0L, "", false, false);
             Backpack(viking).AddItem("FishingBaitForest", 30, 1, 0, 0L, "", false, false); // озеро — в Чёрном лесу
 
@@ -237,12 +232,11 @@ namespace ValheimNpc.Tests
         [Fact]
         public void HunterKillsADeerAndPutsItsMeatInTheSettlementChest()
         {
-            Player player = AnimalsArrive(new Vector3(0f, 0f, -80f));
-            SetDayFraction(0.3f);
+            Player player = Arrive(AnimalArea + new Vector3(0f, 0f, -80f));
             int from = m_game.Output.Length;
             PlaceBanner(player);
             Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, 3f)).GetComponent<Container>();
-            VikingNpc hunter = AnimalsWorker(player, VikingJob.Hunter);
+            VikingNpc hunter = HireHand(player, VikingJob.Hunter);
             Backpack(hunter).AddItem("SpearFlint", 1, 1, 0, 0L, "", false, false);
             GameObject deer = Object.Instantiate(ZNetScene.instance.GetPrefab("Deer"), player.transform.position + new Vector3(25f, 0f, 25f), Quaternion.identity);
 
@@ -257,8 +251,7 @@ namespace ValheimNpc.Tests
         [Fact]
         public void KeeperFeedsAHungryTameBoarWithCarrotsFromTheSettlementChest()
         {
-            Player player = AnimalsArrive(new Vector3(0f, 0f, 0f));
-            SetDayFraction(0.3f);
+            Player player = Arrive(AnimalArea + new Vector3(0f, 0f, 0f));
             int from = m_game.Output.Length;
             PlaceBanner(player);
             Container chest = Build(player, "piece_chest_wood", player.transform.position + new Vector3(-3f, 0f, 3f)).GetComponent<Container>();
@@ -266,7 +259,7 @@ namespace ValheimNpc.Tests
             GameObject boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), player.transform.position + new Vector3(8f, 0f, 6f), Quaternion.identity);
             boar.GetComponent<Tameable>().Tame();
             Assert.True(boar.GetComponent<Tameable>().IsHungry());
-            VikingNpc keeper = AnimalsWorker(player, VikingJob.Keeper);
+            VikingNpc keeper = HireHand(player, VikingJob.Keeper);
 
             FrameLoop.Step(1500);
 
@@ -278,12 +271,11 @@ namespace ValheimNpc.Tests
         [Fact]
         public void TrainerCoachesAWorkerWithoutAJobAtTheTrainingDummyAndHeGainsExperience()
         {
-            Player player = AnimalsArrive(new Vector3(0f, 0f, 80f));
-            SetDayFraction(0.3f);
+            Player player = Arrive(AnimalArea + new Vector3(0f, 0f, 80f));
             int from = m_game.Output.Length;
             PlaceBanner(player);
             Object.Instantiate(ZNetScene.instance.GetPrefab("TrainingDummy"), player.transform.position + new Vector3(6f, 0f, 6f), Quaternion.identity);
-            VikingNpc trainee = AnimalsWorker(player, VikingJob.Woodcutter);
+            VikingNpc trainee = HireHand(player, VikingJob.Woodcutter);
             // без дела: работник поселения, которого учат
             Talk(player, trainee);
             Choose("$vnpc_opt_job");
@@ -292,7 +284,7 @@ namespace ValheimNpc.Tests
             VikingDialog.Close();
             int before = trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0);
             int level = trainee.GetLevel();
-            VikingNpc trainer = AnimalsWorker(player, VikingJob.Trainer);
+            VikingNpc trainer = HireHand(player, VikingJob.Trainer);
 
             // к месту у чучела ученик выходит случайными шагами вокруг него: ждать опыта, не дольше двух минут
             bool Gained() => trainee.GetLevel() > level || trainee.NetView.GetZDO().GetInt(VikingNpc.XpKey, 0) > before;
@@ -300,24 +292,6 @@ namespace ValheimNpc.Tests
 
             Assert.True(Gained(), "не набрался опыта: " + trainer.WorkStatusToken());
             Assert.DoesNotContain("Exception", m_game.Output.Substring(from));
-        }
-
-        // Игрок в области этих тестов; offset — место теста внутри неё.
-        private static Player AnimalsArrive(Vector3 offset)
-        {
-            Player player = Player.m_localPlayer;
-            player.transform.position = AnimalArea + offset;
-            player.transform.rotation = Quaternion.identity;
-            FrameLoop.Step(2);
-            return player;
-        }
-
-        // Работник поселения с делом job, выбранным в его диалоге; рассчитать в Dispose.
-        private VikingNpc AnimalsWorker(Player player, VikingJob job)
-        {
-            VikingNpc viking = HireWorker(m_game, player, job);
-            m_hired.Add(viking);
-            return viking;
         }
     }
 }
