@@ -64,18 +64,4 @@ public static partial class VanillaPrefabs
             m_prefab = Item(item).gameObject, m_amountMin = min, m_amountMax = max, m_chance = 1f,
         });
     }
-
-    private static Humanoid Beast(string name, float health, Character.Faction faction, float height, float radius)
-    {
-        Humanoid beast = Body(name, height, radius).AddComponent<Humanoid>();
-        beast.m_name = "$enemy_" + name.Replace("_", "").ToLowerInvariant();
-        AddWord(beast.m_name, name);
-        beast.m_faction = faction;
-        beast.m_health = health;
-        beast.m_walkSpeed = 1.5f;
-        beast.m_speed = 2f;
-        beast.m_runSpeed = 5f;
-        beast.m_unarmedWeapon = Item("PlayerUnarmed");
-        return beast;
-    }
 }

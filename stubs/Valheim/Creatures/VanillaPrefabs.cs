@@ -554,6 +554,21 @@ public static partial class VanillaPrefabs
         }
     }
 
+    /// <summary>A creature: a body with its name, word, faction, health, speeds and unarmed blow.</summary>
+    private static Humanoid Beast(string name, float health, Character.Faction faction, float height, float radius)
+    {
+        Humanoid beast = Body(name, height, radius).AddComponent<Humanoid>();
+        beast.m_name = "$enemy_" + name.Replace("_", "").ToLowerInvariant();
+        AddWord(beast.m_name, name);
+        beast.m_faction = faction;
+        beast.m_health = health;
+        beast.m_walkSpeed = 1.5f;
+        beast.m_speed = 2f;
+        beast.m_runSpeed = 5f;
+        beast.m_unarmedWeapon = Item("PlayerUnarmed");
+        return beast;
+    }
+
     private static Transform Child(GameObject go, string name, Vector3 localPosition)
     {
         GameObject child = new GameObject(name);
@@ -766,16 +781,8 @@ public static partial class VanillaPrefabs
         foreach ((string name, float health, Character.Faction faction, bool animal, string trophy) in Creatures)
         {
             bool big = health >= 500f;
-            GameObject go = Body(name, big ? 3f : 1.6f, big ? 1f : 0.5f);
-            Humanoid character = go.AddComponent<Humanoid>();
-            character.m_name = "$enemy_" + name.Replace("_", "").ToLowerInvariant();
-            AddWord(character.m_name, name);
-            character.m_faction = faction;
-            character.m_health = health;
-            character.m_walkSpeed = 1.5f;
-            character.m_speed = 2f;
-            character.m_runSpeed = 5f;
-            character.m_unarmedWeapon = Item("PlayerUnarmed");
+            Humanoid character = Beast(name, health, faction, big ? 3f : 1.6f, big ? 1f : 0.5f);
+            GameObject go = character.gameObject;
             if (animal)
             {
                 AnimalAI ai = go.AddComponent<AnimalAI>();
