@@ -1,4 +1,4 @@
-// Stand-in for the game itself: Skills, Tameable, Procreation, Growup, EggGrow, CharacterDrop, Fish — the creature parts the project reads.
+// Stand-in for the game itself: Skills, Tameable, Growup, CharacterDrop, Fish — the creature parts the project reads.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
