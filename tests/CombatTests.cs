@@ -258,10 +258,14 @@ namespace ValheimNpc.Tests
             VikingNpc npc = Companion(new Vector3(670f, 0f, 70f));
             Character body = npc.GetComponent<Character>();
             LeaveAlone(npc); // враги видят только викинга
-            Character troll = Spawn("Troll", npc.transform.position + new Vector3(30f, 0f, 0f));
+            Character troll = Spawn("Troll", npc.transform.position + new Vector3(10f, 0f, 0f));
+            MonsterAI trollAi = (MonsterAI)troll.GetBaseAI();
+            FrameLoop.Step(5);
+            Assert.Equal(body, trollAi.GetTargetCreature());
             Hit(body, troll, 1000f);
-            ZNetScene.instance.Destroy(troll.gameObject);
             Assert.True(npc.IsDowned());
+            FrameLoop.Step(5);
+            Assert.Null(trollAi.GetTargetCreature()); // свалил его — и отвернулся
 
             Character greydwarf = Spawn("Greydwarf", npc.transform.position + new Vector3(3f, 0f, 0f));
             FrameLoop.Step(250);
@@ -420,16 +424,10 @@ namespace ValheimNpc.Tests
         {
             npc.Interact(Player.m_localPlayer, false, false);
             Click("Combat role");
-            Click(role + " —");
+            Click(role);
             FrameLoop.Step(100);
         }
 
-        private static void Click(string text)
-        {
-            Button[] buttons = GUIManager.CustomGUIFront.GetComponentsInChildren<Button>();
-            Button button = buttons.FirstOrDefault(b => b.interactable && b.GetComponentsInChildren<Text>().Any(t => t.text.StartsWith(text)));
-            Assert.True(button != null, text + " нет среди: " + string.Join(" | ", buttons.Select(b => (b.interactable ? "" : "(выкл) ") + string.Join(" ", b.GetComponentsInChildren<Text>().Select(t => t.text)))));
-            button.onClick.Invoke();
-        }
+        private static void Click(string text) => GameSteps.Click(text);
     }
 }

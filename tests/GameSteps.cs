@@ -4,6 +4,7 @@ using System.Collections;
 using System.Linq;
 using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -88,13 +89,16 @@ namespace ValheimNpc.Tests
         }
 
         // Кнопка диалога, чья подпись начинается с пункта token, и её полная подпись (подсказка при наведении).
+        // Пункт со значком — круглая кнопка: под ней короткая подпись, полная видна только подсказкой.
         internal static Button Find(string token, out string label)
         {
             string caption = Localization.instance.Localize(token);
-            Text text = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().FirstOrDefault(t => t.text.StartsWith(caption));
+            string shortCaption = VikingUi.ShortCaption(caption);
+            Text text = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().FirstOrDefault(t => t.text.StartsWith(caption) || t.text.Length > 0 && t.text == shortCaption);
             Assert.True(text != null, $"нет пункта «{caption}» среди: " + string.Join(" | ", GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Select(t => t.text)));
             Button button = text.GetComponentInParent<Button>() ?? text.transform.parent.GetComponentInChildren<Button>();
-            label = text.text;
+            button.GetComponent<EventTrigger>()?.OnPointerEnter(null);
+            label = GUIManager.CustomGUIFront.GetComponentsInChildren<Text>().Last(t => t.text.StartsWith(shortCaption)).text;
             return button;
         }
 

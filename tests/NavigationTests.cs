@@ -56,6 +56,27 @@ namespace ValheimNpc.Tests
             Assert.DoesNotContain("Exception", output);
         }
 
+        [Fact]
+        public void ACompanionSentToGuardBeyondABurningHearthWalksAroundItsFlames()
+        {
+            Player player = Player.m_localPlayer;
+            Vector3 at = Area + new Vector3(-200f, 0f, 0f);
+            player.transform.position = at + new Vector3(0f, 0f, -6f);
+            Aoe flames = Build(player, "hearth", at).GetComponentInChildren<Aoe>();
+            VikingNpc viking = HiredViking(m_game, player, at + new Vector3(-5f, 0f, 0.3f));
+
+            viking.IssueOrder(player, VikingOrder.Guard, at + new Vector3(5f, 0f, 0f), ZDOID.None, false); // прямо за очагом
+            int inFlames = 0;
+            for (int i = 0; i < 300; i++)
+            {
+                FrameLoop.Step(1);
+                if (Utils.DistanceXZ(viking.transform.position, flames.transform.position) <= flames.m_radius) inFlames++;
+            }
+
+            Assert.True(inFlames == 0, $"шёл через огонь {inFlames} кадров");
+            Assert.True(viking.transform.position.x > at.x, "не обошёл очаг: " + viking.transform.position);
+        }
+
         // Линия пути викинга в оверлее vnpc_path и подпись его режима.
         private static bool PathOverlayShows(string label)
         {

@@ -365,7 +365,8 @@ public class MonsterAI : BaseAI
                 }
             }
         }
-        if (m_targetCreature != null && m_targetCreature.IsDead()) m_targetCreature = null;
+        // a dead target is dropped, and so is one that is no longer an enemy
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || !IsEnemy(m_character, m_targetCreature))) m_targetCreature = null;
 
         if (m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth && m_timeSinceHurt < m_fleeTimeSinceHurt
             && m_targetCreature != null)

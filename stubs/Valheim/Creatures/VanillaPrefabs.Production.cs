@@ -147,6 +147,7 @@ public static partial class VanillaPrefabs
         string token = "$piece_" + name.ToLowerInvariant();
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = token;
+        piece.m_icon = BlankIcon;
         piece.m_category = Piece.PieceCategory.Misc;
         piece.m_resources = Cost((seed, 1));
         Plant plant = go.AddComponent<Plant>();
@@ -168,6 +169,7 @@ public static partial class VanillaPrefabs
         GameObject till = NewPrefab("cultivate_v2", false);
         Piece tilling = till.AddComponent<Piece>();
         tilling.m_name = "$piece_cultivate";
+        tilling.m_icon = BlankIcon;
         tilling.m_category = Piece.PieceCategory.Misc;
         AddWord(tilling.m_name, "cultivate");
         TerrainOp op = till.AddComponent<TerrainOp>();

@@ -80,7 +80,7 @@ public static partial class VanillaPrefabs
         }
     }
 
-    /// <summary>The fire pit and the hearth burn: their flames (the fireplace's enabled object) hold an area of fire.</summary>
+    /// <summary>The fire pit and the hearth burn: their flames (the fireplace's enabled object) hold an area of fire that burns and warms.</summary>
     private static void BuildFires()
     {
         foreach ((string name, float radius) in new[] { ("fire_pit", 0.75f), ("hearth", 1.25f) })
@@ -94,6 +94,10 @@ public static partial class VanillaPrefabs
             fire.m_radius = radius;
             fire.m_ttl = 0f;
             fire.m_hitInterval = 1f;
+            // the game's fire area of the flames, beside their damage
+            EffectArea area = fire.gameObject.AddComponent<EffectArea>();
+            area.m_type = EffectArea.Type.Fire | EffectArea.Type.Heat;
+            area.m_radius = radius;
         }
     }
 

@@ -11,6 +11,8 @@ public static partial class VanillaPrefabs
     private static GameObject s_root;
     private static ZNetScene s_scene;
     private static ObjectDB s_db;
+    // Missing art: every vanilla piece and item shows this one blank icon.
+    private static readonly Sprite BlankIcon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero);
 
     // Names of the item prefabs the project names.
     private static readonly string[] ItemNames =
@@ -256,7 +258,7 @@ public static partial class VanillaPrefabs
             m_weight = 1f,
             m_value = 0,
             m_maxQuality = 1,
-            m_icons = new Sprite[0],
+            m_icons = new[] { BlankIcon },
             m_skillType = Skills.SkillType.None,
             m_attack = new Attack { m_attackType = Attack.AttackType.None, m_attackAnimation = "" },
             m_secondaryAttack = new Attack { m_attackType = Attack.AttackType.None, m_attackAnimation = "" },
@@ -523,6 +525,7 @@ public static partial class VanillaPrefabs
         go.AddComponent<BoxCollider>();
         Piece piece = go.AddComponent<Piece>();
         piece.m_name = token;
+        piece.m_icon = BlankIcon;
         piece.m_description = token + "_description";
         piece.m_category = category;
         piece.m_resources = Cost(cost);
@@ -615,6 +618,7 @@ public static partial class VanillaPrefabs
         container.m_width = 5;
         container.m_height = 2;
         container.m_privacy = Container.PrivacySetting.Public;
+        chest.GetComponent<Piece>().m_craftingStation = bench;
         pieces.Add(chest);
 
         GameObject sign = NewPiece("sign", "$piece_sign", furniture, 100f, ("FineWood", 1), ("Coal", 1));
