@@ -67,14 +67,16 @@ namespace ValheimNpc.Tests
 
             viking.IssueOrder(player, VikingOrder.Guard, at + new Vector3(5f, 0f, 0f), ZDOID.None, false); // прямо за очагом
             int inFlames = 0;
+            bool past = false;
             for (int i = 0; i < 300; i++)
             {
                 FrameLoop.Step(1);
                 if (Utils.DistanceXZ(viking.transform.position, flames.transform.position) <= flames.m_radius) inFlames++;
+                past |= viking.transform.position.x > at.x + flames.m_radius;
             }
 
             Assert.True(inFlames == 0, $"шёл через огонь {inFlames} кадров");
-            Assert.True(viking.transform.position.x > at.x, "не обошёл очаг: " + viking.transform.position);
+            Assert.True(past, "не обошёл очаг: " + viking.transform.position);
         }
 
         // Линия пути викинга в оверлее vnpc_path и подпись его режима.
