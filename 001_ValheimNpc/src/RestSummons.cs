@@ -86,11 +86,12 @@ internal static class RestSummons
         // Отдых ещё не закончился.
         if (zdo.GetLong(VikingNpc.RestUntilKey) > ZNet.instance.GetTime().Ticks) return;
         long owner = zdo.GetOwner();
+        ZNetPeer ownerPeer = owner != 0 ? ZNet.instance.GetPeer(owner) : null;
         bool ownerReady =
             owner != 0
             && (owner == ZDOMan.GetSessionID()
                 ? ZNetScene.instance.FindInstance(id) != null
-                : ZNet.instance.GetPeer(owner) != null);
+                : ownerPeer != null && ZNetScene.InActiveArea(zdo.GetPosition(), ownerPeer.GetRefPos()));
         if (ownerReady)
         {
             ZRoutedRpc.instance.InvokeRoutedRPC(owner, id, "VNPC_Summon", playerId, pos);
