@@ -276,6 +276,10 @@ namespace ValheimNpc
             {
                 s_setPatrolPoint(m_ai, m_assaultPrevAnchor);
             }
+            else
+            {
+                m_ai.ResetPatrolPoint();
+            }
         }
 
         // Mid-assault with no fight in progress: march on the assault point
