@@ -614,8 +614,8 @@ namespace ValheimNpc
         {
             var parts = new List<string>();
             foreach (var kv in relations)
-                if (Mathf.Abs(kv.Value) >= 0.5f)
-                    parts.Add(kv.Key + "=" + kv.Value.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture));
+                if (kv.Value != 0f)
+                    parts.Add(kv.Key + "=" + kv.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
             Zdo.Set(RelationsKey, string.Join(";", parts));
         }
 
