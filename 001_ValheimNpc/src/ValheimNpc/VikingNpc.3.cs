@@ -224,7 +224,7 @@ namespace ValheimNpc
             foreach (PendingPlant plant in m_pendingPlants)
             {
                 if (!Trees.TryGetValue(plant.Crop, out Crop crop) || skipped.Contains(crop.Seed) ||
-                    !SpotClearForSapling(plant.Position, DoorRouteCheckSeconds) ||
+                    !SpotClearForSapling(plant.Position) ||
                     SettlementZones.NoTrees(plant.Position))
                     continue;
                 if (BackpackCount(crop.Seed) > 0)
