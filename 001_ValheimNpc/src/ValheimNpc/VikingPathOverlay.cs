@@ -20,7 +20,7 @@ namespace ValheimNpc
         {
             if (!Enabled)
             {
-                if (s_markers.Count > 0) Clear();
+                Clear();
                 return;
             }
 
