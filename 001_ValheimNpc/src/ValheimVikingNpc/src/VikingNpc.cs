@@ -582,11 +582,12 @@ namespace ValheimNpc
         private bool FollowStairs(Vector3 goal, bool run)
         {
             Vector3 pos = transform.position;
+            if (Time.time - m_stairSince > 40f && Time.time < m_stairPlanAt) return false;
             if (m_stairRoute.Count == 0 || Time.time >= m_stairPlanAt)
             {
                 m_stairPlanAt = Time.time + 5f;
                 m_stairIndex = 0;
-                m_stairSince = Time.time;
+                if (m_stairRoute.Count == 0) m_stairSince = Time.time;
                 if (!NavMemory.FindLinkRoute(pos, goal, m_stairRoute)) { m_stairRoute.Clear(); return false; }
             }
             // слишком долго в пути — прервать
