@@ -39,6 +39,7 @@ namespace ValheimNpc
                             if (urgent.IsFakingIllness())
                             {
                                 urgent.Zdo.Set(VikingNpc.FakeSickUntilKey, 0L);
+                                urgent.Zdo.Set(VikingNpc.RecoveryUntilKey, 0L);
                                 urgent.ReleasePatientBed();
                                 this.Say("$vnpc_say_fake_caught");
                             }

@@ -342,7 +342,9 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		Zdo.Set(FakeSickDayKey, GameDay(Now));
-		Zdo.Set(FakeSickUntilKey, Now + TimeSpan.FromSeconds(DayLengthSeconds * 0.20000000298023224).Ticks);
+		long fakeSickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * 0.20000000298023224).Ticks;
+		Zdo.Set(FakeSickUntilKey, fakeSickUntil);
+		Zdo.Set(RecoveryUntilKey, fakeSickUntil);
 		StopWork();
 		Say("$vnpc_say_fake_sick");
 	}
@@ -394,6 +396,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			{
 				m_fakeDetectedAt = Time.time + 30f;
 				Zdo.Set(FakeSickUntilKey, 0L);
+				Zdo.Set(RecoveryUntilKey, 0L);
 				ReleasePatientBed();
 				m_zanim.SetBool(DownedAnimation, false);
 				medic.Say("$vnpc_say_fake_caught");
