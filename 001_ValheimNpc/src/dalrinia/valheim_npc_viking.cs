@@ -236,7 +236,28 @@ namespace ValheimNpc
         private int TakeWage(int want)
         {
             int got = 0;
-            Player player;
+            Player player = Player.m_localPlayer;
+
+            // Берутся только монеты на целые дни жалованья.
+            int have = 0;
+            if (HasDestination())
+            {
+                foreach (Container chest in TreasuryChests(HasBase() ? BasePosition : HomePosition,
+                    HasBase() ? MyRadius : 30f))
+                {
+                    ZNetView chestView = chest.GetComponent<ZNetView>();
+                    if (chestView != null && chestView.IsValid())
+                    {
+                        have += chest.GetInventory().CountItems("$item_coins");
+                    }
+                }
+            }
+            if (IsCompanion() && player != null && player.GetPlayerID() == GetOwnerId()
+                && Vector3.Distance(player.transform.position, transform.position) <= 30f)
+            {
+                have += player.GetInventory().CountItems("$item_coins");
+            }
+            want = Mathf.Min(want, have / Plugin.WageCoins.Value * Plugin.WageCoins.Value);
 
             if (HasDestination())
             {
