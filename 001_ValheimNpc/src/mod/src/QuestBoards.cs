@@ -129,14 +129,14 @@ internal static class QuestBoards
                 note.transform.SetParent(root.transform, false);
                 note.transform.localPosition = new Vector3(x + UnityEngine.Random.Range(-0.04f, 0.04f), y, side * 0.17f);
                 note.transform.localRotation = Quaternion.Euler(0f, side > 0f ? 180f : 0f, UnityEngine.Random.Range(-7f, 7f));
-                note.transform.localScale = new Vector3(0.3f, 0.24f, 1f);
+                note.transform.localScale = new Vector3(0.3f, 0.24f, 0.02f);
                 note.GetComponent<MeshRenderer>().sharedMaterial = paper;
 
                 var tick = GameObject.CreatePrimitive(PrimitiveType.Cube);
                 Object.DestroyImmediate(tick.GetComponent<Collider>());
                 tick.transform.SetParent(note.transform, false);
-                tick.transform.localPosition = new Vector3(0f, 0.38f, -0.01f);
-                tick.transform.localScale = new Vector3(0.14f, 0.16f, 1f);
+                tick.transform.localPosition = new Vector3(0f, 0.38f, -0.6f);
+                tick.transform.localScale = new Vector3(0.14f, 0.16f, 0.2f);
                 tick.GetComponent<MeshRenderer>().sharedMaterial = red;
             }
         }
