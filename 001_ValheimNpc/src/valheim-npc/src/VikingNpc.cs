@@ -219,7 +219,7 @@ namespace ValheimNpc
         private static float GrowRadius(string crop)
         {
             Plant plant = Crops[crop].Sapling.GetComponent<Plant>();
-            return plant != null ? Mathf.Max(DuelEndHealth, plant.m_growRadius) : 0.5f;
+            return plant != null ? Mathf.Max(0.5f, plant.m_growRadius) : 0.5f;
         }
 
         /// <summary>
