@@ -154,7 +154,13 @@ namespace ValheimNpc.Tests
             Assert.Contains(Localization.instance.Localize("$vnpc_msg_wage_unpaid"), m_game.Output.Substring(from));
             Assert.Equal(100f, tree.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, 100f));
 
-            MakeTreasury(player, chest, 100);
+            // монет в казне меньше дневного жалованья: он их не трогает
+            MakeTreasury(player, chest, Plugin.WageCoins.Value - 1);
+            FrameLoop.Step(600);
+            Assert.True(viking.OnStrike(), "работает без жалованья");
+            Assert.Equal(Plugin.WageCoins.Value - 1, chest.GetInventory().CountItems("$item_coins"));
+
+            chest.GetInventory().AddItem("Coins", 101 - Plugin.WageCoins.Value, 1, 0, 0L, "", false, false);
             FrameLoop.Step(1000);
 
             Assert.False(viking.OnStrike(), "жалованье не взял");
