@@ -93,6 +93,23 @@ namespace ValheimNpc.Tests
             Dismiss(player, second);
         }
 
+        // Спутники рядом сходятся: раз в минуту отношение растёт на их совместимость за минуту (без черт — 3 за сутки).
+        [Fact]
+        public void TwoCompanionsTogetherGrowFriendlierEveryMinute()
+        {
+            Player player = Arrive(new Vector3(40f, 0f, 80f));
+            VikingNpc first = HireWithFreeSlot(player);
+            VikingNpc second = HireWithFreeSlot(player);
+            foreach (VikingNpc viking in new[] { first, second })
+                viking.NetView.GetZDO().Set(VikingNpc.TraitsKey, ((int)VikingTrait.None).ToString());
+
+            FrameLoop.Advance(30f);
+
+            Assert.Equal(3f * 60f / EnvMan.instance.m_dayLengthSec, first.RelationTo(second.NetView.GetZDO().m_uid), 4);
+            Dismiss(player, first);
+            Dismiss(player, second);
+        }
+
         [Fact]
         public void DismissingInTheDialogEndsTheService()
         {
