@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
-using ValheimNpcUtility;
 using HarmonyLib;
 using Jotunn.Utils;
 using UnityEngine;
