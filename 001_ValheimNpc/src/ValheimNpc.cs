@@ -131,7 +131,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         SelectWork(jobs);
         if (m_task == null && m_prey == null)
         {
-            m_selectWorkAt = Time.time + (m_searchUnfinished ? 0.5f : Performance.IdleRetrySeconds * UnityEngine.Random.Range(BlockSeconds, ProgressWindow));
+            m_selectWorkAt = Time.time + (m_searchUnfinished ? 0.5f : Performance.IdleRetrySeconds * UnityEngine.Random.Range(0.8f, 1.2f));
         }
     }
 
@@ -277,7 +277,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     {
         if (target != null)
         {
-            m_blacklist[target.GetInstanceID()] = Time.time + (target is Container ? 30f : FishSpotCacheSeconds);
+            m_blacklist[target.GetInstanceID()] = Time.time + (target is Container ? 30f : 300f);
         }
     }
 
@@ -422,9 +422,9 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         var closest = new Dictionary<MonoBehaviour, (Collider Collider, float Distance)>();
         var rejected = new HashSet<MonoBehaviour>();
         IEnumerable<(IDestructible, Collider)> colliders = AreaScan.Pairs<IDestructible>(center, radius, WorkMask, QueryTriggerInteraction.UseGlobal);
-        if (woodcutter && Time.time - m_felledAt < TrappedWindow)
+        if (woodcutter && Time.time - m_felledAt < 180f)
         {
-            colliders = colliders.Concat(AreaScan.Pairs<IDestructible>(m_felledPos, HealerLeash, WorkMask, QueryTriggerInteraction.UseGlobal).Where(pair => pair.Item1 is TreeLog));
+            colliders = colliders.Concat(AreaScan.Pairs<IDestructible>(m_felledPos, 18f, WorkMask, QueryTriggerInteraction.UseGlobal).Where(pair => pair.Item1 is TreeLog));
         }
         foreach (var (destructible, collider) in colliders)
         {

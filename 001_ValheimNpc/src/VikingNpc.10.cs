@@ -96,7 +96,7 @@ namespace ValheimNpc
             }
             foreach (Need need in needs)
             {
-                WorkTask withdraw = FindWithdrawTask(need.Item, Mathf.Min(need.Count, FarmerSeedCarry));
+                WorkTask withdraw = FindWithdrawTask(need.Item, Mathf.Min(need.Count, 20));
                 if (withdraw != null)
                 {
                     return withdraw;
@@ -138,7 +138,7 @@ namespace ValheimNpc
                 Bounds b = collider.bounds;
                 width = Mathf.Max(width, Mathf.Abs(b.center.x - at.x) + b.extents.x, Mathf.Abs(b.center.z - at.z) + b.extents.z);
             }
-            return Mathf.Clamp(width + ProgressWindow, reach, 6f);
+            return Mathf.Clamp(width + 1.2f, reach, 6f);
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace ValheimNpc
                 return true;
             }
             int produce = inventory.GetAllItems().Where(item => !IsKeptItem(item) && !IsNeededSupply(item)).Sum(item => item.m_stack);
-            return inventory.GetTotalWeight() >= Plugin.BackpackMaxWeight.Value * 0.75f || inventory.GetEmptySlots() <= 1 || produce >= FriendThreshold;
+            return inventory.GetTotalWeight() >= Plugin.BackpackMaxWeight.Value * 0.75f || inventory.GetEmptySlots() <= 1 || produce >= 50;
         }
 
         static bool IsKeptItem(ItemDrop.ItemData item)

@@ -148,7 +148,7 @@ namespace ValheimNpc
                                                          && npc.IsCompanion()
                                                          && Vector3.Distance(npc.transform.position, player.transform.position) < 30f))
             {
-                other.NetView.InvokeRPC("VNPC_AddXp", FarmerSeedCarry);
+                other.NetView.InvokeRPC("VNPC_AddXp", 20);
                 blessed++;
             }
             Say("$vnpc_say_hermit_right_" + UnityEngine.Random.Range(1, 3));
@@ -270,7 +270,7 @@ namespace ValheimNpc
             Zdo.Set(DuelWithKey, 0L);
             Zdo.Set(DuelGraceWithKey, opponent);
             Zdo.Set(DuelGraceUntilKey, Now + TimeSpan.FromSeconds(15d).Ticks);
-            m_ai.m_fleeIfLowHealth = HasTrait(VikingTrait.Coward) ? DodgeInvulnerable : 0f;
+            m_ai.m_fleeIfLowHealth = HasTrait(VikingTrait.Coward) ? 0.35f : 0f;
             if (m_ai.GetTargetCreature() is Player)
             {
                 s_targetCreature(m_ai) = null;
@@ -289,7 +289,7 @@ namespace ValheimNpc
         private void AddPrepayOptions(Player player, List<VikingDialog.Option> options, int coins)
         {
             int rate = TraderDailyRate();
-            foreach ((int paidDays, int cost) in new[] { (7, FriendThreshold / 8 * rate), (30, LoyaltyWarningThreshold * rate) })
+            foreach ((int paidDays, int cost) in new[] { (7, 50 / 8 * rate), (30, 25 * rate) })
             {
                 string label = "$vnpc_trader_prepay " + paidDays + " $vnpc_unit_day — " + cost + " $vnpc_coins" + (coins >= cost ? "" : " ($vnpc_reason_no_coins)");
                 options.Add(new VikingDialog.Option(label, coins >= cost, () =>
@@ -398,7 +398,7 @@ namespace ValheimNpc
                                                              && Vector3.Distance(npc.transform.position, transform.position) < 20f).Take(8))
             {
                 int sharp = apprentice.Sharpened();
-                int cost = BonusAfterActions * (sharp + 1) * (apprentice.GetTier() + 1);
+                int cost = 60 * (sharp + 1) * (apprentice.GetTier() + 1);
                 string reason = sharp >= 3 ? " ($vnpc_reason_sharp_max)" : (coins < cost ? " ($vnpc_reason_no_coins)" : "");
                 VikingNpc target = apprentice;
                 options.Add(new VikingDialog.Option(
@@ -503,7 +503,7 @@ namespace ValheimNpc
                     view.GetZDO().Set(TraderKey, false);
                     view.GetZDO().Set(HermitKey, false);
                     view.GetZDO().Set(SmithKey, false);
-                    view.GetZDO().Set(NewcomerKey, FriendThreshold);
+                    view.GetZDO().Set(NewcomerKey, 50);
                     view.GetZDO().Set(NewcomerPosKey, stand);
                     view.GetZDO().Set(RefugeeKey, true);
                 }

@@ -89,7 +89,7 @@ namespace ValheimNpc
 
         internal void DrawSenses(LinePool pool)
         {
-            if (Time.time - m_rayAt > SidestepSeconds)
+            if (Time.time - m_rayAt > 0.6f)
                 return;
             var eye = m_rayOrigin + Vector3.up;
             for (int i = 0; i < SenseAngles.Length; i++)
@@ -97,7 +97,7 @@ namespace ValheimNpc
                 float free = Mathf.Max(0.05f, m_rayFree[i]);
                 bool chosen = i == m_rayChosen;
                 var color = m_rayHole[i] ? RayHole
-                    : free >= 2f ? RayFree : free >= BlockSeconds ? RayNear : RayBlocked;
+                    : free >= 2f ? RayFree : free >= 0.8f ? RayNear : RayBlocked;
                 pool.Line(eye, eye + m_rayDirs[i] * (chosen ? Mathf.Max(free, 1f) : free),
                     chosen ? Color.white : color, chosen ? 0.05f : 0.02f);
             }
@@ -152,32 +152,32 @@ namespace ValheimNpc
             if (!IsHired())
             {
                 if (IsQuestGiverFor(local))
-                    icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.82f, DuelEndHealth)));
+                    icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.82f, 0.3f)));
                 if (IsTrader())
                     icons.Add(StatusIcons.Item("Coins", Color.white));
                 if (IsSmith())
                     icons.Add(StatusIcons.Item("Hammer", Color.white));
                 if (IsOutlaw() && !IsSurrendered())
-                    icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.4f, DodgeInvulnerable)));
+                    icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.4f, 0.35f)));
                 return;
             }
             if (IsTrader())
             {
                 bool mine = IsOwnedBy(local);
                 if (IsDowned())
-                    icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.5f, MapPointReach)));
+                    icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.5f, 0.45f)));
                 else if (mine && IsCollectingDebt())
                 {
-                    icons.Add(StatusIcons.Glyph("!", new Color(1f, DodgeInvulnerable, DuelEndHealth)));
-                    icons.Add(StatusIcons.Item("Coins", new Color(1f, MinFishingDepth, 0.5f)));
+                    icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.35f, 0.3f)));
+                    icons.Add(StatusIcons.Item("Coins", new Color(1f, 0.55f, 0.5f)));
                 }
                 else if (IsSleeping())
                     icons.Add(StatusIcons.Piece("bed", new Color(0.7f, 0.85f, 1f)));
                 else if (CanTradeNow())
                 {
                     icons.Add(StatusIcons.Item("Coins", Color.white));
-                    if (mine && TraderDebtDays() >= FarmerSeedCarry)
-                        icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.75f, DodgeInvulnerable)));
+                    if (mine && TraderDebtDays() >= 20)
+                        icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.75f, 0.35f)));
                 }
                 return;
             }
@@ -185,15 +185,15 @@ namespace ValheimNpc
                 return;
             if (IsDowned())
             {
-                icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.5f, MapPointReach)));
+                icons.Add(StatusIcons.Item("TrophySkeleton", new Color(1f, 0.5f, 0.45f)));
                 return;
             }
             if (OnStrike())
-                icons.Add(StatusIcons.Item("Coins", new Color(1f, MapPointReach, 0.4f)));
+                icons.Add(StatusIcons.Item("Coins", new Color(1f, 0.45f, 0.4f)));
             if (IsBleeding())
                 icons.Add(StatusIcons.Glyph("!", new Color(1f, 0.1f, 0.1f)));
             else if (IsSick() || IsFakingIllness())
-                icons.Add(StatusIcons.Glyph("+", new Color(0.65f, 0.9f, MinFishingDepth)));
+                icons.Add(StatusIcons.Glyph("+", new Color(0.65f, 0.9f, 0.55f)));
             else if (IsRecovering())
                 icons.Add(StatusIcons.Piece("bed", new Color(0.65f, 0.85f, 1f)));
             if (IsSleeping() || IsResting())
@@ -201,9 +201,9 @@ namespace ValheimNpc
             else if (IsWorker() && (IsExhausted() || IsSleepDeprived()))
             {
                 icons.Add(StatusIcons.Piece("bed",
-                    IsExhausted() ? new Color(1f, MapPointReach, 0.4f) : new Color(1f, 0.75f, DodgeInvulnerable)));
+                    IsExhausted() ? new Color(1f, 0.45f, 0.4f) : new Color(1f, 0.75f, 0.35f)));
                 icons.Add(StatusIcons.Glyph("!",
-                    IsExhausted() ? new Color(1f, MapPointReach, 0.4f) : new Color(1f, 0.75f, DodgeInvulnerable)));
+                    IsExhausted() ? new Color(1f, 0.45f, 0.4f) : new Color(1f, 0.75f, 0.35f)));
             }
             if (IsWorker())
             {
@@ -212,7 +212,7 @@ namespace ValheimNpc
                 if (DaysWithoutMead() >= MeadDryDaysFor())
                     icons.Add(StatusIcons.Item("Honey", Color.white));
                 if (Plugin.FoodNeeds.Value && DaysWithoutFood() >= 1)
-                    icons.Add(StatusIcons.Item("CookedMeat", new Color(1f, 0.75f, MapPointReach)));
+                    icons.Add(StatusIcons.Item("CookedMeat", new Color(1f, 0.75f, 0.45f)));
                 if (GetJob() == VikingJob.None && !IsSleeping())
                     icons.Add(StatusIcons.Glyph("?", new Color(0.85f, 0.85f, 0.85f)));
             }
@@ -347,7 +347,7 @@ namespace ValheimNpc
             }
             if (Time.time >= m_nagAt && dist < 15f)
             {
-                m_nagAt = Time.time + UnityEngine.Random.Range(45f, AssaultSeconds);
+                m_nagAt = Time.time + UnityEngine.Random.Range(45f, 90f);
                 m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say",
                     $"$vnpc_trader_nag_{UnityEngine.Random.Range(1, 6)}");
                 TraderDebts.Notice(GetOwnerId(), GetNameToken() + ": " + TraderDebtLine());

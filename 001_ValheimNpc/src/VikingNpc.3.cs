@@ -49,7 +49,7 @@ namespace ValheimNpc
             bool nearHeat = EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.Heat, 0.5f) != null;
             if (!nearHeat && Time.time >= m_darkSayAt)
             {
-                m_darkSayAt = Time.time + UnityEngine.Random.Range(MoodGood, 160f);
+                m_darkSayAt = Time.time + UnityEngine.Random.Range(70f, 160f);
                 Say($"$vnpc_say_dark_{UnityEngine.Random.Range(1, 6)}");
             }
 
@@ -58,9 +58,9 @@ namespace ValheimNpc
                 && !IsDefending() && Vector3.Distance(target.transform.position, m_ai.GetFollowTarget().transform.position) > 12f)
             {
                 s_targetCreature(m_ai) = null;
-                if (Time.time >= m_darkSayAt - RepairStationRange)
+                if (Time.time >= m_darkSayAt - 50f)
                 {
-                    m_darkSayAt = Time.time + UnityEngine.Random.Range(MoodGood, 160f);
+                    m_darkSayAt = Time.time + UnityEngine.Random.Range(70f, 160f);
                     Say($"$vnpc_say_dark_stay_{UnityEngine.Random.Range(1, 3)}");
                 }
             }
@@ -71,7 +71,7 @@ namespace ValheimNpc
         // players read it as a bug instead of personality.
         private void GrumbleAtOrder(bool quiet)
         {
-            if (!quiet && Plugin.TraitsEnabled.Value && HasTrait(VikingTrait.Grumpy) && UnityEngine.Random.value < SidestepSeconds)
+            if (!quiet && Plugin.TraitsEnabled.Value && HasTrait(VikingTrait.Grumpy) && UnityEngine.Random.value < 0.6f)
             {
                 Say($"$vnpc_say_grumpy_order_{UnityEngine.Random.Range(1, 6)}");
             }
@@ -126,7 +126,7 @@ namespace ValheimNpc
                 && s_volley.TryGetValue(damageOwnerId, out float damageVolleyIgnoresUntil)
                 && Time.time < damageVolleyIgnoresUntil)
             {
-                factor *= ProgressWindow;
+                factor *= 1.2f;
             }
             return factor;
         }
@@ -177,7 +177,7 @@ namespace ValheimNpc
             if (leader != null
                 && IsCompanion()
                 && !leader.IsDead()
-                && leader.GetHealthPercentage() < DodgeInvulnerable
+                && leader.GetHealthPercentage() < 0.35f
                 && Vector3.Distance(leader.transform.position, transform.position) < 25f)
             {
                 Character coverTarget = global::Character.GetAllCharacters().FirstOrDefault(c =>
@@ -236,7 +236,7 @@ namespace ValheimNpc
                     && npc.GetOwnerId() == ownerId
                     && !npc.IsDowned()
                     && npc.GetCombatRole() == CombatRole.Tank
-                    && npc.m_character.GetHealthPercentage() > SidestepSeconds
+                    && npc.m_character.GetHealthPercentage() > 0.6f
                     && Vector3.Distance(npc.transform.position, transform.position) < 15f);
                 if (liveTank != null)
                 {
@@ -304,7 +304,7 @@ namespace ValheimNpc
             m_character.StartAttack(m_counterWatch, false);
             m_counterWatch = null;
 
-            if (UnityEngine.Random.value < DuelEndHealth)
+            if (UnityEngine.Random.value < 0.3f)
             {
                 Say($"$vnpc_say_counter_{UnityEngine.Random.Range(1, 4)}");
             }
@@ -335,7 +335,7 @@ namespace ValheimNpc
                 Vector3 velocity = projectile.GetVelocity();
                 Vector3 toSelf = center - projectile.transform.position;
                 float distance = toSelf.magnitude;
-                if (origin == null || distance > 14f || distance < DoorRouteCheckSeconds || velocity.sqrMagnitude < 25f)
+                if (origin == null || distance > 14f || distance < 1.5f || velocity.sqrMagnitude < 25f)
                 {
                     continue;
                 }
@@ -416,7 +416,7 @@ namespace ValheimNpc
             }
 
             List<ItemDrop.ItemData> items = kit[Mathf.Clamp(GetTier(), 0, kit.Length - 1)]
-                .Select(alternatives => MakeItem(alternatives, FriendThreshold))
+                .Select(alternatives => MakeItem(alternatives, 50))
                 .ToList();
             if (items.Count == 0 || items[0] == null)
             {
@@ -450,7 +450,7 @@ namespace ValheimNpc
             }
 
             foreach (ItemDrop.ItemData bow in ArcherWeapons[Mathf.Clamp(GetTier(), 0, ArcherWeapons.Length - 1)]
-                .Select(alternatives => MakeItem(alternatives, FriendThreshold))
+                .Select(alternatives => MakeItem(alternatives, 50))
                 .Where(item => item != null))
             {
                 NpcPrefab.TuneAiAttack(bow);
@@ -473,7 +473,7 @@ namespace ValheimNpc
 
         internal float RoleHealthFactor()
         {
-            float role = GetCombatRole() == CombatRole.Healer ? DoorRouteCheckSeconds : 1f;
+            float role = GetCombatRole() == CombatRole.Healer ? 1.5f : 1f;
             return role * SpecHealthFactor();
         }
 
@@ -489,7 +489,7 @@ namespace ValheimNpc
                 case CombatRole.Tank:
                     return 0.7f;
                 case CombatRole.Berserker:
-                    return DoorSideOffset;
+                    return 1.1f;
                 default:
                     return 1f;
             }
@@ -700,7 +700,7 @@ namespace ValheimNpc
                 m_reviveStartedAt = -1f;
                 return false;
             }
-            if (!Approach(target.transform.position, target.transform.position, HoleDepth, dt, target, 1.8f))
+            if (!Approach(target.transform.position, target.transform.position, 1.6f, dt, target, 1.8f))
             {
                 m_reviveStartedAt = -1f;
                 return true;

@@ -216,7 +216,7 @@ namespace ValheimNpc
             JoinPlayer(playerId, playerName);
             Zdo.Set(FormerOutlawKey, true);
             // Часть разбойников — настоящие перебежчики: через пару дней-срока предают хозяина.
-            if (UnityEngine.Random.value < DodgeInvulnerable)
+            if (UnityEngine.Random.value < 0.35f)
             {
                 Zdo.Set(BetrayAtKey, Now + TimeSpan.FromSeconds(UnityEngine.Random.Range(1f, 4f) * DayLengthSeconds).Ticks);
             }
@@ -330,7 +330,7 @@ namespace ValheimNpc
             if (!m_surrenderRolled && m_character.GetHealthPercentage() < 0.25f)
             {
                 m_surrenderRolled = true;
-                if (UnityEngine.Random.value < MapPointReach)
+                if (UnityEngine.Random.value < 0.45f)
                 {
                     Surrender();
                     return true;
@@ -365,7 +365,7 @@ namespace ValheimNpc
             npc.Zdo.Set(VikingNpc.SmithKey, false);
             npc.Zdo.Set(VikingNpc.FactionKey, (int)VikingFaction.Outlaws);
             npc.Zdo.Set(VikingNpc.TierKey, Mathf.Clamp(npc.GetTier(), 0, maxTier));
-            npc.Zdo.Set(VikingNpc.LevelKey, Mathf.Clamp(level, 1, FarmerSeedCarry));
+            npc.Zdo.Set(VikingNpc.LevelKey, Mathf.Clamp(level, 1, 20));
             // Сбрасываем сигнатуру, чтобы снаряжение выдалось заново.
             npc.m_gearSignature = null;
             npc.UpdateMaxHealth();
@@ -466,7 +466,7 @@ namespace ValheimNpc
                 }
             }
             s_tilledCells[gridKey] = new ValueTuple<float, List<Vector3>>(Time.time, cells);
-            s_fieldReach[gridKey] = reach + DoorRouteCheckSeconds;
+            s_fieldReach[gridKey] = reach + 1.5f;
             if (!s_tilledLogged.TryGetValue(gridKey, out int seen) || seen != cells.Count)
             {
                 s_tilledLogged[gridKey] = cells.Count;

@@ -27,7 +27,7 @@ namespace ValheimNpc
                             : order == VikingOrder.FormationWedge ? 1 : 0);
                     Zdo.Set(ModeKey, (int)(formation ? VikingMode.Formation : VikingMode.Follow));
                     Zdo.Set(FollowKey, player.GetPlayerName());
-                    m_baseRestBlockedUntil = Time.time + ReservedSupplySeconds;
+                    m_baseRestBlockedUntil = Time.time + 120f;
                     EndBaseRest(player);
                     m_ai.ResetPatrolPoint();
                     m_ai.SetFollowTarget(player.gameObject);
@@ -180,7 +180,7 @@ namespace ValheimNpc
             Transform t = leader.transform;
             Vector3 slot = FormationSlot(t, index, count, out Vector3 facing);
             float gap = Utils.DistanceXZ(slot, transform.position);
-            if (gap < SidestepSeconds)
+            if (gap < 0.6f)
             {
                 m_ai.StopMoving();
                 m_ai.LookTowards(facing);

@@ -107,8 +107,8 @@ namespace ValheimNpc
         {
             if (!IsWorker() || !HasBase())
                 return;
-            m_postRaidRepairUntil = Time.time + TrappedWindow;
-            if (UnityEngine.Random.value < DuelEndHealth)
+            m_postRaidRepairUntil = Time.time + 180f;
+            if (UnityEngine.Random.value < 0.3f)
                 Say($"$vnpc_say_after_raid_{UnityEngine.Random.Range(1, 4)}");
         }
         private WorkTask PostRaidRepairTask() => Time.time < m_postRaidRepairUntil ? FindRepairTask(true) : null;
@@ -119,7 +119,7 @@ namespace ValheimNpc
             if (Time.time >= m_comfortAt)
             {
                 m_comfortAt = UnityEngine.Time.time + 60f;
-                m_comfortMood = IsWorker() && HasHome() ? Mathf.Min(12f, ComfortAround(HomePosition) * DoorRouteCheckSeconds) : 0f;
+                m_comfortMood = IsWorker() && HasHome() ? Mathf.Min(12f, ComfortAround(HomePosition) * 1.5f) : 0f;
             }
             if (Time.time >= m_apprenticeAt)
             {
@@ -173,7 +173,7 @@ namespace ValheimNpc
                 m_homesick = false;
                 return;
             }
-            bool away = Vector3.Distance(transform.position, DestinationPosition) > FishSpotCacheSeconds;
+            bool away = Vector3.Distance(transform.position, DestinationPosition) > 300f;
             long since = Zdo.GetLong(AwaySinceKey, 0L);
             if (!away)
             {
@@ -190,7 +190,7 @@ namespace ValheimNpc
             m_homesick = TimeSpan.FromTicks(Now - since).TotalSeconds > 2d * DayLengthSeconds && !HasTrait(VikingTrait.Rover);
             if (m_homesick && Time.time >= m_homesickSayAt)
             {
-                m_homesickSayAt = UnityEngine.Time.time + UnityEngine.Random.Range(FishSpotCacheSeconds, StewardPeaceEverySeconds);
+                m_homesickSayAt = UnityEngine.Time.time + UnityEngine.Random.Range(300f, 600f);
                 Say($"$vnpc_say_homesick_{UnityEngine.Random.Range(1, 5)}");
             }
         }
@@ -200,7 +200,7 @@ namespace ValheimNpc
                 return;
             Say($"$vnpc_say_farewell_self_{UnityEngine.Random.Range(1, 3)}");
             m_zanim.SetTrigger("emote_wave");
-            float wait = DoorRouteCheckSeconds;
+            float wait = 1.5f;
             foreach (var other in LocalResidents().Where(npc => !ReferenceEquals(npc, this)
                     && Vector3.Distance(npc.transform.position, transform.position) < 30f).Take(5))
             {
@@ -243,7 +243,7 @@ namespace ValheimNpc
             targetForward.y = 0f;
             targetForward.Normalize();
             var lane = target.transform.position + targetForward * 12f;
-            lane += target.transform.right * (((Uid & 3L) - DoorRouteCheckSeconds) * 0.7f);
+            lane += target.transform.right * (((Uid & 3L) - 1.5f) * 0.7f);
             if (distance < 10f || distance > 14f || Vector3.Dot(-offset.normalized, targetForward) < 0.96f || Utils.DistanceXZ(transform.position, lane) > 2f)
             {
                 SetAnchor(lane);
@@ -313,7 +313,7 @@ namespace ValheimNpc
                     : TryGet(character, out var other) && other.IsHired() && !other.IsHostile() && !other.IsOutlaw();
                 if (!kin)
                     continue;
-                character.GetSEMan().AddStatusEffect(effect, true, staff.m_quality, RepairStationRange, -1);
+                character.GetSEMan().AddStatusEffect(effect, true, staff.m_quality, 50f, -1);
                 protectedCount++;
             }
             if (protectedCount > 0)
@@ -369,7 +369,7 @@ namespace ValheimNpc
                 return;
             }
             m_offShipTime += TickSeconds;
-            if (m_offShipTime > DoorRouteCheckSeconds && leader.IsOnGround() && !leader.IsSwimming() && leader.GetStandingOnShip() == null)
+            if (m_offShipTime > 1.5f && leader.IsOnGround() && !leader.IsSwimming() && leader.GetStandingOnShip() == null)
                 Disembark(leader);
         }
         private void Board(Ship ship)
@@ -444,7 +444,7 @@ namespace ValheimNpc
             var size = floor != null ? floor.size : new Vector3(2f, 1f, 6f);
             var center = floor != null ? floor.center : Vector3.zero;
             float side = index % 2 == 0 ? -1f : 1f;
-            float z = Mathf.Clamp(center.z + size.z * 0.25f - (index / 2) * HoleDepth, center.z - size.z * 0.4f, center.z + size.z * 0.4f);
+            float z = Mathf.Clamp(center.z + size.z * 0.25f - (index / 2) * 1.6f, center.z - size.z * 0.4f, center.z + size.z * 0.4f);
             var top = transform.TransformPoint(new Vector3(center.x + side * size.x * 0.22f, center.y + size.y * 0.5f + 3f, z));
             float best = float.MinValue;
             var spot = top - Vector3.up * 3f;
@@ -483,8 +483,8 @@ namespace ValheimNpc
             m_zanim.SetTrigger("emote_stop");
             if (leader != null)
             {
-                var spot = PointNear(leader.transform.position, leader.transform.rotation, UnityEngine.Random.Range(-1.5f, DoorRouteCheckSeconds), -1.5f);
-                spot.y = ZoneSystem.instance.GetSolidHeight(spot) + DuelEndHealth;
+                var spot = PointNear(leader.transform.position, leader.transform.rotation, UnityEngine.Random.Range(-1.5f, 1.5f), -1.5f);
+                spot.y = ZoneSystem.instance.GetSolidHeight(spot) + 0.3f;
                 MoveTo(spot);
             }
             transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);

@@ -65,7 +65,7 @@ public partial class VikingNpc
         HitData hit = new HitData();
         hit.m_damage = weapon != null ? weapon.GetDamage() : new HitData.DamageTypes { m_blunt = 10f };
         hit.m_damage.Modify(GetDamageMultiplier());
-        float minimum = leech.GetMaxHealth() * SidestepSeconds;
+        float minimum = leech.GetMaxHealth() * 0.6f;
         float total = hit.m_damage.GetTotalDamage();
         if (total < minimum)
         {
@@ -107,13 +107,13 @@ public partial class VikingNpc
             return;
         }
         EndTownActivity();
-        m_townActivityUntil = Time.time + Random.Range(60f, TrappedWindow);
+        m_townActivityUntil = Time.time + Random.Range(60f, 180f);
         float roll = Random.value;
-        if (roll < DodgeInvulnerable && StartSeat())
+        if (roll < 0.35f && StartSeat())
         {
             return;
         }
-        if (roll < MinFishingDepth && StartChat())
+        if (roll < 0.55f && StartChat())
         {
             return;
         }
@@ -144,8 +144,8 @@ public partial class VikingNpc
 
     private bool StartSeat()
     {
-        Vector3 around = WorkCenter + Quaternion.Euler(0f, Random.Range(0f, SmoothTurnDegrees), 0f) * Vector3.forward
-            * Random.Range(0f, ZoneRadius * SidestepSeconds);
+        Vector3 around = WorkCenter + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward
+            * Random.Range(0f, ZoneRadius * 0.6f);
         m_seatSearchAt = 0f;
         m_task = FindSeatTask(around, 15f) ?? FindSeatTask(WorkCenter, ZoneRadius);
         if (m_task == null)
@@ -192,11 +192,11 @@ public partial class VikingNpc
             return false;
         }
         Vector3 point = spots[Random.Range(0, spots.Count)];
-        point += Quaternion.Euler(0f, Random.Range(0f, SmoothTurnDegrees), 0f) * Vector3.forward * Random.Range(HoleDepth, 2.8f);
+        point += Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward * Random.Range(1.6f, 2.8f);
         m_strollPoint = point;
         m_strolling = true;
         m_townActivity = fire ? TownActivity.Fireside : TownActivity.Stroll;
-        m_task = new WorkTask { Kind = TaskKind.Walk, Point = point, Reach = DoorRouteCheckSeconds, StartedAt = Time.time };
+        m_task = new WorkTask { Kind = TaskKind.Walk, Point = point, Reach = 1.5f, StartedAt = Time.time };
         SetAnchor(point);
         return true;
     }
@@ -405,7 +405,7 @@ public partial class VikingNpc
             return stock;
         }
         ZDO settlement = ZDOMan.instance.GetZDO(GetSettlementId());
-        if (s_goodsRows.Count > QuietFlag)
+        if (s_goodsRows.Count > 256)
         {
             s_goodsRows.Clear();
         }
@@ -416,7 +416,7 @@ public partial class VikingNpc
             {
                 continue;
             }
-            int stack = Mathf.Min(goods.Value, Mathf.Clamp(prefab.m_itemData.m_shared.m_maxStackSize, 1, FarmerSeedCarry));
+            int stack = Mathf.Min(goods.Value, Mathf.Clamp(prefab.m_itemData.m_shared.m_maxStackSize, 1, 20));
             Trader.TradeItem row = new Trader.TradeItem { m_prefab = prefab, m_stack = stack, m_price = stack * 2 };
             s_goodsRows[row] = goods.Key;
             stock.Add(row);
@@ -552,7 +552,7 @@ public partial class VikingNpc
                 debt, TraderDebts.Days(Zdo.GetLong(TraderGraceKey, 0L)));
         }
         string line = string.Format("{0} · $vnpc_trader_deadline {1} $vnpc_unit_day", debt, 30 - debtDays);
-        if (debtDays < FarmerSeedCarry)
+        if (debtDays < 20)
         {
             return line;
         }

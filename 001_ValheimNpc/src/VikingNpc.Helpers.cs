@@ -68,7 +68,7 @@ namespace ValheimNpc
                 string ammo = crossbow.m_shared.m_ammoType;
                 if (inventory.GetAllItems().Any(item => item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo
                     && item.m_shared.m_ammoType == ammo)) return;
-                ItemDrop.ItemData bolts = MakeItem(Bolts[Mathf.Clamp(tier, 0, Bolts.Length - 1)], FriendThreshold);
+                ItemDrop.ItemData bolts = MakeItem(Bolts[Mathf.Clamp(tier, 0, Bolts.Length - 1)], 50);
                 if (bolts != null) inventory.AddItem(bolts);
             }
         }

@@ -11,7 +11,7 @@ namespace ValheimNpc
             Vector3 c = WorkCenter;
             Vector3Int key = new Vector3Int(Mathf.RoundToInt(c.x / 4f), 0, Mathf.RoundToInt(c.z / 4f));
             if (s_patrolRings.TryGetValue(key, out (List<Vector3> Posts, float At) cached) &&
-                Time.time - cached.At < FishSpotCacheSeconds) return cached.Posts;
+                Time.time - cached.At < 300f) return cached.Posts;
             if (s_pieceMaskWork == 0) s_pieceMaskWork = LayerMask.GetMask("piece", "piece_nonsolid");
             HashSet<WearNTear> pieces = new HashSet<WearNTear>();
             foreach (Collider col in Physics.OverlapSphere(c, MyRadius, s_pieceMaskWork, QueryTriggerInteraction.Ignore))
@@ -33,7 +33,7 @@ namespace ValheimNpc
             List<Vector3> posts = new List<Vector3>();
             for (int i = 0; i < count; i++)
             {
-                Vector3 dir = Quaternion.Euler(0f, SmoothTurnDegrees / count * i, 0f) * Vector3.forward;
+                Vector3 dir = Quaternion.Euler(0f, 360f / count * i, 0f) * Vector3.forward;
                 foreach (float step in new[] { 0f, 2f, 4f })
                 {
                     Vector3 post = middle + dir * (radius + step);

@@ -17,8 +17,8 @@ namespace ValheimNpc
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
             if (prefab == null)
                 return;
-            Vector3 at = transform.position + Vector3.up * BlockSeconds;
-            ItemDrop drop = Instantiate(prefab, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, SmoothTurnDegrees), 0f))
+            Vector3 at = transform.position + Vector3.up * 0.8f;
+            ItemDrop drop = Instantiate(prefab, at, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f))
                 .GetComponent<ItemDrop>();
             if (drop != null)
                 drop.SetStack(Mathf.Min(amount, drop.m_itemData.m_shared.m_maxStackSize));
@@ -39,7 +39,7 @@ namespace ValheimNpc
         {
             Vector3 seat = chair.m_attachPoint.position;
             return Player.GetAllPlayers().Any(player =>
-                player != null && player.IsAttached() && Vector3.Distance(player.transform.position, seat) < SidestepSeconds);
+                player != null && player.IsAttached() && Vector3.Distance(player.transform.position, seat) < 0.6f);
         }
 
         private bool ChairTakenByOther(Chair chair)
@@ -59,7 +59,7 @@ namespace ValheimNpc
                     continue;
                 if (npc.m_seat != chair && npc.m_nview.IsOwner())
                     continue;
-                if (Vector3.Distance(npc.transform.position, seat) < SidestepSeconds)
+                if (Vector3.Distance(npc.transform.position, seat) < 0.6f)
                     return true;
             }
             return false;
@@ -87,7 +87,7 @@ namespace ValheimNpc
             Vector3 at = chair.m_attachPoint.position;
             foreach (VikingNpc npc in All)
                 if (npc != this && npc.m_nview != null && npc.m_nview.IsValid() && npc.IsTrader() &&
-                    npc.HasTraderSeat() && Vector3.Distance(npc.TraderSeatPosition(), at) < BlockSeconds)
+                    npc.HasTraderSeat() && Vector3.Distance(npc.TraderSeatPosition(), at) < 0.8f)
                     return true;
             return false;
         }
@@ -138,7 +138,7 @@ namespace ValheimNpc
                 Kind = TaskKind.Sit,
                 Target = chair,
                 Point = chair.m_attachPoint.position,
-                Reach = ProgressWindow,
+                Reach = 1.2f,
                 StartedAt = Time.time
             };
         }
@@ -171,7 +171,7 @@ namespace ValheimNpc
             m_body.isKinematic = false;
             if (chair != null && chair.m_attachPoint != null)
             {
-                MoveTo(chair.m_attachPoint.position + chair.m_attachPoint.forward * 0.7f + Vector3.up * DuelEndHealth);
+                MoveTo(chair.m_attachPoint.position + chair.m_attachPoint.forward * 0.7f + Vector3.up * 0.3f);
                 if (s_chairTakers.TryGetValue(chair, out VikingNpc taker) && taker == this)
                     s_chairTakers.Remove(chair);
             }
@@ -208,7 +208,7 @@ namespace ValheimNpc
             if (m_throneLeaveAt > 0f && Time.time >= m_throneLeaveAt)
             {
                 m_throneLeaveAt = 0f;
-                m_throneBanUntil = Time.time + FishSpotCacheSeconds;
+                m_throneBanUntil = Time.time + 300f;
                 StopWork();
                 return;
             }
@@ -216,7 +216,7 @@ namespace ValheimNpc
                 return;
             foreach (Player player in Player.GetAllPlayers())
             {
-                if (player == null || player.IsDead() || Mathf.Abs(player.transform.position.y - transform.position.y) > DoorRouteCheckSeconds ||
+                if (player == null || player.IsDead() || Mathf.Abs(player.transform.position.y - transform.position.y) > 1.5f ||
                     Utils.DistanceXZ(player.transform.position, transform.position) > 5f)
                     continue;
                 long id = player.GetPlayerID();
@@ -226,7 +226,7 @@ namespace ValheimNpc
                 m_ai.LookTowards(player.transform.position - transform.position);
                 m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say",
                     "$vnpc_say_throne_" + UnityEngine.Random.Range(1, 6));
-                m_throneLeaveAt = Time.time + DoorRouteCheckSeconds;
+                m_throneLeaveAt = Time.time + 1.5f;
                 return;
             }
         }
@@ -253,7 +253,7 @@ namespace ValheimNpc
 
             Vector3 assigned = TraderSeatPosition();
             if (m_task != null && m_task.Kind == TaskKind.Sit && m_task.Target is Chair current && SeatStillValid(current) &&
-                Vector3.Distance(current.m_attachPoint.position, assigned) <= BlockSeconds)
+                Vector3.Distance(current.m_attachPoint.position, assigned) <= 0.8f)
                 return true;
             if (m_task != null && m_task.Kind == TaskKind.Sit)
                 StopWork();
@@ -273,7 +273,7 @@ namespace ValheimNpc
                                     candidate.m_attachPoint != null && !candidate.m_inShip &&
                                     candidate.GetComponentInParent<Ship>() == null &&
                                     candidate.GetComponentInParent<Vagon>() == null &&
-                                    Vector3.Distance(candidate.m_attachPoint.position, assigned) <= BlockSeconds)
+                                    Vector3.Distance(candidate.m_attachPoint.position, assigned) <= 0.8f)
                 .OrderBy(candidate => Vector3.Distance(candidate.m_attachPoint.position, assigned))
                 .FirstOrDefault();
             if (best == null || ChairTakenByOther(best) || PlayerOnChair(best))
@@ -291,7 +291,7 @@ namespace ValheimNpc
                 Kind = TaskKind.Sit,
                 Target = best,
                 Point = best.m_attachPoint.position,
-                Reach = ProgressWindow,
+                Reach = 1.2f,
                 StartedAt = Time.time
             };
             return true;
@@ -338,9 +338,9 @@ namespace ValheimNpc
         private float CharacterPace()
         {
             float cheerful = m_cheerNear ? 0.9f : 1f;
-            float burnout = BurnedOutToday() ? HoleDepth : 1f;
-            float sulk = SulkingToday() ? DefenseCooldown : 1f;
-            float drunk = IsDrunk() ? ProgressWindow : 1f;
+            float burnout = BurnedOutToday() ? 1.6f : 1f;
+            float sulk = SulkingToday() ? 1.3f : 1f;
+            float drunk = IsDrunk() ? 1.2f : 1f;
             return cheerful * burnout * sulk * drunk * MoodPace() * DuetPace() * SettlementPace() * NewTraitsPace() * MoreTraitsPace();
         }
 
@@ -349,7 +349,7 @@ namespace ValheimNpc
             if (!HasTrait(VikingTrait.HardWorker) || EnvMan.instance == null || BurnedOutToday())
                 return false;
             float dayFraction = EnvMan.instance.GetDayFraction();
-            return dayFraction >= 0.75f && dayFraction < BlockSeconds;
+            return dayFraction >= 0.75f && dayFraction < 0.8f;
         }
 
         private void UpdateCharacter()
@@ -417,11 +417,11 @@ namespace ValheimNpc
 
         private string ExcuseLine()
         {
-            if (EnvMan.IsWet() && UnityEngine.Random.value < SidestepSeconds)
+            if (EnvMan.IsWet() && UnityEngine.Random.value < 0.6f)
                 return "$vnpc_say_excuse_rain_" + UnityEngine.Random.Range(1, 3);
-            if (EnvMan.instance != null && EnvMan.instance.GetDayFraction() >= SidestepSeconds && UnityEngine.Random.value < 0.5f)
+            if (EnvMan.instance != null && EnvMan.instance.GetDayFraction() >= 0.6f && UnityEngine.Random.value < 0.5f)
                 return "$vnpc_say_excuse_evening_" + UnityEngine.Random.Range(1, 3);
-            return UnityEngine.Random.value < DuelEndHealth
+            return UnityEngine.Random.value < 0.3f
                 ? "$vnpc_say_break_" + UnityEngine.Random.Range(1, 4)
                 : "$vnpc_say_excuse_" + UnityEngine.Random.Range(1, 7);
         }
@@ -474,7 +474,7 @@ namespace ValheimNpc
             }
             if (BurnedOutToday() && IsWorking() && Time.time >= m_cheerSayAt)
             {
-                m_cheerSayAt = Time.time + UnityEngine.Random.Range(ReservedSupplySeconds, 240f);
+                m_cheerSayAt = Time.time + UnityEngine.Random.Range(120f, 240f);
                 Say("$vnpc_say_burnout_" + UnityEngine.Random.Range(1, 4));
             }
         }
@@ -482,7 +482,7 @@ namespace ValheimNpc
         private void GetShamed()
         {
             EndLazyBreak();
-            m_shamedUntil = Time.time + TrappedWindow;
+            m_shamedUntil = Time.time + 180f;
             ChangeMood(-5f);
             Say("$vnpc_say_shamed_" + UnityEngine.Random.Range(1, 4));
         }
@@ -506,7 +506,7 @@ namespace ValheimNpc
                 All.Any(npc => npc != this && npc.m_nview.IsValid() && npc.IsWorker() &&
                     Vector3.Distance(npc.transform.position, pos) < 10f))
             {
-                m_cheerSayAt = Time.time + UnityEngine.Random.Range(150f, FishSpotCacheSeconds);
+                m_cheerSayAt = Time.time + UnityEngine.Random.Range(150f, 300f);
                 Say("$vnpc_say_cheer_" + UnityEngine.Random.Range(1, 6));
             }
         }
@@ -533,7 +533,7 @@ namespace ValheimNpc
         {
             if (HasTrait(VikingTrait.Drunkard))
             {
-                m_drunkUntil = Time.time + ReservedSupplySeconds;
+                m_drunkUntil = Time.time + 120f;
                 m_songAt = Time.time + 6f;
                 m_drunkEmoteAt = Time.time + 10f;
             }

@@ -397,7 +397,7 @@ namespace ValheimNpc
             {
                 return; // nobody to hear
             }
-            m_storyAt = Time.time + UnityEngine.Random.Range(FishSpotCacheSeconds, StewardPeaceEverySeconds);
+            m_storyAt = Time.time + UnityEngine.Random.Range(300f, 600f);
             s_storyGlobalAt = Time.time + 150f;
             int story = UnityEngine.Random.Range(1, 7);
             SayLater($"$vnpc_story_{story}_1", 0f);
@@ -525,7 +525,7 @@ namespace ValheimNpc
                 }
                 ZDOID id = character.GetZDOID();
                 if (s_bossesAnnounced.TryGetValue(id, out float at) &&
-                    Time.time - at < StewardPeaceEverySeconds)
+                    Time.time - at < 600f)
                 {
                     continue;
                 }
@@ -555,7 +555,7 @@ namespace ValheimNpc
                     npc.ChangeMood(20f);
                     if (spoken < 3)
                     {
-                        npc.SayLater($"$vnpc_say_boss_won_{UnityEngine.Random.Range(1, 6)}", 1f + spoken * DoorRouteCheckSeconds);
+                        npc.SayLater($"$vnpc_say_boss_won_{UnityEngine.Random.Range(1, 6)}", 1f + spoken * 1.5f);
                     }
                 }
                 spoken++;
@@ -569,8 +569,8 @@ namespace ValheimNpc
             {
                 return;
             }
-            m_petAt = Time.time + (HasTrait(VikingTrait.AnimalLover) ? UnityEngine.Random.Range(40f, AssaultSeconds) :
-                UnityEngine.Random.Range(ReservedSupplySeconds, 240f));
+            m_petAt = Time.time + (HasTrait(VikingTrait.AnimalLover) ? UnityEngine.Random.Range(40f, 90f) :
+                UnityEngine.Random.Range(120f, 240f));
             Tameable pet = null;
             foreach (Character character in global::Character.GetAllCharacters())
             {
@@ -610,10 +610,10 @@ namespace ValheimNpc
         // The owner's nickname by their reputation (debtor - boss - jarl - glorious - mighty)
         internal static string NickFor(Player player)
         {
-            int score = player != null ? Reputation.Get(player) : FarmerSeedCarry;
+            int score = player != null ? Reputation.Get(player) : 20;
             string key = score < 0 ? "$vnpc_nick_debtor" :
-                         score < FarmerSeedCarry ? "$vnpc_nick_boss" :
-                         score < FriendThreshold ? "$vnpc_nick_jarl" :
+                         score < 20 ? "$vnpc_nick_boss" :
+                         score < 50 ? "$vnpc_nick_jarl" :
                          score < 80 ? "$vnpc_nick_glorious" : "$vnpc_nick_mighty";
             return Localization.instance.Localize(key);
         }
@@ -679,7 +679,7 @@ namespace ValheimNpc
             long uid = Uid;
             int hash = (int)(uid ^ (uid >> 32));
             float pitch = (female ? 1.05f : 0.85f) + (Mathf.Abs(hash % 1000) / 1000f) * 0.25f;
-            foreach (GameObject sfx in voice.Create(transform.position + Vector3.up * HoleDepth,
+            foreach (GameObject sfx in voice.Create(transform.position + Vector3.up * 1.6f,
                          transform.rotation, transform))
             {
                 foreach (ZSFX horn in sfx.GetComponentsInChildren<ZSFX>())
@@ -741,7 +741,7 @@ namespace ValheimNpc
             long recover = Now + TimeSpan.FromSeconds(20.0).Ticks;
             long current = Zdo.GetLong(RecoveryUntilKey, 0L);
             Zdo.Set(RecoveryUntilKey, current != 0L && current < recover ? current : recover);
-            m_character.Heal(m_character.GetMaxHealth() * DuelEndHealth, true);
+            m_character.Heal(m_character.GetMaxHealth() * 0.3f, true);
             HealEffect(transform.position);
             Say("$vnpc_say_bandaged");
             MedicalAlerts.RefreshSoon();

@@ -53,7 +53,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     }
 
     private float HuntRange =>
-        Mathf.Min(Mathf.Max((HasBase() ? MyRadius : WorkRadius) * DoorRouteCheckSeconds, Plugin.FarWorkRadius.Value),
+        Mathf.Min(Mathf.Max((HasBase() ? MyRadius : WorkRadius) * 1.5f, Plugin.FarWorkRadius.Value),
             Mathf.Max(ZoneRadius, KeepLoaded.WorkCap(WorkCenter)));
 
     private bool InHuntRange(Vector3 point) => Vector3.Distance(point, WorkCenter) <= HuntRange;
@@ -274,7 +274,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         if (!EnvMan.IsWet() || !HasHome() || (InShelter() && Utils.DistanceXZ(transform.position, HomePosition) < 4f)) return;
         SetAnchor(HomePosition);
         m_ai.m_randomMoveRange = 1f;
-        if (m_rainSayDay != GameDay(Now) && Random.value < DuelEndHealth)
+        if (m_rainSayDay != GameDay(Now) && Random.value < 0.3f)
         {
             m_rainSayDay = GameDay(Now);
             Say($"$vnpc_say_rain_shelter_{Random.Range(1, 4)}");
@@ -284,19 +284,19 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     internal Color NameColor()
     {
         VikingFaction faction = Faction();
-        if (faction == VikingFaction.Outlaws && !IsSurrendered()) return new Color(1f, 0.4f, DodgeInvulnerable);
-        if (faction == VikingFaction.Freeholders) return new Color(SidestepSeconds, 0.9f, MinFishingDepth);
+        if (faction == VikingFaction.Outlaws && !IsSurrendered()) return new Color(1f, 0.4f, 0.35f);
+        if (faction == VikingFaction.Freeholders) return new Color(0.6f, 0.9f, 0.55f);
         if (!IsOwnedBy(Player.m_localPlayer)) return Color.white;
-        if (IsWorker()) return new Color(0.85f, BlockSeconds, 0.7f);
+        if (IsWorker()) return new Color(0.85f, 0.8f, 0.7f);
         switch (GetCombatRole())
         {
             case CombatRole.Tank: return new Color(0.56f, 0.7f, 1f);
-            case CombatRole.Archer: return new Color(SidestepSeconds, 0.9f, 0.5f);
-            case CombatRole.Healer: return new Color(0.5f, 1f, BlockSeconds);
-            case CombatRole.Mage: return new Color(0.75f, SidestepSeconds, 1f);
+            case CombatRole.Archer: return new Color(0.6f, 0.9f, 0.5f);
+            case CombatRole.Healer: return new Color(0.5f, 1f, 0.8f);
+            case CombatRole.Mage: return new Color(0.75f, 0.6f, 1f);
             case CombatRole.Berserker: return new Color(1f, 0.5f, 0.4f);
             case CombatRole.Melee: return new Color(0.9f, 0.76f, 0.48f);
-            default: return new Color(1f, 0.85f, MinFishingDepth);
+            default: return new Color(1f, 0.85f, 0.55f);
         }
     }
 
@@ -399,8 +399,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         step.Normalize();
         var here = transform.position;
         if (!(m_character.InLava() && LavaDangerAt(here)
-              || LavaDangerAt(here + step * MapPointReach) || LavaDangerAt(here + step * 0.9f)
-              || LavaDangerAt(here + step * HoleDepth))) return;
+              || LavaDangerAt(here + step * 0.45f) || LavaDangerAt(here + step * 0.9f)
+              || LavaDangerAt(here + step * 1.6f))) return;
         dir = Vector3.zero;
         if (Time.time < m_lavaBlockLogAt) return;
         m_lavaBlockLogAt = Time.time + 30f;
@@ -412,7 +412,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         foreach (float angle in LavaAngles)
         {
             Vector3 candidate = Quaternion.Euler(0f, angle, 0f) * desired;
-            if (!LavaDangerAt(position + candidate * BlockSeconds) && !LavaDangerAt(position + candidate * 1.8f) && !LavaDangerAt(position + candidate * 3f)) return candidate;
+            if (!LavaDangerAt(position + candidate * 0.8f) && !LavaDangerAt(position + candidate * 1.8f) && !LavaDangerAt(position + candidate * 3f)) return candidate;
         }
         return Vector3.zero;
     }
@@ -426,7 +426,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     private bool TrySafeLavaSupport(Vector3 point, out float surfaceY)
     {
         if (Physics.Raycast(point + Vector3.up * 1.25f, Vector3.down, out RaycastHit hit, 2.25f, ObstacleMask, QueryTriggerInteraction.Ignore)
-            && hit.point.y >= point.y - BlockSeconds && hit.point.y <= point.y + DoorSideOffset)
+            && hit.point.y >= point.y - 0.8f && hit.point.y <= point.y + 1.1f)
         {
             surfaceY = hit.point.y;
             return true;

@@ -438,7 +438,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         }
         if (HasTrait(VikingTrait.Coward))
         {
-            m_ai.m_fleeIfLowHealth = DodgeInvulnerable;
+            m_ai.m_fleeIfLowHealth = 0.35f;
         }
         if (HasTrait(VikingTrait.Brave))
         {

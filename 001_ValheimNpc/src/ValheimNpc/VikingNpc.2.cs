@@ -49,7 +49,7 @@ namespace ValheimNpc
                 return;
             // Each drink forges a little bond with whoever else drank in the last ninety
             // seconds (both directions, so each NPC keeps its own entry).
-            foreach (VikingNpc mate in Companions(10f).Where(npc => Time.time - npc.m_lastDrinkTime < AssaultSeconds))
+            foreach (VikingNpc mate in Companions(10f).Where(npc => Time.time - npc.m_lastDrinkTime < 90f))
             {
                 AdjustRelation(mate.NetView.GetZDO().m_uid, 3f);
                 mate.NetView.InvokeRPC("VNPC_Relate", Zdo.m_uid, 3f);
@@ -226,7 +226,7 @@ namespace ValheimNpc
             }
             if (m_task != null)
                 StopWork();
-            m_task = FindSeatTask(anchor, HealerLeash);
+            m_task = FindSeatTask(anchor, 18f);
         }
 
         float FatigueMoodPenalty()
@@ -429,7 +429,7 @@ namespace ValheimNpc
             if (EnvMan.instance == null)
                 return false;
             string env = EnvMan.instance.GetCurrentEnvironment()?.m_name ?? "";
-            return env.ToLowerInvariant().Contains("storm") || EnvMan.instance.GetWindIntensity() > BlockSeconds;
+            return env.ToLowerInvariant().Contains("storm") || EnvMan.instance.GetWindIntensity() > 0.8f;
         }
 
         bool IsSeasick() => m_aboard && InStorm() && IsLandlubber();

@@ -51,7 +51,7 @@ namespace ValheimNpc
             for (int a = 0; a < 8; a++)
                 candidates.Add(Quaternion.Euler(0f, a * 45f, 0f) * Vector3.forward);
             foreach (Vector3 dir in candidates)
-                if (FallZoneClear(tree, dir, reach) && !NearBuildings(center - dir * 1.8f, SidestepSeconds))
+                if (FallZoneClear(tree, dir, reach) && !NearBuildings(center - dir * 1.8f, 0.6f))
                     return (true, true, dir, until);
             return (false, false, Vector3.zero, until);
         }
@@ -233,7 +233,7 @@ namespace ValheimNpc
                         Kind = TaskKind.Plant,
                         Point = plant.Position,
                         Item = plant.Crop,
-                        Reach = ProgressWindow
+                        Reach = 1.2f
                     };
                 WorkTask fetch = FindWithdrawTask(crop.Seed, 5);
                 if (fetch != null)
@@ -305,7 +305,7 @@ namespace ValheimNpc
                         Kind = TaskKind.Plant,
                         Point = point,
                         Item = prototype.Key,
-                        Reach = ProgressWindow
+                        Reach = 1.2f
                     };
                     if (Reachable(point))
                     {
@@ -418,7 +418,7 @@ namespace ValheimNpc
                         Kind = TaskKind.Plant,
                         Point = plant.Position,
                         Item = plant.Crop,
-                        Reach = ProgressWindow
+                        Reach = 1.2f
                     };
                 WorkTask fetch = FindWithdrawTask(crop.Seed, 10);
                 if (fetch != null)
@@ -430,7 +430,7 @@ namespace ValheimNpc
                 m_workProblem = "$vnpc_problem_no_seeds " + blockedSeed;
                 if (Time.time >= m_noSeedsSayAt)
                 {
-                    m_noSeedsSayAt = Time.time + FishSpotCacheSeconds;
+                    m_noSeedsSayAt = Time.time + 300f;
                     m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say",
                         "$vnpc_say_no_seeds " + blockedSeed + ".");
                 }

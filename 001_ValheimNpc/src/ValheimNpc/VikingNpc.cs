@@ -27,9 +27,9 @@ namespace ValheimNpc
         {
             Vector3 now = transform.position;
             if (Utils.DistanceXZ(anchor, now) < 2.5f
-                && Mathf.Abs(anchor.y - now.y) < ProgressWindow) { return false; }
+                && Mathf.Abs(anchor.y - now.y) < 1.2f) { return false; }
             if (Vector3.Distance(anchor, m_anchorJumpPoint) > 1f
-                || Time.time - m_anchorJumpSince > ReservedSupplySeconds)
+                || Time.time - m_anchorJumpSince > 120f)
             {
                 m_anchorJumpPoint = anchor; m_anchorJumps = 0; m_anchorJumpSince = Time.time;
             }
@@ -55,15 +55,15 @@ namespace ValheimNpc
                 {
                     float angle = (side % 2 == 0 ? 1 : -1) * ((side + 1) / 2) * 45f;
                     Vector3 dir = Quaternion.Euler(0f, angle, 0f) * away;
-                    Vector3 from = target + dir * (distance + circle * BlockSeconds) + Vector3.up * 2f;
+                    Vector3 from = target + dir * (distance + circle * 0.8f) + Vector3.up * 2f;
 
                     if (!Physics.Raycast(from, Vector3.down, out RaycastHit hit, 5f,
                         GroundMask, QueryTriggerInteraction.Ignore)) { continue; }
                     if (Mathf.Abs(hit.point.y - target.y) > 2f) { continue; }
                     Vector3 drop = hit.point;
                     if (Physics.CheckCapsule(drop + Vector3.up * 0.5f,
-                        drop + Vector3.up * DoorRouteCheckSeconds,
-                        DodgeInvulnerable, ObstacleMask, QueryTriggerInteraction.Ignore)) { continue; }
+                        drop + Vector3.up * 1.5f,
+                        0.35f, ObstacleMask, QueryTriggerInteraction.Ignore)) { continue; }
 
                     string sitting = m_character.IsSitting() ? ", сидел"
                         : m_body.isKinematic ? ", тело заморожено" : "";
@@ -144,7 +144,7 @@ namespace ValheimNpc
                 ? task.Target.transform.root
                 : ((key as Component) is Component holding && holding != null ? holding.transform.root : null);
             float half = VikingPathAgent.BodyRadius * 0.9f;
-            Vector3 lower = transform.position + Vector3.up * (DodgeInvulnerable + half);
+            Vector3 lower = transform.position + Vector3.up * (0.35f + half);
             Vector3 upper = transform.position + Vector3.up * 1.4f;
             foreach (RaycastHit hit in Physics.CapsuleCastAll(
                 lower, upper, half, dir, far, ObstacleMask, QueryTriggerInteraction.Ignore))
@@ -172,7 +172,7 @@ namespace ValheimNpc
                 return true;
             }
 
-            if (Time.time - m_lastApproachAt > DuelEndHealth
+            if (Time.time - m_lastApproachAt > 0.3f
                 || m_character.InAttack() || wanted.sqrMagnitude < 0.01f)
             {
                 m_progressPos = transform.position;
@@ -181,7 +181,7 @@ namespace ValheimNpc
             m_lastApproachAt = Time.time;
             if (Time.time - m_progressSince < ProgressWindow) { return false; }
 
-            bool stuck = Utils.DistanceXZ(transform.position, m_progressPos) < DuelEndHealth
+            bool stuck = Utils.DistanceXZ(transform.position, m_progressPos) < 0.3f
                 && Time.time >= m_unstickReadyAt;
             m_progressPos = transform.position;
             m_progressSince = Time.time;
@@ -189,16 +189,16 @@ namespace ValheimNpc
 
             Vector3 toward = wanted.normalized;
             Vector3 from = transform.position;
-            if (SmartNavigation.Enabled && PersonAhead(from, toward, false) > ProgressWindow)
+            if (SmartNavigation.Enabled && PersonAhead(from, toward, false) > 1.2f)
             {
-                NavMemory.MarkBlocked(from + toward * SidestepSeconds, from.y, 2f);
+                NavMemory.MarkBlocked(from + toward * 0.6f, from.y, 2f);
                 m_memoryPlanAt = 0f;
             }
             // A waist-high obstacle with nothing above it is hopped over rather than walked into.
             bool waissteHit = Physics.Raycast(from + Vector3.up * 0.4f, toward,
-                ProgressWindow, ObstacleMask, QueryTriggerInteraction.Ignore);
+                1.2f, ObstacleMask, QueryTriggerInteraction.Ignore);
             bool torsoHit = Physics.Raycast(from + Vector3.up * 1.4f,
-                toward, ProgressWindow, ObstacleMask, QueryTriggerInteraction.Ignore);
+                toward, 1.2f, ObstacleMask, QueryTriggerInteraction.Ignore);
             if (waissteHit && !torsoHit && m_character.IsOnGround())
             {
                 m_character.Jump(false);
@@ -208,9 +208,9 @@ namespace ValheimNpc
             }
 
             Vector3 side = Vector3.Cross(Vector3.up, toward) * m_sidestepSide;
-            bool leftBlocked = Physics.Raycast(from + Vector3.up * BlockSeconds, side, 0.9f,
+            bool leftBlocked = Physics.Raycast(from + Vector3.up * 0.8f, side, 0.9f,
                 ObstacleMask, QueryTriggerInteraction.Ignore);
-            bool rightBlocked = Physics.Raycast(from + Vector3.up * BlockSeconds, -side, 0.9f,
+            bool rightBlocked = Physics.Raycast(from + Vector3.up * 0.8f, -side, 0.9f,
                 ObstacleMask, QueryTriggerInteraction.Ignore);
             m_sidestepSide = -m_sidestepSide;   // alternate so it keeps circling an obstacle
             m_steppingBack = leftBlocked && rightBlocked;
@@ -221,7 +221,7 @@ namespace ValheimNpc
             else
             {
                 if (leftBlocked) { side = -side; }
-                m_sidestepDir = (side - toward * DuelEndHealth).normalized;
+                m_sidestepDir = (side - toward * 0.3f).normalized;
             }
             m_sidestepUntil = Time.time + SidestepSeconds;
             m_unstickReadyAt = m_sidestepUntil + 1f;   // give the sidestep time to work
@@ -260,7 +260,7 @@ namespace ValheimNpc
 
                 Vector3 toDoor = DoorCenter(door) - transform.position; toDoor.y = 0f;
                 bool ahead = Vector3.Dot(toDoor, towards) > 0f;
-                bool inPath = moving.sqrMagnitude > 0.01f && Vector3.Dot(toDoor.normalized, moving.normalized) > DuelEndHealth;
+                bool inPath = moving.sqrMagnitude > 0.01f && Vector3.Dot(toDoor.normalized, moving.normalized) > 0.3f;
                 if (!ahead && !inPath) { continue; }
 
                 // A door behind a ward the viking has no access to stays shut.
@@ -289,7 +289,7 @@ namespace ValheimNpc
             for (int i = m_openedDoors.Count - 1; i >= 0; i--)
             {
                 var (door, since) = m_openedDoors[i];
-                if (door == null || Time.time - since > FishSpotCacheSeconds) { m_openedDoors.RemoveAt(i); continue; }
+                if (door == null || Time.time - since > 300f) { m_openedDoors.RemoveAt(i); continue; }
                 if (Time.time - since < 2f) { continue; }   // mid swing — leave it be
                 if (Vector3.Distance(door.transform.position, transform.position) < 2.5f) { continue; }
 
@@ -301,7 +301,7 @@ namespace ValheimNpc
                 bool somebody = Player.GetAllPlayers().Any(player =>
                     Vector3.Distance(player.transform.position, point) < 2f);
                 if (somebody || All.Any(npc =>
-                    npc != this && npc != null && Vector3.Distance(npc.transform.position, point) < DoorRouteCheckSeconds))
+                    npc != this && npc != null && Vector3.Distance(npc.transform.position, point) < 1.5f))
                 { continue; }   // somebody is still in the doorway
 
                 m_openedDoors.RemoveAt(i);
@@ -344,7 +344,7 @@ namespace ValheimNpc
                     }
                     else if (IsFeasting() || m_trainingDummy != null || m_practiceTarget != null)
                     {
-                        arrive = m_trainingDummy != null ? BlockSeconds : DoorRouteCheckSeconds;
+                        arrive = m_trainingDummy != null ? 0.8f : 1.5f;
                         mustReachHome = true;
                     }
                     else if (IsGoingHome())
@@ -371,7 +371,7 @@ namespace ValheimNpc
             anchor = Zdo.GetVec3(ZDOVars.s_patrolPoint, transform.position);
             float distance = Utils.DistanceXZ(anchor, transform.position);
             // A close anchor far above or below is not reached yet.
-            if (arrive <= 1f && Mathf.Abs(anchor.y - transform.position.y) > DoorRouteCheckSeconds)
+            if (arrive <= 1f && Mathf.Abs(anchor.y - transform.position.y) > 1.5f)
             {
                 distance = Mathf.Max(distance, arrive + 3f);
             }
@@ -488,7 +488,7 @@ namespace ValheimNpc
 
             bool bitter = HasTrait(VikingTrait.Grumpy) || IsUnhappy() || InBadMood();
             m_grumbleTimer = bitter ? UnityEngine.Random.Range(75f, 150f)
-                : UnityEngine.Random.Range(150f, FishSpotCacheSeconds);
+                : UnityEngine.Random.Range(150f, 300f);
             Player player = Player.GetPlayer(GetOwnerId());
             if (player == null || Vector3.Distance(player.transform.position, transform.position) > 25f)
             { return; }

@@ -27,7 +27,7 @@ namespace ValheimNpc
                 if (Time.time < m_nextRouteCheck || Pathfinding.instance == null) return false;
                 // Only looks for a door when the goal is not close and cannot be reached by a full path.
                 m_nextRouteCheck = Time.time + DoorRouteCheckSeconds;
-                if (Utils.DistanceXZ(goal, transform.position) < DoorRouteCheckSeconds || HasFullPath(transform.position, goal)) return false;
+                if (Utils.DistanceXZ(goal, transform.position) < 1.5f || HasFullPath(transform.position, goal)) return false;
                 if (!FindDoorRoute(goal))
                 {
                     m_nextRouteCheck = Time.time + 6f;
@@ -47,7 +47,7 @@ namespace ValheimNpc
             bool doorOpen = doorNet != null && doorNet.IsValid() && doorNet.GetZDO().GetInt(ZDOVars.s_state) != 0;
             if (m_routeStage == 1)
             {
-                if (Utils.DistanceXZ(m_routeNear, transform.position) > BlockSeconds)
+                if (Utils.DistanceXZ(m_routeNear, transform.position) > 0.8f)
                 {
                     MoveToFn(m_ai, dt, m_routeNear, 0.2f, Utils.DistanceXZ(m_routeNear, transform.position) > 6f);
                     return true;
@@ -85,7 +85,7 @@ namespace ValheimNpc
 
         /// <summary>
         /// A piece reads as a window by its prefab name and otherwise by geometry: when the lowest
-        /// solid collider sits more than <c>SidestepSeconds</c> above the piece's origin, it is an
+        /// solid collider sits more than 0.6 m above the piece's origin, it is an
         /// opening set above the floor. Results are cached per prefab.
         /// </summary>
         internal static bool IsWindow(Door door)
@@ -102,7 +102,7 @@ namespace ValheimNpc
                 {
                     if (!leaf.isTrigger) lowest = Mathf.Min(lowest, leaf.bounds.min.y);
                 }
-                window = lowest != float.MaxValue && lowest - door.transform.position.y > SidestepSeconds;
+                window = lowest != float.MaxValue && lowest - door.transform.position.y > 0.6f;
             }
             s_windows[name] = window;
             return window;
@@ -241,7 +241,7 @@ namespace ValheimNpc
         {
             if (!m_nview.IsOwner()) return;
             m_pendingEmote = speak ? emote : "~" + emote;
-            m_pendingEmoteAt = Time.time + UnityEngine.Random.Range(DuelEndHealth, DoorSideOffset);
+            m_pendingEmoteAt = Time.time + UnityEngine.Random.Range(0.3f, 1.1f);
             m_emoteFrom = from;
         }
 
@@ -343,7 +343,7 @@ namespace ValheimNpc
                 float duration = Mathf.Clamp(4.5f + text.Length / 22f, 5.5f, 10f);
                 Chat.instance.SetNpcText(npc.gameObject, Vector3.up * 2.3f, 20f, duration, npc.GetDisplayName(), text, false);
                 npc.PlayVoice();
-                s_nextSpeechAt = Time.time + duration + DodgeInvulnerable;
+                s_nextSpeechAt = Time.time + duration + 0.35f;
                 return;
             }
         }
@@ -556,7 +556,7 @@ namespace ValheimNpc
             else jobs = "";
             zdo.Set(JobsKey, jobs);
             zdo.Set(JobKey, jobs.Length > 0 ? int.Parse(jobs) : 0);
-            zdo.Set(LoyaltyKey, BonusAfterActions);
+            zdo.Set(LoyaltyKey, 60);
             zdo.Set(LastMeadKey, Now);
 
             long hostileTo = faction == VikingFaction.Freeholders ? banner.GetLong(HostileToKey) : 0L;
@@ -628,7 +628,7 @@ namespace ValheimNpc
             {
                 m_npcCareAt = Time.time + 30f;
                 Zdo.Set(LastMeadKey, Now);
-                if (Zdo.GetInt(LoyaltyKey, BonusAfterActions) < FriendThreshold) Zdo.Set(LoyaltyKey, BonusAfterActions);
+                if (Zdo.GetInt(LoyaltyKey, 60) < 50) Zdo.Set(LoyaltyKey, 60);
             }
             if (IsOutlaw())
             {
@@ -674,7 +674,7 @@ namespace ValheimNpc
             }
             if (NpcRoleOf() == NpcRole.Chief || m_surrenderRolled || ((Character)m_character).GetHealthPercentage() > 0.25f) return;
             m_surrenderRolled = true;
-            if (UnityEngine.Random.value < MapPointReach) Surrender();
+            if (UnityEngine.Random.value < 0.45f) Surrender();
         }
 
         private void Surrender()

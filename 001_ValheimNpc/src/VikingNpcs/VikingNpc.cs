@@ -588,10 +588,10 @@ namespace ValheimNpc
                 return;
             }
 
-            Vector3 away = PointNear(player.transform.position, player.transform.rotation, UnityEngine.Random.Range(-1.5f, DoorRouteCheckSeconds), riding ? -4.5f : -1.5f);
+            Vector3 away = PointNear(player.transform.position, player.transform.rotation, UnityEngine.Random.Range(-1.5f, 1.5f), riding ? -4.5f : -1.5f);
             if (riding)
             {
-                away.y = ZoneSystem.instance.GetSolidHeight(away) + DuelEndHealth;
+                away.y = ZoneSystem.instance.GetSolidHeight(away) + 0.3f;
             }
             MoveTo(away);
         }
@@ -600,7 +600,7 @@ namespace ValheimNpc
         private static bool IsGear(ItemDrop.ItemData item)
         {
             ItemDrop.ItemData.ItemType t = item.m_shared.m_itemType;
-            if ((int)item.m_shared.m_skillType == CastsPerSpot)
+            if ((int)item.m_shared.m_skillType == 12)
             {
                 return false;
             }

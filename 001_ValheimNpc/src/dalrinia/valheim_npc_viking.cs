@@ -30,7 +30,7 @@ namespace ValheimNpc
             }
 
             if (HasTrait(VikingTrait.Curious) && m_curiousDay != GameDay(Now) && EnvMan.instance != null
-                && EnvMan.instance.GetDayFraction() > MapPointReach)
+                && EnvMan.instance.GetDayFraction() > 0.45f)
             {
                 m_curiousDay = GameDay(Now);
                 CuriousFind();
@@ -38,7 +38,7 @@ namespace ValheimNpc
 
             if (HasTrait(VikingTrait.Bully) && Time.time >= m_bullyAt)
             {
-                m_bullyAt = Time.time + UnityEngine.Random.Range(TrappedWindow, SmoothTurnDegrees);
+                m_bullyAt = Time.time + UnityEngine.Random.Range(180f, 360f);
                 foreach (VikingNpc other in All)
                 {
                     if (other != this && other.m_nview.IsValid() && other.GetOwnerId() == GetOwnerId()
@@ -56,14 +56,14 @@ namespace ValheimNpc
                 bool cold = InColdBiome() || (EnvMan.IsNight() && !HasWarmth());
                 if (cold && Time.time >= m_chillyAt)
                 {
-                    m_chillyAt = Time.time + UnityEngine.Random.Range(ReservedSupplySeconds, 240f);
+                    m_chillyAt = Time.time + UnityEngine.Random.Range(120f, 240f);
                     Say(string.Format("$vnpc_say_chilly_{0}", UnityEngine.Random.Range(1, 4)));
                 }
             }
 
             if (HasTrait(VikingTrait.AfraidOfWater) && InWater() && Time.time >= m_waterSayAt)
             {
-                m_waterSayAt = Time.time + UnityEngine.Random.Range(60f, ReservedSupplySeconds);
+                m_waterSayAt = Time.time + UnityEngine.Random.Range(60f, 120f);
                 Say(string.Format("$vnpc_say_water_{0}", UnityEngine.Random.Range(1, 4)));
             }
         }
@@ -192,7 +192,7 @@ namespace ValheimNpc
             }
             if (Time.time >= m_strikeSayAt)
             {
-                m_strikeSayAt = Time.time + UnityEngine.Random.Range(AssaultSeconds, TrappedWindow);
+                m_strikeSayAt = Time.time + UnityEngine.Random.Range(90f, 180f);
                 Say(string.Format("$vnpc_say_unpaid_{0}", UnityEngine.Random.Range(1, 5)));
             }
         }
@@ -384,7 +384,7 @@ namespace ValheimNpc
                     m_leavingSince = Time.time;
                     Plugin.Log.LogInfo(GetDisplayName() + ": уходит своей дорогой");
                 }
-                else if (Time.time - m_leavingSince > ReservedSupplySeconds
+                else if (Time.time - m_leavingSince > 120f
                     && !Player.IsPlayerInRange(transform.position, 20f))
                 {
                     ZNetScene.instance.Destroy(gameObject);
@@ -472,7 +472,7 @@ namespace ValheimNpc
         /// <summary>Уходящий идёт прочь от ближайшего игрока.</summary>
         internal void DriveLeave(float dt)
         {
-            Player near = Player.GetClosestPlayer(transform.position, ReservedSupplySeconds);
+            Player near = Player.GetClosestPlayer(transform.position, 120f);
             Vector3 away = near != null ? transform.position - near.transform.position : transform.forward;
             away.y = 0f;
             if (away.sqrMagnitude < 0.01f)
@@ -570,17 +570,17 @@ namespace ValheimNpc
             switch (role)
             {
                 case CombatRole.Tank:
-                    return new Color(MapPointReach, 0.04f, 0.04f);
+                    return new Color(0.45f, 0.04f, 0.04f);
                 case CombatRole.Berserker:
                     return new Color(0.85f, 0.06f, 0.05f);
                 case CombatRole.Archer:
-                    return new Color(BaitBonus, MapPointReach, 0.16f);
+                    return new Color(0.18f, 0.45f, 0.16f);
                 case CombatRole.Mage:
-                    return new Color(0.16f, DuelEndHealth, 0.85f);
+                    return new Color(0.16f, 0.3f, 0.85f);
                 case CombatRole.Healer:
                     return new Color(0.92f, 0.92f, 0.88f);
                 case CombatRole.Melee:
-                    return new Color(BlockSeconds, MapPointReach, 0.12f);
+                    return new Color(0.8f, 0.45f, 0.12f);
                 default:
                     return new Color(0.07f, 0.07f, 0.08f);
             }

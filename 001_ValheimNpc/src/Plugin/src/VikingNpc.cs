@@ -20,7 +20,7 @@ namespace ValheimNpc
 
             long theirs = other.GetOwnerId();
             var pair = mine < theirs ? (mine, theirs) : (theirs, mine);
-            if (s_squadsMet.TryGetValue(pair, out float metAt) && Time.time - metAt < StewardPeaceEverySeconds) return;
+            if (s_squadsMet.TryGetValue(pair, out float metAt) && Time.time - metAt < 600f) return;
             s_squadsMet[pair] = Time.time;
 
             m_ai.LookTowards(other.transform.position - transform.position);
@@ -67,7 +67,7 @@ namespace ValheimNpc
 
             if (Time.time - s_overboardSince < 2.5f) return;
 
-            Vector3 deck = s_lastShip.transform.position + Vector3.up * HoleDepth;
+            Vector3 deck = s_lastShip.transform.position + Vector3.up * 1.6f;
             player.transform.position = deck;
             var body = player.GetComponent<Rigidbody>();
             if (body != null)
@@ -92,7 +92,7 @@ namespace ValheimNpc
             if (m_ai.GetTargetCreature() != null) return;
             if (m_aboard) return;
             if (m_character.IsSwimming()) return;
-            if (Time.time - m_moveGoalAt > DuelEndHealth && m_ai.GetFollowTarget() == null) return;
+            if (Time.time - m_moveGoalAt > 0.3f && m_ai.GetFollowTarget() == null) return;
 
             Vector3 dir2 = new Vector3(dir.x, 0f, dir.z);
             if (dir2.sqrMagnitude < 0.0001f) return;
@@ -103,7 +103,7 @@ namespace ValheimNpc
 
             dir = new Vector3(m_senseChoice.x, dir.y, m_senseChoice.z);
 
-            if (m_senseJump && Time.time > m_jumpedAt + BlockSeconds)
+            if (m_senseJump && Time.time > m_jumpedAt + 0.8f)
             {
                 m_character.Jump(false);
                 m_jumpedAt = Time.time;
@@ -144,21 +144,21 @@ namespace ValheimNpc
                 m_rayFree[i] = free;
                 m_rayHole[i] = hole;
 
-                float score = Vector3.Dot(direction, desired) * DoorRouteCheckSeconds + free / 3f;
-                if (free < BlockSeconds) score -= 2f;
+                float score = Vector3.Dot(direction, desired) * 1.5f + free / 3f;
+                if (free < 0.8f) score -= 2f;
                 if (hole && !climbing) score -= 3f;
 
                 float person = PersonAhead(feet, direction, true);
                 if (person < 2.5f)
                 {
-                    score -= person < ProgressWindow ? DoorRouteCheckSeconds : 0.5f;
+                    score -= person < 1.2f ? 1.5f : 0.5f;
                     if (offset > 0f) score += 0.2f;
                 }
 
                 // A winning angle replacing itself one sample later shows as a head twitch,
                 // so the previous choice keeps a small bonus.
                 if (m_senseChoice.sqrMagnitude > 0.5f && Vector3.Angle(direction, m_senseChoice) < 25f)
-                    score += DodgeInvulnerable;
+                    score += 0.35f;
 
                 if (score > best)
                 {
@@ -184,19 +184,19 @@ namespace ValheimNpc
 
             float top = feet.y + Mathf.Min(ceiling - 0.1f, 2.4f);
 
-            bool noGround = !GroundAt(feet + direction * BlockSeconds, top, feet.y, out float drop);
+            bool noGround = !GroundAt(feet + direction * 0.8f, top, feet.y, out float drop);
             bool downStep = GroundAt(feet + direction * 1.8f, top, feet.y, out float aheadDrop);
 
             if (noGround)
             {
                 hole = true;
-                free = BlockSeconds;
+                free = 0.8f;
             }
             else
             {
                 float rise = drop - feet.y;
-                if (rise > DoorSideOffset) free = SidestepSeconds;
-                else if (rise > DodgeInvulnerable) jump = true;
+                if (rise > 1.1f) free = 0.6f;
+                else if (rise > 0.35f) jump = true;
             }
 
             float aheadDy = downStep ? Mathf.Clamp((aheadDrop - feet.y) / 1.8f, -1f, 1f) : 0f;
@@ -229,7 +229,7 @@ namespace ValheimNpc
                 NavMemory.MarkBlocked(blockedAt, feet.y, 1f);
             }
 
-            for (float along = 0.5f; along < free - SidestepSeconds; along += 0.5f)
+            for (float along = 0.5f; along < free - 0.6f; along += 0.5f)
                 NavMemory.MarkFree(feet + direction * along, feet.y, 0.15f);
         }
 
@@ -245,7 +245,7 @@ namespace ValheimNpc
 
         private float PersonAhead(Vector3 feet, Vector3 direction, bool skipTargets = true)
         {
-            int count = Physics.SphereCastNonAlloc(feet + Vector3.up * 1f, DodgeInvulnerable, direction,
+            int count = Physics.SphereCastNonAlloc(feet + Vector3.up * 1f, 0.35f, direction,
                 s_senseHits, 2.5f, CharacterMask, QueryTriggerInteraction.Ignore);
             float nearest = 2.5f;
             for (int i = 0; i < count; i++)
@@ -532,7 +532,7 @@ namespace ValheimNpc
             float dayFraction = EnvMan.instance.GetDayFraction();
             int day = GameDay(Now);
             if (dayFraction < 0.7f || dayFraction > 0.75f || Zdo.GetInt(TavernDayKey, -1) == day) return;
-            if (BaseAI.HaveEnemyInRange(m_character, transform.position, HealerLeash)) return;
+            if (BaseAI.HaveEnemyInRange(m_character, transform.position, 18f)) return;
 
             Zdo.Set(TavernDayKey, day, false);
 
@@ -548,7 +548,7 @@ namespace ValheimNpc
                 m_tavernSpot = fire is null ? BasePosition : fire.transform.position;
             }
 
-            m_tavernUntil = Time.time + UnityEngine.Random.Range(AssaultSeconds, 130f);
+            m_tavernUntil = Time.time + UnityEngine.Random.Range(90f, 130f);
             m_tavernActAt = Time.time + UnityEngine.Random.Range(4f, 10f);
             StopWork();
             if (Plugin.FoodNeeds.Value && !AteToday()) EatMeal(true);
@@ -557,9 +557,9 @@ namespace ValheimNpc
             m_task = m_tavernKitchen ? FindSeatTask(m_tavernSpot, 8f) : null;
             if (m_task == null)
             {
-                float angle = UnityEngine.Random.Range(0f, SmoothTurnDegrees);
+                float angle = UnityEngine.Random.Range(0f, 360f);
                 m_tavernSpot += Quaternion.Euler(0f, angle, 0f) * Vector3.forward *
-                                UnityEngine.Random.Range(DoorRouteCheckSeconds, 3f);
+                                UnityEngine.Random.Range(1.5f, 3f);
             }
             SetAnchor(m_tavernSpot);
             Say(m_tavernKitchen ? "$vnpc_say_tavern_start" : "$vnpc_say_fire_meal");
@@ -635,8 +635,8 @@ namespace ValheimNpc
         {
             if (!m_nview.IsValid() || IsHired()) return 1f;
 
-            float factor = 1f - Mathf.Clamp(Zdo.GetInt(NewcomerKey, 0), 0, BonusAfterActions) / 100f;
-            if (Zdo.GetBool(GuestedKey, false)) factor *= BlockSeconds;
+            float factor = 1f - Mathf.Clamp(Zdo.GetInt(NewcomerKey, 0), 0, 60) / 100f;
+            if (Zdo.GetBool(GuestedKey, false)) factor *= 0.8f;
             if (player != null && Zdo.GetLong(DuelWonByKey, 0L) == player.GetPlayerID()) factor *= 0.75f;
             return factor;
         }

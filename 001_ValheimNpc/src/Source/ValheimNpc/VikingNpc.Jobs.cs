@@ -123,7 +123,7 @@ public partial class VikingNpc
         if (chairToBath == null) return;
         StopWork();
         s_chairTakers[chairToBath] = this;
-        m_task = new WorkTask { Kind = TaskKind.Sit, Target = chairToBath, Point = chairToBath.m_attachPoint.position, Reach = ProgressWindow, StartedAt = Time.time };
+        m_task = new WorkTask { Kind = TaskKind.Sit, Target = chairToBath, Point = chairToBath.m_attachPoint.position, Reach = 1.2f, StartedAt = Time.time };
     }
 
     private Chair FindFreeBath()
@@ -165,7 +165,7 @@ public partial class VikingNpc
             if (victim != null)
                 return new WorkTask
                 {
-                    Kind = TaskKind.Custom, Target = victim, Point = victim.transform.position, Reach = 2f, Cooldown = DoorRouteCheckSeconds,
+                    Kind = TaskKind.Custom, Target = victim, Point = victim.transform.position, Reach = 2f, Cooldown = 1.5f,
                     Valid = () => victim != null && !victim.IsDead(),
                     Act = _ => { Cull(victim); return true; },
                 };

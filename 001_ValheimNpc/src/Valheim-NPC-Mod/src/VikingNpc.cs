@@ -29,7 +29,7 @@ namespace ValheimNpc
             }
             if (fighting != null)
             {
-                color = new Color(1f, DodgeInvulnerable, DodgeInvulnerable);
+                color = new Color(1f, 0.35f, 0.35f);
                 points.Add(from);
                 points.Add(fighting.transform.position + lift);
                 return "$vnpc_dbg_fight: " + fighting.GetHoverName();
@@ -54,23 +54,23 @@ namespace ValheimNpc
                     label = "$vnpc_dbg_direct";
                     break;
                 case MoveNote.Door:
-                    color = new Color(1f, 0.9f, DuelEndHealth);
+                    color = new Color(1f, 0.9f, 0.3f);
                     points.Add(m_routeNear + lift);
                     points.Add(m_routeFar + lift);
                     label = "$vnpc_dbg_door";
                     break;
                 case MoveNote.Sidestep:
                 case MoveNote.Back:
-                    color = new Color(1f, SidestepSeconds, 0.2f);
-                    points.Add(from + m_sidestepDir * DoorRouteCheckSeconds);
+                    color = new Color(1f, 0.6f, 0.2f);
+                    points.Add(from + m_sidestepDir * 1.5f);
                     return (m_moveNote == MoveNote.Back ? "$vnpc_dbg_back" : "$vnpc_dbg_sidestep")
                         + (core.Length > 0 ? " → " + core : "");
                 case MoveNote.Jump:
-                    color = new Color(1f, SidestepSeconds, 0.2f);
+                    color = new Color(1f, 0.6f, 0.2f);
                     label = "$vnpc_dbg_jump";
                     break;
                 case MoveNote.Stairs:
-                    color = new Color(DuelEndHealth, 1f, 0.9f);
+                    color = new Color(0.3f, 1f, 0.9f);
                     for (int s = m_stairIndex; s < m_stairRoute.Count; s++)
                         points.Add(m_stairRoute[s] + lift);
                     label = "$vnpc_dbg_stairs";
@@ -83,7 +83,7 @@ namespace ValheimNpc
                     break;
                 default:
                     bool detour = m_moveNote == MoveNote.Detour;
-                    color = detour ? new Color(0.85f, MapPointReach, 1f) : new Color(DodgeInvulnerable, 0.85f, 1f);
+                    color = detour ? new Color(0.85f, 0.45f, 1f) : new Color(0.35f, 0.85f, 1f);
                     foreach (var p in s_aiPath(m_ai))
                         points.Add(p + lift);
                     label = detour ? "$vnpc_dbg_detour" : "$vnpc_dbg_path";
@@ -136,7 +136,7 @@ namespace ValheimNpc
                 || IsSleeping() || IsGuestSleeping()
                 || (HasMedicalNeed() && AssignedPatientBed() is Bed patientBed
                     && Utils.DistanceXZ(transform.position, patientBed.m_spawnPoint != null
-                        ? patientBed.m_spawnPoint.position : patientBed.transform.position) < DoorRouteCheckSeconds);
+                        ? patientBed.m_spawnPoint.position : patientBed.transform.position) < 1.5f);
             if (hasLegitPose)
             {
                 m_stuckChecks = 0;
@@ -475,7 +475,7 @@ namespace ValheimNpc
                 return;
             }
             // Иногда — боевой клич.
-            if (UnityEngine.Random.value < DodgeInvulnerable)
+            if (UnityEngine.Random.value < 0.35f)
                 m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say", "$vnpc_say_raid_" + UnityEngine.Random.Range(1, 4));
         }
 
@@ -499,15 +499,15 @@ namespace ValheimNpc
         public int Loyalty()
         {
             if (!m_nview.IsValid())
-                return FriendThreshold;
-            return Mathf.Clamp(Zdo.GetInt(LoyaltyKey, FriendThreshold), 0, 100);
+                return 50;
+            return Mathf.Clamp(Zdo.GetInt(LoyaltyKey, 50), 0, 100);
         }
 
         public static string LoyaltyTitle(int loyalty)
         {
-            if (loyalty <= FarmerSeedCarry)
+            if (loyalty <= 20)
                 return "$vnpc_loyal_unhappy";
-            if (loyalty < BonusAfterActions)
+            if (loyalty < 60)
                 return "$vnpc_loyal_serving";
             if (loyalty >= 80)
                 return "$vnpc_loyal_devoted";
@@ -522,7 +522,7 @@ namespace ValheimNpc
         // Недоволен службой: верность на нижней ступени.
         private bool IsUnhappy()
         {
-            return Plugin.RelationsEnabled.Value && IsHired() && Loyalty() <= FarmerSeedCarry;
+            return Plugin.RelationsEnabled.Value && IsHired() && Loyalty() <= 20;
         }
 
         private void ChangeLoyalty(int delta)
@@ -562,7 +562,7 @@ namespace ValheimNpc
 
         private void StartLoyalty()
         {
-            Zdo.Set(LoyaltyKey, FriendThreshold);
+            Zdo.Set(LoyaltyKey, 50);
             Zdo.Set(LoyaltyDayKey, GameDay(Now));
             Zdo.Set(LoyaltyWarnedKey, false);
         }
@@ -588,7 +588,7 @@ namespace ValheimNpc
 
         internal float LoyaltyFactor()
         {
-            return IsDevoted() ? DoorSideOffset : 1f;
+            return IsDevoted() ? 1.1f : 1f;
         }
 
         // === Отношения между спутниками одного хозяина ===
@@ -699,7 +699,7 @@ namespace ValheimNpc
                 float v = relations.TryGetValue(key, out float cur) ? cur : 0f;
                 float nv = Mathf.Clamp(v + delta, -100f, 100f);
                 relations[key] = nv;
-                if (nv >= RepairStationRange) { companionFriend = true; friendPeer = other; }
+                if (nv >= 50f) { companionFriend = true; friendPeer = other; }
                 else if (nv <= -50f) { companionRival = true; rivalPeer = other; }
             }
             SaveRelations(relations);

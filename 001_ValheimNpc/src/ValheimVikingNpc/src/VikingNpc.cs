@@ -228,7 +228,7 @@ namespace ValheimNpc
             if (IsUnhappy()) target -= 10f;
             if (OnStrike()) target -= 25f;
             if (IsDevoted()) target += 10f;
-            if (IsCompanion() && m_character.GetHealthPercentage() < DuelEndHealth) target -= 10f;
+            if (IsCompanion() && m_character.GetHealthPercentage() < 0.3f) target -= 10f;
             target += FatigueMoodPenalty();
             target += SettlementMood();
             if (AfterFeast()) target += 10f;
@@ -253,7 +253,7 @@ namespace ValheimNpc
             {
                 if (Time.time >= m_mopeSayAt)
                 {
-                    m_mopeSayAt = Time.time + UnityEngine.Random.Range(AssaultSeconds, TrappedWindow);
+                    m_mopeSayAt = Time.time + UnityEngine.Random.Range(90f, 180f);
                     Say($"$vnpc_say_mope_{UnityEngine.Random.Range(1, 5)}");
                 }
                 return;
@@ -284,12 +284,12 @@ namespace ValheimNpc
                     npc.ChangeMood(-8f);
         }
 
-        // Фраза напарнику вдогонку, не раньше чем на DoorRouteCheckSeconds позже
+        // Фраза напарнику вдогонку, не раньше чем на 1,5 с позже
         // предыдущей в его очереди — в конец, если там уже что-то ждёт.
         private void SayLater(string token, float delay)
         {
             float at = Time.time + delay;
-            if (m_sayQueue.Count > 0) at = Mathf.Max(at, m_sayQueue[m_sayQueue.Count - 1].Item2 + DoorRouteCheckSeconds);
+            if (m_sayQueue.Count > 0) at = Mathf.Max(at, m_sayQueue[m_sayQueue.Count - 1].Item2 + 1.5f);
             m_sayQueue.Add((token, at));
         }
 
@@ -298,7 +298,7 @@ namespace ValheimNpc
         private void UpdateDuets()
         {
             if (Time.time < m_duetAt || IsSleeping() || IsDowned() || ((BaseAI)m_ai).GetTargetCreature() != null || m_sayQueue.Count > 0) return;
-            m_duetAt = Time.time + UnityEngine.Random.Range(60f, ReservedSupplySeconds);
+            m_duetAt = Time.time + UnityEngine.Random.Range(60f, 120f);
             foreach (var trait in new[] { VikingTrait.Grumpy, VikingTrait.Drunkard, VikingTrait.Lazy, VikingTrait.HardWorker, VikingTrait.Chatterbox, VikingTrait.Cheerful }.Where(HasTrait))
             {
                 var partner = All.FirstOrDefault(npc => npc != this && npc.m_nview.IsValid() && npc.m_nview.IsOwner() && npc.HasTrait(trait) &&
@@ -306,7 +306,7 @@ namespace ValheimNpc
                     Vector3.Distance(npc.transform.position, transform.position) < 10f);
                 if (partner != null && PlayDuet(trait, partner))
                 {
-                    partner.m_duetAt = Time.time + UnityEngine.Random.Range(60f, ReservedSupplySeconds);
+                    partner.m_duetAt = Time.time + UnityEngine.Random.Range(60f, 120f);
                     ChangeMood(5f); // беседа радует обоих
                     partner.ChangeMood(5f);
                     break;
@@ -329,7 +329,7 @@ namespace ValheimNpc
                     break;
                 case VikingTrait.HardWorker: // оба работают — соревнуются
                     if (!IsWorking() || !partner.IsWorking()) return false;
-                    m_competeUntil = partner.m_competeUntil = Time.time + ReservedSupplySeconds;
+                    m_competeUntil = partner.m_competeUntil = Time.time + 120f;
                     break;
                 default:
                     if (!IsWorking() && !IsCompanion()) return false;
@@ -438,7 +438,7 @@ namespace ValheimNpc
                 if (IsStuck())
                 {
                     if (!AnchorTeleportAllowed(goal) ||
-                        !TeleportNear(goal, Mathf.Min(reach, DoorRouteCheckSeconds)))
+                        !TeleportNear(goal, Mathf.Min(reach, 1.5f)))
                         m_approachStuck = 0f;
                 }
             }
@@ -475,7 +475,7 @@ namespace ValheimNpc
                 NoteMove(MoveNote.Door, goal, key);
                 return false;
             }
-            if (dist < m_approachBest - DuelEndHealth)
+            if (dist < m_approachBest - 0.3f)
             {
                 // продвинулись — счёт застревания заново
                 m_approachBest = dist;
@@ -493,7 +493,7 @@ namespace ValheimNpc
                 return false;
             }
             // цель примерно на той же высоте
-            bool sameColumn = Mathf.Abs(goal.y - transform.position.y) < ProgressWindow;
+            bool sameColumn = Mathf.Abs(goal.y - transform.position.y) < 1.2f;
             if (Time.time >= m_modeCheckAt || !object.Equals(key, m_modeKey))
             {
                 m_modeCheckAt = Time.time + 0.75f;
@@ -533,7 +533,7 @@ namespace ValheimNpc
             if (!direct && MoveToFn((BaseAI)m_ai, dt, goal, 0.2f, run) && sameColumn)
             {
                 direct = true;
-                m_directUntil = Time.time + DoorRouteCheckSeconds;
+                m_directUntil = Time.time + 1.5f;
             }
             if (direct && toGoal.sqrMagnitude > 0.01f)
                  ((BaseAI)m_ai).MoveTowards(toGoal, run);
@@ -568,7 +568,7 @@ namespace ValheimNpc
                     }
                 }
             }
-            while (m_memoryIndex < m_memoryPath.Count - 1 && Utils.DistanceXZ(pos, m_memoryPath[m_memoryIndex]) < SidestepSeconds)
+            while (m_memoryIndex < m_memoryPath.Count - 1 && Utils.DistanceXZ(pos, m_memoryPath[m_memoryIndex]) < 0.6f)
                 m_memoryIndex++;
             Vector3 dir = m_memoryPath[m_memoryIndex] - pos;
             dir.y = 0f;
@@ -595,7 +595,7 @@ namespace ValheimNpc
             Vector3 first = m_stairRoute[0];
             Vector3 last = m_stairRoute[m_stairRoute.Count - 1];
             // уже у конца маршрута
-            if (Mathf.Abs(pos.y - last.y) < BlockSeconds && Utils.DistanceXZ(pos, last) < 3f)
+            if (Mathf.Abs(pos.y - last.y) < 0.8f && Utils.DistanceXZ(pos, last) < 3f)
             {
                 m_stairRoute.Clear();
                 return false;
@@ -603,7 +603,7 @@ namespace ValheimNpc
             if (m_stairIndex == 0)
             {
                 // сначала дойти до начала маршрута
-                if (Utils.DistanceXZ(pos, first) > BlockSeconds || Mathf.Abs(pos.y - first.y) > ProgressWindow)
+                if (Utils.DistanceXZ(pos, first) > 0.8f || Mathf.Abs(pos.y - first.y) > 1.2f)
                 {
                     if (!FollowMemory(first, run))
                     {

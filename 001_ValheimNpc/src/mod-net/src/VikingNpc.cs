@@ -113,12 +113,12 @@ namespace ValheimNpc
                 case VikingNpc.FormationShape.Wedge:
                     int rank = index / 2 + 1;
                     float side = (index % 2 == 0 ? -1f : 1f);
-                    return leader.position + leader.rotation * new Vector3(side * HoleDepth * rank, 0f, -1.6f * (float)rank);
+                    return leader.position + leader.rotation * new Vector3(side * 1.6f * rank, 0f, -1.6f * (float)rank);
                 case VikingNpc.FormationShape.Ring:
                 {
                     int bands = Mathf.Max(count, 1);
                     float radius = 2.4f + (float)bands * 0.2f;
-                    float angle = SmoothTurnDegrees / (float)bands * (float)index;
+                    float angle = 360f / (float)bands * (float)index;
                     Vector3 local = Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
                     facing = leader.rotation * local;
                     return leader.position + leader.rotation * local;
@@ -277,13 +277,13 @@ namespace ValheimNpc
                     float repaired = Mathf.Min(wear.m_health, health + wear.m_health * 0.02f);
                     zdo.Set(ZDOVars.s_health, repaired);
                     shipView.InvokeRPC(ZNetView.Everybody, "RPC_HealthChanged", repaired);
-                    if (UnityEngine.Random.value < DuelEndHealth)
+                    if (UnityEngine.Random.value < 0.3f)
                         Say($"$vnpc_say_crew_repair_{UnityEngine.Random.Range(1, 3)}");
                 }
             }
             if (Time.time >= m_crewSayAt && m_ship.GetSpeed() > 3f)
             {
-                m_crewSayAt = Time.time + UnityEngine.Random.Range(150f, FishSpotCacheSeconds);
+                m_crewSayAt = Time.time + UnityEngine.Random.Range(150f, 300f);
                 Say($"$vnpc_say_crew_{UnityEngine.Random.Range(1, 6)}");
             }
         }
@@ -353,7 +353,7 @@ namespace ValheimNpc
         internal static void FinishStaggered(Character target, HitData hit)
         {
             if ((UnityEngine.Object)target != (UnityEngine.Object)null && hit != null && target.IsStaggering() && IsViking(hit.GetAttacker()))
-                hit.ApplyModifier(DoorRouteCheckSeconds);
+                hit.ApplyModifier(1.5f);
         }
 
         internal static Vagon CartOf(GameObject leader)
@@ -389,7 +389,7 @@ namespace ValheimNpc
             Transform cartTf = cart.transform;
             Vector3 slot = cartTf.position + cartTf.rotation * (slots[idx % slots.Length] + new Vector3(0f, 0f, -2.5f * (float)(idx / slots.Length)));
             float d = Utils.DistanceXZ(slot, transform.position);
-            if (d < BlockSeconds)
+            if (d < 0.8f)
             {
                 m_ai.StopMoving();
                 m_ai.LookTowards(cartTf.rotation * ((idx % 2 == 0) ? Vector3.left : Vector3.right));
@@ -520,7 +520,7 @@ namespace ValheimNpc
         internal static void OnOwnerBuilt(Piece piece)
         {
             Player local = Player.m_localPlayer;
-            if ((UnityEngine.Object)local == (UnityEngine.Object)null || (UnityEngine.Object)piece == (UnityEngine.Object)null || Time.time < s_buildSayAt || UnityEngine.Random.value > DodgeInvulnerable)
+            if ((UnityEngine.Object)local == (UnityEngine.Object)null || (UnityEngine.Object)piece == (UnityEngine.Object)null || Time.time < s_buildSayAt || UnityEngine.Random.value > 0.35f)
                 return;
             VikingNpc npc = NearbyTalker(local, 20f);
             if ((UnityEngine.Object)npc == (UnityEngine.Object)null)
@@ -528,7 +528,7 @@ namespace ValheimNpc
             s_buildSayAt = Time.time + 45f;
             string name = Utils.GetPrefabName(piece.gameObject).ToLowerInvariant();
             string kind = (name.Contains("roof") ? "roof" : ((name.Contains("door") || name.Contains("gate")) ? "door" : ((!name.Contains("bed")) ? ((!name.Contains("chest")) ? (((UnityEngine.Object)piece.GetComponent<Fireplace>() != (UnityEngine.Object)null || name.Contains("hearth")) ? "fire" : (name.Contains("portal") ? "portal" : (((UnityEngine.Object)piece.GetComponent<CraftingStation>() != (UnityEngine.Object)null || (UnityEngine.Object)piece.GetComponent<StationExtension>() != (UnityEngine.Object)null) ? "craft" : ((name.Contains("wall") || name.Contains("wood_") || name.Contains("stone_")) ? "wall" : "any")))) : "chest") : "bed")));
-            bool meh = UnityEngine.Random.value < DuelEndHealth;
+            bool meh = UnityEngine.Random.value < 0.3f;
             npc.m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say", (object)(meh ? $"$vnpc_say_build_meh_{UnityEngine.Random.Range(1, 5)}" : $"$vnpc_say_build_{kind}_{UnityEngine.Random.Range(1, 3)}"));
         }
 

@@ -107,7 +107,7 @@ namespace ValheimNpc {
             }
             Vector3 point = TaskPoint(task);
             bool outside = task.HasStand
-                ? Approach(task.Stand, task.Stand, BlockSeconds, dt, task, 1.8f)
+                ? Approach(task.Stand, task.Stand, 0.8f, dt, task, 1.8f)
                 : task.Kind == TaskKind.Repair
                     ? ApproachReachUp(task, point, dt, 4.5f)
                     : ApproachReachUp(task, point, dt, InteractReachUp);
@@ -130,7 +130,7 @@ namespace ValheimNpc {
                         NextPatrolPoint();
                         return true;
                     }
-                    if (TeleportNear(point, Mathf.Max(0.9f, task.Reach * SidestepSeconds),
+                    if (TeleportNear(point, Mathf.Max(0.9f, task.Reach * 0.6f),
                             task.Target ?? (object)task)) {
                         return true;
                     }
@@ -169,7 +169,7 @@ namespace ValheimNpc {
         // Approach with a capped upward allowance: a point that lies only a
         // little above the worker is walked to at the worker's own height.
         private bool ApproachReachUp(WorkTask task, Vector3 point, float dt, float reachUp) {
-            Vector3 walkPoint = ApproachPoint(point, task.Reach * SidestepSeconds);
+            Vector3 walkPoint = ApproachPoint(point, task.Reach * 0.6f);
             float gain = point.y - transform.position.y;
             if (gain > 0f && gain < reachUp) {
                 walkPoint.y = transform.position.y;
@@ -236,7 +236,7 @@ namespace ValheimNpc {
         // Melee contact range, with a safety margin.
         private float SwingReach() {
             Attack attack = CurrentAttack();
-            return Mathf.Clamp(attack != null ? attack.m_attackRange : DoorRouteCheckSeconds, 1f, 3f) * 0.85f;
+            return Mathf.Clamp(attack != null ? attack.m_attackRange : 1.5f, 1f, 3f) * 0.85f;
         }
 
         // True while the worker still needs to get closer to land the hit
@@ -332,8 +332,8 @@ namespace ValheimNpc {
                 return false;
             }
             foreach (RaycastHit hit in Physics.RaycastAll(
-                    transform.position + Vector3.up * SidestepSeconds, Vector3.down,
-                    HoleDepth, WorkMask)) {
+                    transform.position + Vector3.up * 0.6f, Vector3.down,
+                    1.6f, WorkMask)) {
                 if (!hit.collider.isTrigger && (hit.collider.GetComponentInParent
                         <IDestructible>() as Component) == target) {
                     return true;
@@ -372,11 +372,11 @@ namespace ValheimNpc {
                     : m_ai.IsLookingAt(point, 25f, false);
                 if (!m_character.InAttack() && aimed) {
                     if (!NoteHitProgress(task)) {
-                        m_actionCooldown = DuelEndHealth;
+                        m_actionCooldown = 0.3f;
                         break;
                     }
                     m_character.StartAttack(null, false);
-                    m_actionCooldown = SidestepSeconds;
+                    m_actionCooldown = 0.6f;
                     task.StartedAt = Time.time;
                 }
                 break;
@@ -421,13 +421,13 @@ namespace ValheimNpc {
                 if (m_activeJob != VikingJob.Sorter && task.Item != null) {
                     m_reservedSupply[task.Item] = Time.time + ReservedSupplySeconds;
                 }
-                m_actionCooldown = BlockSeconds;
+                m_actionCooldown = 0.8f;
                 m_task = null;
                 break;
 
             case TaskKind.Deposit:
                 PutIntoChest((Container)task.Target);
-                m_actionCooldown = BlockSeconds;
+                m_actionCooldown = 0.8f;
                 m_task = null;
                 break;
 
@@ -438,7 +438,7 @@ namespace ValheimNpc {
 
             case TaskKind.CookAdd:
                 AddToStation(task);
-                m_actionCooldown = BlockSeconds;
+                m_actionCooldown = 0.8f;
                 break;
 
             case TaskKind.CookWatch:
@@ -462,13 +462,13 @@ namespace ValheimNpc {
 
             case TaskKind.Ask:
                 AskAboutPrey(task);
-                m_actionCooldown = DoorRouteCheckSeconds;
+                m_actionCooldown = 1.5f;
                 m_task = null;
                 break;
 
             case TaskKind.PutItem:
                 PutItemIntoChest((Container)task.Target, task.Item);
-                m_actionCooldown = BlockSeconds;
+                m_actionCooldown = 0.8f;
                 m_task = null;
                 break;
 
@@ -485,7 +485,7 @@ namespace ValheimNpc {
 
             case TaskKind.BrewTap:
                 TapFermenter(task);
-                m_actionCooldown = DoorRouteCheckSeconds;
+                m_actionCooldown = 1.5f;
                 break;
 
             case TaskKind.BrewAdd:
@@ -505,7 +505,7 @@ namespace ValheimNpc {
                 string repairAnim = m_workTool?.m_shared.m_attack?.m_attackAnimation;
                 m_zanim.SetTrigger(string.IsNullOrEmpty(repairAnim) ? "swing_hammer" : repairAnim);
                 ((WearNTear)task.Target).Repair();
-                m_actionCooldown = DoorRouteCheckSeconds;
+                m_actionCooldown = 1.5f;
                 m_task = null;
                 break;
             }
@@ -531,7 +531,7 @@ namespace ValheimNpc {
             }
             m_backpack.GetInventory().RemoveItem(crop.Seed, 1);
             Instantiate(crop.Sapling, task.Point,
-                Quaternion.Euler(0f, UnityEngine.Random.Range(0f, SmoothTurnDegrees), 0f));
+                Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
             m_zanim.SetTrigger("interact");
         }
 
@@ -651,12 +651,12 @@ namespace ValheimNpc {
             int sphere = Tiers.AtPosition(here);
             for (int i = 0; i < 40; i++) {
                 Vector3 dir = Quaternion.Euler(
-                    0f, UnityEngine.Random.Range(0f, SmoothTurnDegrees), 0f) * Vector3.forward;
+                    0f, UnityEngine.Random.Range(0f, 360f), 0f) * Vector3.forward;
                 Vector3 p = here + dir * UnityEngine.Random.Range(
                     150f, 260f);
                 float ground = WorldGenerator.instance.GetHeight(p.x, p.z);
                 if (ground < ZoneSystem.instance.m_waterLevel + 1f
-                    || WorldGenerator.instance.GetBiome(p) == (Heightmap.Biome)QuietFlag
+                    || WorldGenerator.instance.GetBiome(p) == (Heightmap.Biome)256
                     || Tiers.AtPosition(p) > sphere) {
                     continue;
                 }
@@ -668,7 +668,7 @@ namespace ValheimNpc {
 
         // Coins the escort pays on arrival.
         private int EscortReward() {
-            return FarmerSeedCarry + 15 * GetTier();
+            return 20 + 15 * GetTier();
         }
 
         // One line on the wanderer's talk screen while an escort is out.
@@ -713,8 +713,8 @@ namespace ValheimNpc {
                     true, () => StartEscort(player, reward)).WithIcon("Feathers"));
             }
             if (!IsTrader() && !IsEscorted() && !IsDueling()) {
-                bool hurt = m_character.GetHealthPercentage() < SidestepSeconds
-                            || player.GetHealthPercentage() < SidestepSeconds;
+                bool hurt = m_character.GetHealthPercentage() < 0.6f
+                            || player.GetHealthPercentage() < 0.6f;
                 bool beaten = Zdo.GetLong(DuelWonByKey) == player.GetPlayerID();
                 string label = "$vnpc_opt_duel_wanderer"
                                + (beaten ? " ($vnpc_duel_already_won)"

@@ -147,7 +147,7 @@ namespace ValheimNpc
                     point.y = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(point) : point.y;
                     if (!CanSowAt(point, 0.5f))
                     {
-                        m_badSowSpots[key] = Time.time + AssaultSeconds;
+                        m_badSowSpots[key] = Time.time + 90f;
                         continue;
                     }
                     freeSpot = true;
@@ -169,7 +169,7 @@ namespace ValheimNpc
                     if (seeds[want].packed > 0)
                     {
                         m_tilledSearchAt = 0f;
-                        return new WorkTask { Kind = TaskKind.Plant, Point = point, Item = crop, Reach = ProgressWindow };
+                        return new WorkTask { Kind = TaskKind.Plant, Point = point, Item = crop, Reach = 1.2f };
                     }
                     // Семян в сумке нет – сначала за ними к сундуку.
                     WorkTask withdraw = FindWithdrawTask(want, FarmerSeedCarry);
@@ -304,7 +304,7 @@ namespace ValheimNpc
             m_tilledProblem = m_workProblem;
             if (Time.time >= m_noTilledSeedsSayAt)
             {
-                m_noTilledSeedsSayAt = Time.time + FishSpotCacheSeconds;
+                m_noTilledSeedsSayAt = Time.time + 300f;
                 Say("$vnpc_say_no_seeds_tilled");
             }
             m_tilledSearchAt = Time.time + 20f;
@@ -492,7 +492,7 @@ namespace ValheimNpc
                     Kind = TaskKind.Hit,
                     Target = entry.Key,
                     Collider = entry.Value.collider,
-                    Reach = entry.Key is TreeBase ? 2.3f : DoorRouteCheckSeconds,
+                    Reach = entry.Key is TreeBase ? 2.3f : 1.5f,
                     HasStand = hasStand,
                     Stand = stand,
                     Tool = tool

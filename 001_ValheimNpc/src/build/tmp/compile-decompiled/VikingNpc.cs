@@ -28,7 +28,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			m_mapJob = null;
 			if (mapJob.Ok && mapJob.Result.Count >= 2)
 			{
-				if (Vector3.Distance(mapJob.Goal, goal) < DoorRouteCheckSeconds)
+				if (Vector3.Distance(mapJob.Goal, goal) < 1.5f)
 				{
 					m_mapPath.Clear();
 					m_mapPath.AddRange(mapJob.Result);
@@ -64,7 +64,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		{
 			m_mapGoal = goal;
 			m_mapPlanAt = Time.time + 2f;
-			m_mapJob = navMap.RequestPath(this, position, surface, Mathf.Clamp(reach, BlockSeconds, 3f), reachUp);
+			m_mapJob = navMap.RequestPath(this, position, surface, Mathf.Clamp(reach, 0.8f, 3f), reachUp);
 		}
 		if (m_mapPath.Count == 0)
 		{
@@ -73,12 +73,12 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		while (m_mapIndex < m_mapPath.Count - 1)
 		{
 			Vector3 point = m_mapPath[m_mapIndex];
-			bool reached = Utils.DistanceXZ(point, position) < MapPointReach && Mathf.Abs(point.y - position.y) < ProgressWindow;
+			bool reached = Utils.DistanceXZ(point, position) < MapPointReach && Mathf.Abs(point.y - position.y) < 1.2f;
 			Vector3 segment = m_mapPath[m_mapIndex + 1] - point;
 			segment.y = 0f;
 			Vector3 offset = position - point;
 			offset.y = 0f;
-			bool passed = Utils.DistanceXZ(point, position) < DoorRouteCheckSeconds && Mathf.Abs(point.y - position.y) < ProgressWindow && Vector3.Dot(segment, offset) > 0f;
+			bool passed = Utils.DistanceXZ(point, position) < 1.5f && Mathf.Abs(point.y - position.y) < 1.2f && Vector3.Dot(segment, offset) > 0f;
 			if (!reached && !passed)
 			{
 				break;
@@ -107,16 +107,16 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		float climb = target.y - position.y;
 		Vector3 velocity = ((Character)m_character).GetVelocity();
 		velocity.y = 0f;
-		bool closeClimb = climb > DodgeInvulnerable && climb < DefenseCooldown && magnitude < 0.9f;
-		if (climb > DodgeInvulnerable && climb < DefenseCooldown && magnitude < DoorRouteCheckSeconds && (velocity.sqrMagnitude < 0.25f || closeClimb) && ((Character)m_character).IsOnGround() && Time.time >= m_mapJumpAt)
+		bool closeClimb = climb > 0.35f && climb < 1.3f && magnitude < 0.9f;
+		if (climb > 0.35f && climb < 1.3f && magnitude < 1.5f && (velocity.sqrMagnitude < 0.25f || closeClimb) && ((Character)m_character).IsOnGround() && Time.time >= m_mapJumpAt)
 		{
-			m_mapJumpAt = Time.time + BlockSeconds;
+			m_mapJumpAt = Time.time + 0.8f;
 			((Character)m_character).Jump(false);
 		}
 		Vector3 velocity2 = ((Character)m_character).GetVelocity();
 		velocity2.y = 0f;
 		bool overshooting = velocity2.sqrMagnitude > 1f && magnitude < 3f && Vector3.Angle(velocity2, direction) > 60f;
-		((BaseAI)m_ai).MoveTowards(direction / magnitude, run && !overshooting && magnitude > DoorRouteCheckSeconds);
+		((BaseAI)m_ai).MoveTowards(direction / magnitude, run && !overshooting && magnitude > 1.5f);
 		return true;
 	}
 
@@ -208,7 +208,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		}
 		if (rainWorkPolicy != RainWorkPolicy.Careful)
 		{
-			return exposure >= AssaultSeconds;
+			return exposure >= 90f;
 		}
 		return exposure >= 20f;
 	}
@@ -238,9 +238,9 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		{
 			float damageRatio = hit.GetTotalDamage() / Mathf.Max(1f, ((Character)m_character).GetMaxHealth());
 			bool cutting = hit.m_damage.m_slash + hit.m_damage.m_pierce > hit.m_damage.m_blunt;
-			if (!(damageRatio < 0.08f) && !(Random.value > Mathf.Clamp01((cutting ? 0.12f : 0.03f) + damageRatio * MapPointReach)))
+			if (!(damageRatio < 0.08f) && !(Random.value > Mathf.Clamp01((cutting ? 0.12f : 0.03f) + damageRatio * 0.45f)))
 			{
-				long bleedTicks = TimeSpan.FromSeconds(Mathf.Lerp(FishSpotCacheSeconds, 150f, Mathf.Clamp01(damageRatio))).Ticks;
+				long bleedTicks = TimeSpan.FromSeconds(Mathf.Lerp(300f, 150f, Mathf.Clamp01(damageRatio))).Ticks;
 				Zdo.Set(BleedingKey, true);
 				Zdo.Set(BleedingAtKey, Now);
 				Zdo.Set(BleedingDeathKey, Now + bleedTicks);
@@ -319,7 +319,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		}
 		float exposure = Zdo.GetFloat(WetExposureKey, 0f);
 		bool exposed = EnvMan.IsWet() && !InShelter() && (IsWorking() || ShouldShelterForMedicine());
-		exposure = (exposed ? Mathf.Min(StewardPeaceEverySeconds, exposure + 1f) : Mathf.Max(0f, exposure - ((!InShelter()) ? 1f : 4f)));
+		exposure = (exposed ? Mathf.Min(600f, exposure + 1f) : Mathf.Max(0f, exposure - ((!InShelter()) ? 1f : 4f)));
 		Zdo.Set(WetExposureKey, exposure);
 		RainWorkPolicy rainWorkPolicy = RainPolicy();
 		if (exposed && !IsSick() && exposure > 60f)
@@ -327,7 +327,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			float chance = ((rainWorkPolicy == RainWorkPolicy.AnyWeather) ? 0.006f : ((rainWorkPolicy == RainWorkPolicy.Normal) ? 0.003f : 0.0015f)) * (HasTrait(VikingTrait.Chilly) ? 2f : (HasTrait(VikingTrait.Northerner) ? 0.5f : 1f));
 			if (Random.value < chance)
 			{
-				long sickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * (double)Random.Range(0.5f, ProgressWindow)).Ticks;
+				long sickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * (double)Random.Range(0.5f, 1.2f)).Ticks;
 				Zdo.Set(SickUntilKey, sickUntil);
 				AssignPatientBed(out var _);
 				double recovery = RecoverySeconds(90.0);
@@ -376,7 +376,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		Vector3 bedPosition = (((Object)(object)bed.m_spawnPoint != (Object)null) ? ((Component)bed.m_spawnPoint).transform.position : ((Component)bed).transform.position);
-		if (Utils.DistanceXZ(((Component)this).transform.position, bedPosition) > DoorRouteCheckSeconds || Mathf.Abs(((Component)this).transform.position.y - bedPosition.y) > DoorRouteCheckSeconds)
+		if (Utils.DistanceXZ(((Component)this).transform.position, bedPosition) > 1.5f || Mathf.Abs(((Component)this).transform.position.y - bedPosition.y) > 1.5f)
 		{
 			m_zanim.SetBool(DownedAnimation, false);
 			SetAnchor(bedPosition);
@@ -409,7 +409,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		Zdo.Set(RecoveryUntilKey, 0L);
 		ReleasePatientBed();
 		m_zanim.SetBool(DownedAnimation, false);
-		((Character)m_character).SetHealth(Mathf.Max(((Character)m_character).GetHealth(), ((Character)m_character).GetMaxHealth() * BlockSeconds));
+		((Character)m_character).SetHealth(Mathf.Max(((Character)m_character).GetHealth(), ((Character)m_character).GetMaxHealth() * 0.8f));
 		ChangeMood(Mathf.Max(0f, 80f - Mood()));
 		Say("$vnpc_say_recovered");
 	}
@@ -461,7 +461,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	{
 		if (HasHome() && (Object)bed.m_spawnPoint != (Object)null)
 		{
-			return Vector3.Distance(bed.m_spawnPoint.position, HomePosition) < SidestepSeconds;
+			return Vector3.Distance(bed.m_spawnPoint.position, HomePosition) < 0.6f;
 		}
 		return false;
 	}
@@ -583,7 +583,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 				m_medicalPatient = null;
 				return false;
 			}
-			if (!Approach(((Component)medicalPatient).transform.position, ((Component)medicalPatient).transform.position, DoorRouteCheckSeconds, dt, medicalPatient, 1.8f))
+			if (!Approach(((Component)medicalPatient).transform.position, ((Component)medicalPatient).transform.position, 1.5f, dt, medicalPatient, 1.8f))
 			{
 				return true;
 			}
@@ -601,11 +601,11 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return true;
 		}
 		Vector3 bedPosition = (((Object)(object)m_medicalCarryBed.m_spawnPoint != (Object)null) ? ((Component)m_medicalCarryBed.m_spawnPoint).transform.position : ((Component)m_medicalCarryBed).transform.position);
-		((Component)medicalPatient).transform.position = ((Component)this).transform.position - ((Component)this).transform.forward * DodgeInvulnerable + Vector3.up * 0.65f;
-		((Component)medicalPatient).transform.rotation = ((Component)this).transform.rotation * Quaternion.Euler(0f, 0f, AssaultSeconds);
+		((Component)medicalPatient).transform.position = ((Component)this).transform.position - ((Component)this).transform.forward * 0.35f + Vector3.up * 0.65f;
+		((Component)medicalPatient).transform.rotation = ((Component)this).transform.rotation * Quaternion.Euler(0f, 0f, 90f);
 		((BaseAI)medicalPatient.m_ai).StopMoving();
 		medicalPatient.m_zanim.SetBool(DownedAnimation, true);
-		if (Approach(bedPosition, bedPosition, DoorRouteCheckSeconds, dt, m_medicalCarryBed, 1.8f))
+		if (Approach(bedPosition, bedPosition, 1.5f, dt, m_medicalCarryBed, 1.8f))
 		{
 			FinishMedicalCarry(atBed: true);
 		}

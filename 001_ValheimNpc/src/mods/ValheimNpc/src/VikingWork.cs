@@ -7,7 +7,7 @@ namespace ValheimNpc
 {
     public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     {
-        public static float RestSeconds => EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec * 0.5f : StewardPeaceEverySeconds;
+        public static float RestSeconds => EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec * 0.5f : 600f;
 
         private bool BedLost()
         {
@@ -189,7 +189,7 @@ namespace ValheimNpc
             }
             BecomeCompanion(player);
             if (Vector3.Distance(player.transform.position, transform.position) > 30f && CanTeleportTo(player))
-                MoveTo(PointNear(player.transform.position, player.transform.rotation, UnityEngine.Random.Range(-1.5f, DoorRouteCheckSeconds), -1.5f));
+                MoveTo(PointNear(player.transform.position, player.transform.rotation, UnityEngine.Random.Range(-1.5f, 1.5f), -1.5f));
             MessageOwner("$vnpc_reply_joined", false);
         }
 
@@ -244,7 +244,7 @@ namespace ValheimNpc
             want.Normalize();
             float dt = Time.time - m_smoothAt;
             m_smoothAt = Time.time;
-            if (m_ai.GetTargetCreature() != null || dt > DuelEndHealth || m_smoothDir.sqrMagnitude < 0.5f ||
+            if (m_ai.GetTargetCreature() != null || dt > 0.3f || m_smoothDir.sqrMagnitude < 0.5f ||
                 m_character.IsSwimming() == true)
             {
                 m_smoothDir = want; // бой, разрыв истории, старт или вода — без плавности
@@ -252,7 +252,7 @@ namespace ValheimNpc
             }
             Vector3 vel = m_character.GetVelocity();
             vel.y = 0f;
-            float rate = Mathf.Max((float)(2.0 * Math.PI), vel.magnitude / DodgeInvulnerable); // на бегу поворачивает быстрее
+            float rate = Mathf.Max((float)(2.0 * Math.PI), vel.magnitude / 0.35f); // на бегу поворачивает быстрее
             m_smoothDir = Vector3.RotateTowards(m_smoothDir, want, rate * Mathf.Max(dt, Time.deltaTime), 0f);
             dir = new Vector3(m_smoothDir.x, dir.y, m_smoothDir.z);
         }
@@ -268,7 +268,7 @@ namespace ValheimNpc
             if (wants != m_sneakWanted)
             {
                 m_sneakWanted = wants;
-                m_sneakSwitchAt = Time.time + UnityEngine.Random.Range(0.15f, BlockSeconds);
+                m_sneakSwitchAt = Time.time + UnityEngine.Random.Range(0.15f, 0.8f);
             }
             if (m_sneaking != m_sneakWanted && (Time.time >= m_sneakSwitchAt || busy)) SetSneaking(m_sneakWanted);
         }
