@@ -61,7 +61,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
             {
                 return;
             }
-            m_seatWorkCheckAt = Time.time + 8f;
+            m_seatWorkCheckAt = Time.time + SeatRecheckSeconds;
             var sat = m_task;
             m_task = null;
             m_noSeat = true;
@@ -214,7 +214,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
             m_task = FindDepositTask();
             if (m_task != null) { m_task.StartedAt = Time.time; }
         }
-        if (m_task == null && !m_noSeat && m_prey == null && Time.time - m_lastTaskTime > 8f)
+        if (m_task == null && !m_noSeat && m_prey == null && Time.time - m_lastTaskTime > IdleSeatSeconds)
         {
             m_task = FindSeatTask();
         }

@@ -272,7 +272,7 @@ namespace ValheimNpc
             }
             if (jobs.Contains(VikingJob.Woodcutter) && Trees.Values.Any(tree => tree.Seed == name))
             {
-                return 10;
+                return TreeSeedCarry;
             }
             if (jobs.Contains(VikingJob.Medic) && name == "$vnpc_bandage")
             {
@@ -414,7 +414,7 @@ namespace ValheimNpc
                 if (distance < best)
                 {
                     best = distance;
-                    task = new WorkTask { Kind = TaskKind.PutItem, Target = container, Point = container.transform.position, Reach = 2.8f, Item = item.m_shared.m_name };
+                    task = new WorkTask { Kind = TaskKind.PutItem, Target = container, Point = container.transform.position, Reach = ChestReach, Item = item.m_shared.m_name };
                 }
             }
             if (task == null)
@@ -490,7 +490,7 @@ namespace ValheimNpc
         WorkTask FindWithdrawTask(string item, int count)
         {
             Container chest = Nearest(ChestsAround(out _).Where(chest => chest.GetInventory().CountItems(item) > 0));
-            return chest == null ? null : new WorkTask { Kind = TaskKind.Withdraw, Target = chest, Point = chest.transform.position, Reach = 2.8f, Item = item, Count = count };
+            return chest == null ? null : new WorkTask { Kind = TaskKind.Withdraw, Target = chest, Point = chest.transform.position, Reach = ChestReach, Item = item, Count = count };
         }
 
         int BackpackCount(string item) => m_backpack?.GetInventory()?.CountItems(item) ?? 0;

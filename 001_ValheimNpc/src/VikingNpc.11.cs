@@ -22,7 +22,7 @@ namespace ValheimNpc
                 Say("$vnpc_say_escort_late");
                 return;
             }
-            if (Utils.DistanceXZ(Zdo.GetVec3(EscortDestKey, transform.position), transform.position) < 20f)
+            if (Utils.DistanceXZ(Zdo.GetVec3(EscortDestKey, transform.position), transform.position) < EscortArriveRange)
             {
                 Zdo.Set(EscortArrivedKey, true);
                 SetAnchor(transform.position);
@@ -562,7 +562,7 @@ namespace ValheimNpc
                 CancelWorkerCall(); return false;
             }
             Vector3 spot = player.transform.position;
-            if (Utils.DistanceXZ(spot, transform.position) <= 2.8f && Mathf.Abs(spot.y - transform.position.y) < 2f)
+            if (Utils.DistanceXZ(spot, transform.position) <= WorkerCallReach && Mathf.Abs(spot.y - transform.position.y) < 2f)
             {
                 if (!Zdo.GetBool(WorkerCallWaitingKey, false))
                 {
@@ -571,7 +571,7 @@ namespace ValheimNpc
                 }
                 m_ai.StopMoving(); return true;
             }
-            Approach(spot, spot, 2.8f, dt, "worker-call", 1.8f); return true;
+            Approach(spot, spot, WorkerCallReach, dt, "worker-call", ArriveHeight); return true;
         }
     }
 }

@@ -30,7 +30,7 @@ namespace ValheimNpc
                     Kind = TaskKind.Custom,
                     Target = chest,
                     Point = chest.transform.position,
-                    Reach = 2.8f,
+                    Reach = ChestReach,
                     Cooldown = 2f,
                     Valid = () => chest != null && chest.GetInventory().CountItems(name) > 0,
                     Act = task =>
@@ -211,7 +211,7 @@ namespace ValheimNpc
                     icons.Add(StatusIcons.Piece("fire_pit", new Color(0.7f, 0.85f, 1f)));
                 if (DaysWithoutMead() >= MeadDryDaysFor())
                     icons.Add(StatusIcons.Item("Honey", Color.white));
-                if (Plugin.FoodNeeds.Value && DaysWithoutFood() >= 1)
+                if (Plugin.FoodNeeds.Value && DaysWithoutFood() >= FoodHungryDays)
                     icons.Add(StatusIcons.Item("CookedMeat", new Color(1f, 0.75f, 0.45f)));
                 if (GetJob() == VikingJob.None && !IsSleeping())
                     icons.Add(StatusIcons.Glyph("?", new Color(0.85f, 0.85f, 0.85f)));
@@ -249,7 +249,7 @@ namespace ValheimNpc
             if (threat != null)
             {
                 m_fleeFrom = threat.transform.position;
-                m_fleeUntil = Time.time + 5f;
+                m_fleeUntil = Time.time + FleeSeconds;
                 s_targetCreature(m_ai) = null;
                 s_targetStatic(m_ai) = null;
             }
@@ -341,7 +341,7 @@ namespace ValheimNpc
             float dist = Vector3.Distance(owner.transform.position, transform.position);
             if (Zdo.GetLong(TraderGraceKey, 0L) <= 0L)
             {
-                if (dist < 4.5f && !owner.IsTeleporting())
+                if (dist < KillReach && !owner.IsTeleporting())
                     StartCoroutine(KillOwner(owner));
                 return;
             }
@@ -429,7 +429,7 @@ namespace ValheimNpc
                 if (!float.TryParse(part.Substring(cut + 1), System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out float count))
                     continue;
-                count -= decay / 3f;
+                count -= decay / MarketRecoverDays;
                 if (count > 0.001f)
                     result[part.Substring(0, cut)] = Mathf.Min(1f, count);
             }
@@ -448,7 +448,7 @@ namespace ValheimNpc
                 lostHappiness = 1f;
             else
                 lostHappiness = ((1f - from) * (from + 1f) * 0.5f + (to - 1f)) / (to - from);
-            return 1f - 0.5f * Mathf.Clamp01(lostHappiness);
+            return 1f - MarketMaxDrop * Mathf.Clamp01(lostHappiness);
         }
 
         private float SupplyOf(ItemDrop.ItemData item)
@@ -470,7 +470,7 @@ namespace ValheimNpc
         {
             if (!Plugin.TraderMarket.Value)
                 return 0;
-            return Mathf.RoundToInt(0.5f * SupplyOf(item) * 100f);
+            return Mathf.RoundToInt(MarketMaxDrop * SupplyOf(item) * 100f);
         }
 
         private void RecordSale(ItemDrop.ItemData item, int count)
@@ -562,7 +562,7 @@ namespace ValheimNpc
         {
             var pos = transform.position;
             Character nearest = null;
-            float range = 14f;
+            float range = WorkerThreatRange;
             foreach (var other in global::Character.GetAllCharacters())
             {
                 if (other == null || other == m_character || other.IsDead() || other.IsPlayer() || IsViking(other))
@@ -575,7 +575,7 @@ namespace ValheimNpc
                 float d = Vector3.Distance(other.transform.position, pos);
                 if (d >= range)
                     continue;
-                if (ai.GetTargetCreature() == m_character || d < 8f && ai.IsAlerted())
+                if (ai.GetTargetCreature() == m_character || d < WorkerAlertedRange && ai.IsAlerted())
                 {
                     nearest = other;
                     range = d;
@@ -594,7 +594,7 @@ namespace ValheimNpc
             if (!IsFleeing())
                 StopWork();
             m_fleeFrom = threat.transform.position;
-            m_fleeUntil = Time.time + 5f;
+            m_fleeUntil = Time.time + FleeSeconds;
             s_targetCreature(m_ai) = null;
             s_targetStatic(m_ai) = null;
             if (Time.time >= m_helpCallAt)
@@ -617,7 +617,7 @@ namespace ValheimNpc
                     continue;
                 if (!other.HasJob(VikingJob.Guard) && !(other.HasTrait(VikingTrait.Brave) && other.IsWorker()))
                     continue;
-                if (other.IsDowned() || Vector3.Distance(other.transform.position, threat.transform.position) > 60f)
+                if (other.IsDowned() || Vector3.Distance(other.transform.position, threat.transform.position) > AlarmRange)
                     continue;
                 other.m_nview.InvokeRPC("VNPC_GuardAlarm", id);
             }

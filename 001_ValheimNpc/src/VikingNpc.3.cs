@@ -104,7 +104,7 @@ namespace ValheimNpc
                     ? Zdo.GetInt(OvertimeKey, 0) : 0;
                 if (overtime > 0)
                 {
-                    return $"$vnpc_char_overtime: {overtime} / {4}";
+                    return $"$vnpc_char_overtime: {overtime} / {OvertimeToBurnout}";
                 }
             }
             return null;
@@ -242,7 +242,7 @@ namespace ValheimNpc
                 {
                     m_tankSwapAt = Time.time + 20f;
                     m_fleeFrom = currentTarget.transform.position;
-                    m_fleeUntil = Time.time + 5f;
+                    m_fleeUntil = Time.time + FleeSeconds;
                     s_targetCreature(m_ai) = null;
                     Say($"$vnpc_say_tank_swap_{UnityEngine.Random.Range(1, 3)}");
                     if (liveTank.m_nview.IsOwner())
@@ -528,7 +528,7 @@ namespace ValheimNpc
                             && npc.NetView.IsValid()
                             && npc.GetOwnerId() == ownerId
                             && npc.IsDowned()
-                            && Vector3.Distance(npc.transform.position, transform.position) <= 25f)
+                            && Vector3.Distance(npc.transform.position, transform.position) <= ReviveRange)
                         .OrderBy(npc => Vector3.Distance(npc.transform.position, transform.position)).FirstOrDefault();
                     break;
             }
@@ -540,7 +540,7 @@ namespace ValheimNpc
             foreach (Character character in global::Character.GetAllCharacters())
             {
                 if (character == null || character.IsDead() || character.IsPlayer() || IsViking(character)
-                    || Vector3.Distance(character.transform.position, transform.position) > 10f * SpecTauntFactor()
+                    || Vector3.Distance(character.transform.position, transform.position) > TauntRange * SpecTauntFactor()
                     || !BaseAI.IsEnemy(character, m_character))
                 {
                     continue;
@@ -585,7 +585,7 @@ namespace ValheimNpc
                         && npc.m_nview.IsValid()
                         && npc.IsBleeding()
                         && npc.GetOwnerId() == GetOwnerId()
-                        && Vector3.Distance(npc.transform.position, transform.position) <= 15f)
+                        && Vector3.Distance(npc.transform.position, transform.position) <= HealRange)
                     .OrderBy(npc => Vector3.Distance(npc.transform.position, transform.position))
                     .FirstOrDefault();
                 if (bleeder != null)
@@ -599,11 +599,11 @@ namespace ValheimNpc
 
             var allies = new List<Character> { m_character };
             Player leader = Player.GetPlayer(GetOwnerId());
-            if (leader != null && !leader.IsDead() && Vector3.Distance(leader.transform.position, transform.position) <= 15f)
+            if (leader != null && !leader.IsDead() && Vector3.Distance(leader.transform.position, transform.position) <= HealRange)
             {
                 allies.Add(leader);
             }
-            allies.AddRange(Companions(15f).Where(npc => !npc.IsDowned()).Select(npc => npc.Character));
+            allies.AddRange(Companions(HealRange).Where(npc => !npc.IsDowned()).Select(npc => npc.Character));
 
             Character target = leader != null && allies.Contains(leader) && leader.GetHealthPercentage() < 0.85f
                 ? leader
@@ -641,7 +641,7 @@ namespace ValheimNpc
                 return null;
             }
             Player assigned = null;
-            float assignedDistance = 25f;
+            float assignedDistance = ReviveRange;
             foreach (Character character in PlayerDowned.Downed)
             {
                 if (!(character is Player downed))
@@ -655,7 +655,7 @@ namespace ValheimNpc
                 }
                 VikingNpc nearest = All
                     .Where(npc => npc != null && npc.NetView.IsValid() && npc.CanRescuePlayers() && !npc.IsDowned()
-                        && Vector3.Distance(npc.transform.position, downed.transform.position) <= 25f
+                        && Vector3.Distance(npc.transform.position, downed.transform.position) <= ReviveRange
                         && MayRescue(npc, downed))
                     .OrderBy(npc => npc.GetOwnerId() == downed.GetPlayerID() ? 0 : 1)
                     .ThenBy(npc => npc.GetCombatRole() == CombatRole.Healer || npc.HasJob(VikingJob.Medic) ? 0 : 1)
@@ -700,7 +700,7 @@ namespace ValheimNpc
                 m_reviveStartedAt = -1f;
                 return false;
             }
-            if (!Approach(target.transform.position, target.transform.position, 1.6f, dt, target, 1.8f))
+            if (!Approach(target.transform.position, target.transform.position, 1.6f, dt, target, ArriveHeight))
             {
                 m_reviveStartedAt = -1f;
                 return true;

@@ -18,7 +18,7 @@ namespace ValheimNpc
             }
             // Пленника отпускают, когда он больше не попадается на глаза.
             if (TimeSpan.FromTicks(Now - Zdo.GetLong(SurrenderedAtKey, Now)).TotalSeconds > 600.0 &&
-                !Player.IsPlayerInRange(transform.position, 40f))
+                !Player.IsPlayerInRange(transform.position, WandererLeaveDistance))
             {
                 ZNetScene.instance.Destroy(gameObject);
             }
@@ -348,7 +348,7 @@ namespace ValheimNpc
         {
             double days = TimeSpan.FromSeconds(DayLengthSeconds).Ticks;
             return Now - Zdo.GetLong(BornKey, Now) > 2 * days
-                && !Player.IsPlayerInRange(transform.position, 40f);
+                && !Player.IsPlayerInRange(transform.position, WandererLeaveDistance);
         }
 
         // Делает из заспавненного жителя дорожного разбойника: без торговли и ремесла,
@@ -395,7 +395,7 @@ namespace ValheimNpc
         {
             Vector3 center = WorkCenter;
             var gridKey = new Vector3Int(Mathf.RoundToInt(center.x / 8f), 0, Mathf.RoundToInt(center.z / 8f));
-            if (s_tilledCells.TryGetValue(gridKey, out var cached) && Time.time - cached.Item1 < 30f)
+            if (s_tilledCells.TryGetValue(gridKey, out var cached) && Time.time - cached.Item1 < TilledCacheSeconds)
             {
                 return cached.Item2;
             }
@@ -403,7 +403,7 @@ namespace ValheimNpc
             // Ищем вскопанное с запасом в 20 м за кругом поля.
             var tilled = new Dictionary<Vector2Int, Vector3>();
             s_heightmapBuffer.Clear();
-            Heightmap.FindHeightmap(center, radius + 20f, s_heightmapBuffer);
+            Heightmap.FindHeightmap(center, radius + BeyondRingMeters, s_heightmapBuffer);
             foreach (var heightmap in s_heightmapBuffer)
             {
                 var mask = heightmap.GetPaintMask();
@@ -422,7 +422,7 @@ namespace ValheimNpc
                             continue;
                         }
                         Vector3 at = heightmap.VertexMaskToWorld(px, py);
-                        if (Utils.DistanceXZ(at, center) <= radius + 20f)
+                        if (Utils.DistanceXZ(at, center) <= radius + BeyondRingMeters)
                         {
                             tilled[new Vector2Int(Mathf.FloorToInt(at.x + 0.25f), Mathf.FloorToInt(at.z + 0.25f))] = at;
                         }
@@ -559,7 +559,7 @@ namespace ValheimNpc
         // Сколько вскопанных клеток и сколько из них пригодно под посев, по кольцам в 10 м от знамени.
         private static void LogTilledCoverage(Vector3 center, float radius, List<Vector3> cells, int outside, int apart, int heightmaps)
         {
-            int rings = Mathf.CeilToInt((radius + 20f) / 10f);
+            int rings = Mathf.CeilToInt((radius + BeyondRingMeters) / 10f);
             var held = new int[rings];
             var seeded = new int[rings];
             foreach (Vector3 cell in cells)

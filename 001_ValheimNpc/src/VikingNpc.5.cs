@@ -163,7 +163,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         {
             float mood = Mood();
             extras.Bar("$vnpc_mood", mood / 100f, string.Format("{0} — {1}", Mathf.RoundToInt(mood), MoodToken()),
-                IsMoping() || mood <= 30f ? VikingUi.Bad : mood >= MoodGood ? VikingUi.Good : new Color(0.95f, 0.85f, 0.45f));
+                IsMoping() || mood <= MoodBad ? VikingUi.Bad : mood >= MoodGood ? VikingUi.Good : new Color(0.95f, 0.85f, 0.45f));
         }
 
         if (IsCompanion())
@@ -187,7 +187,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
                 extras.Stat("CookedMeat",
                     AteToday() ? "$vnpc_yes" : string.Format("{0} $vnpc_unit_day", DaysWithoutFood()),
                     AteToday() ? "$vnpc_chip_food" : "$vnpc_chip_no_food",
-                    AteToday() ? VikingUi.Good : DaysWithoutFood() >= 1 ? VikingUi.Bad : Color.white);
+                    AteToday() ? VikingUi.Good : DaysWithoutFood() >= FoodHungryDays ? VikingUi.Bad : Color.white);
             }
         }
 
@@ -401,7 +401,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     private bool OwnerCanHear(Player p, bool nearOnly = false)
     {
         if (p == null) return false;
-        if (Utils.DistanceXZ(p.transform.position, transform.position) <= 40f) return true;
+        if (Utils.DistanceXZ(p.transform.position, transform.position) <= HearRange) return true;
         if (IsCompanion() && (m_modeCache == VikingMode.Follow || m_modeCache == VikingMode.Formation))
             return true;
         if (nearOnly || !HasBase()) return false;

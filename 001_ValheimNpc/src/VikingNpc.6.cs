@@ -299,7 +299,7 @@ namespace ValheimNpc
             if (target == null || m_ai.GetTargetCreature() != null || IsBusy() || IsDowned())
                 return false;
             Vector3 pos = target.transform.position;
-            if (!Approach(pos, pos, 1.8f, dt, target, 1.8f))
+            if (!Approach(pos, pos, 1.8f, dt, target, ArriveHeight))
             {
                 if (IsStuck() || Time.time - m_lootSince > 15f)
                 {
@@ -406,7 +406,7 @@ namespace ValheimNpc
                 return;
             List<Player> near = Player.GetAllPlayers()
                 .Where(other => other != null && other != player && !other.IsDead()
-                                && Vector3.Distance(other.transform.position, player.transform.position) <= 10f)
+                                && Vector3.Distance(other.transform.position, player.transform.position) <= HandOverRange)
                 .ToList();
             bool blocked = GetDebt() > 0;
             if (IsLent())

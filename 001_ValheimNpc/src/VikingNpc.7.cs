@@ -204,18 +204,18 @@ namespace ValheimNpc
         private List<VikingNpc> Trainees(Vector3 dummy)
         {
             return (from npc in VikingNpc.All
-                    where npc != this && npc.m_nview.IsValid() && (npc.CanTrain() || npc.GuardCanBeCoached()) && Vector3.Distance(npc.transform.position, dummy) < 100f
+                    where npc != this && npc.m_nview.IsValid() && (npc.CanTrain() || npc.GuardCanBeCoached()) && Vector3.Distance(npc.transform.position, dummy) < TrainingReach
                     select npc).ToList<VikingNpc>();
         }
 
         private bool CanTrain()
         {
-            return this.IsHired() && !this.IsTrader() && ((this.IsWorker() ? this.GetJob() == VikingJob.None : this.m_modeCache == VikingMode.Home) && this.Fresh()) && this.GetLevel() < 10;
+            return this.IsHired() && !this.IsTrader() && ((this.IsWorker() ? this.GetJob() == VikingJob.None : this.m_modeCache == VikingMode.Home) && this.Fresh()) && this.GetLevel() < TrainingMaxLevel;
         }
 
         private bool GuardCanBeCoached()
         {
-            return this.IsHired() && this.IsWorker() && this.GetJob() == VikingJob.Guard && this.GuardAssignment() == 0 && this.Fresh() && this.GetLevel() < 10;
+            return this.IsHired() && this.IsWorker() && this.GetJob() == VikingJob.Guard && this.GuardAssignment() == 0 && this.Fresh() && this.GetLevel() < TrainingMaxLevel;
         }
 
         private bool Fresh()
@@ -226,18 +226,18 @@ namespace ValheimNpc
         private string NoTraineesReason(Vector3 dummy)
         {
             List<VikingNpc> nearby = (from npc in VikingNpc.All
-                                      where npc != this && npc.m_nview.IsValid() && npc.IsHired() && !npc.IsTrader() && Vector3.Distance(npc.transform.position, dummy) < 100f
+                                      where npc != this && npc.m_nview.IsValid() && npc.IsHired() && !npc.IsTrader() && Vector3.Distance(npc.transform.position, dummy) < TrainingReach
                                       select npc).ToList<VikingNpc>();
             string Name(VikingNpc npc)
             {
                 return Localization.instance.Localize(npc.GetNameToken());
             }
-            VikingNpc maxed = nearby.FirstOrDefault((VikingNpc npc) => npc.GetLevel() >= 10);
-            if (maxed != null && nearby.All((VikingNpc npc) => npc.GetLevel() >= 10 || (npc.IsWorker() && npc.GetJob() != VikingJob.None && npc.GetJob() != VikingJob.Guard)))
+            VikingNpc maxed = nearby.FirstOrDefault((VikingNpc npc) => npc.GetLevel() >= TrainingMaxLevel);
+            if (maxed != null && nearby.All((VikingNpc npc) => npc.GetLevel() >= TrainingMaxLevel || (npc.IsWorker() && npc.GetJob() != VikingJob.None && npc.GetJob() != VikingJob.Guard)))
             {
-                return string.Format(Localization.instance.Localize("$vnpc_problem_trainee_maxed"), Name(maxed), maxed.GetLevel(), 10);
+                return string.Format(Localization.instance.Localize("$vnpc_problem_trainee_maxed"), Name(maxed), maxed.GetLevel(), TrainingMaxLevel);
             }
-            VikingNpc resting = nearby.FirstOrDefault((VikingNpc npc) => npc.GetLevel() < 10 && !npc.Fresh());
+            VikingNpc resting = nearby.FirstOrDefault((VikingNpc npc) => npc.GetLevel() < TrainingMaxLevel && !npc.Fresh());
             if (resting != null)
             {
                 return string.Format(Localization.instance.Localize("$vnpc_problem_trainee_resting"), Name(resting));
@@ -327,7 +327,7 @@ namespace ValheimNpc
             this.m_traineeCheckAt = Time.time + 1f;
             long now = VikingNpc.Now;
             VikingNpc coach = (from npc in VikingNpc.All
-                               where npc != this && npc.m_nview.IsValid() && npc.HasJob(VikingJob.Trainer) && npc.Zdo.GetLong(VikingNpc.TrainingUntilKey, 0L) > now && Vector3.Distance(npc.transform.position, this.transform.position) < 100f
+                               where npc != this && npc.m_nview.IsValid() && npc.HasJob(VikingJob.Trainer) && npc.Zdo.GetLong(VikingNpc.TrainingUntilKey, 0L) > now && Vector3.Distance(npc.transform.position, this.transform.position) < TrainingReach
                                select npc).FirstOrDefault();
             if (coach == null)
             {
@@ -385,7 +385,7 @@ namespace ValheimNpc
             if (Time.time >= this.m_practiceAt && !this.m_character.InAttack() && this.m_ai.IsLookingTowards(to.normalized, 12f))
             {
                 this.m_practiceAt = Time.time + 3f;
-                if (this.m_character.StartAttack(dummy, false) && Time.time >= this.m_trainXpAt && this.GetLevel() < 10)
+                if (this.m_character.StartAttack(dummy, false) && Time.time >= this.m_trainXpAt && this.GetLevel() < TrainingMaxLevel)
                 {
                     this.m_trainXpAt = Time.time + 5f;
                     this.m_nview.InvokeRPC("VNPC_AddXp", new object[]
@@ -409,7 +409,7 @@ namespace ValheimNpc
 
         internal void OnTrainingHit(Character dummy)
         {
-            if (this.m_trainingDummy == null || dummy != this.m_trainingDummy || Time.time < this.m_trainXpAt || this.GetLevel() >= 10)
+            if (this.m_trainingDummy == null || dummy != this.m_trainingDummy || Time.time < this.m_trainXpAt || this.GetLevel() >= TrainingMaxLevel)
             {
                 return;
             }
@@ -535,7 +535,7 @@ namespace ValheimNpc
             List<VikingNpc> residents = this.LocalResidents();
             int today = VikingNpc.GameDay(VikingNpc.Now);
             int lastFeast = (residents.Count > 0) ? residents.Max(npc => npc.LastFeastDay()) : this.LastFeastDay();
-            int gap = (VikingNpc.StewardAt(this.BasePosition) != null) ? 3 : 7;
+            int gap = (VikingNpc.StewardAt(this.BasePosition) != null) ? StewardFeastEveryDays : FeastEveryDays;
             if (residents.Count < 2 || today - lastFeast < gap)
             {
                 return;
@@ -577,7 +577,7 @@ namespace ValheimNpc
             this.m_tavernUntil = 0f;
             this.m_task = null;
             this.StopSitting();
-            this.m_feastUntil = Time.time + 100f;
+            this.m_feastUntil = Time.time + FeastSeconds;
             this.m_feastAte = false;
             this.m_reconciled = false;
             this.m_feastActAt = Time.time + UnityEngine.Random.Range(2f, 6f);

@@ -255,7 +255,7 @@ namespace ValheimNpc
             {
                 m_practiceAt = UnityEngine.Time.time + 3f;
                 m_character.StartAttack(null, false);
-                if (Time.time >= m_trainXpAt && GetLevel() < 10)
+                if (Time.time >= m_trainXpAt && GetLevel() < TrainingMaxLevel)
                 {
                     m_trainXpAt = UnityEngine.Time.time + 5f;
                     m_nview.InvokeRPC("VNPC_AddXp", 1);
@@ -300,13 +300,13 @@ namespace ValheimNpc
             var staff = m_backpack.GetInventory().GetAllItems().FirstOrDefault(IsShieldStaff);
             if (staff == null || !BaseAI.HaveEnemyInRange(m_character, transform.position, 15f))
                 return;
-            m_shieldCastAt = UnityEngine.Time.time + 30f;
+            m_shieldCastAt = UnityEngine.Time.time + ShieldCastInterval;
             int effect = ShieldEffectOf(staff);
             long owner = GetOwnerId();
             int protectedCount = 0;
             foreach (var character in global::Character.GetAllCharacters())
             {
-                if (character == null || character.IsDead() || Vector3.Distance(character.transform.position, transform.position) > 10f)
+                if (character == null || character.IsDead() || Vector3.Distance(character.transform.position, transform.position) > ShieldCastRange)
                     continue;
                 bool kin = character is Player player
                     ? player.GetPlayerID() == owner || !AreEnemies(character, m_character)
@@ -354,7 +354,7 @@ namespace ValheimNpc
                     return;
                 var ship = ShipOf(leader);
                 if (ship != null && (leader.IsAttachedToShip() || Mathf.Abs(ship.GetSpeed()) > 0.5f)
-                    && Vector3.Distance(ship.transform.position, transform.position) < 40f)
+                    && Vector3.Distance(ship.transform.position, transform.position) < BoardRange)
                     Board(ship);
                 return;
             }
@@ -500,7 +500,7 @@ namespace ValheimNpc
             return Zdo.GetInt(MissedNightsKey, 0);
         }
         public bool IsSleepDeprived() => MissedNights() > 0;
-        public bool IsExhausted() => MissedNights() >= 3;
+        public bool IsExhausted() => MissedNights() >= ExhaustedNights;
         public float SleepFactor() => Mathf.Pow(0.5f, Mathf.Min(MissedNights(), 3));
         public bool IsResting() => m_nview.IsValid() && Zdo.GetLong(RestUntilKey, 0L) > Now;
         private bool RestDone() => Zdo.GetLong(RestUntilKey, 0L) != 0L && Zdo.GetLong(RestUntilKey, 0L) <= Now;

@@ -14,7 +14,7 @@ public partial class VikingNpc
     {
         host = null;
         Character closest = null;
-        float closestDistance = 3f;
+        float closestDistance = SwatRange;
         foreach (Character character in global::Character.GetAllCharacters())
         {
             if (!(character is Humanoid humanoid) || character == m_character || character.IsDead())
@@ -687,8 +687,8 @@ public partial class VikingNpc
     {
         if (banner == null || !CanTradeFromSettlementChests(player) || !IsSettlementChest(chest) || chest.IsInUse()
             || NpcSettlements.PieceFaction(chest) != default
-            || Vector3.Distance(banner.transform.position, chest.transform.position) > 100f
-            || SettlementBanner.FindNear(chest.transform.position, 100f) != banner)
+            || Vector3.Distance(banner.transform.position, chest.transform.position) > TraderChestRadius
+            || SettlementBanner.FindNear(chest.transform.position, TraderChestRadius) != banner)
         {
             return false;
         }

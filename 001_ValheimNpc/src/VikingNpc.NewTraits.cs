@@ -91,7 +91,7 @@ namespace ValheimNpc
 
         m_awayMealAt = 0f;
         if (Plugin.FoodNeeds.Value && !AteToday()
-            && DaysWithoutFood() >= 1)
+            && DaysWithoutFood() >= FoodHungryDays)
         {
             EatMeal(false);
         } else
@@ -351,12 +351,12 @@ namespace ValheimNpc
     // level is never overwritten.
     private void ApplyVeteranLevel()
     {
-        if (!HasTrait(VikingTrait.Veteran) || GetLevel() >= 5
+        if (!HasTrait(VikingTrait.Veteran) || GetLevel() >= VeteranStartLevel
             || !m_nview.IsOwner())
         {
             return;
         }
-        int rollCap = Mathf.Min(5, Plugin.MaxLevel.Value);
+        int rollCap = Mathf.Min(VeteranStartLevel, Plugin.MaxLevel.Value);
         Zdo.Set(LevelKey, rollCap);
         UpdateMaxHealth();
     }

@@ -720,7 +720,7 @@ namespace ValheimNpc
             }
             return new WorkTask
             {
-                Kind = TaskKind.Custom, Target = site, Point = site.transform.position, Reach = 2.8f,
+                Kind = TaskKind.Custom, Target = site, Point = site.transform.position, Reach = ChestReach,
                 Cooldown = 2f,
                 Valid = () => site != null && site.Valid,
                 Act = task =>

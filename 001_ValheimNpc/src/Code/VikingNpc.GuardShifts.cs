@@ -131,7 +131,7 @@ namespace ValheimNpc
             bool night = EnvMan.IsNight();
             m_loneGuardGrumbleAt = Time.time + (night ? UnityEngine.Random.Range(45f, 120f) : UnityEngine.Random.Range(100f, 200f));
             Player p = Player.GetPlayer(GetOwnerId());
-            if (p == null || Vector3.Distance(p.transform.position, transform.position) > 25f) return;
+            if (p == null || Vector3.Distance(p.transform.position, transform.position) > GrumbleRange) return;
             m_nview.InvokeRPC(ZNetView.Everybody, "VNPC_Say",
                 string.Format("$vnpc_say_lone_guard_{0}", UnityEngine.Random.Range(1, 7)));
         }

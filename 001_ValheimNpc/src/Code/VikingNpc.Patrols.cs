@@ -94,7 +94,7 @@ namespace ValheimNpc
 
         private bool CanTrainAtPlacedTargets()
         {
-            if (!IsHired() || GetJob() != VikingJob.Guard || GetLevel() >= 10 ||
+            if (!IsHired() || GetJob() != VikingJob.Guard || GetLevel() >= TrainingMaxLevel ||
                 IsSleeping() || IsDowned() || IsResting() || IsExhausted() ||
                 m_character.GetHealthPercentage() <= 0.5f || IsDefending())
                 return false;

@@ -217,7 +217,7 @@ namespace ValheimNpc
             foreach (Player player in Player.GetAllPlayers())
             {
                 if (player == null || player.IsDead() || Mathf.Abs(player.transform.position.y - transform.position.y) > 1.5f ||
-                    Utils.DistanceXZ(player.transform.position, transform.position) > 5f)
+                    Utils.DistanceXZ(player.transform.position, transform.position) > ThroneCatchRange)
                     continue;
                 long id = player.GetPlayerID();
                 if (m_caughtBy.TryGetValue(id, out float until) && Time.time < until)
@@ -309,7 +309,7 @@ namespace ValheimNpc
             {
                 m_watchCheckAt = Time.time + 1f;
                 Player owner = Player.GetPlayer(GetOwnerId());
-                m_ownerWatching = owner != null && Vector3.Distance(owner.transform.position, transform.position) <= 20f;
+                m_ownerWatching = owner != null && Vector3.Distance(owner.transform.position, transform.position) <= WatchDistance;
             }
             return m_ownerWatching;
         }
@@ -460,7 +460,7 @@ namespace ValheimNpc
             {
                 int count = Zdo.GetInt(OvertimeDayKey, -1) == day - 1 ? Zdo.GetInt(OvertimeKey) + 1 : 1;
                 Zdo.Set(OvertimeDayKey, day);
-                if (count >= 4)
+                if (count >= OvertimeToBurnout)
                 {
                     Zdo.Set(OvertimeKey, 0);
                     Zdo.Set(BurnoutDayKey, day + 1);

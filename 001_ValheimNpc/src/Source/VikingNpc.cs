@@ -244,7 +244,7 @@ namespace ValheimNpc
             }
             bool engaged = m_ai.GetTargetCreature() != null;
             bool atPoint = Utils.DistanceXZ(transform.position, m_assaultPoint) < 6f;
-            bool anyEnemy = BaseAI.HaveEnemyInRange(m_character, m_assaultPoint, 15f);
+            bool anyEnemy = BaseAI.HaveEnemyInRange(m_character, m_assaultPoint, AssaultClearRadius);
             if (!engaged && m_assaultTarget == null && !anyEnemy && (atPoint || Time.time > m_assaultUntil))
             {
                 m_assaultCalm += TickSeconds;
@@ -290,7 +290,7 @@ namespace ValheimNpc
             {
                 return false;
             }
-            Approach(m_assaultPoint, m_assaultPoint, 4f, dt, "assault", 1.8f);
+            Approach(m_assaultPoint, m_assaultPoint, 4f, dt, "assault", ArriveHeight);
             return true;
         }
 

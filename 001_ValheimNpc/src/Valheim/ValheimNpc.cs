@@ -81,14 +81,14 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         Vector3 here = transform.position;
         foreach (Character c in global::Character.GetAllCharacters())
         {
-            if (m_sightings.Count >= 8) break;
-            if (c != null && !c.IsDead() && IsPrey(c) && Vector3.Distance(c.transform.position, here) <= 30f && !m_sightings.Contains(c.GetZDOID()))
+            if (m_sightings.Count >= MaxSightings) break;
+            if (c != null && !c.IsDead() && IsPrey(c) && Vector3.Distance(c.transform.position, here) <= SightingRange && !m_sightings.Contains(c.GetZDOID()))
                 m_sightings.Add(c.GetZDOID());
         }
         if (m_sightings.Count == 0) return;
 
         VikingNpc hunter = All.FirstOrDefault(npc => npc != null && npc != this && npc.m_nview.IsValid() && npc.GetOwnerId() == GetOwnerId() &&
-                                                     npc.HasJob(VikingJob.Hunter) && !npc.IsDowned() && Vector3.Distance(npc.transform.position, here) <= 6f);
+                                                     npc.HasJob(VikingJob.Hunter) && !npc.IsDowned() && Vector3.Distance(npc.transform.position, here) <= TellRange);
         if (hunter != null) TellHunter(hunter);
     }
 
@@ -345,7 +345,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
         if (mine.Any(npc => npc.IsDowned())) player.ShowTutorial("vnpc_tut_downed");
         else if (mine.Any(npc => npc.OnStrike())) player.ShowTutorial("vnpc_tut_strike");
-        else if (Plugin.FoodNeeds.Value && settlers.Any(npc => !npc.AteToday() && npc.DaysWithoutFood() >= 1)) player.ShowTutorial("vnpc_tut_hungry");
+        else if (Plugin.FoodNeeds.Value && settlers.Any(npc => !npc.AteToday() && npc.DaysWithoutFood() >= FoodHungryDays)) player.ShowTutorial("vnpc_tut_hungry");
         else if (settlers.Any(npc => npc.GetJob() == VikingJob.None)) player.ShowTutorial("vnpc_tut_jobs");
         else if (playersBanner && settlers.Count > 0) player.ShowTutorial("vnpc_tut_banner");
         else if (WagesOn && mine.Count > 0 && player.HaveSeenTutorial("vnpc_tut_squad")) player.ShowTutorial("vnpc_tut_wages");
@@ -383,7 +383,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
             && WorldGenerator.instance.GetBiome(probe) != Heightmap.Biome.AshLands) return;
         if (Time.time >= m_lavaSenseAt || Vector3.Angle(raw, m_lavaDesired) > 15f)
         {
-            m_lavaSenseAt = Time.time + 0.12f;
+            m_lavaSenseAt = Time.time + LavaSenseSeconds;
             m_lavaDesired = raw;
             m_lavaChoice = ChooseLavaSafeDirection(here, raw);
         }

@@ -60,7 +60,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         SettlementBanner banner = CanTradeFromSettlementChests(player) ? SettlementBanner.FindOwnNear(BasePosition, 4f) : null;
         if (banner == null) return new List<Container>();
         if (s_traderChestMask == 0) s_traderChestMask = LayerMask.GetMask("piece", "piece_nonsolid");
-        return AreaScan.Components<Container>(banner.transform.position, 100f, s_traderChestMask, QueryTriggerInteraction.UseGlobal)
+        return AreaScan.Components<Container>(banner.transform.position, TraderChestRadius, s_traderChestMask, QueryTriggerInteraction.UseGlobal)
             .Where(chest => CanTradeFromChest(player, chest, banner))
             .Distinct()
             .OrderBy(chest => Vector3.Distance(chest.transform.position, banner.transform.position))
@@ -149,7 +149,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         {
             s_buyback = Stock.Select(table => table.ToDictionary(
                 entry => entry.Item1,
-                entry => Mathf.Max(1, Mathf.RoundToInt((float)entry.Item3 / entry.Item2 * 0.4f)))).ToList();
+                entry => Mathf.Max(1, Mathf.RoundToInt((float)entry.Item3 / entry.Item2 * BuybackShare)))).ToList();
         }
         string prefab = item.m_dropPrefab != null ? item.m_dropPrefab.name : null;
         for (int i = 0; prefab != null && i <= Mathf.Clamp(tier, 0, s_buyback.Count - 1); i++)
@@ -245,7 +245,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
     internal void PlaceOrder(Player player, string prefab, int stack, int price)
     {
-        if (player == null || CountCoins(player) < price || OrdersOf(player).Count >= 8) return;
+        if (player == null || CountCoins(player) < price || OrdersOf(player).Count >= MaxOrdersPerPlayer) return;
         player.GetInventory().RemoveItem("$item_coins", price);
         m_nview.InvokeRPC("VNPC_TraderOrder", player.GetPlayerID(), prefab, stack);
         player.Message(MessageHud.MessageType.Center, "$vnpc_msg_ordered");
@@ -460,7 +460,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
     /// <summary>Drunkard 1, Thrifty 5, else 3.</summary>
     private int MeadDryDaysFor()
     {
-        return HasTrait(VikingTrait.Drunkard) ? 1 : HasTrait(VikingTrait.Thrifty) ? 5 : 3;
+        return HasTrait(VikingTrait.Drunkard) ? 1 : HasTrait(VikingTrait.Thrifty) ? 5 : MeadDryDays;
     }
 
     private bool EnduresSleeplessNight() => HasTrait(VikingTrait.Enduring);

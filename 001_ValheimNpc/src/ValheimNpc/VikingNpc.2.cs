@@ -306,7 +306,7 @@ namespace ValheimNpc
             Vector3 center = owner.transform.position;
             Character target = global::Character.GetAllCharacters()
                 .Where(c => c != null && !c.IsDead() && !IsPractice(c) && BaseAI.IsEnemy(m_character, c) &&
-                    Vector3.Distance(c.transform.position, center) < 25f)
+                    Vector3.Distance(c.transform.position, center) < ThreatRadius)
                 .OrderBy(c => Vector3.Distance(c.transform.position, center))
                 .FirstOrDefault();
             if (target != null)
@@ -326,7 +326,7 @@ namespace ValheimNpc
                 if (c == null || c.IsDead() || IsPractice(c) || !BaseAI.IsEnemy(m_character, c))
                     continue;
                 Vector3 pos = c.transform.position;
-                if (Vector3.Distance(pos, npcPos) < 25f || (owner != null && Vector3.Distance(pos, owner.transform.position) < 25f))
+                if (Vector3.Distance(pos, npcPos) < ThreatRadius || (owner != null && Vector3.Distance(pos, owner.transform.position) < ThreatRadius))
                     return true;
             }
             return false;

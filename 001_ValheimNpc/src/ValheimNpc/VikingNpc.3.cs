@@ -27,7 +27,7 @@ namespace ValheimNpc
                 return false;
             needStand = plan.needStand;
             // 1.8 m behind the trunk, opposite the planned fall line.
-            stand = tree.transform.position - plan.dir * 1.8f;
+            stand = tree.transform.position - plan.dir * StandOffset;
             return true;
         }
 
@@ -51,7 +51,7 @@ namespace ValheimNpc
             for (int a = 0; a < 8; a++)
                 candidates.Add(Quaternion.Euler(0f, a * 45f, 0f) * Vector3.forward);
             foreach (Vector3 dir in candidates)
-                if (FallZoneClear(tree, dir, reach) && !NearBuildings(center - dir * 1.8f, 0.6f))
+                if (FallZoneClear(tree, dir, reach) && !NearBuildings(center - dir * StandOffset, 0.6f))
                     return (true, true, dir, until);
             return (false, false, Vector3.zero, until);
         }
@@ -268,7 +268,7 @@ namespace ValheimNpc
             {
                 foreach (string seed in crops.Select(tree => tree.Value.Seed).Distinct())
                 {
-                    WorkTask fetch = FindWithdrawTask(seed, 10);
+                    WorkTask fetch = FindWithdrawTask(seed, TreeSeedCarry);
                     if (fetch != null)
                     {
                         m_freePlantAt = 0f;

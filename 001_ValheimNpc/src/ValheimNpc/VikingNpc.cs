@@ -15,7 +15,7 @@ namespace ValheimNpc
                 && Time.time - m_giveUpSince <= TrappedWindow;
             if (!stayed) { m_giveUpSpot = now; m_giveUpCount = 0; m_giveUpSince = Time.time; }
             m_giveUpCount++;
-            if (m_giveUpCount < 4 || m_modeCache != VikingMode.Home
+            if (m_giveUpCount < TrappedGiveUps || m_modeCache != VikingMode.Home
                 || !HasDestination() || Vector3.Distance(DestinationPosition, now) < 4f) { return; }
             m_giveUpCount = 0;
             Plugin.Log.LogInfo($"{Localization.instance.Localize(GetNameToken())} застрял в {now:F1} — перенесён домой");
@@ -86,9 +86,9 @@ namespace ValheimNpc
         /// </summary>
         private bool IsStuck()
         {
-            return m_approachStuck > 5f
+            return m_approachStuck > StuckSeconds
                 && (Utils.DistanceXZ(transform.position, m_approachBestPos) < 2.5f
-                    || m_approachStuck > 20f);
+                    || m_approachStuck > DetourSeconds);
         }
 
         private static int ObstacleMask
@@ -464,7 +464,7 @@ namespace ValheimNpc
             float hour = EnvMan.instance != null ? EnvMan.instance.GetDayFraction() : 0f;
             bool time = IsNightShiftGuard() ? EnvMan.IsNight() && hour >= 0.5f
                 : !EnvMan.IsNight() && hour >= EveningStart;
-            bool need = Plugin.FoodNeeds.Value ? DaysWithoutFood() >= 1 && !AteToday() : DaysWithoutMead() >= 1;
+            bool need = Plugin.FoodNeeds.Value ? DaysWithoutFood() >= FoodHungryDays && !AteToday() : DaysWithoutMead() >= 1;
             bool canEat = m_modeCache == VikingMode.Home && HasDestination()
                 && !IsGoingHome() && !IsResting() && !IsExhausted() && !IsFeasting() && (time || need)
                 && EnvMan.instance != null;
@@ -490,14 +490,14 @@ namespace ValheimNpc
             m_grumbleTimer = bitter ? UnityEngine.Random.Range(75f, 150f)
                 : UnityEngine.Random.Range(150f, 300f);
             Player player = Player.GetPlayer(GetOwnerId());
-            if (player == null || Vector3.Distance(player.transform.position, transform.position) > 25f)
+            if (player == null || Vector3.Distance(player.transform.position, transform.position) > GrumbleRange)
             { return; }
 
             List<string> why = new List<string>();
             if (!BedUsable()) { why.Add("bed"); }
             if (EnvMan.IsNight() && !HasWarmth()) { why.Add("cold"); }
             if (DaysWithoutMead() >= MeadDryDaysFor()) { why.Add("mead"); }
-            if (Plugin.FoodNeeds.Value && DaysWithoutFood() >= 1) { why.Add("food"); }
+            if (Plugin.FoodNeeds.Value && DaysWithoutFood() >= FoodHungryDays) { why.Add("food"); }
             if (IsSleepDeprived()) { why.Add("tired"); }
             if (IsUnhappy()) { why.Add("unhappy"); }
 
@@ -551,7 +551,7 @@ namespace ValheimNpc
             RemoveWorkTool(true);
             m_prey = null;
             m_task = new WorkTask { Kind = TaskKind.Drink, Target = chest,
-                Point = chest.transform.position, Reach = 2.8f, StartedAt = Time.time };
+                Point = chest.transform.position, Reach = ChestReach, StartedAt = Time.time };
             return true;
         }
 
@@ -576,7 +576,7 @@ namespace ValheimNpc
             RemoveWorkTool(true);
             m_prey = null;
             m_task = new WorkTask { Kind = TaskKind.Drink, Target = chest,
-                Point = chest.transform.position, Reach = 2.8f,
+                Point = chest.transform.position, Reach = ChestReach,
                 Item = FoodTaskMarker, StartedAt = Time.time };
             return true;
         }

@@ -176,7 +176,7 @@ namespace ValheimNpc
         private bool FindDoorRoute(Vector3 goal)
         {
             s_nearPieces.Clear();
-            Piece.GetAllPiecesInRadius(goal, 20f, s_nearPieces);
+            Piece.GetAllPiecesInRadius(goal, DoorSearchRadius, s_nearPieces);
             Vector3 at = transform.position;
             Door best = null;
             float bestCost = float.MaxValue;
@@ -229,7 +229,7 @@ namespace ValheimNpc
             bool speak = true;
             foreach (VikingNpc npc in All)
             {
-                if (!npc.IsOwnedBy(player) || npc.IsDowned() || npc.IsSleeping() || Vector3.Distance(npc.transform.position, player.transform.position) > 20f) continue;
+                if (!npc.IsOwnedBy(player) || npc.IsDowned() || npc.IsSleeping() || Vector3.Distance(npc.transform.position, player.transform.position) > EmoteReactRadius) continue;
                 if (emote == "comehere" && npc.IsCompanion()) npc.IssueOrder(player, VikingOrder.Follow, player.transform.position, ZDOID.None, true);
                 npc.m_nview.InvokeRPC("VNPC_ReactEmote", emote, player.GetZDOID(), speak);
                 if (emote == "toast" && npc.IsWorker()) npc.m_nview.InvokeRPC("VNPC_Feast", player.GetPlayerID());

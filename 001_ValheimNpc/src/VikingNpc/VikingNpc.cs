@@ -186,7 +186,7 @@ namespace ValheimNpc
         {
             foreach (Character character in global::Character.GetAllCharacters())
             {
-                if (character != null && character.IsBoss() && !character.IsDead() && !character.IsTamed() && Vector3.Distance(character.transform.position, transform.position) < 60f)
+                if (character != null && character.IsBoss() && !character.IsDead() && !character.IsTamed() && Vector3.Distance(character.transform.position, transform.position) < BossPanicRange)
                     return true;
             }
             return false;
@@ -235,7 +235,7 @@ namespace ValheimNpc
         {
             Vector3 position = transform.position;
             m_prey = global::Character.GetAllCharacters()
-                .Where(c => IsMyPrey(c) && !IsBlacklisted(c) && InHuntRange(c.transform.position) && Vector3.Distance(c.transform.position, position) <= 40f)
+                .Where(c => IsMyPrey(c) && !IsBlacklisted(c) && InHuntRange(c.transform.position) && Vector3.Distance(c.transform.position, position) <= HunterSightRange)
                 .OrderBy(c => Vector3.Distance(c.transform.position, position))
                 .FirstOrDefault();
             m_preySince = Time.time;

@@ -115,14 +115,14 @@ namespace ValheimNpc
             {
                 return 0;
             }
-            return Mathf.Clamp(Today() - m_nview.GetZDO().GetInt(PaidDayKey), 0, 7);
+            return Mathf.Clamp(Today() - m_nview.GetZDO().GetInt(PaidDayKey), 0, MaxWageArrears);
         }
 
         /// <summary>Забастовка: наёмник бастует с первого дня долга, компаньон — с третьего;
         /// под отсрочкой управителя не бастуют.</summary>
         internal bool OnStrike()
         {
-            return WageOwedDays() >= (IsCompanion() ? 3 : 1) && !StewardGrace();
+            return WageOwedDays() >= (IsCompanion() ? CompanionStrikeDays : 1) && !StewardGrace();
         }
 
         /// <summary>Отсрочка наёмнику при управителе поселения: до полудня, если долг не больше дня.</summary>
@@ -253,7 +253,7 @@ namespace ValheimNpc
                 }
             }
             if (IsCompanion() && player != null && player.GetPlayerID() == GetOwnerId()
-                && Vector3.Distance(player.transform.position, transform.position) <= 30f)
+                && Vector3.Distance(player.transform.position, transform.position) <= CompanionPayRange)
             {
                 have += player.GetInventory().CountItems("$item_coins");
             }
@@ -288,7 +288,7 @@ namespace ValheimNpc
 
             player = Player.m_localPlayer;
             if (got < want && IsCompanion() && player != null && player.GetPlayerID() == GetOwnerId()
-                && Vector3.Distance(player.transform.position, transform.position) <= 30f)
+                && Vector3.Distance(player.transform.position, transform.position) <= CompanionPayRange)
             {
                 int pull = Mathf.Min(want - got, player.GetInventory().CountItems("$item_coins"));
                 if (pull > 0)
@@ -364,7 +364,7 @@ namespace ValheimNpc
                 else if (threat != null)
                 {
                     m_fleeFrom = threat.transform.position;
-                    m_fleeUntil = Time.time + 5f;
+                    m_fleeUntil = Time.time + FleeSeconds;
                     s_targetCreature(m_ai) = null;
                     s_targetStatic(m_ai) = null;
                     m_refuge = RefugePlayer(threat);
@@ -375,7 +375,7 @@ namespace ValheimNpc
 
             if (ShouldLeaveWorld())
             {
-                if (!Player.IsPlayerInRange(transform.position, 40f))
+                if (!Player.IsPlayerInRange(transform.position, WandererLeaveDistance))
                 {
                     ZNetScene.instance.Destroy(gameObject);
                 }
@@ -444,13 +444,13 @@ namespace ValheimNpc
                     continue;
                 }
                 float dist = Vector3.Distance(c.transform.position, center);
-                if (dist > 14f)
+                if (dist > TroubleRange)
                 {
                     continue;
                 }
                 MonsterAI pursuer = c.GetBaseAI() as MonsterAI;
                 if (pursuer != null && BaseAI.IsEnemy(c, m_character)
-                    && (pursuer.GetTargetCreature() == m_character || (dist < 8f && pursuer.IsAlerted())))
+                    && (pursuer.GetTargetCreature() == m_character || (dist < AlertedTroubleRange && pursuer.IsAlerted())))
                 {
                     return c;
                 }
@@ -530,7 +530,7 @@ namespace ValheimNpc
                     return;
                 }
             }
-            if (MoveToFn(m_ai, dt, transform.position + from * 12f, 0.5f, true))
+            if (MoveToFn(m_ai, dt, transform.position + from * FleeStep, 0.5f, true))
             {
                 m_ai.MoveTowards(from, true);
             }
@@ -687,7 +687,7 @@ namespace ValheimNpc
         private int JobLimit
         {
             // Три задачи, мастеру на все руки — четыре.
-            get { return 3 + (HasTrait(VikingTrait.JackOfAllTrades) ? 1 : 0); }
+            get { return MaxJobs + (HasTrait(VikingTrait.JackOfAllTrades) ? 1 : 0); }
         }
 
         public VikingJob GetJob()

@@ -28,7 +28,7 @@ namespace ValheimNpc
                     return new WorkTask
                     {
                         Kind = TaskKind.PutItem, Target = home, Point = home.transform.position,
-                        Reach = 2.8f, Item = key,
+                        Reach = ChestReach, Item = key,
                     };
             }
             // No chest accepted the clutter left in the bag — say why instead of standing idle.
@@ -93,7 +93,7 @@ namespace ValheimNpc
                     {
                         Kind = TaskKind.Withdraw, Target = chest,
                         Point = chest.transform.position,
-                        Reach = 2.8f,
+                        Reach = ChestReach,
                         Item = entry.Key, Count = chest.GetInventory().CountItems(entry.Key),
                     };
                 }
@@ -174,7 +174,7 @@ namespace ValheimNpc
             if (m_prey != null && (!IsMyPrey(m_prey) || !InHuntRange(m_prey.transform.position)))
                 m_prey = null;
             // A chase that drags on past a minute gets the prey blacklisted.
-            if (m_prey != null && Time.time - m_preySince > 60f)
+            if (m_prey != null && Time.time - m_preySince > PreyGiveUpSeconds)
             {
                 Blacklist(m_prey);
                 if (m_ai.GetTargetCreature() == m_prey) s_targetCreature(m_ai) = null;
@@ -202,7 +202,7 @@ namespace ValheimNpc
             if (Vector3.Distance(Zdo.GetVec3(ZDOVars.s_patrolPoint, transform.position), m_prey.transform.position) > 3f)
                 s_setPatrolPoint(m_ai, m_prey.transform.position);
             // An archer holds fire on animals until they come this close.
-            float engage = m_prey.GetComponent<AnimalAI>() != null && HasRangedWeapon() ? HuntEngageDistanceShy : 20f;
+            float engage = m_prey.GetComponent<AnimalAI>() != null && HasRangedWeapon() ? HuntEngageDistanceShy : HuntEngageDistance;
             if (Vector3.Distance(m_prey.transform.position, transform.position) > engage)
             {
                 if (target == m_prey) s_targetCreature(m_ai) = null;
@@ -360,7 +360,7 @@ namespace ValheimNpc
             foreach (var other in global::Character.GetAllCharacters())
             {
                 if (other == null || other == m_character || other.IsDead() || !other.InAttack()
-                    || Vector3.Distance(other.transform.position, myPos) > 4.5f + other.GetRadius()
+                    || Vector3.Distance(other.transform.position, myPos) > ThreatRange + other.GetRadius()
                     || !BaseAI.IsEnemy(m_character, other)) continue;
                 var away = myPos - other.transform.position;
                 away.y = 0f;
@@ -408,7 +408,7 @@ namespace ValheimNpc
             Vector3 back = -toThreat.normalized;
             Vector3 side = Vector3.Cross(Vector3.up, back) * (UnityEngine.Random.value < 0.5f ? 1f : -1f);
             m_dodgeDir = (side + back * 0.6f).normalized;
-            m_dodgeUntil = Time.time + 0.4f;
+            m_dodgeUntil = Time.time + DodgeSeconds;
             m_invulnerableUntil = Time.time + DodgeInvulnerable;
             m_zanim.SetTrigger("dodge");
         }

@@ -138,7 +138,7 @@ namespace ValheimNpc
             Zdo.Set(OriginKey, origin + 1, false);
             RollBody(female, age, next);
             RollOutfit(female, next);
-            Zdo.Set(LookVersionKey, 1, false);
+            Zdo.Set(LookVersionKey, LookVersion, false);
         }
 
         private void RollBody(bool female, VikingAge age, Func<float> next)
@@ -159,7 +159,7 @@ namespace ValheimNpc
 
         private void InitLook()
         {
-            if (!m_nview.IsValid() || Zdo.GetInt(LookVersionKey, 0) >= 1) return;
+            if (!m_nview.IsValid() || Zdo.GetInt(LookVersionKey, 0) >= LookVersion) return;
             System.Random rng = new System.Random(Zdo.m_uid.GetHashCode());
             Func<float> next = () => (float)rng.NextDouble();
             bool female = m_visEquipment.GetModelIndex() == 1;
@@ -171,7 +171,7 @@ namespace ValheimNpc
             Zdo.Set(OriginKey, Mathf.Clamp(GetTier(), 0, HairByOrigin.Length - 1) + 1, false);
             RollBody(female, age, next);
             RollOutfit(female, next);
-            Zdo.Set(LookVersionKey, 1, false);
+            Zdo.Set(LookVersionKey, LookVersion, false);
             Plugin.Log.LogInfo(string.Format("{0}: внешность — {1}, рост {2:0.00}, сложение {3:0.00}, мирная одежда {4}{5}",
                 GetDisplayName(), age, Zdo.GetFloat(HeightKey, 0f), Zdo.GetFloat(BuildKey, 0f), Zdo.GetString(OutfitKey, ""),
                 IsCivilianLook() ? " (носит: " + CivilianChest() + ", шапка " + CivilianHat() + ")" : ""));

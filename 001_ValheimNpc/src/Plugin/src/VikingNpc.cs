@@ -113,7 +113,7 @@ namespace ValheimNpc
 
         private void Sense(Vector3 desired)
         {
-            m_senseAt = Time.time + 0.12f;
+            m_senseAt = Time.time + SenseSeconds;
             m_senseDesired = desired;
 
             Vector3 feet = transform.position;
@@ -149,7 +149,7 @@ namespace ValheimNpc
                 if (hole && !climbing) score -= 3f;
 
                 float person = PersonAhead(feet, direction, true);
-                if (person < 2.5f)
+                if (person < PersonRange)
                 {
                     score -= person < 1.2f ? 1.5f : 0.5f;
                     if (offset > 0f) score += 0.2f;
@@ -178,7 +178,7 @@ namespace ValheimNpc
         private void Probe(Vector3 feet, Vector3 direction, float ceiling,
             out float free, out bool hole, out bool jump)
         {
-            free = 3f;
+            free = SenseRange;
             hole = false;
             jump = false;
 
@@ -205,9 +205,9 @@ namespace ValheimNpc
             float bottom = 0.88f;
             float capsuleTop = Mathf.Max(bottom, Mathf.Min(1.7f, ceiling - 0.05f) - SenseRadius);
             int count = Physics.CapsuleCastNonAlloc(feet + Vector3.up * bottom, feet + Vector3.up * capsuleTop,
-                SenseRadius, travel, s_senseHits, 3f, ObstacleMask, QueryTriggerInteraction.Ignore);
+                SenseRadius, travel, s_senseHits, SenseRange, ObstacleMask, QueryTriggerInteraction.Ignore);
 
-            float ahead = 3f;
+            float ahead = SenseRange;
             Vector3 blockedAt = Vector3.zero;
             for (int k = 0; k < count; k++)
             {
@@ -223,7 +223,7 @@ namespace ValheimNpc
             }
 
             float flat = ahead * Mathf.Sqrt(1f - Mathf.Min(0.99f, travel.y * travel.y));
-            if (ahead < 3f)
+            if (ahead < SenseRange)
             {
                 free = Mathf.Min(free, flat);
                 NavMemory.MarkBlocked(blockedAt, feet.y, 1f);
@@ -246,8 +246,8 @@ namespace ValheimNpc
         private float PersonAhead(Vector3 feet, Vector3 direction, bool skipTargets = true)
         {
             int count = Physics.SphereCastNonAlloc(feet + Vector3.up * 1f, 0.35f, direction,
-                s_senseHits, 2.5f, CharacterMask, QueryTriggerInteraction.Ignore);
-            float nearest = 2.5f;
+                s_senseHits, PersonRange, CharacterMask, QueryTriggerInteraction.Ignore);
+            float nearest = PersonRange;
             for (int i = 0; i < count; i++)
             {
                 RaycastHit hit = s_senseHits[i];

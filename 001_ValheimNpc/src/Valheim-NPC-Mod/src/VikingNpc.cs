@@ -106,7 +106,7 @@ namespace ValheimNpc
             if (cam == null) return;
             Performance.Mode mode = Performance.Current;
             bool clothOn = mode == Performance.Mode.Quality
-                || (mode == Performance.Mode.Balanced && Vector3.Distance(cam.transform.position, transform.position) < 20f);
+                || (mode == Performance.Mode.Balanced && Vector3.Distance(cam.transform.position, transform.position) < ClothRange);
 
             GetComponentsInChildren(true, s_cloths);
             for (int i = 0; i < s_cloths.Count; i++)
@@ -396,18 +396,18 @@ namespace ValheimNpc
         // радиусу поста; черты характера масштабируют итог.
         private void ApplySenseRanges()
         {
-            float hear = 20f;
-            float view = 30f;
+            float hear = BaseAlertRange;
+            float view = BaseViewRange;
             if (m_assault)
             {
-                hear = Mathf.Max(hear, 60f);
-                view = Mathf.Max(view, 60f);
+                hear = Mathf.Max(hear, AssaultAlertRange);
+                view = Mathf.Max(view, AssaultViewRange);
             }
             if (m_defending)
             {
                 // Во время набега слышит всё в пределах события.
                 hear = Mathf.Max(hear, m_raidRange);
-                view = Mathf.Max(view, 60f);
+                view = Mathf.Max(view, RaidViewRange);
             }
             hear = Mathf.Max(hear, GuardAlertRange());
             if (!m_assault && !m_defending && m_guardAlert > 0f && GuardLeashed())
@@ -482,7 +482,7 @@ namespace ValheimNpc
         private Character NearestRaider(RandomEvent raid)
         {
             Character best = null;
-            float bestDist = 80f;
+            float bestDist = RaidChaseRange;
             foreach (var ch in global::Character.GetAllCharacters())
             {
                 if (ch == null || ch.IsDead() || ch.IsPlayer() || ch.IsTamed() || !BaseAI.IsEnemy(m_character, ch))
@@ -682,7 +682,7 @@ namespace ValheimNpc
             UpdateLoyaltyDaily();
             m_relationTimer -= TickSeconds;
             if (m_relationTimer > 0f) return;
-            m_relationTimer = 60f;
+            m_relationTimer = RelationTickSeconds;
 
             // За игровые сутки рядом отношение сдвигается на величину совместимости; общий бой — +1 в минуту.
             float dayLength = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1200f;
@@ -691,7 +691,7 @@ namespace ValheimNpc
             var relations = LoadRelations();
             bool companionFriend = false, companionRival = false;
             VikingNpc friendPeer = null, rivalPeer = null;
-            foreach (var other in Companions(15f))
+            foreach (var other in Companions(RelationRange))
             {
                 string key = RelationKey(other.NetView.GetZDO().m_uid);
                 float delta = Affinity(Traits, other.Traits) * perMinute;

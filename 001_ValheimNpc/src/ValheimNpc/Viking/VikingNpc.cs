@@ -31,7 +31,7 @@ namespace ValheimNpc
             VikingNpc.s_lastMimicAt = Time.time;
             foreach (VikingNpc vikingNpc in VikingNpc.All)
             {
-                if (!(vikingNpc == null) && vikingNpc.m_nview.IsValid() && vikingNpc.IsOwnedBy(player) && vikingNpc.IsCompanion() && vikingNpc.IsMimicking() && !vikingNpc.IsDowned() && Vector3.Distance(vikingNpc.transform.position, player.transform.position) < 30f)
+                if (!(vikingNpc == null) && vikingNpc.m_nview.IsValid() && vikingNpc.IsOwnedBy(player) && vikingNpc.IsCompanion() && vikingNpc.IsMimicking() && !vikingNpc.IsDowned() && Vector3.Distance(vikingNpc.transform.position, player.transform.position) < MimicRange)
                 {
                     vikingNpc.m_nview.InvokeRPC("VNPC_Mimic", new object[]
                     {
@@ -71,12 +71,12 @@ namespace ValheimNpc
         {
             if (Time.time >= this.m_nextFireScan)
             {
-                this.m_nextFireScan = Time.time + 1f;
+                this.m_nextFireScan = Time.time + FireScanSeconds;
                 this.m_fires.Clear();
                 foreach (EffectArea effectArea in EffectArea.GetAllAreas())
                 {
                     if (effectArea != null && (effectArea.m_type & (EffectArea.Type.Fire | EffectArea.Type.Burning)) != EffectArea.Type.None && 
-                        Utils.DistanceXZ(effectArea.transform.position, base.transform.position) < 15f && 
+                        Utils.DistanceXZ(effectArea.transform.position, base.transform.position) < FireScanRange && 
                         Mathf.Abs(effectArea.transform.position.y - base.transform.position.y) < 4f && 
                         effectArea.GetComponentInParent<Character>() == null)
                     {
@@ -109,7 +109,7 @@ namespace ValheimNpc
                         return;
                     }
                     float num = Vector3.Dot(vector, normalized);
-                    if (!(num <= 0f) && num <= 2.5f + item2)
+                    if (!(num <= 0f) && num <= FireLookAhead + item2)
                     {
                         if (Time.time - this.m_moveGoalAt < 0.3f)
                         {
@@ -131,7 +131,7 @@ namespace ValheimNpc
                                 this.m_orbitFire = item;
                                 this.m_orbitSince = Time.time;
                             }
-                            else if (Time.time - this.m_orbitSince > 5f)
+                            else if (Time.time - this.m_orbitSince > FireOrbitGiveUp)
                             {
                                 this.m_ignoredFire = item;
                                 this.m_ignoredFireUntil = Time.time + 4f;
@@ -186,7 +186,7 @@ namespace ValheimNpc
                 NoTarget = true,
                 Point = item2,
                 Reach = Utils.DistanceXZ(item, item2) + 0.6f,
-                Cooldown = 5f,
+                Cooldown = CastSeconds,
                 Tool = itemData,
                 Valid = () => this.FishingRod() != null,
                 Act = (VikingNpc.WorkTask task) => this.CastLine(item2)
@@ -200,7 +200,7 @@ namespace ValheimNpc
             string bait = VikingNpc.BaitFor(biome);
             Inventory inventory = (this.m_backpack != null) ? this.m_backpack.GetInventory() : default(Inventory);
             ItemDrop.ItemData itemData = inventory?.GetAllItems().Find((ItemDrop.ItemData item) => item.m_dropPrefab != null && item.m_dropPrefab.name == bait);
-            float num = 0.12f + ((itemData != null) ? VikingNpc.BaitBonus : 0f);
+            float num = CatchChance + ((itemData != null) ? VikingNpc.BaitBonus : 0f);
             if (UnityEngine.Random.value >= num)
             {
                 return this.m_fishCasts >= VikingNpc.CastsPerSpot;
@@ -289,7 +289,7 @@ namespace ValheimNpc
             var cacheKey = new Vector3Int(Mathf.RoundToInt(center.x / 8f), 0, Mathf.RoundToInt(center.z / 8f));
             if (VikingNpc.s_fishSpots.TryGetValue(cacheKey, out var cache))
             {
-                if (Time.time - cache.Item1 < (cache.Item2.Count > 0 ? VikingNpc.FishSpotCacheSeconds : 20f))
+                if (Time.time - cache.Item1 < (cache.Item2.Count > 0 ? VikingNpc.FishSpotCacheSeconds : EmptyFishSpotCacheSeconds))
                 {
                     return cache.Item2;
                 }
@@ -333,7 +333,7 @@ namespace ValheimNpc
                     }
                     else
                     {
-                        if (!onLand || Utils.DistanceXZ(vector3, vector2) > 10f)
+                        if (!onLand || Utils.DistanceXZ(vector3, vector2) > MaxWaterFromBank)
                         {
                             break;
                         }
@@ -643,8 +643,8 @@ namespace ValheimNpc
                 return;
             }
             Vector3 vec = this.Zdo.GetVec3(ZDOVars.s_patrolPoint, base.transform.position);
-            this.m_alarmChase = Utils.DistanceXZ(vec, threat.transform.position) + 12f;
-            this.m_alarmUntil = Time.time + 40f;
+            this.m_alarmChase = Utils.DistanceXZ(vec, threat.transform.position) + GuardChaseMargin;
+            this.m_alarmUntil = Time.time + AlarmChaseSeconds;
             this.ApplySenseRanges();
         }
 
@@ -653,7 +653,7 @@ namespace ValheimNpc
         {
             bool flag = this.IsOnGuardDuty() && this.m_modeCache == VikingMode.Home;
             bool leashed = flag && this.AssignedGuardPoints() != null;
-            float num = flag ? (leashed ? this.LeashedAlertRange() : (this.PatrolReach() + 12f)) : 0f;
+            float num = flag ? (leashed ? this.LeashedAlertRange() : (this.PatrolReach() + GuardChaseMargin)) : 0f;
             if (Mathf.Abs(num - this.m_guardAlert) > 1f || (this.m_alarmUntil > 0f && Time.time >= this.m_alarmUntil))
             {
                 this.m_guardAlert = num;
@@ -698,7 +698,7 @@ namespace ValheimNpc
                                     character = character3;
                                 }
                             }
-                            else if (num5 < num4 && num5 < 40f && this.IsTerritoryThreat(character3))
+                            else if (num5 < num4 && num5 < GuardSpotRange && this.IsTerritoryThreat(character3))
                             {
                                 num4 = num5;
                                 character2 = character3;

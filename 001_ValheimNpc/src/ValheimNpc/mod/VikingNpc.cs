@@ -29,7 +29,7 @@ namespace ValheimNpc
         private Vector2 m_appliedScale = Vector2.one;
         private readonly List<Vector3> m_mapPath = new List<Vector3>();
         private float m_minerIdleSince = -1f;
-        private float m_moodTarget = 60f;
+        private float m_moodTarget = MoodStart;
         private readonly List<(string, float)> m_sayQueue = new List<(string, float)>();
         private readonly List<Vector3> m_memoryPath = new List<Vector3>();
         private readonly List<Vector3> m_stairRoute = new List<Vector3>();

@@ -156,9 +156,9 @@ namespace ValheimNpc
         // Настроение 0..100 (по умолчанию 60): раз в 6 с у владельца
         // сдвигается не больше чем на 1 к целевому значению.
         public float Mood() =>
-            m_nview == null || !m_nview.IsValid() ? 60f : Zdo.GetFloat(MoodKey, 60f);
+            m_nview == null || !m_nview.IsValid() ? MoodStart : Zdo.GetFloat(MoodKey, MoodStart);
         private bool InGoodMood() => Plugin.TraitsEnabled.Value && Mood() >= MoodGood;
-        private bool InBadMood() => Plugin.TraitsEnabled.Value && Mood() <= 30f;
+        private bool InBadMood() => Plugin.TraitsEnabled.Value && Mood() <= MoodBad;
         private bool IsMoping() => m_nview != null && m_nview.IsValid() && Now < Zdo.GetLong(MopeUntilKey, 0);
 
         private void ChangeMood(float delta)
@@ -265,7 +265,7 @@ namespace ValheimNpc
                 Zdo.Set(MoodKey, Mathf.Max(Mood(), 25f));
                 Say($"$vnpc_say_mope_end_{UnityEngine.Random.Range(1, 3)}");
             }
-            else if (Mood() < 10f && IsWorking())
+            else if (Mood() < MoodMope && IsWorking())
             {
                 float halfDay = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec / 2f : 900f;
                 Zdo.Set(MopeUntilKey, Now + TimeSpan.FromSeconds(halfDay).Ticks);
@@ -350,14 +350,14 @@ namespace ValheimNpc
             if (OnStrike()) return "$vnpc_mood_strike";
             if (IsMoping()) return "$vnpc_mood_mope";
             float mood = Mood();
-            return mood >= MoodGood ? "$vnpc_mood_good" : mood <= 30f ? "$vnpc_mood_bad" : "$vnpc_mood_ok";
+            return mood >= MoodGood ? "$vnpc_mood_good" : mood <= MoodBad ? "$vnpc_mood_bad" : "$vnpc_mood_ok";
         }
 
         private string MoodLine()
         {
             if (!Plugin.TraitsEnabled.Value || !IsHired() || IsTrader()) return null;
             float mood = Mood();
-            string color = IsMoping() || OnStrike() || mood <= 30f ? "#ff9060" : mood >= MoodGood ? "#90ff90" : "#ffffff";
+            string color = IsMoping() || OnStrike() || mood <= MoodBad ? "#ff9060" : mood >= MoodGood ? "#90ff90" : "#ffffff";
             return $"<color={color}>$vnpc_mood: {Mathf.RoundToInt(mood)} — {MoodToken()}</color>";
         }
 
@@ -433,7 +433,7 @@ namespace ValheimNpc
             if (DriveAssault(dt) || DriveHealer(dt) || DriveWorkerCall(dt) || DriveLoot(dt) || DriveWork(dt)) return;
             if (NeedsTravel(out var goal, out var reach))
             {
-                Approach(goal, goal, reach, dt, this, 1.8f);
+                Approach(goal, goal, reach, dt, this, ArriveHeight);
                 // застрял: телепорт к цели, если разрешён, иначе сброс счёта
                 if (IsStuck())
                 {
@@ -447,7 +447,7 @@ namespace ValheimNpc
         // Сближение с точкой surface на дистанцию reach по XZ (по высоте —
         // до reachUp вверх и 1.8 м вниз). Перебирает дверной маршрут, память
         // пути, лестницы, карту и прямой ход; true — уже на месте.
-        private bool Approach(Vector3 goal, Vector3 surface, float reach, float dt, object key, float reachUp = 1.8f)
+        private bool Approach(Vector3 goal, Vector3 surface, float reach, float dt, object key, float reachUp = ArriveHeight)
         {
             // новая цель: сбросить прогресс и застревание
             if (!object.Equals(key, m_approachKey))
@@ -459,7 +459,7 @@ namespace ValheimNpc
             }
             float dist = Utils.DistanceXZ(surface, transform.position);
             float dy = surface.y - transform.position.y;
-            if (dist <= reach && dy < reachUp && dy > -1.8f)
+            if (dist <= reach && dy < reachUp && dy > -ArriveHeight)
             {
                 m_approachStuck = 0f;
                 NoteMove(MoveNote.Arrived, goal, key);
@@ -500,7 +500,7 @@ namespace ValheimNpc
                 m_modeKey = key;
                 m_modeDirect = LineClear(goal, key);
             }
-            bool direct = sameColumn && toGoal.magnitude < 7f &&
+            bool direct = sameColumn && toGoal.magnitude < NearDistance &&
                           (Time.time < m_directUntil || m_modeDirect);
             // на той же высоте, но не напрямую — сначала память пути
             if (SmartNavigation.Enabled && !direct && sameColumn &&
@@ -537,7 +537,7 @@ namespace ValheimNpc
             }
             if (direct && toGoal.sqrMagnitude > 0.01f)
                  ((BaseAI)m_ai).MoveTowards(toGoal, run);
-            NoteMove(Time.time < m_jumpedAt + 1f ? MoveNote.Jump : m_approachStuck > 5f ? MoveNote.Stuck : direct ? MoveNote.Direct : MoveNote.Bypass, goal, key);
+            NoteMove(Time.time < m_jumpedAt + 1f ? MoveNote.Jump : m_approachStuck > StuckSeconds ? MoveNote.Stuck : direct ? MoveNote.Direct : MoveNote.Bypass, goal, key);
             return false;
         }
 
@@ -557,7 +557,7 @@ namespace ValheimNpc
                 }
                 else
                 {
-                    m_memoryPlanAt = Time.time + 1f;
+                    m_memoryPlanAt = Time.time + MemoryReplanSeconds;
                     m_memoryGoal = goal;
                     m_memoryIndex = 0;
                     if (!NavMemory.FindPath(pos, goal, pos.y, m_memoryPath))

@@ -30,7 +30,7 @@ namespace ValheimNpc
                 m_medicalPatient = downed;
                 return DriveMedicalRescue(dt);
             }
-            if (Approach(downed.transform.position, downed.transform.position, 1.8f, dt, downed, 1.8f))
+            if (Approach(downed.transform.position, downed.transform.position, 1.8f, dt, downed, ArriveHeight))
             {
                 m_ai.StopMoving();
                 m_zanim.SetTrigger("interact");

@@ -109,7 +109,7 @@ namespace ValheimNpc {
             bool outside = task.HasStand
                 ? Approach(task.Stand, task.Stand, 0.8f, dt, task, 1.8f)
                 : task.Kind == TaskKind.Repair
-                    ? ApproachReachUp(task, point, dt, 4.5f)
+                    ? ApproachReachUp(task, point, dt, RepairReachUp)
                     : ApproachReachUp(task, point, dt, InteractReachUp);
             if (!outside && IsChestTask(task.Kind)
                 && Utils.DistanceXZ(point, transform.position) < 1.8f

@@ -353,7 +353,7 @@ namespace ValheimNpc
             }
             Vector3 center = named != null && Vector3.Distance(point, named.transform.position) > 6f
                 ? named.transform.position : point;
-            float radius = kind == FieldKind.Chop ? 20f : IsWood(named) ? 8f : 4f;
+            float radius = kind == FieldKind.Chop ? ChopRadius : IsWood(named) ? BreakWoodRadius : BreakRadius;
             m_workProblem = null;
             WorkTask task = FindFieldTask(kind, center, radius, named);
             if (task == null)

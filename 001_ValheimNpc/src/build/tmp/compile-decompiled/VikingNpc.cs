@@ -63,7 +63,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		if ((m_mapJob == null || goalMoved) && ((m_mapPath.Count == 0 || goalMoved || Time.time >= m_mapPlanAt) || strayed))
 		{
 			m_mapGoal = goal;
-			m_mapPlanAt = Time.time + 2f;
+			m_mapPlanAt = Time.time + MapReplanSeconds;
 			m_mapJob = navMap.RequestPath(this, position, surface, Mathf.Clamp(reach, 0.8f, 3f), reachUp);
 		}
 		if (m_mapPath.Count == 0)

@@ -51,7 +51,7 @@ namespace ValheimNpc
             if (chest == null) { m_workProblem = "$vnpc_problem_treasury_empty"; return null; }
             return new WorkTask
             {
-                Kind = TaskKind.Custom, Target = chest, Point = chest.transform.position, Reach = 2.8f,
+                Kind = TaskKind.Custom, Target = chest, Point = chest.transform.position, Reach = ChestReach,
                 Cooldown = 3f,
                 Valid = () => chest != null,
                 Act = task =>
@@ -98,7 +98,7 @@ namespace ValheimNpc
         internal int WageDueDays()
         {
             int last = m_nview.IsValid() ? Zdo.GetInt(PaidDayKey, 0) : 0;
-            return last > 0 ? Mathf.Clamp(Today() - last, 0, 7) : 0;
+            return last > 0 ? Mathf.Clamp(Today() - last, 0, MaxWageArrears) : 0;
         }
 
         private void RPC_WagePaid(long sender, int days)
@@ -124,7 +124,7 @@ namespace ValheimNpc
             if (source == null) return null;
             return new WorkTask
             {
-                Kind = TaskKind.Custom, Target = source, Point = source.transform.position, Reach = 2.8f,
+                Kind = TaskKind.Custom, Target = source, Point = source.transform.position, Reach = ChestReach,
                 Cooldown = 2f,
                 Valid = () => source != null && source.GetInventory().CountItems("$item_coins") > 0,
                 Act = task =>
@@ -239,7 +239,7 @@ namespace ValheimNpc
                 lines.Add($"$vnpc_steward_food: {foodPortions} ({foodPortions / need} $vnpc_unit_day)");
             }
             List<string> hungry = mates.Where(npc => Plugin.FoodNeeds.Value
-                ? (!npc.AteToday() && npc.DaysWithoutFood() >= 1)
+                ? (!npc.AteToday() && npc.DaysWithoutFood() >= FoodHungryDays)
                 : npc.DaysWithoutMead() >= npc.MeadDryDaysFor())
                 .Select(npc => npc.GetDisplayName()).ToList();
             List<string> strikes = mates.Where(npc => npc.OnStrike()).Select(npc => npc.GetDisplayName()).ToList();

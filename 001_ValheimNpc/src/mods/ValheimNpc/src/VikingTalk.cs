@@ -18,7 +18,7 @@ namespace ValheimNpc
             }
             if (talker != null && Time.time >= s_nextTalkPing)
             {
-                s_nextTalkPing = Time.time + 1f;
+                s_nextTalkPing = Time.time + TalkPingSeconds;
                 talker.SendTalk(true);
             }
         }
@@ -32,9 +32,9 @@ namespace ValheimNpc
 
         private void RPC_Talk(long sender, bool talking, Vector3 talkerPos)
         {
-            if (!talking || IsDowned() || BaseAI.HaveEnemyInRange(m_character, transform.position, 10f))
+            if (!talking || IsDowned() || BaseAI.HaveEnemyInRange(m_character, transform.position, TalkEnemyRange))
                 m_talkUntil = 0f;
-            else { m_talkUntil = Time.time + 2.5f; m_talkerPos = talkerPos; }
+            else { m_talkUntil = Time.time + TalkHoldSeconds; m_talkerPos = talkerPos; }
         }
 
         internal void HoldTalking()
@@ -51,7 +51,7 @@ namespace ValheimNpc
             m_swatAt = Time.time + 0.25f;
             Character leech = FindLeech(out Character victim);
             if (leech == null) return;
-            m_swatAt = Time.time + 1f;
+            m_swatAt = Time.time + SwatSeconds;
             Swat(leech, victim);
         }
     }

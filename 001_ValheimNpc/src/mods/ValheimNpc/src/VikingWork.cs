@@ -93,14 +93,14 @@ namespace ValheimNpc
             bool slept = Zdo.GetBool(SleptKey, false) || BedUsable();
             Zdo.Set(SleptKey, false);
             int before = MissedNights();
-            int after = slept ? 0 : Mathf.Min(before + 1, 3);
+            int after = slept ? 0 : Mathf.Min(before + 1, ExhaustedNights);
             if (!slept && before == 0 && EnduresSleeplessNight()) after = 0;
             if (after == before) return;
             Zdo.Set(MissedNightsKey, after);
             UpdateMaxHealth();
             if (after > before) ChangeLoyalty(-3); // выспавшийся не думает об уходе
             if (after == 0) MessageOwner("$vnpc_reply_rested", false);
-            else MessageOwner(after >= 3 ? "$vnpc_reply_exhausted" : "$vnpc_reply_no_sleep", false);
+            else MessageOwner(after >= ExhaustedNights ? "$vnpc_reply_exhausted" : "$vnpc_reply_no_sleep", false);
         }
 
         private void UpdateExhausted()
@@ -213,7 +213,7 @@ namespace ValheimNpc
         private void RPC_SetSleepless(long sender, long playerId, int nights)
         {
             if (!m_nview.IsOwner() || GetOwnerId() != playerId) return;
-            Zdo.Set(MissedNightsKey, Mathf.Clamp(nights, 0, 3));
+            Zdo.Set(MissedNightsKey, Mathf.Clamp(nights, 0, ExhaustedNights));
             UpdateMaxHealth();
             RefreshCache();
         }
