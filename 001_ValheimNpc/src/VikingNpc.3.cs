@@ -110,7 +110,7 @@ namespace ValheimNpc
             return null;
         }
 
-        private float CombatPart5Damage()
+        private float CombatTacticsDamage()
         {
             float factor = 1f;
             long damageOwnerId = GetOwnerId();
@@ -141,14 +141,14 @@ namespace ValheimNpc
                 || character.transform.position.y < ZoneSystem.instance.m_waterLevel - 1f;
         }
 
-        private void UpdateCombatPart5()
+        private void UpdateCombatTactics()
         {
-            if (!IsHired() || IsDowned() || IsSleeping() || IsSurrendered() || Time.time < m_combatPart5At)
+            if (!IsHired() || IsDowned() || IsSleeping() || IsSurrendered() || Time.time < m_combatTacticsAt)
             {
                 return;
             }
 
-            m_combatPart5At = Time.time + 0.5f;
+            m_combatTacticsAt = Time.time + 0.5f;
             long ownerId = GetOwnerId();
 
             Character currentTarget = m_ai.GetTargetCreature();

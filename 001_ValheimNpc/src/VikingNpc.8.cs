@@ -112,9 +112,9 @@ namespace ValheimNpc
                 Say($"$vnpc_say_after_raid_{UnityEngine.Random.Range(1, 4)}");
         }
         private WorkTask PostRaidRepairTask() => Time.time < m_postRaidRepairUntil ? FindRepairTask(true) : null;
-        private float SettlementPart5Mood() => m_comfortMood - (m_homesick ? HasTrait(VikingTrait.Homebody) ? 20f : HasTrait(VikingTrait.Rover) ? 0f : 10f : 0f);
-        private float SettlementPart5Pace() => m_apprentice ? 0.85f : 1f;
-        private void UpdateSettlementPart5()
+        private float HomeMood() => m_comfortMood - (m_homesick ? HasTrait(VikingTrait.Homebody) ? 20f : HasTrait(VikingTrait.Rover) ? 0f : 10f : 0f);
+        private float ApprenticePace() => m_apprentice ? 0.85f : 1f;
+        private void UpdateSettlementLife()
         {
             if (Time.time >= m_comfortAt)
             {

@@ -92,7 +92,7 @@ namespace ValheimNpc
         private float m_characterAt;
         private int m_actionsToday;
         private int m_luckyToday;
-        private float m_combatPart5At;
+        private float m_combatTacticsAt;
         private float m_coverSayAt;
         private float m_waterIgnoreUntil;
         private Character m_counterWatch;

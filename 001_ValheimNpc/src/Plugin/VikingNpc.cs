@@ -360,7 +360,7 @@ namespace ValheimNpc
             UpdateSayQueue();
             UpdateAtmosphere();
             UpdateFeastSchedule();
-            if (VikingModules.Companions) { UpdateCompanionLife(); UpdateCrew(); UpdateCombatPart5(); UpdateSeaPart5(); }
+            if (VikingModules.Companions) { UpdateCompanionLife(); UpdateCrew(); UpdateCombatTactics(); UpdateSea(); }
             if (IsWorker())
                 UpdatePendingPlantsStore();
             UpdateGuardDuty();
@@ -370,7 +370,7 @@ namespace ValheimNpc
             UpdateDuel();
             UpdateNpcResident();
             if (VikingModules.World) UpdateAuroraCheer();
-            UpdateInterfacePart5();
+            UpdateIdleChatter();
             if (!Plugin.TraitsEnabled.Value)
                 return;
             UpdateLazy();
@@ -381,7 +381,7 @@ namespace ValheimNpc
             UpdateGreedy();
             UpdateCowardDark();
             UpdateNewTraits();
-            UpdateTraitsPart5();
+            UpdateTraitAntics();
             UpdateMood();
         }
 

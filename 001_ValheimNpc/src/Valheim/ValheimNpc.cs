@@ -241,7 +241,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
             .Stat("Rested", $"{DaysServed()} $vnpc_unit_day", "$vnpc_deed_days");
     }
 
-    private void UpdateInterfacePart5()
+    private void UpdateIdleChatter()
     {
         if (!IsHired() || IsDowned()) return;
         if (m_nview.IsOwner() && Zdo.GetLong(HiredAtKey, 0L) == 0L) Zdo.Set(HiredAtKey, Now);

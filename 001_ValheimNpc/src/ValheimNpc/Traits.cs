@@ -494,7 +494,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
     private float TraitsViewFactor() => HasTrait(VikingTrait.KeenEyed) ? 1.5f : 1f;
 
-    private float Part5Pace()
+    private float TraitsPace()
     {
         float pace = 1f;
         if (HasTrait(VikingTrait.Homebody) && AtHomeWork()) pace *= 0.9f;
@@ -502,7 +502,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         return pace;
     }
 
-    private float Part5Damage()
+    private float TraitsDamage()
     {
         float factor = HasTrait(VikingTrait.Bully) ? 1.08f : 1f;
         if (OnTheRoad())
@@ -510,7 +510,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
         return factor;
     }
 
-    private float Part5Mood()
+    private float TraitsMood()
     {
         float mood = 0f;
         bool coldNight = EnvMan.IsNight() && !HasWarmth();

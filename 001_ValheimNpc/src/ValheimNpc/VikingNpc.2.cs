@@ -434,9 +434,9 @@ namespace ValheimNpc
 
         bool IsSeasick() => m_aboard && InStorm() && IsLandlubber();
 
-        float SeaPart5Mood() => IsSeasick() ? -12f : 0f;
+        float SeaMood() => IsSeasick() ? -12f : 0f;
 
-        void UpdateSeaPart5()
+        void UpdateSea()
         {
             if (IsDowned() || !IsHired())
                 return;

@@ -22,7 +22,7 @@ namespace ValheimNpc
 
         /// <summary>Выходки черт характера: любопытный находит безделицы, задира цепляется к соседям,
         /// мерзляк жалуется на холод, боящийся воды — на воду.</summary>
-        private void UpdateTraitsPart5()
+        private void UpdateTraitAntics()
         {
             if (IsDowned() || IsSleeping() || m_ai.GetTargetCreature() != null)
             {

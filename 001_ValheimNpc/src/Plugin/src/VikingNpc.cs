@@ -591,7 +591,7 @@ namespace ValheimNpc
             UpdateTavernSchedule();
             UpdateRequests();
             UpdateTrainee();
-            UpdateSettlementPart5();
+            UpdateSettlementLife();
         }
 
         private VikingJob SettlementPriority()

@@ -409,12 +409,12 @@ namespace ValheimNpc
             if (InNativeBiome()) factor *= 0.87f;
             if (HasTrait(VikingTrait.JackOfAllTrades) && GetJobs().Count >= 2) factor *= 0.9f;
             if (HasTrait(VikingTrait.AnimalLover) && m_activeJob == VikingJob.Keeper) factor *= 0.75f;
-            return factor * Part5Pace() * SettlementPart5Pace() * MasteryPace() * PrestigePace();
+            return factor * TraitsPace() * ApprenticePace() * MasteryPace() * PrestigePace();
         }
 
-        private float MoreTraitsDamage() => (InNativeBiome() ? 1.15f : 1f) * Part5Damage() * CombatPart5Damage() * SharpenFactor() * PrestigeFactor();
+        private float MoreTraitsDamage() => (InNativeBiome() ? 1.15f : 1f) * TraitsDamage() * CombatTacticsDamage() * SharpenFactor() * PrestigeFactor();
 
-        private float MoreTraitsMood() => (InNativeBiome() ? 5f : 0f) + (AnimalsNear() ? 5f : 0f) + Part5Mood() + SettlementPart5Mood() + SeaPart5Mood() + AuroraMood();
+        private float MoreTraitsMood() => (InNativeBiome() ? 5f : 0f) + (AnimalsNear() ? 5f : 0f) + TraitsMood() + HomeMood() + SeaMood() + AuroraMood();
         public bool WantsMovementControl()
         {
             if (((BaseAI)m_ai).GetTargetCreature() != null || IsBusy() || IsDowned()) return false;
