@@ -488,8 +488,8 @@ namespace ValheimNpc
             if (!m_nview.IsOwner() || !IsFreeholderResident() || playerId == 0L) return;
             Zdo.Set(HostileToKey, playerId);
             Zdo.Set(HostileNameKey, playerName ?? "");
-            ((Character)m_character).m_aiCannotTargetOthers = false;
-            ((Character)m_character).SetTamed(false);
+            m_character.m_aiCannotTargetOthers = false;
+            m_character.SetTamed(false);
             m_ai.SetHuntPlayer(true);
             RefreshCache();
             StopWork();
@@ -502,7 +502,7 @@ namespace ValheimNpc
             Zdo.Set(HostileNameKey, "");
             m_ai.SetHuntPlayer(false);
             DropTarget();
-            ((Character)m_character).SetTamed(true);
+            m_character.SetTamed(true);
             RefreshCache();
         }
 
@@ -578,9 +578,9 @@ namespace ValheimNpc
             }
             if (faction == VikingFaction.Outlaws) m_gearSignature = null;
             UpdateMaxHealth();
-            ((Character)m_character).SetHealth(((Character)m_character).GetMaxHealth());
+            m_character.SetHealth(m_character.GetMaxHealth());
             if (faction == VikingFaction.Outlaws) UpdateGear();
-            ((Character)m_character).SetTamed(hostileTo == 0L);
+            m_character.SetTamed(hostileTo == 0L);
             if (hostileTo != 0L) m_ai.SetHuntPlayer(true);
             GiveNpcTools(job);
             RefreshCache();
@@ -654,10 +654,10 @@ namespace ValheimNpc
             Zdo.Set(LevelKey, level);
             Zdo.Set(OutlawProgressionKey, 1);
             if (!changed) return;
-            float percent = ((Character)m_character).GetHealthPercentage();
+            float percent = m_character.GetHealthPercentage();
             m_gearSignature = null;
             UpdateMaxHealth();
-            ((Character)m_character).SetHealth(Mathf.Max(1f, ((Character)m_character).GetMaxHealth() * percent));
+            m_character.SetHealth(Mathf.Max(1f, m_character.GetMaxHealth() * percent));
             UpdateGear();
         }
 
@@ -672,7 +672,7 @@ namespace ValheimNpc
                 HoldSurrender();
                 return;
             }
-            if (NpcRoleOf() == NpcRole.Chief || m_surrenderRolled || ((Character)m_character).GetHealthPercentage() > 0.25f) return;
+            if (NpcRoleOf() == NpcRole.Chief || m_surrenderRolled || m_character.GetHealthPercentage() > 0.25f) return;
             m_surrenderRolled = true;
             if (UnityEngine.Random.value < 0.45f) Surrender();
         }
@@ -683,7 +683,7 @@ namespace ValheimNpc
             Zdo.Set(SurrenderedAtKey, Now);
             DropTarget();
             // Stops fighting and stays where it kneels.
-            ((Character)m_character).m_aiCannotTargetOthers = true;
+            m_character.m_aiCannotTargetOthers = true;
             SetAnchor(transform.position);
             m_zanim.SetTrigger("emote_kneel");
             m_kneelAt = Time.time + 8f;

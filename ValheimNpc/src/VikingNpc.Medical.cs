@@ -13,7 +13,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	{
 		Vector3 position = base.transform.position;
 		NavMap navMap = NavMap.For(position, surface);
-		if (navMap == null || m_aboard || ((Character)m_character).IsSwimming())
+		if (navMap == null || m_aboard || m_character.IsSwimming())
 		{
 			m_mapPath.Clear();
 			return false;
@@ -37,7 +37,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 					if (Time.time >= m_mapOkLogAt)
 					{
 						m_mapOkLogAt = Time.time + 30f;
-						Plugin.Log.LogDebug((object)$"Карта: {GetDisplayName()} идёт по карте: {mapJob.Result.Count} точек, по высоте {mapJob.Result[mapJob.Result.Count - 1].y - mapJob.Result[0].y:+0.0;-0.0} м, раскрыто {mapJob.Expanded} за {mapJob.Millis:0.0} мс");
+						Plugin.Log.LogDebug($"Карта: {GetDisplayName()} идёт по карте: {mapJob.Result.Count} точек, по высоте {mapJob.Result[mapJob.Result.Count - 1].y - mapJob.Result[0].y:+0.0;-0.0} м, раскрыто {mapJob.Expanded} за {mapJob.Millis:0.0} мс");
 					}
 				}
 			}
@@ -46,7 +46,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 				if (mapJob.Failure != null && Time.time >= m_mapLogAt)
 				{
 					m_mapLogAt = Time.time + 20f;
-					Plugin.Log.LogDebug((object)$"Карта: {GetDisplayName()} не нашёл пути ({mapJob.From.x:0.0}, {mapJob.From.y:0.0}, {mapJob.From.z:0.0}) → ({mapJob.Goal.x:0.0}, {mapJob.Goal.y:0.0}, {mapJob.Goal.z:0.0}) — {mapJob.Failure}; у цели: {navMap.Sketch(mapJob.Goal, 5)}; у старта: {navMap.Sketch(mapJob.From, 3)}");
+					Plugin.Log.LogDebug($"Карта: {GetDisplayName()} не нашёл пути ({mapJob.From.x:0.0}, {mapJob.From.y:0.0}, {mapJob.From.z:0.0}) → ({mapJob.Goal.x:0.0}, {mapJob.Goal.y:0.0}, {mapJob.Goal.z:0.0}) — {mapJob.Failure}; у цели: {navMap.Sketch(mapJob.Goal, 5)}; у старта: {navMap.Sketch(mapJob.From, 3)}");
 				}
 				m_mapPath.Clear();
 				m_mapFailUntil = Time.time + mapJob.RetrySeconds;
@@ -105,18 +105,18 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return false;
 		}
 		float climb = target.y - position.y;
-		Vector3 velocity = ((Character)m_character).GetVelocity();
+		Vector3 velocity = m_character.GetVelocity();
 		velocity.y = 0f;
 		bool closeClimb = climb > 0.35f && climb < 1.3f && magnitude < 0.9f;
-		if (climb > 0.35f && climb < 1.3f && magnitude < 1.5f && (velocity.sqrMagnitude < 0.25f || closeClimb) && ((Character)m_character).IsOnGround() && Time.time >= m_mapJumpAt)
+		if (climb > 0.35f && climb < 1.3f && magnitude < 1.5f && (velocity.sqrMagnitude < 0.25f || closeClimb) && m_character.IsOnGround() && Time.time >= m_mapJumpAt)
 		{
 			m_mapJumpAt = Time.time + 0.8f;
-			((Character)m_character).Jump(false);
+			m_character.Jump(false);
 		}
-		Vector3 velocity2 = ((Character)m_character).GetVelocity();
+		Vector3 velocity2 = m_character.GetVelocity();
 		velocity2.y = 0f;
 		bool overshooting = velocity2.sqrMagnitude > 1f && magnitude < 3f && Vector3.Angle(velocity2, direction) > 60f;
-		((BaseAI)m_ai).MoveTowards(direction / magnitude, run && !overshooting && magnitude > 1.5f);
+		m_ai.MoveTowards(direction / magnitude, run && !overshooting && magnitude > 1.5f);
 		return true;
 	}
 
@@ -234,9 +234,9 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		Character attacker = hit.GetAttacker();
-		if (!(attacker is null) && (Object)attacker != (Object)m_character)
+		if (!(attacker is null) && attacker != m_character)
 		{
-			float damageRatio = hit.GetTotalDamage() / Mathf.Max(1f, ((Character)m_character).GetMaxHealth());
+			float damageRatio = hit.GetTotalDamage() / Mathf.Max(1f, m_character.GetMaxHealth());
 			bool cutting = hit.m_damage.m_slash + hit.m_damage.m_pierce > hit.m_damage.m_blunt;
 			if (!(damageRatio < 0.08f) && !(Random.value > Mathf.Clamp01((cutting ? 0.12f : 0.03f) + damageRatio * 0.45f)))
 			{
@@ -291,7 +291,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 				if (totalSeconds <= 0.0)
 				{
 					Zdo.Set(MedicalFatalKey, true);
-					((Character)m_character).SetHealth(0f);
+					m_character.SetHealth(0f);
 					return;
 				}
 				if (Time.time >= m_medicalAlertAt)
@@ -342,7 +342,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		Zdo.Set(FakeSickDayKey, GameDay(Now));
-		long fakeSickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * 0.20000000298023224).Ticks;
+		long fakeSickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * 0.2f).Ticks;
 		Zdo.Set(FakeSickUntilKey, fakeSickUntil);
 		Zdo.Set(RecoveryUntilKey, fakeSickUntil);
 		StopWork();
@@ -364,35 +364,35 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return;
 		}
 		Bed bed = AssignedPatientBed();
-		if ((Object)bed != (Object)null && SettlementRooms.FurnitureType(bed) != SettlementRoomType.Infirmary && (Object)FindAvailablePatientBed(medical: true) != (Object)null)
+		if (bed != null && SettlementRooms.FurnitureType(bed) != SettlementRoomType.Infirmary && FindAvailablePatientBed(medical: true) != null)
 		{
 			ReleasePatientBed();
 			bed = null;
 		}
-		if ((Object)bed == (Object)null && !AssignPatientBed(out bed))
+		if (bed == null && !AssignPatientBed(out bed))
 		{
-			((BaseAI)m_ai).StopMoving();
+			m_ai.StopMoving();
 			m_zanim.SetBool(DownedAnimation, false);
 			return;
 		}
-		Vector3 bedPosition = (((Object)(object)bed.m_spawnPoint != (Object)null) ? ((Component)bed.m_spawnPoint).transform.position : ((Component)bed).transform.position);
-		if (Utils.DistanceXZ(((Component)this).transform.position, bedPosition) > 1.5f || Mathf.Abs(((Component)this).transform.position.y - bedPosition.y) > 1.5f)
+		Vector3 bedPosition = ((bed.m_spawnPoint != null) ? bed.m_spawnPoint.transform.position : bed.transform.position);
+		if (Utils.DistanceXZ(transform.position, bedPosition) > 1.5f || Mathf.Abs(transform.position.y - bedPosition.y) > 1.5f)
 		{
 			m_zanim.SetBool(DownedAnimation, false);
 			SetAnchor(bedPosition);
 			return;
 		}
-		((Component)this).transform.position = bedPosition;
-		if ((Object)bed.m_spawnPoint != (Object)null)
+		transform.position = bedPosition;
+		if (bed.m_spawnPoint != null)
 		{
-			((Component)this).transform.rotation = ((Component)bed.m_spawnPoint).transform.rotation;
+			transform.rotation = bed.m_spawnPoint.transform.rotation;
 		}
-		((BaseAI)m_ai).StopMoving();
+		m_ai.StopMoving();
 		m_zanim.SetBool(DownedAnimation, true);
 		if (IsFakingIllness() && Time.time >= m_fakeDetectedAt)
 		{
-			VikingNpc medic = All.FirstOrDefault((VikingNpc n) => (Object)n != (Object)this && n.HasJob(VikingJob.Medic) && !n.IsDowned() && Vector3.Distance(n.transform.position, ((Component)this).transform.position) < 4f);
-			if ((Object)medic != (Object)null)
+			VikingNpc medic = All.FirstOrDefault((VikingNpc n) => n != this && n.HasJob(VikingJob.Medic) && !n.IsDowned() && Vector3.Distance(n.transform.position, transform.position) < 4f);
+			if (medic != null)
 			{
 				m_fakeDetectedAt = Time.time + 30f;
 				Zdo.Set(FakeSickUntilKey, 0L);
@@ -409,7 +409,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		Zdo.Set(RecoveryUntilKey, 0L);
 		ReleasePatientBed();
 		m_zanim.SetBool(DownedAnimation, false);
-		((Character)m_character).SetHealth(Mathf.Max(((Character)m_character).GetHealth(), ((Character)m_character).GetMaxHealth() * 0.8f));
+		m_character.SetHealth(Mathf.Max(m_character.GetHealth(), m_character.GetMaxHealth() * 0.8f));
 		ChangeMood(Mathf.Max(0f, 80f - Mood()));
 		Say("$vnpc_say_recovered");
 	}
@@ -431,11 +431,11 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return false;
 		}
 		bed = FindAvailablePatientBed(medical: true) ?? FindAvailablePatientBed(medical: false);
-		if ((Object)bed == (Object)null)
+		if (bed == null)
 		{
 			return false;
 		}
-		ZNetView component = ((Component)bed).GetComponent<ZNetView>();
+		ZNetView component = bed.GetComponent<ZNetView>();
 		component.ClaimOwnership();
 		component.GetZDO().Set(BedPatientUserKey, Zdo.m_uid.UserID);
 		component.GetZDO().Set(BedPatientIdKey, (long)Zdo.m_uid.ID);
@@ -453,13 +453,13 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		}
 		Vector3 position = (HasBase() ? BasePosition : HomePosition);
 		float radius = (HasBase() ? MyRadius : 30f);
-		return AreaScan.Components<Bed>(position, radius, LayerMask.GetMask(new string[2] { "piece", "piece_nonsolid" }), QueryTriggerInteraction.UseGlobal).Where((Bed b) => (Object)b != (Object)null && (Object)b.m_spawnPoint != (Object)null && PatientBedFree(b) && ((SettlementRooms.FurnitureType(b) == SettlementRoomType.Infirmary) == medical) && (medical || IsMyHomeBed(b) || (((Component)b).GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_owner, 0L) == 0L && !IsSomeonesHome(b.m_spawnPoint.position)))).OrderBy((Bed b) => (!IsMyHomeBed(b)) ? 1 : 0).ThenBy((Bed b) => Vector3.Distance(((Component)this).transform.position, ((Component)b).transform.position))
+		return AreaScan.Components<Bed>(position, radius, LayerMask.GetMask(new string[2] { "piece", "piece_nonsolid" }), QueryTriggerInteraction.UseGlobal).Where((Bed b) => b != null && b.m_spawnPoint != null && PatientBedFree(b) && ((SettlementRooms.FurnitureType(b) == SettlementRoomType.Infirmary) == medical) && (medical || IsMyHomeBed(b) || (b.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_owner, 0L) == 0L && !IsSomeonesHome(b.m_spawnPoint.position)))).OrderBy((Bed b) => (!IsMyHomeBed(b)) ? 1 : 0).ThenBy((Bed b) => Vector3.Distance(transform.position, b.transform.position))
 			.FirstOrDefault();
 	}
 
 	private bool IsMyHomeBed(Bed bed)
 	{
-		if (HasHome() && (Object)bed.m_spawnPoint != (Object)null)
+		if (HasHome() && bed.m_spawnPoint != null)
 		{
 			return Vector3.Distance(bed.m_spawnPoint.position, HomePosition) < 0.6f;
 		}
@@ -468,8 +468,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
 	private bool PatientBedFree(Bed bed)
 	{
-		ZNetView component = ((Component)bed).GetComponent<ZNetView>();
-		if ((Object)component == (Object)null || !component.IsValid())
+		ZNetView component = bed.GetComponent<ZNetView>();
+		if (component == null || !component.IsValid())
 		{
 			return false;
 		}
@@ -493,8 +493,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	private Bed AssignedPatientBed()
 	{
 		ZDOID bedId = new ZDOID(Zdo.GetLong(PatientBedUserKey, 0L), (uint)Zdo.GetLong(PatientBedIdKey, 0L));
-		GameObject bedObject = ((bedId == ZDOID.None || (Object)ZNetScene.instance == (Object)null) ? null : ZNetScene.instance.FindInstance(bedId));
-		if ((Object)bedObject != (Object)null)
+		GameObject bedObject = ((bedId == ZDOID.None || ZNetScene.instance == null) ? null : ZNetScene.instance.FindInstance(bedId));
+		if (bedObject != null)
 		{
 			return bedObject.GetComponent<Bed>();
 		}
@@ -504,8 +504,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	private void ReleasePatientBed()
 	{
 		Bed bed = AssignedPatientBed();
-		ZNetView bedView = (((Object)bed != (Object)null) ? ((Component)bed).GetComponent<ZNetView>() : null);
-		if ((Object)bedView != (Object)null && bedView.IsValid() && PatientBedFree(bed))
+		ZNetView bedView = ((bed != null) ? bed.GetComponent<ZNetView>() : null);
+		if (bedView != null && bedView.IsValid() && PatientBedFree(bed))
 		{
 			bedView.ClaimOwnership();
 			bedView.GetZDO().Set(BedPatientUserKey, 0L);
@@ -531,30 +531,30 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
 	private void RequestMedicalRescue()
 	{
-		if (All.Any((VikingNpc n) => (Object)n != (Object)this && (Object)n.m_medicalPatient == (Object)this))
+		if (All.Any((VikingNpc n) => n != this && n.m_medicalPatient == this))
 		{
 			return;
 		}
-		bool fight = Plugin.ReviveMedicOnlyInCombat.Value && BaseAI.HaveEnemyInRange((Character)(object)m_character, ((Component)this).transform.position, 25f);
+		bool fight = Plugin.ReviveMedicOnlyInCombat.Value && BaseAI.HaveEnemyInRange(m_character, transform.position, 25f);
 		VikingNpc rescuer = (from n in All
-			where (Object)n != (Object)this && n.m_nview.IsValid() && n.GetOwnerId() == GetOwnerId() && n.CanMedicalRescue() && (!fight || n.HasJob(VikingJob.Medic) || n.GetCombatRole() == CombatRole.Healer) && Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position) < 60f
-			orderby n.HasJob(VikingJob.Medic) ? 0 : ((n.GetJob() == VikingJob.Guard) ? 1 : 2), Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position)
+			where n != this && n.m_nview.IsValid() && n.GetOwnerId() == GetOwnerId() && n.CanMedicalRescue() && (!fight || n.HasJob(VikingJob.Medic) || n.GetCombatRole() == CombatRole.Healer) && Vector3.Distance(n.transform.position, transform.position) < 60f
+			orderby n.HasJob(VikingJob.Medic) ? 0 : ((n.GetJob() == VikingJob.Guard) ? 1 : 2), Vector3.Distance(n.transform.position, transform.position)
 			select n).FirstOrDefault();
-		if ((Object)rescuer == (Object)null && !BaseAI.HaveEnemyInRange((Character)(object)m_character, ((Component)this).transform.position, 25f))
+		if (rescuer == null && !BaseAI.HaveEnemyInRange(m_character, transform.position, 25f))
 		{
-			VikingNpc firstDowned = (from n in All.Where((VikingNpc n) => (Object)n != (Object)null && n.GetOwnerId() == GetOwnerId() && n.IsHired() && Vector3.Distance(((Component)n).transform.position, ((Component)this).transform.position) < 60f).ToList()
+			VikingNpc firstDowned = (from n in All.Where((VikingNpc n) => n != null && n.GetOwnerId() == GetOwnerId() && n.IsHired() && Vector3.Distance(n.transform.position, transform.position) < 60f).ToList()
 				where n.IsDowned()
 				orderby n.Zdo.GetLong(DownedAtKey, 0L)
 				select n).FirstOrDefault();
 			float autoReviveSeconds = Plugin.AutoReviveSeconds.Value;
-			if ((Object)firstDowned == (Object)this && autoReviveSeconds > 0f && TimeSpan.FromTicks(Now - Zdo.GetLong(DownedAtKey, Now)).TotalSeconds > (double)autoReviveSeconds)
+			if (firstDowned == this && autoReviveSeconds > 0f && TimeSpan.FromTicks(Now - Zdo.GetLong(DownedAtKey, Now)).TotalSeconds > autoReviveSeconds)
 			{
 				Revive();
 				Zdo.Set(EmergencyMedicUntilKey, Now + TimeSpan.FromSeconds(180.0).Ticks);
 				MessageOwner("$vnpc_msg_emergency_wake " + GetNameToken(), true, false);
 			}
 		}
-		else if ((Object)rescuer != (Object)null)
+		else if (rescuer != null)
 		{
 			rescuer.m_medicalPatient = this;
 		}
@@ -562,7 +562,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
 	internal bool IsMedicalRescuer()
 	{
-		if (Plugin.MedicalSystem.Value && (Object)m_medicalPatient != (Object)null)
+		if (Plugin.MedicalSystem.Value && m_medicalPatient != null)
 		{
 			return !IsDowned();
 		}
@@ -572,7 +572,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	internal bool DriveMedicalRescue(float dt)
 	{
 		VikingNpc medicalPatient = m_medicalPatient;
-		if ((Object)medicalPatient == (Object)null || (Object)medicalPatient.m_character == (Object)null)
+		if (medicalPatient == null || medicalPatient.m_character == null)
 		{
 			return false;
 		}
@@ -583,7 +583,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 				m_medicalPatient = null;
 				return false;
 			}
-			if (!Approach(((Component)medicalPatient).transform.position, ((Component)medicalPatient).transform.position, 1.5f, dt, medicalPatient, 1.8f))
+			if (!Approach(medicalPatient.transform.position, medicalPatient.transform.position, 1.5f, dt, medicalPatient, 1.8f))
 			{
 				return true;
 			}
@@ -595,15 +595,15 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			m_zanim.SetTrigger("interact");
 			Say("$vnpc_say_carrying");
 		}
-		if ((Object)m_medicalCarryBed == (Object)null)
+		if (m_medicalCarryBed == null)
 		{
 			FinishMedicalCarry(atBed: false);
 			return true;
 		}
-		Vector3 bedPosition = (((Object)(object)m_medicalCarryBed.m_spawnPoint != (Object)null) ? ((Component)m_medicalCarryBed.m_spawnPoint).transform.position : ((Component)m_medicalCarryBed).transform.position);
-		((Component)medicalPatient).transform.position = ((Component)this).transform.position - ((Component)this).transform.forward * 0.35f + Vector3.up * 0.65f;
-		((Component)medicalPatient).transform.rotation = ((Component)this).transform.rotation * Quaternion.Euler(0f, 0f, 90f);
-		((BaseAI)medicalPatient.m_ai).StopMoving();
+		Vector3 bedPosition = ((m_medicalCarryBed.m_spawnPoint != null) ? m_medicalCarryBed.m_spawnPoint.transform.position : m_medicalCarryBed.transform.position);
+		medicalPatient.transform.position = transform.position - transform.forward * 0.35f + Vector3.up * 0.65f;
+		medicalPatient.transform.rotation = transform.rotation * Quaternion.Euler(0f, 0f, 90f);
+		medicalPatient.m_ai.StopMoving();
 		medicalPatient.m_zanim.SetBool(DownedAnimation, true);
 		if (Approach(bedPosition, bedPosition, 1.5f, dt, m_medicalCarryBed, 1.8f))
 		{
@@ -615,15 +615,15 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 	private void FinishMedicalCarry(bool atBed)
 	{
 		VikingNpc medicalPatient = m_medicalPatient;
-		if ((Object)medicalPatient != (Object)null)
+		if (medicalPatient != null)
 		{
-			if (atBed && (Object)m_medicalCarryBed != (Object)null)
+			if (atBed && m_medicalCarryBed != null)
 			{
-				Vector3 bedPosition = (((Object)(object)m_medicalCarryBed.m_spawnPoint != (Object)null) ? ((Component)m_medicalCarryBed.m_spawnPoint).transform.position : ((Component)m_medicalCarryBed).transform.position);
-				((Component)medicalPatient).transform.position = bedPosition;
-				if ((Object)m_medicalCarryBed.m_spawnPoint != (Object)null)
+				Vector3 bedPosition = ((m_medicalCarryBed.m_spawnPoint != null) ? m_medicalCarryBed.m_spawnPoint.transform.position : m_medicalCarryBed.transform.position);
+				medicalPatient.transform.position = bedPosition;
+				if (m_medicalCarryBed.m_spawnPoint != null)
 				{
-					((Component)medicalPatient).transform.rotation = ((Component)m_medicalCarryBed.m_spawnPoint).transform.rotation;
+					medicalPatient.transform.rotation = m_medicalCarryBed.m_spawnPoint.transform.rotation;
 				}
 			}
 			medicalPatient.m_zanim.SetBool(DownedAnimation, true);
@@ -650,7 +650,7 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		Zdo.Set(BleedImmuneUntilKey, Now + TimeSpan.FromSeconds(120.0).Ticks);
 		AssignPatientBed(out var _);
 		Zdo.Set(RecoveryUntilKey, Now + TimeSpan.FromSeconds(RecoverySeconds(90.0 + Math.Min(totalSeconds, 300.0) * 0.75)).Ticks);
-		HealEffect(((Component)this).transform.position);
+		HealEffect(transform.position);
 		Say("$vnpc_say_bleeding_stopped");
 		MedicalAlerts.RefreshSoon();
 	}

@@ -297,7 +297,7 @@ namespace ValheimNpc
         // ответом; следующая попытка не раньше чем через минуту.
         private void UpdateDuets()
         {
-            if (Time.time < m_duetAt || IsSleeping() || IsDowned() || ((BaseAI)m_ai).GetTargetCreature() != null || m_sayQueue.Count > 0) return;
+            if (Time.time < m_duetAt || IsSleeping() || IsDowned() || m_ai.GetTargetCreature() != null || m_sayQueue.Count > 0) return;
             m_duetAt = Time.time + UnityEngine.Random.Range(60f, 120f);
             foreach (var trait in new[] { VikingTrait.Grumpy, VikingTrait.Drunkard, VikingTrait.Lazy, VikingTrait.HardWorker, VikingTrait.Chatterbox, VikingTrait.Cheerful }.Where(HasTrait))
             {
@@ -417,7 +417,7 @@ namespace ValheimNpc
         private float MoreTraitsMood() => (InNativeBiome() ? 5f : 0f) + (AnimalsNear() ? 5f : 0f) + TraitsMood() + HomeMood() + SeaMood() + AuroraMood();
         public bool WantsMovementControl()
         {
-            if (((BaseAI)m_ai).GetTargetCreature() != null || IsBusy() || IsDowned()) return false;
+            if (m_ai.GetTargetCreature() != null || IsBusy() || IsDowned()) return false;
             return WantsAssaultMovement() || WantsHealerMovement() || WorkerCallActive ||
                    m_lootTarget != null || m_task != null ||
                    NeedsTravel(out _, out _);
@@ -429,7 +429,7 @@ namespace ValheimNpc
             if (SmartNavigation.Enabled && IsHired()) NavMemory.Track(m_character);
             // двери за собой закрываются при любом занятии
             CloseDoorsBehind();
-            if (((BaseAI)m_ai).GetTargetCreature() != null || IsBusy() || IsDowned() || IsFleeing()) return;
+            if (m_ai.GetTargetCreature() != null || IsBusy() || IsDowned() || IsFleeing()) return;
             if (DriveAssault(dt) || DriveHealer(dt) || DriveWorkerCall(dt) || DriveLoot(dt) || DriveWork(dt)) return;
             if (NeedsTravel(out var goal, out var reach))
             {
@@ -530,13 +530,13 @@ namespace ValheimNpc
                 return false;
             }
             // штатное движение ИИ; удачное на той же высоте включает прямой ход
-            if (!direct && MoveToFn((BaseAI)m_ai, dt, goal, 0.2f, run) && sameColumn)
+            if (!direct && MoveToFn(m_ai, dt, goal, 0.2f, run) && sameColumn)
             {
                 direct = true;
                 m_directUntil = Time.time + 1.5f;
             }
             if (direct && toGoal.sqrMagnitude > 0.01f)
-                 ((BaseAI)m_ai).MoveTowards(toGoal, run);
+                 m_ai.MoveTowards(toGoal, run);
             NoteMove(Time.time < m_jumpedAt + 1f ? MoveNote.Jump : m_approachStuck > StuckSeconds ? MoveNote.Stuck : direct ? MoveNote.Direct : MoveNote.Bypass, goal, key);
             return false;
         }
@@ -573,7 +573,7 @@ namespace ValheimNpc
             Vector3 dir = m_memoryPath[m_memoryIndex] - pos;
             dir.y = 0f;
             if (dir.sqrMagnitude < 0.01f) return false;
-            ((BaseAI)m_ai).MoveTowards(dir.normalized, Utils.DistanceXZ(goal, pos) > 6f || run);
+            m_ai.MoveTowards(dir.normalized, Utils.DistanceXZ(goal, pos) > 6f || run);
             return true;
         }
 
@@ -608,7 +608,7 @@ namespace ValheimNpc
                     if (!FollowMemory(first, run))
                     {
                         Vector3 d = first - pos; d.y = 0f;
-                         ((BaseAI)m_ai).MoveTowards(d.normalized, run);
+                         m_ai.MoveTowards(d.normalized, run);
                     }
                     return true;
                 }
@@ -619,7 +619,7 @@ namespace ValheimNpc
             if (!FollowMemory(m_stairRoute[m_stairIndex], false)) // по ступеням — шагом
             {
                 Vector3 d = m_stairRoute[m_stairIndex] - pos; d.y = 0f;
-                if (d.sqrMagnitude > 0.01f)  ((BaseAI)m_ai).MoveTowards(d.normalized, false);
+                if (d.sqrMagnitude > 0.01f)  m_ai.MoveTowards(d.normalized, false);
             }
             return true;
         }
