@@ -1,6 +1,5 @@
 using BepInEx;
 using Jotunn.Utils;
-using ValheimNpc.Modules; // ModuleVersion
 
 namespace ValheimNpc.Modules
 {
