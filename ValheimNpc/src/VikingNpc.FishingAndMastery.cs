@@ -17,23 +17,23 @@ namespace ValheimNpc
             {
                 return;
             }
-            ZNetView component = target.GetComponent<ZNetView>();
-            if (component == null || !component.IsValid())
+            ZNetView targetView = target.GetComponent<ZNetView>();
+            if (targetView == null || !targetView.IsValid())
             {
                 return;
             }
-            ZDOID uid = component.GetZDO().m_uid;
+            ZDOID uid = targetView.GetZDO().m_uid;
             if (uid == VikingNpc.s_lastMimicTarget && Time.time < VikingNpc.s_lastMimicAt + 1f)
             {
                 return;
             }
             VikingNpc.s_lastMimicTarget = uid;
             VikingNpc.s_lastMimicAt = Time.time;
-            foreach (VikingNpc vikingNpc in VikingNpc.All)
+            foreach (VikingNpc npc in VikingNpc.All)
             {
-                if (!(vikingNpc == null) && vikingNpc.m_nview.IsValid() && vikingNpc.IsOwnedBy(player) && vikingNpc.IsCompanion() && vikingNpc.IsMimicking() && !vikingNpc.IsDowned() && Vector3.Distance(vikingNpc.transform.position, player.transform.position) < MimicRange)
+                if (!(npc == null) && npc.m_nview.IsValid() && npc.IsOwnedBy(player) && npc.IsCompanion() && npc.IsMimicking() && !npc.IsDowned() && Vector3.Distance(npc.transform.position, player.transform.position) < MimicRange)
                 {
-                    vikingNpc.m_nview.InvokeRPC("VNPC_Mimic", new object[]
+                    npc.m_nview.InvokeRPC("VNPC_Mimic", new object[]
                     {
                         player.GetPlayerID(),
                         uid,
@@ -54,14 +54,14 @@ namespace ValheimNpc
             {
                 return;
             }
-            MonoBehaviour monoBehaviour = FindBreakable(targetId);
-            if (monoBehaviour == null || VikingNpc.IsPieceOf(monoBehaviour, playerId))
+            MonoBehaviour breakable = FindBreakable(targetId);
+            if (breakable == null || VikingNpc.IsPieceOf(breakable, playerId))
             {
                 return;
             }
             this.Zdo.Set(VikingNpc.FieldKindKey, 3, false);
             this.Zdo.Set(VikingNpc.FieldCenterKey, point);
-            this.Zdo.Set(VikingNpc.FieldRadiusKey, (float)(VikingNpc.IsWood(monoBehaviour) ? 8 : 4));
+            this.Zdo.Set(VikingNpc.FieldRadiusKey, (float)(VikingNpc.IsWood(breakable) ? 8 : 4));
             this.m_task = null;
             this.m_updateTimer = 0f;
         }
@@ -88,57 +88,57 @@ namespace ValheimNpc
             {
                 return;
             }
-            Vector3 normalized = new Vector3(dir.x, 0f, dir.z);
-            if (normalized.sqrMagnitude < 0.0001f)
+            Vector3 forward = new Vector3(dir.x, 0f, dir.z);
+            if (forward.sqrMagnitude < 0.0001f)
             {
                 return;
             }
-            normalized.Normalize();
+            forward.Normalize();
             Vector3 position = base.transform.position;
-            foreach (ValueTuple<EffectArea, float> valueTuple in this.m_fires)
+            foreach (ValueTuple<EffectArea, float> entry in this.m_fires)
             {
-                EffectArea item = valueTuple.Item1;
-                float item2 = valueTuple.Item2;
-                if (!(item == null) && (item != this.m_ignoredFire || Time.time >= this.m_ignoredFireUntil))
+                EffectArea fire = entry.Item1;
+                float fireRadius = entry.Item2;
+                if (!(fire == null) && (fire != this.m_ignoredFire || Time.time >= this.m_ignoredFireUntil))
                 {
-                    Vector3 vector = item.transform.position - position;
-                    vector.y = 0f;
-                    if (vector.magnitude < item2 * 0.8f)
+                    Vector3 toFire = fire.transform.position - position;
+                    toFire.y = 0f;
+                    if (toFire.magnitude < fireRadius * 0.8f)
                     {
-                        dir = -vector.normalized;
+                        dir = -toFire.normalized;
                         return;
                     }
-                    float num = Vector3.Dot(vector, normalized);
-                    if (!(num <= 0f) && num <= FireLookAhead + item2)
+                    float along = Vector3.Dot(toFire, forward);
+                    if (!(along <= 0f) && along <= FireLookAhead + fireRadius)
                     {
                         if (Time.time - this.m_moveGoalAt < 0.3f)
                         {
-                            float num2 = Utils.DistanceXZ(position, this.m_moveGoal);
-                            if (Utils.DistanceXZ(this.m_moveGoal, item.transform.position) < item2 + 0.6f || num - item2 > num2 - 0.2f)
+                            float goalDistance = Utils.DistanceXZ(position, this.m_moveGoal);
+                            if (Utils.DistanceXZ(this.m_moveGoal, fire.transform.position) < fireRadius + 0.6f || along - fireRadius > goalDistance - 0.2f)
                             {
                                 continue;
                             }
                         }
-                        if ((vector - normalized * num).magnitude < item2)
+                        if ((toFire - forward * along).magnitude < fireRadius)
                         {
-                            Vector3 normalized2 = Vector3.Cross(Vector3.up, vector).normalized;
-                            if (Vector3.Dot(normalized2, normalized) < 0f)
+                            Vector3 tangent = Vector3.Cross(Vector3.up, toFire).normalized;
+                            if (Vector3.Dot(tangent, forward) < 0f)
                             {
-                                normalized2 = -normalized2;
+                                tangent = -tangent;
                             }
-                            if (this.m_orbitFire != item)
+                            if (this.m_orbitFire != fire)
                             {
-                                this.m_orbitFire = item;
+                                this.m_orbitFire = fire;
                                 this.m_orbitSince = Time.time;
                             }
                             else if (Time.time - this.m_orbitSince > FireOrbitGiveUp)
                             {
-                                this.m_ignoredFire = item;
+                                this.m_ignoredFire = fire;
                                 this.m_ignoredFireUntil = Time.time + 4f;
                                 this.m_orbitFire = null;
                                 return;
                             }
-                            dir = new Vector3(normalized2.x, dir.y, normalized2.z);
+                            dir = new Vector3(tangent.x, dir.y, tangent.z);
                             return;
                         }
                     }
@@ -164,32 +164,32 @@ namespace ValheimNpc
 
         private VikingNpc.WorkTask FindFishTask()
         {
-            ItemDrop.ItemData itemData = this.FishingRod();
-            if (itemData == null)
+            ItemDrop.ItemData rod = this.FishingRod();
+            if (rod == null)
             {
                 this.m_workProblem = "$vnpc_problem_no_rod";
                 return null;
             }
-            List<ValueTuple<Vector3, Vector3>> list = this.FishSpots();
-            if (list.Count == 0)
+            List<ValueTuple<Vector3, Vector3>> spots = this.FishSpots();
+            if (spots.Count == 0)
             {
                 this.m_workProblem = "$vnpc_problem_no_water";
                 return null;
             }
-            ValueTuple<Vector3, Vector3> valueTuple = list[UnityEngine.Random.Range(0, Mathf.Min(3, list.Count))];
-            Vector3 item = valueTuple.Item1;
-            Vector3 item2 = valueTuple.Item2;
+            ValueTuple<Vector3, Vector3> spot = spots[UnityEngine.Random.Range(0, Mathf.Min(3, spots.Count))];
+            Vector3 standPoint = spot.Item1;
+            Vector3 waterPoint = spot.Item2;
             this.m_fishCasts = 0;
             return new VikingNpc.WorkTask
             {
                 Kind = VikingNpc.TaskKind.Custom,
                 NoTarget = true,
-                Point = item2,
-                Reach = Utils.DistanceXZ(item, item2) + 0.6f,
+                Point = waterPoint,
+                Reach = Utils.DistanceXZ(standPoint, waterPoint) + 0.6f,
                 Cooldown = CastSeconds,
-                Tool = itemData,
+                Tool = rod,
                 Valid = () => this.FishingRod() != null,
-                Act = (VikingNpc.WorkTask task) => this.CastLine(item2)
+                Act = (VikingNpc.WorkTask task) => this.CastLine(waterPoint)
             };
         }
 
@@ -199,24 +199,24 @@ namespace ValheimNpc
             Heightmap.Biome biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(water) : Heightmap.Biome.Meadows;
             string bait = VikingNpc.BaitFor(biome);
             Inventory inventory = (this.m_backpack != null) ? this.m_backpack.GetInventory() : default(Inventory);
-            ItemDrop.ItemData itemData = inventory?.GetAllItems().Find((ItemDrop.ItemData item) => item.m_dropPrefab != null && item.m_dropPrefab.name == bait);
-            float num = CatchChance + ((itemData != null) ? VikingNpc.BaitBonus : 0f);
-            if (UnityEngine.Random.value >= num)
+            ItemDrop.ItemData baitItem = inventory?.GetAllItems().Find((ItemDrop.ItemData candidate) => candidate.m_dropPrefab != null && candidate.m_dropPrefab.name == bait);
+            float catchChance = CatchChance + ((baitItem != null) ? VikingNpc.BaitBonus : 0f);
+            if (UnityEngine.Random.value >= catchChance)
             {
                 return this.m_fishCasts >= VikingNpc.CastsPerSpot;
             }
-            string text = VikingNpc.FishFor(biome);
-            if (inventory == null || text == null || ObjectDB.instance?.GetItemPrefab(text) == null)
+            string fishPrefab = VikingNpc.FishFor(biome);
+            if (inventory == null || fishPrefab == null || ObjectDB.instance?.GetItemPrefab(fishPrefab) == null)
             {
                 return true;
             }
-            if (inventory.AddItem(text, 1, 1, 0, 0L, "", false, false) == null)
+            if (inventory.AddItem(fishPrefab, 1, 1, 0, 0L, "", false, false) == null)
             {
                 return true;
             }
-            if (itemData != null)
+            if (baitItem != null)
             {
-                inventory.RemoveItem(itemData, 1);
+                inventory.RemoveItem(baitItem, 1);
             }
             this.m_zanim.SetTrigger("emote_cheer");
             if (UnityEngine.Random.value < 0.35f)
@@ -295,54 +295,54 @@ namespace ValheimNpc
                 }
             }
 
-            var list = new List<ValueTuple<Vector3, Vector3>>();
+            var spots = new List<ValueTuple<Vector3, Vector3>>();
             var reach = this.FarRadius;
             if (ZoneSystem.instance != null && reach > 1f)
             {
-                VikingNpc.ScanFishSpots(center, reach, 96, center, reach, list);
-                VikingNpc.ScanFishSpots(base.transform.position, Mathf.Min(35f, reach), 48, center, reach, list);
-                list.Sort((a, b) => Utils.DistanceXZ(a.Item1, base.transform.position).CompareTo(Utils.DistanceXZ(b.Item1, base.transform.position)));
+                VikingNpc.ScanFishSpots(center, reach, 96, center, reach, spots);
+                VikingNpc.ScanFishSpots(base.transform.position, Mathf.Min(35f, reach), 48, center, reach, spots);
+                spots.Sort((a, b) => Utils.DistanceXZ(a.Item1, base.transform.position).CompareTo(Utils.DistanceXZ(b.Item1, base.transform.position)));
             }
 
-            VikingNpc.s_fishSpots[cacheKey] = ValueTuple.Create<float, List<ValueTuple<Vector3, Vector3>>>(Time.time, list);
-            return list;
+            VikingNpc.s_fishSpots[cacheKey] = ValueTuple.Create<float, List<ValueTuple<Vector3, Vector3>>>(Time.time, spots);
+            return spots;
         }
 
         private static void ScanFishSpots(Vector3 origin, float reach, int rays, Vector3 workCenter, float workReach, List<ValueTuple<Vector3, Vector3>> spots)
         {
             float waterLevel = ZoneSystem.instance.m_waterLevel;
-            bool flag = Heightmap.FindHeightmap(origin) != null;
-            float num = flag ? ZoneSystem.instance.GetGroundHeight(origin) : 0f;
+            bool hasGround = Heightmap.FindHeightmap(origin) != null;
+            float originHeight = hasGround ? ZoneSystem.instance.GetGroundHeight(origin) : 0f;
             for (int i = 0; i < rays; i++)
             {
-                Vector3 vector = Quaternion.Euler(0f, 360f * (float)i / (float)rays, 0f) * Vector3.forward;
-                Vector3 vector2 = new Vector3(origin.x, num, origin.z);
-                bool onLand = flag && num > waterLevel + 0.15f;
-                for (float num2 = 2f; num2 <= reach; num2 += 2f)
+                Vector3 rayDir = Quaternion.Euler(0f, 360f * (float)i / (float)rays, 0f) * Vector3.forward;
+                Vector3 bank = new Vector3(origin.x, originHeight, origin.z);
+                bool onLand = hasGround && originHeight > waterLevel + 0.15f;
+                for (float distance = 2f; distance <= reach; distance += 2f)
                 {
-                    Vector3 vector3 = origin + vector * num2;
-                    if (Heightmap.FindHeightmap(vector3) == null)
+                    Vector3 probe = origin + rayDir * distance;
+                    if (Heightmap.FindHeightmap(probe) == null)
                     {
                         break;
                     }
-                    float groundHeight = ZoneSystem.instance.GetGroundHeight(vector3);
+                    float groundHeight = ZoneSystem.instance.GetGroundHeight(probe);
                     if (groundHeight > waterLevel + 0.15f)
                     {
-                        vector2 = new Vector3(vector3.x, groundHeight, vector3.z);
+                        bank = new Vector3(probe.x, groundHeight, probe.z);
                         onLand = true;
                     }
                     else
                     {
-                        if (!onLand || Utils.DistanceXZ(vector3, vector2) > MaxWaterFromBank)
+                        if (!onLand || Utils.DistanceXZ(probe, bank) > MaxWaterFromBank)
                         {
                             break;
                         }
-                        if (groundHeight <= waterLevel - VikingNpc.MinFishingDepth && Utils.DistanceXZ(vector2, workCenter) <= workReach + 1f)
+                        if (groundHeight <= waterLevel - VikingNpc.MinFishingDepth && Utils.DistanceXZ(bank, workCenter) <= workReach + 1f)
                         {
                             bool taken = false;
-                            foreach (ValueTuple<Vector3, Vector3> valueTuple in spots)
+                            foreach (ValueTuple<Vector3, Vector3> spot in spots)
                             {
-                                if (Utils.DistanceXZ(valueTuple.Item1, vector2) < 3f)
+                                if (Utils.DistanceXZ(spot.Item1, bank) < 3f)
                                 {
                                     taken = true;
                                     break;
@@ -350,7 +350,7 @@ namespace ValheimNpc
                             }
                             if (!taken)
                             {
-                                spots.Add(ValueTuple.Create<Vector3, Vector3>(vector2, new Vector3(vector3.x, waterLevel, vector3.z)));
+                                spots.Add(ValueTuple.Create<Vector3, Vector3>(bank, new Vector3(probe.x, waterLevel, probe.z)));
                             }
                             break;
                         }
@@ -380,18 +380,18 @@ namespace ValheimNpc
             {
                 return;
             }
-            Vector3 vector = base.transform.position;
+            Vector3 gravePos = base.transform.position;
             Inventory inventory = (this.m_backpack != null) ? this.m_backpack.GetInventory() : default(Inventory);
-            GameObject gameObject = (ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab("Player_tombstone") : default(GameObject);
-            if (inventory != null && inventory.NrOfItems() > 0 && gameObject != null)
+            GameObject tombstonePrefab = (ZNetScene.instance != null) ? ZNetScene.instance.GetPrefab("Player_tombstone") : default(GameObject);
+            if (inventory != null && inventory.NrOfItems() > 0 && tombstonePrefab != null)
             {
-                GameObject gameObject2 = UnityEngine.Object.Instantiate<GameObject>(gameObject, vector + Vector3.up * 0.5f, base.transform.rotation);
-                Container component = gameObject2.GetComponent<Container>();
-                TombStone component2 = gameObject2.GetComponent<TombStone>();
-                if (component != null && component2 != null)
+                GameObject grave = UnityEngine.Object.Instantiate<GameObject>(tombstonePrefab, gravePos + Vector3.up * 0.5f, base.transform.rotation);
+                Container container = grave.GetComponent<Container>();
+                TombStone tombStone = grave.GetComponent<TombStone>();
+                if (container != null && tombStone != null)
                 {
-                    component.GetInventory().MoveAll(inventory);
-                    component2.Setup(this.GetDisplayName(), 0L);
+                    container.GetInventory().MoveAll(inventory);
+                    tombStone.Setup(this.GetDisplayName(), 0L);
                 }
             }
             this.DropBackpack();
@@ -402,15 +402,15 @@ namespace ValheimNpc
                 {
                     ownerId,
                     this.GetDisplayName(),
-                    vector
+                    gravePos
                 });
             }
             Plugin.Log.LogInfo(string.Format("{0}: погиб у ({1:0}, {2:0.0}, {3:0}) — могилка с сумкой", new object[]
             {
                 this.GetDisplayName(),
-                vector.x,
-                vector.y,
-                vector.z
+                gravePos.x,
+                gravePos.y,
+                gravePos.z
             }));
         }
 
@@ -434,25 +434,25 @@ namespace ValheimNpc
 
         private Dictionary<int, int> Mastery()
         {
-            string text = (this.m_nview.IsValid() ? this.Zdo.GetString(VikingNpc.MasteryKey, "") : "");
-            if (text != this.m_masteryRaw)
+            string raw = (this.m_nview.IsValid() ? this.Zdo.GetString(VikingNpc.MasteryKey, "") : "");
+            if (raw != this.m_masteryRaw)
             {
-                this.m_masteryRaw = text;
+                this.m_masteryRaw = raw;
                 this.m_mastery.Clear();
-                foreach (string text2 in text.Split(new char[]
+                foreach (string entry in raw.Split(new char[]
                 {
                     ';'
                 }))
                 {
-                    string[] array2 = text2.Split(new char[]
+                    string[] parts = entry.Split(new char[]
                     {
                         '='
                     });
-                    int num;
-                    int value;
-                    if (array2.Length == 2 && int.TryParse(array2[0], out num) && int.TryParse(array2[1], out value))
+                    int jobId;
+                    int points;
+                    if (parts.Length == 2 && int.TryParse(parts[0], out jobId) && int.TryParse(parts[1], out points))
                     {
-                        this.m_mastery[num] = value;
+                        this.m_mastery[jobId] = points;
                     }
                 }
             }
@@ -461,26 +461,26 @@ namespace ValheimNpc
 
         private int MasteryPoints(VikingJob job)
         {
-            int result;
-            if (!this.Mastery().TryGetValue((int)job, out result))
+            int points;
+            if (!this.Mastery().TryGetValue((int)job, out points))
             {
                 return 0;
             }
-            return result;
+            return points;
         }
 
         private static int MasteryRank(int points)
         {
-            int num = 0;
+            int rank = 0;
             for (int i = VikingNpc.MasteryThresholds.Length - 1; i >= 0; i--)
             {
                 if (points >= VikingNpc.MasteryThresholds[i])
                 {
-                    num = i;
+                    rank = i;
                     break;
                 }
             }
-            return num;
+            return rank;
         }
 
         internal static string MasteryToken(int rank)
@@ -508,21 +508,21 @@ namespace ValheimNpc
             {
                 return;
             }
-            Dictionary<int, int> dictionary = new Dictionary<int, int>(this.Mastery());
-            int num2;
-            int num = dictionary.TryGetValue((int)this.m_activeJob, out num2) ? num2 : 0;
-            dictionary[(int)this.m_activeJob] = num + 1;
-            this.Zdo.Set(VikingNpc.MasteryKey, string.Join(";", dictionary.Select((KeyValuePair<int, int> e) => e.Key.ToString(CultureInfo.InvariantCulture) + "=" + e.Value.ToString(CultureInfo.InvariantCulture))));
-            int num3 = VikingNpc.MasteryRank(num);
-            int num4 = VikingNpc.MasteryRank(num + 1);
-            if (num4 > num3)
+            Dictionary<int, int> updated = new Dictionary<int, int>(this.Mastery());
+            int stored;
+            int oldPoints = updated.TryGetValue((int)this.m_activeJob, out stored) ? stored : 0;
+            updated[(int)this.m_activeJob] = oldPoints + 1;
+            this.Zdo.Set(VikingNpc.MasteryKey, string.Join(";", updated.Select((KeyValuePair<int, int> e) => e.Key.ToString(CultureInfo.InvariantCulture) + "=" + e.Value.ToString(CultureInfo.InvariantCulture))));
+            int oldRank = VikingNpc.MasteryRank(oldPoints);
+            int newRank = VikingNpc.MasteryRank(oldPoints + 1);
+            if (newRank > oldRank)
             {
-                this.MessageOwner(VikingNpc.JobToken(this.m_activeJob) + ": " + VikingNpc.MasteryToken(num4), false, true);
+                this.MessageOwner(VikingNpc.JobToken(this.m_activeJob) + ": " + VikingNpc.MasteryToken(newRank), false, true);
                 this.Say(string.Format("$vnpc_say_mastery_{0}", UnityEngine.Random.Range(1, 3)));
             }
-            int num5;
-            this.m_workXpCounter = (num5 = this.m_workXpCounter + 1);
-            if (num5 >= 20)
+            int workCount;
+            this.m_workXpCounter = (workCount = this.m_workXpCounter + 1);
+            if (workCount >= 20)
             {
                 this.m_workXpCounter = 0;
                 this.m_nview.InvokeRPC("VNPC_AddXp", new object[]
@@ -534,13 +534,13 @@ namespace ValheimNpc
 
         private string MasteryLine()
         {
-            List<string> list = (from job in this.GetJobs()
+            List<string> lines = (from job in this.GetJobs()
                                  select string.Format("{0} — {1} ({2})", VikingNpc.JobToken(job), VikingNpc.MasteryToken(VikingNpc.MasteryRank(this.MasteryPoints(job))), this.MasteryPoints(job))).ToList<string>();
-            if (list.Count <= 0)
+            if (lines.Count <= 0)
             {
                 return null;
             }
-            return "$vnpc_mastery: " + string.Join(", ", list);
+            return "$vnpc_mastery: " + string.Join(", ", lines);
         }
 
         private int Prestige()
@@ -567,15 +567,15 @@ namespace ValheimNpc
             bool nextUnlocked = this.GetLevel() >= Plugin.MaxLevel.Value;
             bool atCap = this.Prestige() >= 5;
             string reason = atCap ? " ($vnpc_reason_prestige_max)" : (!nextUnlocked ? string.Format(" ($vnpc_reason_prestige_level {0})", Plugin.MaxLevel.Value) : "");
-            VikingDialog.Option result;
-            result = new VikingDialog.Option(string.Format("$vnpc_opt_prestige ({0}/5){1}", this.Prestige(), reason), nextUnlocked && !atCap, delegate ()
+            VikingDialog.Option option;
+            option = new VikingDialog.Option(string.Format("$vnpc_opt_prestige ({0}/5){1}", this.Prestige(), reason), nextUnlocked && !atCap, delegate ()
             {
                 this.m_nview.InvokeRPC("VNPC_Prestige", new object[]
                 {
                     player.GetPlayerID()
                 });
             }).WithIcon("Crown|TrophyEikthyr|Thunderstone");
-            return result;
+            return option;
         }
 
         private void RPC_Prestige(long sender, long playerId)
@@ -627,12 +627,12 @@ namespace ValheimNpc
 
         private float GuardAlertRange()
         {
-            float num = this.m_guardAlert;
+            float range = this.m_guardAlert;
             if (Time.time < this.m_alarmUntil)
             {
-                num = Mathf.Max(num, this.m_alarmChase);
+                range = Mathf.Max(range, this.m_alarmChase);
             }
-            return num;
+            return range;
         }
 
         /// <summary>Общая тревога: страж гонится за угрозой поселения дальше обычного, на время.</summary>
@@ -642,8 +642,8 @@ namespace ValheimNpc
             {
                 return;
             }
-            Vector3 vec = this.Zdo.GetVec3(ZDOVars.s_patrolPoint, base.transform.position);
-            this.m_alarmChase = Utils.DistanceXZ(vec, threat.transform.position) + GuardChaseMargin;
+            Vector3 patrolPoint = this.Zdo.GetVec3(ZDOVars.s_patrolPoint, base.transform.position);
+            this.m_alarmChase = Utils.DistanceXZ(patrolPoint, threat.transform.position) + GuardChaseMargin;
             this.m_alarmUntil = Time.time + AlarmChaseSeconds;
             this.ApplySenseRanges();
         }
@@ -651,73 +651,73 @@ namespace ValheimNpc
         /// <summary>Стража: держать предел чувств — маршрута поста, если есть, иначе тропы и поста.</summary>
         private void UpdateGuardDuty()
         {
-            bool flag = this.IsOnGuardDuty() && this.m_modeCache == VikingMode.Home;
-            bool leashed = flag && this.AssignedGuardPoints() != null;
-            float num = flag ? (leashed ? this.LeashedAlertRange() : (this.PatrolReach() + GuardChaseMargin)) : 0f;
-            if (Mathf.Abs(num - this.m_guardAlert) > 1f || (this.m_alarmUntil > 0f && Time.time >= this.m_alarmUntil))
+            bool onDuty = this.IsOnGuardDuty() && this.m_modeCache == VikingMode.Home;
+            bool leashed = onDuty && this.AssignedGuardPoints() != null;
+            float alertRange = onDuty ? (leashed ? this.LeashedAlertRange() : (this.PatrolReach() + GuardChaseMargin)) : 0f;
+            if (Mathf.Abs(alertRange - this.m_guardAlert) > 1f || (this.m_alarmUntil > 0f && Time.time >= this.m_alarmUntil))
             {
-                this.m_guardAlert = num;
+                this.m_guardAlert = alertRange;
                 if (Time.time >= this.m_alarmUntil)
                 {
                     this.m_alarmUntil = 0f;
                 }
                 this.ApplySenseRanges();
             }
-            if (!flag || Time.time < this.m_guardWatchAt)
+            if (!onDuty || Time.time < this.m_guardWatchAt)
             {
                 return;
             }
             this.m_guardWatchAt = Time.time + 1;
             Vector3 workCenter = this.WorkCenter;
-            float num2 = this.MyRadius + 5f;
+            float guardRadius = this.MyRadius + 5f;
             Character creature = this.m_ai.GetTargetCreature();
             if (leashed && !this.m_defending && creature != null && this.DistanceToGuardLine(creature.transform.position) > GuardLeash + 3f)
             {
                 this.DropTarget();
                 creature = null;
             }
-            Character character = null;
-            Character character2 = null;
-            float num3 = float.MaxValue;
-            float num4 = float.MaxValue;
-            foreach (Character character3 in global::Character.GetAllCharacters())
+            Character intruder = null;
+            Character threat = null;
+            float intruderDist = float.MaxValue;
+            float threatDist = float.MaxValue;
+            foreach (Character other in global::Character.GetAllCharacters())
             {
-                if (!(character3 == null) && !character3.IsDead() && !character3.IsPlayer() && !VikingNpc.IsViking(character3) && BaseAI.IsEnemy(this.m_character, character3) && !VikingNpc.IsDummy(character3))
+                if (!(other == null) && !other.IsDead() && !other.IsPlayer() && !VikingNpc.IsViking(other) && BaseAI.IsEnemy(this.m_character, other) && !VikingNpc.IsDummy(other))
                 {
-                    ZNetView component = character3.GetComponent<ZNetView>();
-                    if (component != null && component.IsValid() && Utils.DistanceXZ(character3.transform.position, workCenter) <= num2 + 8f)
+                    ZNetView otherView = other.GetComponent<ZNetView>();
+                    if (otherView != null && otherView.IsValid() && Utils.DistanceXZ(other.transform.position, workCenter) <= guardRadius + 8f)
                     {
-                        if (!leashed || this.DistanceToGuardLine(character3.transform.position) <= VikingNpc.GuardLeash)
+                        if (!leashed || this.DistanceToGuardLine(other.transform.position) <= VikingNpc.GuardLeash)
                         {
-                            float num5 = Vector3.Distance(character3.transform.position, base.transform.position);
-                            if (UnderRoof(character3.transform.position) && Utils.DistanceXZ(character3.transform.position, workCenter) <= num2)
+                            float distance = Vector3.Distance(other.transform.position, base.transform.position);
+                            if (UnderRoof(other.transform.position) && Utils.DistanceXZ(other.transform.position, workCenter) <= guardRadius)
                             {
-                                if (num5 < num3)
+                                if (distance < intruderDist)
                                 {
-                                    num3 = num5;
-                                    character = character3;
+                                    intruderDist = distance;
+                                    intruder = other;
                                 }
                             }
-                            else if (num5 < num4 && num5 < GuardSpotRange && this.IsTerritoryThreat(character3))
+                            else if (distance < threatDist && distance < GuardSpotRange && this.IsTerritoryThreat(other))
                             {
-                                num4 = num5;
-                                character2 = character3;
+                                threatDist = distance;
+                                threat = other;
                             }
                         }
                     }
                 }
             }
-            if (character != null)
+            if (intruder != null)
             {
-                if (creature == null || creature == character || !UnderRoof(creature.transform.position))
+                if (creature == null || creature == intruder || !UnderRoof(creature.transform.position))
                 {
-                    this.AimAiAt(character);
+                    this.AimAiAt(intruder);
                     return;
                 }
             }
-            if (character2 != null && (creature == null || creature.IsDead() || creature == character2))
+            if (threat != null && (creature == null || creature.IsDead() || creature == threat))
             {
-                this.AimAiAt(character2);
+                this.AimAiAt(threat);
             }
         }
 

@@ -93,30 +93,30 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		}
 		Vector3 direction = target - position;
 		direction.y = 0f;
-		float magnitude = direction.magnitude;
-		if (magnitude < m_mapBest - 0.2f)
+		float distance = direction.magnitude;
+		if (distance < m_mapBest - 0.2f)
 		{
-			m_mapBest = magnitude;
+			m_mapBest = distance;
 			m_approachStuck = 0f;
 			m_approachBestPos = position;
 		}
-		if (magnitude < 0.05f)
+		if (distance < 0.05f)
 		{
 			return false;
 		}
 		float climb = target.y - position.y;
 		Vector3 velocity = m_character.GetVelocity();
 		velocity.y = 0f;
-		bool closeClimb = climb > 0.35f && climb < 1.3f && magnitude < 0.9f;
-		if (climb > 0.35f && climb < 1.3f && magnitude < 1.5f && (velocity.sqrMagnitude < 0.25f || closeClimb) && m_character.IsOnGround() && Time.time >= m_mapJumpAt)
+		bool closeClimb = climb > 0.35f && climb < 1.3f && distance < 0.9f;
+		if (climb > 0.35f && climb < 1.3f && distance < 1.5f && (velocity.sqrMagnitude < 0.25f || closeClimb) && m_character.IsOnGround() && Time.time >= m_mapJumpAt)
 		{
 			m_mapJumpAt = Time.time + 0.8f;
 			m_character.Jump(false);
 		}
-		Vector3 velocity2 = m_character.GetVelocity();
-		velocity2.y = 0f;
-		bool overshooting = velocity2.sqrMagnitude > 1f && magnitude < 3f && Vector3.Angle(velocity2, direction) > 60f;
-		m_ai.MoveTowards(direction / magnitude, run && !overshooting && magnitude > 1.5f);
+		Vector3 currentVelocity = m_character.GetVelocity();
+		currentVelocity.y = 0f;
+		bool overshooting = currentVelocity.sqrMagnitude > 1f && distance < 3f && Vector3.Angle(currentVelocity, direction) > 60f;
+		m_ai.MoveTowards(direction / distance, run && !overshooting && distance > 1.5f);
 		return true;
 	}
 
@@ -201,12 +201,12 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			return false;
 		}
 		float exposure = Zdo.GetFloat(WetExposureKey, 0f);
-		RainWorkPolicy rainWorkPolicy = RainPolicy();
-		if (rainWorkPolicy == RainWorkPolicy.AnyWeather)
+		RainWorkPolicy policy = RainPolicy();
+		if (policy == RainWorkPolicy.AnyWeather)
 		{
 			return false;
 		}
-		if (rainWorkPolicy != RainWorkPolicy.Careful)
+		if (policy != RainWorkPolicy.Careful)
 		{
 			return exposure >= 90f;
 		}
@@ -287,8 +287,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			{
 				StopWork();
 				long deathAt = Zdo.GetLong(BleedingDeathKey, 0L);
-				double totalSeconds = TimeSpan.FromTicks(Math.Max(0L, deathAt - Now)).TotalSeconds;
-				if (totalSeconds <= 0.0)
+				double secondsLeft = TimeSpan.FromTicks(Math.Max(0L, deathAt - Now)).TotalSeconds;
+				if (secondsLeft <= 0.0)
 				{
 					Zdo.Set(MedicalFatalKey, true);
 					m_character.SetHealth(0f);
@@ -296,8 +296,8 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 				}
 				if (Time.time >= m_medicalAlertAt)
 				{
-					m_medicalAlertAt = Time.time + ((totalSeconds < 60.0) ? 15f : 45f);
-					MessageOwner($"$vnpc_alert_bleeding_time {GetNameToken()} {Mathf.CeilToInt((float)totalSeconds)} $vnpc_seconds", true, false);
+					m_medicalAlertAt = Time.time + ((secondsLeft < 60.0) ? 15f : 45f);
+					MessageOwner($"$vnpc_alert_bleeding_time {GetNameToken()} {Mathf.CeilToInt((float)secondsLeft)} $vnpc_seconds", true, false);
 				}
 			}
 			if (IsDowned())
@@ -321,10 +321,10 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		bool exposed = EnvMan.IsWet() && !InShelter() && (IsWorking() || ShouldShelterForMedicine());
 		exposure = (exposed ? Mathf.Min(600f, exposure + 1f) : Mathf.Max(0f, exposure - ((!InShelter()) ? 1f : 4f)));
 		Zdo.Set(WetExposureKey, exposure);
-		RainWorkPolicy rainWorkPolicy = RainPolicy();
+		RainWorkPolicy policy = RainPolicy();
 		if (exposed && !IsSick() && exposure > 60f)
 		{
-			float chance = ((rainWorkPolicy == RainWorkPolicy.AnyWeather) ? 0.006f : ((rainWorkPolicy == RainWorkPolicy.Normal) ? 0.003f : 0.0015f)) * (HasTrait(VikingTrait.Chilly) ? 2f : (HasTrait(VikingTrait.Northerner) ? 0.5f : 1f));
+			float chance = ((policy == RainWorkPolicy.AnyWeather) ? 0.006f : ((policy == RainWorkPolicy.Normal) ? 0.003f : 0.0015f)) * (HasTrait(VikingTrait.Chilly) ? 2f : (HasTrait(VikingTrait.Northerner) ? 0.5f : 1f));
 			if (Random.value < chance)
 			{
 				long sickUntil = Now + TimeSpan.FromSeconds(DayLengthSeconds * (double)Random.Range(0.5f, 1.2f)).Ticks;
@@ -435,12 +435,12 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		{
 			return false;
 		}
-		ZNetView component = bed.GetComponent<ZNetView>();
-		component.ClaimOwnership();
-		component.GetZDO().Set(BedPatientUserKey, Zdo.m_uid.UserID);
-		component.GetZDO().Set(BedPatientIdKey, (long)Zdo.m_uid.ID);
-		Zdo.Set(PatientBedUserKey, component.GetZDO().m_uid.UserID);
-		Zdo.Set(PatientBedIdKey, (long)component.GetZDO().m_uid.ID);
+		ZNetView bedView = bed.GetComponent<ZNetView>();
+		bedView.ClaimOwnership();
+		bedView.GetZDO().Set(BedPatientUserKey, Zdo.m_uid.UserID);
+		bedView.GetZDO().Set(BedPatientIdKey, (long)Zdo.m_uid.ID);
+		Zdo.Set(PatientBedUserKey, bedView.GetZDO().m_uid.UserID);
+		Zdo.Set(PatientBedIdKey, (long)bedView.GetZDO().m_uid.ID);
 		Zdo.Set(PatientBedMedicalKey, SettlementRooms.FurnitureType(bed) == SettlementRoomType.Infirmary);
 		return true;
 	}
@@ -468,13 +468,13 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 
 	private bool PatientBedFree(Bed bed)
 	{
-		ZNetView component = bed.GetComponent<ZNetView>();
-		if (component == null || !component.IsValid())
+		ZNetView bedView = bed.GetComponent<ZNetView>();
+		if (bedView == null || !bedView.IsValid())
 		{
 			return false;
 		}
-		long patientId = component.GetZDO().GetLong(BedPatientIdKey, 0L);
-		if (patientId == 0L || (patientId == (long)((ZDOID)Zdo.m_uid).ID && component.GetZDO().GetLong(BedPatientUserKey, 0L) == ((ZDOID)Zdo.m_uid).UserID))
+		long patientId = bedView.GetZDO().GetLong(BedPatientIdKey, 0L);
+		if (patientId == 0L || (patientId == (long)((ZDOID)Zdo.m_uid).ID && bedView.GetZDO().GetLong(BedPatientUserKey, 0L) == ((ZDOID)Zdo.m_uid).UserID))
 		{
 			return true;
 		}
@@ -482,10 +482,10 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 		{
 			return false;
 		}
-		ZDO patient = ZDOMan.instance.GetZDO(new ZDOID(component.GetZDO().GetLong(BedPatientUserKey, 0L), (uint)patientId));
-		if (patient != null && patient.GetLong(PatientBedUserKey, 0L) == component.GetZDO().m_uid.UserID)
+		ZDO patient = ZDOMan.instance.GetZDO(new ZDOID(bedView.GetZDO().GetLong(BedPatientUserKey, 0L), (uint)patientId));
+		if (patient != null && patient.GetLong(PatientBedUserKey, 0L) == bedView.GetZDO().m_uid.UserID)
 		{
-			return patient.GetLong(PatientBedIdKey, 0L) != (long)((ZDOID)component.GetZDO().m_uid).ID;
+			return patient.GetLong(PatientBedIdKey, 0L) != (long)((ZDOID)bedView.GetZDO().m_uid).ID;
 		}
 		return true;
 	}
@@ -644,12 +644,12 @@ public partial class VikingNpc : MonoBehaviour, Interactable, TextReceiver
 			m_nview.InvokeRPC("VNPC_StopBleeding", Array.Empty<object>());
 			return;
 		}
-		double totalSeconds = TimeSpan.FromTicks(Math.Max(0L, Now - Zdo.GetLong(BleedingAtKey, Now))).TotalSeconds;
+		double bleedSeconds = TimeSpan.FromTicks(Math.Max(0L, Now - Zdo.GetLong(BleedingAtKey, Now))).TotalSeconds;
 		Zdo.Set(BleedingKey, false);
 		Zdo.Set(BleedingDeathKey, 0L);
 		Zdo.Set(BleedImmuneUntilKey, Now + TimeSpan.FromSeconds(120.0).Ticks);
 		AssignPatientBed(out var _);
-		Zdo.Set(RecoveryUntilKey, Now + TimeSpan.FromSeconds(RecoverySeconds(90.0 + Math.Min(totalSeconds, 300.0) * 0.75)).Ticks);
+		Zdo.Set(RecoveryUntilKey, Now + TimeSpan.FromSeconds(RecoverySeconds(90.0 + Math.Min(bleedSeconds, 300.0) * 0.75)).Ticks);
 		HealEffect(transform.position);
 		Say("$vnpc_say_bleeding_stopped");
 		MedicalAlerts.RefreshSoon();
